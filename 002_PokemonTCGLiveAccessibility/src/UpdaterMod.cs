@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using MelonLoader;
+using PokemonTCGLiveAccessibility;
 using PokemonTCGLiveAccessibility.Navigation;
 using PokemonTCGLiveAccessibility.Speech;
 using PokemonTCGLiveAccessibility.Util;
@@ -8,6 +9,9 @@ using TPCI.Updater;
 using TPCI.Updater.Components;
 using UnityEngine;
 using UnityEngine.UI;
+
+[assembly: MelonInfo(typeof(UpdaterMod), BuildInfo.Name, BuildInfo.Version, BuildInfo.Author)]
+[assembly: MelonGame("The Pokémon Company International", "Pokémon TCG Live")]
 
 namespace PokemonTCGLiveAccessibility;
 
@@ -134,7 +138,7 @@ internal sealed class UpdaterScreen
         RebuildNav();
         // Focus is placed on the first item without speaking it, so the status line spoken on the
         // same tick is not cut off.
-        _nav.FocusFirst(announce: false, settle: true);
+        _nav.FocusFirst(announce: false, interruptPrior: true);
         Log.Info($"Updater wired — status:{_statusText != null} progress:{_progressText != null} " +
                  $"play:{_play != null} retry:{_retry != null} support:{_support != null} " +
                  $"notes:{_releaseNotesButton != null} error:{_errorPopupGo != null}");
@@ -250,7 +254,7 @@ internal sealed class UpdaterScreen
     {
         var items = _nav.Items;
         for (int i = 0; i < items.Count; i++)
-            if (ReferenceEquals(items[i], s)) { _nav.FocusIndex(i, announce: true, settle: false); return; }
+            if (ReferenceEquals(items[i], s)) { _nav.FocusIndex(i, announce: true, interrupt: false); return; }
     }
 
     private string? ReadNotes()
