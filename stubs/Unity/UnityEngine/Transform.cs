@@ -1,0 +1,104 @@
+// Stands in for Unity's engine API: Transform and RectTransform (parent/children, positions, settable world corners).
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Transform : Component, IEnumerable
+    {
+        internal Transform _parent;
+        internal readonly List<Transform> _children = new List<Transform>();
+
+        public Vector3 localPosition { get; set; }
+        public Vector3 localScale { get; set; } = Vector3.one;
+        public Vector3 position
+        {
+            get => _parent == null ? localPosition : _parent.position + localPosition;
+            set => localPosition = _parent == null ? value : value - _parent.position;
+        }
+
+        public Transform parent { get => _parent; set => SetParent(value); }
+        public void SetParent(Transform parent) => SetParent(parent, true);
+        public void SetParent(Transform parent, bool worldPositionStays)
+        {
+            if (parent is not null && parent.IsChildOf(this)) return;
+            bool was = gameObject.activeInHierarchy;
+            var pos = position;
+            _parent?._children.Remove(this);
+            _parent = parent;
+            parent?._children.Add(this);
+            if (worldPositionStays) position = pos;
+            if (was != gameObject.activeInHierarchy) PropagateActive(!was);
+        }
+
+        public int childCount => _children.Count;
+        public Transform GetChild(int index) => _children[index];
+        public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
+        public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t._parent) if (t == parent) return true; return false; }
+        public Transform Find(string n)
+        {
+            var t = this;
+            foreach (var part in n.Split('/'))
+            {
+                t = t._children.Find(c => c.name == part);
+                if (t == null) return null;
+            }
+            return t;
+        }
+        public int GetSiblingIndex() => _parent == null ? 0 : _parent._children.IndexOf(this);
+        public void SetSiblingIndex(int index)
+        {
+            if (_parent == null) return;
+            _parent._children.Remove(this);
+            _parent._children.Insert(Mathf.Clamp(index, 0, _parent._children.Count), this);
+        }
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        public void DetachChildren() { foreach (var c in _children.ToArray()) c.SetParent(null); }
+        public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
+
+        // Sends OnEnable/OnDisable down the subtree whose active-in-hierarchy state just changed.
+        internal void PropagateActive(bool active)
+        {
+            foreach (var c in gameObject._components.ToArray())
+            {
+                if (!active) (c as MonoBehaviour)?.StopAllCoroutines();
+                if (c is Behaviour b && b.enabled) Messages.Send(c, active ? "OnEnable" : "OnDisable");
+            }
+            foreach (var child in _children.ToArray())
+                if (child.gameObject.activeSelf) child.PropagateActive(active);
+        }
+    }
+
+    public class RectTransform : Transform
+    {
+        Vector3 _bottomLeft, _topRight;
+        public Vector2 anchoredPosition { get; set; }
+        public Vector2 sizeDelta { get; set; }
+        public Vector2 anchorMin { get; set; }
+        public Vector2 anchorMax { get; set; }
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Rect rect => new Rect(0, 0, _topRight.x - _bottomLeft.x, _topRight.y - _bottomLeft.y);
+
+        /// <summary>Host-facing: where this rect sits on screen (nothing is laid out here).</summary>
+        public void SetWorldCorners(Vector3 bottomLeft, Vector3 topRight) { _bottomLeft = bottomLeft; _topRight = topRight; }
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            fourCornersArray[0] = _bottomLeft;
+            fourCornersArray[1] = new Vector3(_bottomLeft.x, _topRight.y, _bottomLeft.z);
+            fourCornersArray[2] = _topRight;
+            fourCornersArray[3] = new Vector3(_topRight.x, _bottomLeft.y, _bottomLeft.z);
+        }
+    }
+
+    public static class RectTransformUtility
+    {
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => new Vector2(worldPoint.x, worldPoint.y);
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint)
+        {
+            var c = new Vector3[4];
+            rect.GetWorldCorners(c);
+            return screenPoint.x >= c[0].x && screenPoint.x <= c[2].x && screenPoint.y >= c[0].y && screenPoint.y <= c[2].y;
+        }
+    }
+}
