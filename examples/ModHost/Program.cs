@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -20,7 +21,11 @@ AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
     string dep = Path.Combine(Path.GetDirectoryName(path), new AssemblyName(e.Name).Name + ".dll");
     return File.Exists(dep) ? Assembly.LoadFrom(dep) : null;
 };
-var info = Assembly.LoadFrom(path).GetCustomAttribute<MelonInfoAttribute>();
+var asm = Assembly.LoadFrom(path);
+// Native libraries (prism, user32) are found next to the host's executable, as the game's are next to the game's.
+NativeLibrary.SetDllImportResolver(asm, (name, _, _) =>
+    NativeLibrary.TryLoad(Path.Combine(AppContext.BaseDirectory, $"lib{name}.so"), out var handle) ? handle : IntPtr.Zero);
+var info = asm.GetCustomAttribute<MelonInfoAttribute>();
 if (info == null)
 {
     Console.Error.WriteLine($"{path} has no [MelonInfo]");
