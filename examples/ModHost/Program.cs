@@ -15,12 +15,7 @@ if (args.Length != 1)
     return 2;
 }
 string path = Path.GetFullPath(args[0]);
-// The mod's own references (the game's assembly and so on) sit next to it.
-AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
-{
-    string dep = Path.Combine(Path.GetDirectoryName(path), new AssemblyName(e.Name).Name + ".dll");
-    return File.Exists(dep) ? Assembly.LoadFrom(dep) : null;
-};
+// LoadFrom also resolves the mod's own references (the game's assembly and so on) from the mod's folder.
 var asm = Assembly.LoadFrom(path);
 // Native libraries (prism, user32) are found next to the host's executable, as the game's are next to the game's.
 NativeLibrary.SetDllImportResolver(asm, (name, _, _) =>
