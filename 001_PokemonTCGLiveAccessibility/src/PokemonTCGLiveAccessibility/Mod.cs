@@ -5,6 +5,9 @@ using PokemonTCGLiveAccessibility.Speech;
 using PokemonTCGLiveAccessibility.Screens;
 using PokemonTCGLiveAccessibility.Util;
 
+[assembly: MelonInfo(typeof(PokemonTCGLiveAccessibility.Mod), PokemonTCGLiveAccessibility.BuildInfo.Name, PokemonTCGLiveAccessibility.BuildInfo.Version, PokemonTCGLiveAccessibility.BuildInfo.Author)]
+[assembly: MelonGame("The Pokémon Company International", "Pokémon TCG Live")]
+
 namespace PokemonTCGLiveAccessibility
 {
     /// <summary>
