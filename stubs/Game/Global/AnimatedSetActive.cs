@@ -1,0 +1,9 @@
+// Stand-in for the game's AnimatedSetActive (only what the mods use).
+using UnityEngine;
+using System.Runtime.CompilerServices;
+public class AnimatedSetActive : MonoBehaviour
+{
+    public bool currentlyVisible;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Hide() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool IsAnimationVisibleAndIdle() { return default; }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the game's BoolSettingBase (only what the mods use).
+using UnityEngine;
+using System.Runtime.CompilerServices;
+public class BoolSettingBase : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetToggleLabel(bool value) { return default; }
+}

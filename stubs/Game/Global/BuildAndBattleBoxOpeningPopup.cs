@@ -1,0 +1,4 @@
+// Stand-in for the game's BuildAndBattleBoxOpeningPopup (only what the mods use).
+public class BuildAndBattleBoxOpeningPopup : OverlayScreenGroup
+{
+}

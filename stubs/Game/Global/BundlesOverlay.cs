@@ -1,0 +1,7 @@
+// Stand-in for the game's BundlesOverlay (only what the mods use).
+using UnityEngine;
+using System.Runtime.CompilerServices;
+public class BundlesOverlay : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Deactivate() { }
+}

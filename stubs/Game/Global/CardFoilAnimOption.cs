@@ -1,0 +1,2 @@
+// Stand-in for the game's CardFoilAnimOption (only what the mods use).
+public enum CardFoilAnimOption {  }

@@ -1,0 +1,7 @@
+// Stand-in for the game's CardFoilAnimSetting (only what the mods use).
+using UnityEngine;
+using System.Runtime.CompilerServices;
+public class CardFoilAnimSetting : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetDescription(CardFoilAnimOption option) { return default; }
+}

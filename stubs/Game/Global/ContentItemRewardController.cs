@@ -1,0 +1,7 @@
+// Stand-in for the game's ContentItemRewardController (only what the mods use).
+using UnityEngine;
+using System.Runtime.CompilerServices;
+public class ContentItemRewardController : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnClick() { }
+}

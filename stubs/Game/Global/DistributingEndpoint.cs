@@ -1,0 +1,5 @@
+// Stand-in for the game's DistributingEndpoint (only what the mods use).
+public class DistributingEndpoint
+{
+    public string EndpointID;
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's ExpansionSelection (only what the mods use).
+using UnityEngine;
+public class ExpansionSelection : MonoBehaviour
+{
+    public string expansionId;
+}

@@ -1,0 +1,7 @@
+// Stand-in for the game's GameBoardAnimSetting (only what the mods use).
+using UnityEngine;
+using System.Runtime.CompilerServices;
+public class GameBoardAnimSetting : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetDescription(bool value) { return default; }
+}

@@ -1,0 +1,5 @@
+// Stand-in for the game's HUBBnBBuyInScreenController (only what the mods use).
+using UnityEngine;
+public class HUBBnBBuyInScreenController : MonoBehaviour
+{
+}

@@ -1,0 +1,9 @@
+// Stand-in for the game's HUBGroupController (only what the mods use).
+using System;
+using UnityEngine;
+using System.Runtime.CompilerServices;
+public class HUBGroupController : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool CanExit(Action onExit) { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Deactivate() { }
+}

@@ -1,0 +1,4 @@
+// Stand-in for the game's LocParams (only what the mods use).
+public class LocParams
+{
+}

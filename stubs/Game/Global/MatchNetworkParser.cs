@@ -1,0 +1,11 @@
+// Stand-in for the game's MatchNetworkParser (only what the mods use).
+using System;
+using System.Runtime.CompilerServices;
+using _Rainier.Scripts.BattleLog;
+public class MatchNetworkParser
+{
+    public static event Action onOperationBatchComplete;
+    public static event Action<MatchOperation, MatchOperation> onOperationComplete;
+    [MethodImpl(MethodImplOptions.NoInlining)] public static bool PerformingAnimations() { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public static void ResetCachedStaticElements() { }
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's MenuGroup (only what the mods use).
+using UnityEngine;
+public class MenuGroup : MonoBehaviour
+{
+    public bool IsOpen { get; set; }
+}

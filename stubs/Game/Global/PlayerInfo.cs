@@ -1,0 +1,5 @@
+// Stand-in for the game's PlayerInfo (only what the mods use).
+public class PlayerInfo
+{
+    public bool isMyTurn;
+}

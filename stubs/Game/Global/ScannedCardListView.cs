@@ -1,0 +1,8 @@
+// Stand-in for the game's ScannedCardListView (only what the mods use).
+using UnityEngine;
+using UnityEngine.Events;
+public class ScannedCardListView : MonoBehaviour
+{
+    public int count;
+    public UnityEvent onListUpdated;
+}

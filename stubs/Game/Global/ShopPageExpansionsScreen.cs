@@ -1,0 +1,5 @@
+// Stand-in for the game's ShopPageExpansionsScreen (only what the mods use).
+using UnityEngine;
+public class ShopPageExpansionsScreen : MonoBehaviour
+{
+}

@@ -1,0 +1,12 @@
+// Stand-in for the game's ShopProductController (only what the mods use).
+using UnityEngine;
+using UnityEngine.UI;
+using System.Runtime.CompilerServices;
+using TPCI.Localization;
+public class ShopProductController : MonoBehaviour
+{
+    public Button purchaseButton;
+    [MethodImpl(MethodImplOptions.NoInlining)] public string GetItemSetID() { return default; }
+    public LocText costTxt;
+    public LocText titleText;
+}

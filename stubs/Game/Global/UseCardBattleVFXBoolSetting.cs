@@ -1,0 +1,7 @@
+// Stand-in for the game's UseCardBattleVFXBoolSetting (only what the mods use).
+using UnityEngine;
+using System.Runtime.CompilerServices;
+public class UseCardBattleVFXBoolSetting : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetDescriptionForCardBattleVFX(bool value) { return default; }
+}

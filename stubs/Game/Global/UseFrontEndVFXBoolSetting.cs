@@ -1,0 +1,7 @@
+// Stand-in for the game's UseFrontEndVFXBoolSetting (only what the mods use).
+using UnityEngine;
+using System.Runtime.CompilerServices;
+public class UseFrontEndVFXBoolSetting : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetDescriptionForFrontEndVFX(bool value) { return default; }
+}

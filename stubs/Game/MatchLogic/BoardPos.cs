@@ -1,0 +1,7 @@
+// Stand-in for the game's BoardPos (only what the mods use).
+namespace MatchLogic
+{
+    public struct BoardPos
+    {
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for the game's MatchInfo (only what the mods use).
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using MatchLogic;
+namespace RainierClientSDK
+{
+    public class MatchInfo
+    {
+        public PlayerInfo myPlayerInfo;
+        public bool sendingMsg;
+        [MethodImpl(MethodImplOptions.NoInlining)] public object GetAction(string actionGUID) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public List<CardEntity> GetMatchEntities(BoardPos pos) { return default; }
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the game's ItemSetReference (only what the mods use).
+using System.Runtime.CompilerServices;
+namespace SharedLogicUtils.source.DataTypes
+{
+    public class ItemSetReference
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public int GetAvailableCount() { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool IsUnlimited() { return default; }
+    }
+}

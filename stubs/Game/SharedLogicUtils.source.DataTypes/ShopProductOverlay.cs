@@ -1,0 +1,11 @@
+// Stand-in for the game's ShopProductOverlay (only what the mods use).
+using UnityEngine;
+namespace SharedLogicUtils.source.DataTypes
+{
+    public class ShopProductOverlay : HUBGroupController
+    {
+        public GameObject boosterButton;
+        public ShopProductController productHeader;
+        public Transform productItemHolder;
+    }
+}

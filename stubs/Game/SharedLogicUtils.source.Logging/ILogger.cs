@@ -1,0 +1,7 @@
+// Stand-in for the game's ILogger (only what the mods use).
+namespace SharedLogicUtils.source.Logging
+{
+    public interface ILogger
+    {
+    }
+}
