@@ -1,11 +1,15 @@
 // Stand-in for the game's AddFriendOverlayScreenGroup (only what the mods use).
 using UnityEngine;
+using UnityEngine.UI;
 using UnityEngine.Events;
+using TMPro;
 using System.Runtime.CompilerServices;
 public class AddFriendOverlayScreenGroup : MonoBehaviour
 {
     public UnityEvent<string> OnAddFriendFail;
     public UnityEvent<string> OnAddFriendSuccess;
     public UnityEvent OnClose;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Close() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Close() { gameObject.SetActive(false); OnClose?.Invoke(); }
+    private TMP_InputField _inputField;
+    private Button sendRequestButton;
 }

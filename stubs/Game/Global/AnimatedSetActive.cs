@@ -4,6 +4,6 @@ using System.Runtime.CompilerServices;
 public class AnimatedSetActive : MonoBehaviour
 {
     public bool currentlyVisible;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Hide() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public bool IsAnimationVisibleAndIdle() { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Hide() { currentlyVisible = false; gameObject.SetActive(false); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool IsAnimationVisibleAndIdle() { return currentlyVisible && gameObject.activeInHierarchy; }
 }

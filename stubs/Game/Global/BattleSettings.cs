@@ -3,6 +3,6 @@ using UnityEngine;
 using System.Runtime.CompilerServices;
 public class BattleSettings : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Hide() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Show() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Hide() { gameObject.SetActive(false); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Show() { gameObject.SetActive(true); }
 }

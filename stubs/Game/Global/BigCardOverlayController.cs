@@ -1,11 +1,14 @@
 // Stand-in for the game's BigCardOverlayController (only what the mods use).
+using System.Collections.Generic;
 using UnityEngine;
 using System.Runtime.CompilerServices;
 using CardDatabase.DataAccess;
 public class BigCardOverlayController : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)] public void NextClicked() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void PrevClicked() { }
-    public ICardDataRow SelectedCard { get; set; }
-    public ArchetypeDBCards SelectedStack { get; set; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void NextClicked() { if (index < stacks.Count - 1) index++; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PrevClicked() { if (index > 0) index--; }
+    public ICardDataRow SelectedCard => SelectedStack?.GetPreferredDisplayCard();
+    public ArchetypeDBCards SelectedStack => index >= 0 && index < stacks.Count ? stacks[index] : null;
+    public List<ArchetypeDBCards> stacks = new List<ArchetypeDBCards>();
+    public int index;
 }

@@ -3,5 +3,6 @@ using UnityEngine;
 using System.Runtime.CompilerServices;
 public class BundlesOverlay : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Deactivate() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Deactivate() { gameObject.SetActive(false); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnActivate() { gameObject.SetActive(true); }
 }

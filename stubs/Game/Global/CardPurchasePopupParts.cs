@@ -5,7 +5,11 @@ public class CardPurchasePopupParts : MonoBehaviour
 {
     public AnimatedSetActive AnimatedSetActive;
     [MethodImpl(MethodImplOptions.NoInlining)] public void ConfirmPurchaseButtonActions() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void DecreaseCardCountActions() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void HidePurchasePopup() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void IncreaseCardCountActions() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void DecreaseCardCountActions() { if (cardCount > 1) cardCount--; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void HidePurchasePopup() { gameObject.SetActive(false); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void IncreaseCardCountActions() { cardCount++; }
+    private int cardCount = 1;
+    private int numOwned;
+    private int calculatedCurrencyAmount;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ShowPurchasePopup() { gameObject.SetActive(true); }
 }

@@ -6,5 +6,8 @@ public class ContentItemGrantingOverlay : MonoBehaviour
 {
     public Button collectAllButton;
     public ContentItemRewardController currentItem;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void OnFinalDisplayClick() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnFinalDisplayClick() { OnDeActivate(); }
+    private ContentItemResultsDisplay resultsDisplay;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Activate() { gameObject.SetActive(true); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnDeActivate() { gameObject.SetActive(false); }
 }

@@ -4,4 +4,6 @@ using System.Runtime.CompilerServices;
 public class ContentItemRewardController : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnClick() { }
+    protected GrantedItem itemData;
+    protected ContentItemRewardUI ui;
 }

@@ -3,4 +3,6 @@ using UnityEngine;
 public class ExpansionSelection : MonoBehaviour
 {
     public string expansionId;
+    private int ownedCollectionCount;
+    private int maxCollectionCount;
 }

@@ -2,4 +2,6 @@
 using UnityEngine;
 public class HUBBnBBuyInScreenController : MonoBehaviour
 {
+    private BnbBuyInScreen buyInScreen;
+    private BnbTimerDisplay timerDisplay;
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's HUBExpansionChallengeScreenController (only what the mods use).
 using UnityEngine;
+using System.Runtime.CompilerServices;
 using TPCI.Rainier.BattlePass;
 public class HUBExpansionChallengeScreenController : MonoBehaviour
 {
@@ -9,4 +10,6 @@ public class HUBExpansionChallengeScreenController : MonoBehaviour
     public DailyQuestsController quests;
     public ExpansionChallengeServerData serverData;
     public ExpansionChallengeTiersController tiers;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnActivate() { gameObject.SetActive(true); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnDeactivate() { gameObject.SetActive(false); }
 }

@@ -10,4 +10,7 @@ public class HUBGameModeController : MonoBehaviour
     public static GameplayType gameplayType;
     [MethodImpl(MethodImplOptions.NoInlining)] public static string GetGameModeLocString(GameMode mode) { return default; }
     [MethodImpl(MethodImplOptions.NoInlining)] public static IEnumerable<GameMode> GetOrderedGameModes() { return default; }
+    private GameObject PlayButtonContainer;
+    private GameObject BottomElements;
+    private Animator currentGameplayTypeAnimator;
 }

@@ -4,6 +4,6 @@ using UnityEngine;
 using System.Runtime.CompilerServices;
 public class HUBGroupController : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)] public bool CanExit(Action onExit) { return default; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Deactivate() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool CanExit(Action onExit) { return true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Deactivate() { gameObject.SetActive(false); }
 }

@@ -2,4 +2,5 @@
 using UnityEngine;
 public class HUBOverflowSettingsSwitcher : MonoBehaviour
 {
+    private GameObject _origSettings;
 }

@@ -6,6 +6,7 @@ public class MatchNetworkParser
 {
     public static event Action onOperationBatchComplete;
     public static event Action<MatchOperation, MatchOperation> onOperationComplete;
-    [MethodImpl(MethodImplOptions.NoInlining)] public static bool PerformingAnimations() { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public static bool PerformingAnimations() { return performingAnimations; }
     [MethodImpl(MethodImplOptions.NoInlining)] public static void ResetCachedStaticElements() { }
+    public static bool performingAnimations;
 }

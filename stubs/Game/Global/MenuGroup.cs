@@ -2,5 +2,5 @@
 using UnityEngine;
 public class MenuGroup : MonoBehaviour
 {
-    public bool IsOpen { get; set; }
+    public bool IsOpen => gameObject.activeInHierarchy;
 }

@@ -5,6 +5,6 @@ public class OverlayManager : ManagerSingleton<OverlayManager>
 {
     public CardDexPurchaseCardOverlayManager cardDexPurchaseCardOverlay;
     public OverlayScreenGroup currentOverlay;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void CloseOverlay(OverlayScreenGroup group) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public bool IsOverlayOpen(OverlayScreenGroup group) { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void CloseOverlay(OverlayScreenGroup group) { if (group != null) { group.OnDeActivate(); if (currentOverlay == group) currentOverlay = null; } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool IsOverlayOpen(OverlayScreenGroup group) { return group != null && group.gameObject.activeInHierarchy; }
 }

@@ -2,8 +2,10 @@
 using UnityEngine;
 using UnityEngine.UI;
 using System.Runtime.CompilerServices;
+using TPCI.Localization;
 public class PageDragTab : MonoBehaviour
 {
     public Toggle toggle;
     [MethodImpl(MethodImplOptions.NoInlining)] public string GetLocTextID() { return default; }
+    private LocText locTextObj;
 }

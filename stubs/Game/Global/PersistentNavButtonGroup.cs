@@ -5,5 +5,6 @@ using System.Runtime.CompilerServices;
 public class PersistentNavButtonGroup : MonoBehaviour
 {
     public Button navButton;
-    [MethodImpl(MethodImplOptions.NoInlining)] public bool IsOn() { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool IsOn() { return isOn; }
+    public bool isOn;
 }

@@ -1,4 +1,8 @@
 // Stand-in for the game's ProfessorTooltip (only what the mods use).
-public class ProfessorTooltip : HUBGroupController
+using System.Runtime.CompilerServices;
+using TPCI.Localization;
+public class ProfessorTooltip : OverlayScreenGroup
 {
+    private LocText tooltipText;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ActivateWithText(string text) { Activate(); }
 }
