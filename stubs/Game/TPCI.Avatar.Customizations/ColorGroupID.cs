@@ -1,0 +1,14 @@
+// Stand-in for the game's ColorGroupID (only what the mods use).
+
+
+namespace TPCI.Avatar.Customizations
+{
+    public enum ColorGroupID
+    {
+        EyeColor = 2,
+        EyeColorCommander = 3,
+        HairColor = 4,
+        SkinColor = 0,
+        SkinColorCommander = 1,
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for the game's AnywhereCoroutine (only what the mods use).
+using MelonLoader;
+using UnityEngine;
+
+namespace TPCI.Coroutines
+{
+    public class AnywhereCoroutine : MonoBehaviour
+    {
+        public static AnywhereCoroutine Instance { get; set; }
+        public MonoBehaviour unmanaged { get; set; }
+    }
+}

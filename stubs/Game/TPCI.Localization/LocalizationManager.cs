@@ -1,0 +1,13 @@
+// Stand-in for the game's LocalizationManager (only what the mods use).
+using System.Runtime.CompilerServices;
+using MelonLoader;
+
+namespace TPCI.Localization
+{
+    public class LocalizationManager
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public string GetCurrentLanguage() => default;
+        [MethodImpl(MethodImplOptions.NoInlining)] public string GetString(string resourceID) => default;
+        public static LocalizationManager Instance { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the game's CardDexScrollerController (only what the mods use).
+using UnityEngine;
+
+namespace TPCI.Rainier.CardDex
+{
+    public class CardDexScrollerController : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the game's GuidedBehaviorRunningStrategy (only what the mods use).
+
+
+namespace TPCI.Rainier.FTUE
+{
+    public class GuidedBehaviorRunningStrategy
+    {
+        public bool IsRunning { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the game's CraftUnownedCardsButtonController (only what the mods use).
+using UnityEngine;
+
+namespace TPCI.Rainier.Features.DeckEditor
+{
+    public class CraftUnownedCardsButtonController : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for the game's ActionSelectionOverlay (only what the mods use).
+using System.Runtime.CompilerServices;
+using TPCI.Rainier.Match.Targeting;
+using UnityEngine;
+
+namespace TPCI.Rainier.Match.Cards
+{
+    public class ActionSelectionOverlay : MonoBehaviour, ISelectionRequestHandler
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public void SelectOption(int index) { }
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the game's CardSource (only what the mods use).
+
+
+namespace TPCI.Rainier.Match.Cards
+{
+    public class CardSource
+    {
+        public int prizeValue;
+    }
+}

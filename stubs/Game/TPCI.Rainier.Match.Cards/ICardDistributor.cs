@@ -1,0 +1,10 @@
+// Stand-in for the game's ICardDistributor (only what the mods use).
+
+
+namespace TPCI.Rainier.Match.Cards
+{
+    public interface ICardDistributor
+    {
+        Unk_DistributingEndpoint CurrentDistributingEndpoint { get; }
+    }
+}

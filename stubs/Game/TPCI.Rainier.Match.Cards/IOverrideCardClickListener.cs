@@ -1,0 +1,10 @@
+// Stand-in for the game's IOverrideCardClickListener (only what the mods use).
+
+
+namespace TPCI.Rainier.Match.Cards
+{
+    public interface IOverrideCardClickListener
+    {
+        void OnCardClicked(Card3D card, bool b);
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the game's InteractionPhase (only what the mods use).
+
+
+namespace TPCI.Rainier.Match.Interactions.Feedback
+{
+    public enum InteractionPhase
+    {
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the game's OpInputRequestOperation (only what the mods use).
+
+
+namespace _Rainier.Scripts.BattleLog
+{
+    public class OpInputRequestOperation
+    {
+    }
+}
