@@ -1,5 +1,4 @@
 // Stand-in for the game's AnywhereCoroutine (only what the mods use).
-using MelonLoader;
 using UnityEngine;
 
 namespace TPCI.Coroutines

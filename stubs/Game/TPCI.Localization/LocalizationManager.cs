@@ -1,6 +1,5 @@
 // Stand-in for the game's LocalizationManager (only what the mods use).
 using System.Runtime.CompilerServices;
-using MelonLoader;
 
 namespace TPCI.Localization
 {

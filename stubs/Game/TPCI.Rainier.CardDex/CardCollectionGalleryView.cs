@@ -1,4 +1,5 @@
 // Stand-in for the game's CardCollectionGalleryView (only what the mods use).
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -7,7 +8,15 @@ namespace TPCI.Rainier.CardDex
     public class CardCollectionGalleryView : MonoBehaviour
     {
         public GameObject SortingOverlay;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void CloseSortingOverlay() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void ToggleLandscapeSortingOverlay() { }
+        private List<ArchetypeDBCards> curCollection = new List<ArchetypeDBCards>();
+        private CardDexScrollerController contentWindow;
+        private GameObject sortUIBlocker;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void CloseSortingOverlay() { SetSortingOpen(false); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void ToggleLandscapeSortingOverlay() { SetSortingOpen(sortUIBlocker == null || !sortUIBlocker.activeSelf); }
+        private void SetSortingOpen(bool open)
+        {
+            if (sortUIBlocker != null) sortUIBlocker.SetActive(open);
+            if (SortingOverlay != null) SortingOverlay.SetActive(open);
+        }
     }
 }

@@ -5,5 +5,6 @@ namespace TPCI.Rainier.CardDex
 {
     public class CardDexScrollerController : MonoBehaviour
     {
+        private int numColumns = 4;
     }
 }

@@ -7,7 +7,10 @@ namespace TPCI.Rainier.CardDex
 {
     public class HUBCollectionsScreenController : MonoBehaviour
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public CardDexClassification GetCardDexClassification() => default;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void ToggleClassificationAndRefreshDisplay() { }
+        private CardCollectionGalleryView _cardCollectionGalleryView;
+        private Component classificationToggle;
+        private CardDexClassification classification;
+        [MethodImpl(MethodImplOptions.NoInlining)] public CardDexClassification GetCardDexClassification() => classification;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void ToggleClassificationAndRefreshDisplay() { classification = classification == CardDexClassification.REGULAR ? (CardDexClassification)1 : CardDexClassification.REGULAR; }
     }
 }

@@ -6,8 +6,9 @@ using UnityEngine;
 
 namespace TPCI.Rainier.Match.Cards.Ownership
 {
-    public class BaseCardOwner : MonoBehaviour
+    public class BaseCardOwner : MonoBehaviour, ICardPlacementReceiver
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public IEnumerable<Card3D> GetOwnedCards() => default;
+        public List<Card3D> ownedCards = new List<Card3D>();
+        [MethodImpl(MethodImplOptions.NoInlining)] public virtual IEnumerable<Card3D> GetOwnedCards() => ownedCards;
     }
 }

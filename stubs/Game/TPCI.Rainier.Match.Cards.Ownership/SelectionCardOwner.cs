@@ -7,8 +7,7 @@ namespace TPCI.Rainier.Match.Cards.Ownership
 {
     public class SelectionCardOwner : BaseCardOwner
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public IEnumerable<Card3D> GetCardsAccessibleForTargeting() => default;
         public bool AreHeldCardsConsideredSelected { get; set; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public IEnumerable<Card3D> GetOwnedCards() => default;
+        [MethodImpl(MethodImplOptions.NoInlining)] public IEnumerable<Card3D> GetCardsAccessibleForTargeting() => ownedCards;
     }
 }

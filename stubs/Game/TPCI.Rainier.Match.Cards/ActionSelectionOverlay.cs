@@ -7,6 +7,7 @@ namespace TPCI.Rainier.Match.Cards
 {
     public class ActionSelectionOverlay : MonoBehaviour, ISelectionRequestHandler
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public void SelectOption(int index) { }
+        public int selectedIndex = -1;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void SelectOption(int index) { selectedIndex = index; gameObject.SetActive(false); }
     }
 }

@@ -6,7 +6,8 @@ namespace TPCI.Rainier.Match.Cards
 {
     public class AttachmentDistributionSelectionMenu : BattleMenu
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public IEnumerable<ICardPlacementReceiver> ValidPlacementReceivers(Card3D card) => default;
-        public DynamicStringProvider DynamicStringProvider { get; set; }
+        public List<ICardPlacementReceiver> validReceivers = new List<ICardPlacementReceiver>();
+        [MethodImpl(MethodImplOptions.NoInlining)] public IEnumerable<ICardPlacementReceiver> ValidPlacementReceivers(Card3D card) => validReceivers;
+        [MethodImpl(MethodImplOptions.NoInlining)] private void CompleteReparentingAction(ReparentingCompletion completion) { isOpen = false; gameObject.SetActive(false); }
     }
 }

@@ -7,6 +7,6 @@ namespace TPCI.Rainier.Match.Cards
     public class BattleMenu : MonoBehaviour, ISelectionRequestHandler
     {
         public bool isOpen;
-        public DynamicStringProvider DynamicStringProvider { get; set; }
+        public DynamicStringProvider DynamicStringProvider { get; set; } = new DynamicStringProvider();
     }
 }

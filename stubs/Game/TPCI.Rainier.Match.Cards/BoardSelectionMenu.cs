@@ -1,9 +1,12 @@
 // Stand-in for the game's BoardSelectionMenu (only what the mods use).
-
+using System.Runtime.CompilerServices;
+using TPCI.Rainier.Match.Targeting;
+using UnityEngine;
 
 namespace TPCI.Rainier.Match.Cards
 {
-    public class BoardSelectionMenu
+    public class BoardSelectionMenu : MonoBehaviour, ISelectionRequestHandler
     {
+        [MethodImpl(MethodImplOptions.NoInlining)] private void SubmitSelection() { gameObject.SetActive(false); }
     }
 }

@@ -1,9 +1,12 @@
 // Stand-in for the game's DistributeDamageFromCardOnClick (only what the mods use).
-
-
 namespace TPCI.Rainier.Match.Cards
 {
-    public class DistributeDamageFromCardOnClick
+    public class DistributeDamageFromCardOnClick : IOverrideCardClickListener
     {
+        public ReparentDamageController controller;
+        public void OnCardClicked(Card3D card, bool b)
+        {
+            if (controller != null) controller.CurrentDistributingEndpoint = new Unk_DistributingEndpoint { EndpointID = card.entityID };
+        }
     }
 }

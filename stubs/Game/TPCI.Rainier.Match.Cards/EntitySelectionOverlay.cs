@@ -7,6 +7,6 @@ namespace TPCI.Rainier.Match.Cards
 {
     public class EntitySelectionOverlay : MonoBehaviour, ISelectionRequestHandler
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public void SubmitClicked() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void SubmitClicked() { gameObject.SetActive(false); }
     }
 }

@@ -6,7 +6,8 @@ namespace TPCI.Rainier.Match.Cards
 {
     public class HandCardSlot
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool DoesSlotContainCard(Card3D card) => default;
-        public IEnumerable<Card3D> CardsInSlot { get; set; }
+        public List<Card3D> cards = new List<Card3D>();
+        public IEnumerable<Card3D> CardsInSlot => cards;
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool DoesSlotContainCard(Card3D card) => cards.Contains(card);
     }
 }

@@ -1,10 +1,7 @@
 // Stand-in for the game's IOverrideCardClickListener (only what the mods use).
-
-
 namespace TPCI.Rainier.Match.Cards
 {
-    public interface IOverrideCardClickListener
+    public interface IOverrideCardClickListener : ICardClickListener
     {
-        void OnCardClicked(Card3D card, bool b);
     }
 }

@@ -6,7 +6,8 @@ namespace TPCI.Rainier.Match.Cards
 {
     public class ReparentDamageController : ICardDistributor
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public IEnumerable<Card3D> GetDamageCards() => default;
+        public List<Card3D> damageCards = new List<Card3D>();
+        [MethodImpl(MethodImplOptions.NoInlining)] public IEnumerable<Card3D> GetDamageCards() => damageCards;
         public Unk_DistributingEndpoint CurrentDistributingEndpoint { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's ReparentDamageMenu (only what the mods use).
 using System.Runtime.CompilerServices;
+using MatchLogic;
 using TPCI.Rainier.Match.Targeting;
 using UnityEngine;
 
@@ -7,6 +8,13 @@ namespace TPCI.Rainier.Match.Cards
 {
     public class ReparentDamageMenu : MonoBehaviour, ISelectionRequestHandler
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public ReparentDamageController GetDamageController() => default;
+        private ReparentDamageConstraintEvaluator constraintEvaluator;
+        private bool isWaitingForUpdate;
+        private ReparentDamageController damageController = new ReparentDamageController();
+        [MethodImpl(MethodImplOptions.NoInlining)] public ReparentDamageController GetDamageController() => damageController;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void ReactToSuccessfulPlacement(Card3D placedDamage, ICardPlacementReceiver receiver) { damageController.damageCards.Remove(placedDamage); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void UnlimitedConfirm() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void TriggerOnDamageDistributionSourceChangedEvent(Card3D source, bool b) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void CompleteReparentingAction() { gameObject.SetActive(false); }
     }
 }

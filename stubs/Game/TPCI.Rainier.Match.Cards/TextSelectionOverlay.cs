@@ -8,7 +8,9 @@ namespace TPCI.Rainier.Match.Cards
 {
     public class TextSelectionOverlay : MonoBehaviour, ISelectionRequestHandler
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public List<string> GetOptions() => default;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void SelectOption(int index) { }
+        public List<string> options = new List<string>();
+        public int selectedIndex = -1;
+        [MethodImpl(MethodImplOptions.NoInlining)] public List<string> GetOptions() => options;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void SelectOption(int index) { selectedIndex = index; gameObject.SetActive(false); }
     }
 }

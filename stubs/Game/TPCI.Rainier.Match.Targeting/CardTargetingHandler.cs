@@ -10,11 +10,17 @@ namespace TPCI.Rainier.Match.Targeting
         public event Action OnPlacementEvaluationEnded;
         public event Action<ITargetCardPlacementContext> OnTargetabilityEvaluated;
         public Func<Card3D, bool> SecondaryIsCardTargetable;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void ClearTarget(bool a = false, bool b = false) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool IsCardTargetable(Card3D card) => default;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void RefreshPlacementContext() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool TryTargetCard(Card3D card, ICardTargetInitiator initiator, bool b) => default;
+        public Card3D targetedCard;
         public bool AreAnyCardsTargetable { get; set; }
         public string CurrentContextLabel { get; set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void ClearTarget(bool a = false, bool b = false) { targetedCard = null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool IsCardTargetable(Card3D card) => card != null && (SecondaryIsCardTargetable == null || SecondaryIsCardTargetable(card));
+        [MethodImpl(MethodImplOptions.NoInlining)] public void RefreshPlacementContext() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool TryTargetCard(Card3D card, ICardTargetInitiator initiator, bool b)
+        {
+            if (!IsCardTargetable(card)) return false;
+            targetedCard = card;
+            return true;
+        }
     }
 }

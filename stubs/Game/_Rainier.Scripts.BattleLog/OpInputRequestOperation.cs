@@ -3,7 +3,7 @@
 
 namespace _Rainier.Scripts.BattleLog
 {
-    public class OpInputRequestOperation
+    public class OpInputRequestOperation : MatchOperation
     {
     }
 }

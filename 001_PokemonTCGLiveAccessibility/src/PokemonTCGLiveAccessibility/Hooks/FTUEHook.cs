@@ -6,6 +6,7 @@ using HarmonyLib;
 using PokemonTCGLiveAccessibility.Util;
 using TPCI.Rainier.FTUE;
 using TPCI.Rainier.FTUE.States.Match.BattleUi;
+using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.UI;
 

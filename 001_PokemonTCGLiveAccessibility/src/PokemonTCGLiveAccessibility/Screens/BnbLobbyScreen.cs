@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using MelonLoader;
 using TMPro;
+using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Reflection;

@@ -3,6 +3,7 @@ using HarmonyLib;
 using PokemonTCGLiveAccessibility.Hooks;
 using PokemonTCGLiveAccessibility.Navigation;
 using PokemonTCGLiveAccessibility.Util;
+using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.UI;
 

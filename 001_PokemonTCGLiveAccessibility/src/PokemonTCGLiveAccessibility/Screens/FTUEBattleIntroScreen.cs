@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using HarmonyLib;
 using PokemonTCGLiveAccessibility.Navigation;
 using PokemonTCGLiveAccessibility.Util;
+using TPCI.Rainier.FTUE;
+using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -7,6 +7,7 @@ using HarmonyLib;
 using MelonLoader;
 using TPCI.Localization;
 using TPCI.Rainier.CardDex;
+using TPCI.Rainier.FTUE;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

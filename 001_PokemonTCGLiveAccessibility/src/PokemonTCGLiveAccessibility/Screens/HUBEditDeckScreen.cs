@@ -13,6 +13,7 @@ using TMPro;
 using TPCI.Rainier;
 using TPCI.Rainier.Features.DeckEditor;
 using TPCI.Rainier.Features.DeckEditor.CardEditorDrag;
+using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
+using TPCI.Rainier.FTUE;
+using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

@@ -9,6 +9,8 @@ using PokemonTCGLiveAccessibility.Hooks;
 using PokemonTCGLiveAccessibility.Navigation;
 using PokemonTCGLiveAccessibility.Util;
 using TPCI.Coroutines;
+using TPCI.Rainier.FTUE;
+using TPCI.Shared.Singletons;
 using TPCI.UI.MenuCarousel;
 using UnityEngine;
 using UnityEngine.UI;

@@ -10,6 +10,7 @@ using PokemonTCGLiveAccessibility.Util;
 using TMPro;
 using TPCI.Coroutines;
 using TPCI.Localization;
+using TPCI.Rainier.FTUE;
 using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.UI;

@@ -8,6 +8,7 @@ using PokemonTCGLiveAccessibility.Navigation;
 using PokemonTCGLiveAccessibility.Util;
 using TMPro;
 using TPCI.Localization;
+using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -10,6 +10,8 @@ using PokemonTCGLiveAccessibility.Util;
 using TMPro;
 using TPCI.Coroutines;
 using TPCI.Localization;
+using TPCI.Rainier.FTUE;
+using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

@@ -11,6 +11,7 @@ using PokemonTCGLiveAccessibility.Util;
 using SharedLogicUtils.source.DataTypes.RankProgression.ConfigContent;
 using SharedLogicUtils.source.DataTypes.RankProgression.DataObjects;
 using RainierClientSDK.source.SeasonRank;
+using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

@@ -5,6 +5,7 @@ using MelonLoader;
 using PokemonTCGLiveAccessibility.Navigation;
 using PokemonTCGLiveAccessibility.Util;
 using TPCI.Localization;
+using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;

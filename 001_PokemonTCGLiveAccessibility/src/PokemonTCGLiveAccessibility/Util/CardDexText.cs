@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Text;
 using CardDatabase.DataAccess;
 using TPCI.Localization;
+using TPCI.Shared.Singletons;
 using static PokemonTCGLiveAccessibility.Util.CardText;
 
 namespace PokemonTCGLiveAccessibility.Util

@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using CardDatabase.DataAccess;
 using CardDatabase.DataAccess.CardFormat;
 using TPCI.Localization;
+using TPCI.Shared.Singletons;
 
 namespace PokemonTCGLiveAccessibility.Util
 {

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text;
 using SharedLogicUtils.source.DataTypes;
 using TPCI.Localization;
+using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.UI;
 
