@@ -6,6 +6,6 @@ namespace TPCI.Coroutines
     public class AnywhereCoroutine : MonoBehaviour
     {
         public static AnywhereCoroutine Instance { get; set; }
-        public MonoBehaviour unmanaged { get; set; }
+        public MonoBehaviour unmanaged => this;
     }
 }

@@ -5,7 +5,7 @@ namespace TPCI.Rainier.BattlePass
 {
     public class ExpansionChallengeServerData
     {
-        public Unk_RedeemedRank highestRedeemedRank;
+        public RedeemedRank highestRedeemedRank;
         public int highestUnlockedRank;
     }
 }

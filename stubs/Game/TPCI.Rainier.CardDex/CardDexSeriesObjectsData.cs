@@ -5,8 +5,8 @@ namespace TPCI.Rainier.CardDex
 {
     public class CardDexSeriesObjectsData
     {
-        public Action<Unk_SeriesProgress, string> onSelectSeries;
+        public Action<CardDexSeriesProgress, string> onSelectSeries;
         public string seriesId;
-        public Unk_SeriesProgress seriesProgress;
+        public CardDexSeriesProgress seriesProgress;
     }
 }

@@ -6,6 +6,6 @@ namespace TPCI.Rainier.CardDex
     public class CollectionCarouselObjectsData
     {
         public string setId;
-        public Unk_SetProgress setProgress;
+        public CardDexSetProgress setProgress;
     }
 }

@@ -6,6 +6,6 @@ namespace TPCI.Rainier.Features.DeckEditor
 {
     public class CardSortHelper
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static ArchetypeDBCards[] SortDeck(Unk_DataDeck deck, CardCategory category) => default;
+        [MethodImpl(MethodImplOptions.NoInlining)] public static ArchetypeDBCards[] SortDeck(DataDeck deck, CardCategory category) => new ArchetypeDBCards[0];
     }
 }

@@ -6,6 +6,6 @@ namespace TPCI.Rainier.Features.DeckEditor
 {
     public class ClickableCardStack : CardCountStackParts
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public Button GetClickableCardStackButton() => default;
+        [MethodImpl(MethodImplOptions.NoInlining)] public Button GetClickableCardStackButton() => GetComponentInChildren<Button>(true);
     }
 }

@@ -1,12 +1,13 @@
 // Stand-in for the game's DeckValidationManager (only what the mods use).
 using System.Runtime.CompilerServices;
 using MatchLogic;
-using UnityEngine;
+using TPCI.Shared.Singletons;
 
 namespace TPCI.Rainier.Features.DeckEditor
 {
-    public class DeckValidationManager : MonoBehaviour
+    public class DeckValidationManager : ManagerSingleton<DeckValidationManager>
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public int GetDeckSizeForGameMode(GameMode mode) => default;
+        public int deckSize = 60;
+        [MethodImpl(MethodImplOptions.NoInlining)] public int GetDeckSizeForGameMode(GameMode mode) => deckSize;
     }
 }

@@ -7,12 +7,17 @@ namespace TPCI.Rainier.Features.DeckEditor
 {
     public class HUBEditDeckController : HUBGroupController
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public void AddCard(ICardDataRow card, bool b) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool CanAddCard(ICardDataRow card, GameMode mode) => default;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void RemoveCard(ICardDataRow card) { }
-        public Unk_CollectionDrawer CollectionDrawer { get; set; }
-        public Unk_DataDeck DataDeck { get; set; }
-        public Unk_DeckPanel DeckPanel { get; set; }
+        private AnimatedSetActive landscapeSortingOverlay;
+        private AnimatedSetActive landscapeFilterOverlay;
+        public CollectionDrawer CollectionDrawer { get; set; }
+        public DataDeck DataDeck { get; set; }
+        public DeckPanel DeckPanel { get; set; }
         public static bool IsEditorDragging { get; set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void OnActivate() { gameObject.SetActive(true); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void OnDeactivate() { gameObject.SetActive(false); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void HideScreen() { OnDeactivate(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void AddCard(ICardDataRow card, bool b) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool CanAddCard(ICardDataRow card, GameMode mode) => true;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void RemoveCard(ICardDataRow card) { }
     }
 }

@@ -8,7 +8,7 @@ namespace TPCI.Rainier.Features.DeckManager
     public class DeckSelectEntry : MonoBehaviour
     {
         public DeckInfo storedDeck;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void ReportDeckOptionClicked() { }
-        public string DeckName { get; set; }
+        public string DeckName => storedDeck?.deckName;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void ReportDeckOptionClicked() { GetComponentInParent<HUBDeckSelectController>(true)?.SelectDeck(this); }
     }
 }

@@ -6,7 +6,7 @@ namespace TPCI.Rainier.Match.Cards
 {
     public class CardInfo
     {
-        public List<Unk_StatusEffect> allStatusEffects;
+        public List<StatusEffect> allStatusEffects;
         public List<CardEntity> attachedEnergy;
         public List<CardEntity> attachedPokemon;
         public List<CardEntity> attachedTools;

@@ -6,7 +6,7 @@ namespace TPCI.Rainier.Match.Cards
         public ReparentDamageController controller;
         public void OnCardClicked(Card3D card, bool b)
         {
-            if (controller != null) controller.CurrentDistributingEndpoint = new Unk_DistributingEndpoint { EndpointID = card.entityID };
+            if (controller != null) controller.CurrentDistributingEndpoint = new DistributingEndpoint { EndpointID = card.entityID };
         }
     }
 }

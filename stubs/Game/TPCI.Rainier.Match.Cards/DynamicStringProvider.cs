@@ -5,6 +5,6 @@ namespace TPCI.Rainier.Match.Cards
 {
     public class DynamicStringProvider
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public string UpdateSelectionLocStrings(string locId, Unk_LocParams locParams) => TPCI.Localization.LocalizationManager.Instance?.GetString(locId) ?? locId;
+        [MethodImpl(MethodImplOptions.NoInlining)] public string UpdateSelectionLocStrings(string locId, LocParams locParams) => TPCI.Localization.LocalizationManager.Instance?.GetString(locId) ?? locId;
     }
 }

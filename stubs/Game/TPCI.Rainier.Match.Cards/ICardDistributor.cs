@@ -5,6 +5,6 @@ namespace TPCI.Rainier.Match.Cards
 {
     public interface ICardDistributor
     {
-        Unk_DistributingEndpoint CurrentDistributingEndpoint { get; }
+        DistributingEndpoint CurrentDistributingEndpoint { get; }
     }
 }

@@ -8,6 +8,6 @@ namespace TPCI.Rainier.Match.Cards
     {
         public List<Card3D> damageCards = new List<Card3D>();
         [MethodImpl(MethodImplOptions.NoInlining)] public IEnumerable<Card3D> GetDamageCards() => damageCards;
-        public Unk_DistributingEndpoint CurrentDistributingEndpoint { get; set; }
+        public DistributingEndpoint CurrentDistributingEndpoint { get; set; }
     }
 }

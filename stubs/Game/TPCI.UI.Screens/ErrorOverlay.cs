@@ -1,10 +1,14 @@
 // Stand-in for the game's ErrorOverlay (only what the mods use).
-using System.Runtime.CompilerServices;
+using TMPro;
+using TPCI.Localization;
 
 namespace TPCI.UI.Screens
 {
     public class ErrorOverlay : OverlayScreenGroup
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Deactivate() { }
+        private LocText errorLocText;
+        private TMP_Text errorText;
+        private LocText userActionLocText;
+        private TMP_Text userActionText;
     }
 }

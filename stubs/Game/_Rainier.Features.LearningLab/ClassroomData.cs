@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace _Rainier.Features.LearningLab
 {
-    public class ClassroomData
+    public class ClassroomData : ILearningLabData
     {
         public string DescriptionLocId;
         public object Difficulty;

@@ -1,10 +1,11 @@
 // Stand-in for the game's CraftAllConfirmOverlay (only what the mods use).
-using System.Runtime.CompilerServices;
+using TMPro;
 
 namespace _Rainier.Scripts.UI.DeckEditor.Collection
 {
     public class CraftAllConfirmOverlay : OverlayScreenGroup
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Deactivate() { }
+        private TMP_Text headerLabel;
+        private TMP_Text costLabel;
     }
 }

@@ -6,6 +6,7 @@ namespace _Rainier.Scripts.Utils.Tweening
 {
     public class TweenRectTransform : MonoBehaviour
     {
+        private RectTransform _rectTransform;
         [MethodImpl(MethodImplOptions.NoInlining)] public void Play() { }
     }
 }
