@@ -49,7 +49,7 @@ namespace PokemonTCGLiveAccessibility.Speech
                 }
 
                 Log.Info($"Prism ready — backend: {Prism.BackendName(_backend)}");
-                Say("PokemonTCGLiveUpdaterAccessibility loaded", interrupt: true);
+                Say($"{BuildInfo.Name} loaded", interrupt: true);
             }
             catch (DllNotFoundException)
             {
@@ -65,7 +65,7 @@ namespace PokemonTCGLiveAccessibility.Speech
         /// Silently does nothing before Start succeeds, after Shutdown, or while the window lacks
         /// focus; the text is dropped, not queued.
         /// </summary>
-        public void Say(string text, bool interrupt)
+        public void Say(string text, bool interrupt = true)
         {
             if (!Ready) return;
             if (Application.isFocused == false) return;   // don't speak while game is backgrounded

@@ -95,7 +95,7 @@ namespace PokemonTCGLiveAccessibility.Hooks
                 {
                     // Held lines go first so spoken order matches log order.
                     FlushPending();
-                    _speech.Say(text);
+                    _speech.Say(text, interrupt: false);
                 }
             }
         }
@@ -119,7 +119,7 @@ namespace PokemonTCGLiveAccessibility.Hooks
             while (_pending.Count > 0)
             {
                 string line = _pending.Dequeue();
-                _speech.Say(line);
+                _speech.Say(line, interrupt: false);
             }
         }
 
