@@ -214,6 +214,17 @@ namespace PokemonTCGLiveAccessibility.Navigation
         }
 
         /// <summary>
+        /// Forces the section into single-row horizontal-only mode (all items in one row, walked
+        /// with Left/Right; Up/Down are left to the caller). Must be called AFTER SetItems.
+        /// </summary>
+        public void ForceFlatHorizontal()
+        {
+            Columns = Mathf.Max(1, _items.Count);
+            AllowVertical   = false;
+            AllowHorizontal = true;
+        }
+
+        /// <summary>
         /// How many consecutive items share the first item's row. Items are expected in row-major
         /// order, so this count is the grid width: what Up/Down must step by to land on the
         /// item one row up/down. Returns at least 1.
@@ -736,7 +747,7 @@ namespace PokemonTCGLiveAccessibility.Navigation
         }
 
         // Known labels first, then visible child text, then the humanized GameObject name.
-        private static string ResolveBaseLabel(Selectable s)
+        public static string ResolveBaseLabel(Selectable s)
         {
             // Lookup order gives priority to known labels, then friendly name mappings, then
             // on-screen text, then the object name.
