@@ -137,7 +137,7 @@ namespace PokemonTCGLiveAccessibility.Screens
                     // stepping back from group 0; with three groups, Shift+Tab from 0 gives (0 - 1
                     // + 3) % 3 = 2.
                     _activeGroup = (_activeGroup + (back ? -1 : 1) + _groups.Count) % _groups.Count;
-                    _groups[_activeGroup].FocusFirst(announce: true, interrupt: true);
+                    _groups[_activeGroup].FocusFirst(announce: true, interruptPrior: true);
                 }
                 return;
             }
@@ -178,7 +178,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             _activeGroup = 0;
             if (!announce) return;
             _router.Speech.Say(Name);
-            _groups[0].FocusFirst(announce: true, interrupt: false);
+            _groups[0].FocusFirst(announce: true, interruptPrior: false);
             LogButtons();
         }
 

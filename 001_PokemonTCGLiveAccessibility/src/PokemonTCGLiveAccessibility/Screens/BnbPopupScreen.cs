@@ -178,7 +178,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             string header = HeaderText();
             _router.Speech.Say(string.IsNullOrWhiteSpace(header) ? Name : header, interrupt: true);
             // With no buttons, only the header is spoken and nothing gets focus.
-            if (_nav.Count > 0) _nav.FocusFirst(speak: true);
+            if (_nav.Count > 0) _nav.FocusFirst(announce: true, interruptPrior: false);
             Log.Info($"BnB popup [{_overlay.GetType().Name}]: {header} | {_nav.Count} buttons");
         }
 

@@ -140,7 +140,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             }
             _announced = true;
             _router.Speech.Say(Name, interrupt: true);
-            _nav.FocusFirst(speak: true);
+            _nav.FocusFirst(announce: true, interruptPrior: false);
         }
 
         /// <summary>

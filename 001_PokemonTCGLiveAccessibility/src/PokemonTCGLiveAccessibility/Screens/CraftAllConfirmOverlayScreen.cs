@@ -86,13 +86,13 @@ namespace PokemonTCGLiveAccessibility.Screens
             List<Selectable> items = _overlay.GetComponentsInChildren<Button>(false)
                 .Where(b => b.isActiveAndEnabled).OrderBy(b => ReadingOrder(b.transform))
                 .Cast<Selectable>().ToList();
-            _nav.SetItems(items, initialIndex: null);
+            _nav.SetItems(items);
             _nav.AllowHorizontal = true;      // left/right moves between the confirm/cancel row
             if (!announce) return;
             string msg = Message();
             // Falls back to the screen name so opening is never silent when both labels are blank.
             _router.Speech.Say(string.IsNullOrWhiteSpace(msg) ? Name : msg, interrupt: true);
-            if (items.Count > 0) _nav.FocusFirst(focus: true, announce: false);
+            if (items.Count > 0) _nav.FocusFirst(announce: true, interruptPrior: false);
         }
 
         // The header and the cost are the whole point of the prompt.

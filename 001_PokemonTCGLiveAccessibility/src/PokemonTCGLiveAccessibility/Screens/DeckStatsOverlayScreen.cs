@@ -82,12 +82,12 @@ namespace PokemonTCGLiveAccessibility.Screens
             List<Selectable> items = _overlay.GetComponentsInChildren<Button>(false)
                 .Where(b => b.isActiveAndEnabled).OrderBy(b => ReadingOrder(b.transform))
                 .Cast<Selectable>().ToList();
-            _nav.SetItems(items, initialIndex: null);
+            _nav.SetItems(items);
             _nav.AllowHorizontal = true;
             if (!announce) return;
             // Stats() always yields at least the screen name, so the announcement is never empty.
             _router.Speech.Say(Stats(), interrupt: true);
-            if (items.Count > 0) _nav.FocusFirst(focus: true, announce: false);
+            if (items.Count > 0) _nav.FocusFirst(announce: true, interruptPrior: false);
         }
 
         // The three numbers are the whole reason for the popup - announce them, not a bare "Deck stats".

@@ -94,13 +94,13 @@ namespace PokemonTCGLiveAccessibility.Screens
                 foreach (Button b in _overlay.GetComponentsInChildren<Button>(false).Where(b => b.isActiveAndEnabled && b.interactable).OrderBy(b => ReadingOrder(b.transform)))
                     if (seen.Add(KeyboardNavigator.ResolveBaseLabel(b))) buttons.Add(b);
             }
-            _nav.SetItems(buttons, initialIndex: null);
+            _nav.SetItems(buttons);
             _nav.AllowHorizontal = true;
             if (!announce) return;
             string msg = Message();
             _router.Speech.Say(string.IsNullOrWhiteSpace(msg) ? Name : msg, interrupt: true);
-            // Focus moves without speaking so the message just said is not cut off.
-            if (buttons.Count > 0) _nav.FocusFirst(focus: true, announce: false);
+            // The focused button is queued so the message just said is not cut off.
+            if (buttons.Count > 0) _nav.FocusFirst(announce: true, interruptPrior: false);
         }
 
         // Summary line + every line of the validity drawer.

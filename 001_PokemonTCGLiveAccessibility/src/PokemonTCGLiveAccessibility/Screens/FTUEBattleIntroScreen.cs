@@ -75,7 +75,7 @@ namespace PokemonTCGLiveAccessibility.Screens
         private bool IsActiveHandler { get { return ReferenceEquals(_router.Active, this); } }
 
         public void OnEnter() { BuildNav(); Announce(); }
-        public void OnResume() { BuildNav(); _nav.RefocusCurrent(forceSpeak: true, interrupt: true); }
+        public void OnResume() { BuildNav(); _nav.RefocusCurrent(announce: true, interrupt: true); }
         public void OnExit() { }
         public void RespeakAll() { Announce(); }
 
@@ -122,7 +122,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             if (!string.IsNullOrWhiteSpace(line)) _router.Speech.Say(line, interrupt: true);
             // Focus speech does not interrupt, so the first button is spoken after the title and
             // body line.
-            _nav.FocusFirst(forceSpeak: true, interrupt: false);
+            _nav.FocusFirst(announce: true, interruptPrior: false);
         }
 
         private (string, string) ReadTexts()

@@ -393,7 +393,7 @@ namespace PokemonTCGLiveAccessibility.Screens
                     // + 5) % 5 = 4, the last group. Adding Count first keeps the dividend from
                     // going negative.
                     _activeGroup = (_activeGroup + (back ? -1 : 1) + _groups.Count) % _groups.Count;
-                    _groups[_activeGroup].FocusFirst(interrupt: true);
+                    _groups[_activeGroup].FocusFirst(interruptPrior: true);
                 }
                 return;
             }
@@ -474,7 +474,7 @@ namespace PokemonTCGLiveAccessibility.Screens
                 // user the summary, then queue the focused item behind it
                 // without interrupting.
                 _router.Speech.Say(ScreenSummary(), interrupt: true);
-                _groups[_activeGroup].FocusFirst(announce: true, interrupt: false);
+                _groups[_activeGroup].FocusFirst(announce: true, interruptPrior: false);
                 _hasAnnouncedAtAll = true;
                 return;
             }

@@ -315,7 +315,7 @@ namespace PokemonTCGLiveAccessibility.Screens
                 {
                     _pendingEnterContent = false;
                     _activeGroup = _mainGroupIndex;
-                    _groups[_activeGroup].FocusFirstRow(restoreColumn: -1, announce: true);
+                    _groups[_activeGroup].FocusFirstRow(preferredColumn: -1, announce: true);
                     return;
                 }
                 else
@@ -688,7 +688,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             // Clear the arm before entering so it can't fire a second time.
             _pendingEnterContent = false;
             _activeGroup = _mainGroupIndex;
-            _groups[_activeGroup].FocusFirstRow(restoreColumn: -1, announce: true);
+            _groups[_activeGroup].FocusFirstRow(preferredColumn: -1, announce: true);
             return true;
         }
 

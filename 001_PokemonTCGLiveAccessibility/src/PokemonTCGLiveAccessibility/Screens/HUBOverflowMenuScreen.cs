@@ -187,7 +187,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             if (!_hasAnnounced) { _router.Speech.Say(Name); _hasAnnounced = true; }
             // Focus is placed only when there are buttons; an empty menu speaks just its name,
             // once.
-            if (items.Count > 0) _nav.FocusFirst(speak: true);
+            if (items.Count > 0) _nav.FocusFirst(announce: true, interruptPrior: false);
             // Only the first 16 names are logged, to keep the line short.
             Log.Info($"Menu: {items.Count} buttons — {string.Join(", ", items.Take(16).Select(s => s.gameObject.name))}");
         }

@@ -178,7 +178,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             var combined = string.IsNullOrWhiteSpace(body) ? _panelName : $"{_panelName}. {body}";
             _router.Speech.Say(combined);
             // The title and body are said before first focus, so the button label follows them.
-            if (buttons.Count > 0) _nav.FocusFirst(speak: true);
+            if (buttons.Count > 0) _nav.FocusFirst(announce: true, interruptPrior: false);
             Log.Info($"SubOverlay '{_panelName}': {buttons.Count} buttons — {string.Join(", ", buttons.Take(12).Select(s => s.gameObject.name))}");
         }
 

@@ -141,7 +141,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             }
 
             _activeGroup = PickDefaultGroup();
-            _groups[_activeGroup].FocusFirst(announce: false, sound: true);
+            _groups[_activeGroup].FocusFirst(announce: false, interruptPrior: true);
 
             if (FTUEHook.FtueIsRunning)
             {
@@ -175,7 +175,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             {
                 _activeGroup = PickDefaultGroup();
             }
-            _groups[_activeGroup].FocusFirst(announce: false, sound: true);
+            _groups[_activeGroup].FocusFirst(announce: false, interruptPrior: true);
 
             // Same tutorial guard as in OnEnter.
             if (FTUEHook.FtueIsRunning)
@@ -210,11 +210,11 @@ namespace PokemonTCGLiveAccessibility.Screens
             var group = _groups[_activeGroup];
             if (_indexAtPause >= 0 && _indexAtPause < group.Count)
             {
-                group.FocusIndex(_indexAtPause, announce: true, sound: false);
+                group.FocusIndex(_indexAtPause, announce: true, interrupt: false);
             }
             else
             {
-                group.RefocusCurrent(announce: true, sound: false);
+                group.RefocusCurrent(announce: true, interrupt: false);
             }
         }
 
@@ -288,7 +288,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             _activeGroup = 0;
             // Radio mode is set only when the lone target is a Toggle.
             _groups[0].RadioToggleMode = target is Toggle;
-            _groups[0].FocusFirst(announce: true, sound: true);
+            _groups[0].FocusFirst(announce: true, interruptPrior: true);
         }
 
         private void SubscribeToFtue()
@@ -382,7 +382,7 @@ namespace PokemonTCGLiveAccessibility.Screens
                     // stepping back from group 0; with 3 groups, (0 - 1 + 3) % 3 = 2 wraps to the
                     // last group.
                     _activeGroup = (_activeGroup + (back ? -1 : 1) + _groups.Count) % _groups.Count;
-                    _groups[_activeGroup].FocusFirst(announce: true, sound: true);
+                    _groups[_activeGroup].FocusFirst(announce: true, interruptPrior: true);
                 }
                 return;
             }
@@ -397,13 +397,13 @@ namespace PokemonTCGLiveAccessibility.Screens
                 // keeps its horizontal position.
                 int col = g.CurrentColumn;
                 _activeGroup--;
-                _groups[_activeGroup].FocusLastRow(col, announce: true, sound: true);
+                _groups[_activeGroup].FocusLastRow(col, announce: true, interruptPrior: true);
             }
             else if (Input.GetKeyDown(KeyCode.DownArrow) && _activeGroup < _groups.Count - 1 && g.IsAtBottomRow)
             {
                 int col = g.CurrentColumn;
                 _activeGroup++;
-                _groups[_activeGroup].FocusFirstRow(col, announce: true, sound: true);
+                _groups[_activeGroup].FocusFirstRow(col, announce: true, interruptPrior: true);
             }
             else
             {
@@ -422,12 +422,12 @@ namespace PokemonTCGLiveAccessibility.Screens
             // re-speak the current control.
             if (!_hasAnnouncedAtAll)
             {
-                _groups[_activeGroup].FocusFirst(announce: true, sound: true);
+                _groups[_activeGroup].FocusFirst(announce: true, interruptPrior: true);
                 _hasAnnouncedAtAll = true;
             }
             else
             {
-                _groups[_activeGroup].RefocusCurrent(announce: true, sound: true);
+                _groups[_activeGroup].RefocusCurrent(announce: true, interrupt: true);
             }
         }
 

@@ -233,7 +233,7 @@ namespace PokemonTCGLiveAccessibility.Screens {
                     // Tab and Shift+Tab cycle through sections with wraparound. The extra + Count
                     // keeps index 0 going backward landing on the last section.
                     _activeGroup = ((_activeGroup + (backward ? -1 : 1)) % _groups.Count + _groups.Count) % _groups.Count;
-                    _groups[_activeGroup].FocusFirst(announce: true, interrupt: true);
+                    _groups[_activeGroup].FocusFirst(announce: true, interruptPrior: true);
                 }
                 return;
             }
@@ -342,7 +342,7 @@ namespace PokemonTCGLiveAccessibility.Screens {
             if (!announce || _activeGroup < 0) return;
             _router.SetCurrentTitle(this, Name);
             _router.Speech.Say(Name, interrupt: true);
-            _groups[_activeGroup].FocusFirst(announce: true, interrupt: false);
+            _groups[_activeGroup].FocusFirst(announce: true, interruptPrior: false);
             Log.Info($"Settings: {_groups.Count} sections - " + string.Join(" | ",
                 _groups.Select(g => $"{g.GroupName ?? Loc("global_back")}({g.Count})")));
         }

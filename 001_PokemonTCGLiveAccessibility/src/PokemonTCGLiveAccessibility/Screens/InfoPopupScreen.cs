@@ -144,7 +144,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             {
                 // Focus is set silently, because the full text has just been spoken. Speaking the
                 // button too would read it twice.
-                _nav.FocusFirst(autoConfirm: false, speak: false);
+                _nav.FocusFirst(announce: false, interruptPrior: false);
             }
         }
 

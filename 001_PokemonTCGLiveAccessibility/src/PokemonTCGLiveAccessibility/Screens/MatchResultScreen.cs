@@ -122,7 +122,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             Button friend = AddFriendButton();
             int i = _statsNav.Count - 1;
             while (i > 0 && ReferenceEquals(_statsNav.Items[i], friend)) i--;
-            _statsNav.FocusIndex(i, speak: true, interruptPrior: interruptPrior);
+            _statsNav.FocusIndex(i, announce: true, interrupt: interruptPrior);
         }
 
         /// <summary>The Add Friend button of the overlay's AddFriendFromMatchResults, or null.</summary>

@@ -147,7 +147,7 @@ namespace PokemonTCGLiveAccessibility.Screens
         {
             // Don't re-read the preamble — we're just coming back from an interrupt.
             if (_modal == null || _groups.Count == 0) return;
-            _groups[_activeGroup].RefocusCurrent(resetVisuals: true, speak: true);
+            _groups[_activeGroup].RefocusCurrent(announce: true, interrupt: true);
         }
 
         public void OnExit() { }
@@ -160,7 +160,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             var body = BuildBodyText(titleText);
             var preamble = BuildPreamble(title, body);
             if (!string.IsNullOrWhiteSpace(preamble)) _router.Speech.Say(preamble, interrupt: true);
-            _groups[_activeGroup].RefocusCurrent(resetVisuals: true, speak: false);
+            _groups[_activeGroup].RefocusCurrent(announce: true, interrupt: false);
         }
 
         public string StateSignature()

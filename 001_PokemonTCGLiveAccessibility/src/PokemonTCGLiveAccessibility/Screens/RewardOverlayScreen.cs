@@ -160,10 +160,10 @@ namespace PokemonTCGLiveAccessibility.Screens
                 _router.Speech.Say(title, true);
                 Log.Info($"RewardOverlay: {title} ({items.Count} buttons{(ftueTarget != null ? ", tutorial-focused" : "")})");
             }
-            // The first item is spoken only when no title was said, so it doesn't repeat after a
-            // spoken title. With no buttons the screen name is spoken instead, queued behind the
+            // The first item interrupts only when no title was said; after a spoken title it is
+            // queued behind it. With no buttons the screen name is spoken instead, queued behind the
             // title if there was one.
-            if (items.Count > 0) _nav.FocusFirst(true, forceSpeak: string.IsNullOrWhiteSpace(title));
+            if (items.Count > 0) _nav.FocusFirst(announce: true, interruptPrior: string.IsNullOrWhiteSpace(title));
             else _router.Speech.Say(Name, string.IsNullOrWhiteSpace(title));
         }
 

@@ -128,7 +128,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             // The title already went out with interrupt, so the first button is queued behind it;
             // with no title the focus announcement interrupts. With no buttons and no title the
             // screen name is spoken instead.
-            if (actions.Count > 0) _nav.FocusFirst(announce: true, alreadySpoken: string.IsNullOrWhiteSpace(title));
+            if (actions.Count > 0) _nav.FocusFirst(announce: true, interruptPrior: string.IsNullOrWhiteSpace(title));
             else _router.Speech.Say(Name, string.IsNullOrWhiteSpace(title));
         }
 

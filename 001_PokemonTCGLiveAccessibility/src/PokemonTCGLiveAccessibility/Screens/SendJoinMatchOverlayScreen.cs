@@ -111,7 +111,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             string deck = DeckLine();
             // Name and deck are one utterance so that the deck follows the title directly.
             _router.Speech.Say(string.IsNullOrWhiteSpace(deck) ? Name : Name + ". " + deck, interrupt: true);
-            if (actions.Count > 0) _nav.FocusFirst(announce: true, alreadySpoken: false);
+            if (actions.Count > 0) _nav.FocusFirst(announce: true, interruptPrior: false);
             Log.Info($"BattleRequest overlay: {deck} | {actions.Count} items");
         }
 

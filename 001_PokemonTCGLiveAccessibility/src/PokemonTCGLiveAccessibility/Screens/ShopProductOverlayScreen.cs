@@ -113,7 +113,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             // Queued without interrupt so the contents follow the header rather than cutting it
             // off.
             if (!string.IsNullOrWhiteSpace(contents)) _router.Speech.Say(contents, interrupt: false);
-            if (actions.Count > 0) _nav.FocusFirst(announce: true, alreadySpoken: false);
+            if (actions.Count > 0) _nav.FocusFirst(announce: true, interruptPrior: false);
             Log.Info($"ShopProductOverlay: {header} | {contents} | {actions.Count} buttons");
         }
 
