@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using HarmonyLib;
-using PokemonTCGLiveAccessibility.Patches;
 using PokemonTCGLiveAccessibility.Util;
 using UnityEngine;
 using TPCI.Localization;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using PokemonTCGLiveAccessibility.Navigation;
-using PokemonTCGLiveAccessibility.Patches;
 using PokemonTCGLiveAccessibility.Util;
 using UnityEngine;
 using UnityEngine.UI;

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Text;
 using HarmonyLib;
 using PokemonTCGLiveAccessibility.Navigation;
-using PokemonTCGLiveAccessibility.Patches;
 using PokemonTCGLiveAccessibility.Util;
 using UnityEngine;
 using UnityEngine.UI;

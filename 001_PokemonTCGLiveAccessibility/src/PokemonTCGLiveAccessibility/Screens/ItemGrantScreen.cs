@@ -8,7 +8,6 @@ using TPCI.Rainier.Display;
 using TPCI.Rainier.Display.PostGameResults;
 using UnityEngine;
 using UnityEngine.UI;
-using PokemonTCGLiveAccessibility.Services;
 using PokemonTCGLiveAccessibility.Util;
 
 namespace PokemonTCGLiveAccessibility.Screens

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using PokemonTCGLiveAccessibility.Navigation;
-using PokemonTCGLiveAccessibility.UI;
 using PokemonTCGLiveAccessibility.Util;
 using TMPro;
 using TPCI.Localization;
