@@ -9,7 +9,6 @@ using TPCI.Rainier.Display.PostGameResults;
 using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.UI;
-using PokemonTCGLiveAccessibility.Services;
 using PokemonTCGLiveAccessibility.Util;
 
 namespace PokemonTCGLiveAccessibility.Screens
