@@ -9,7 +9,7 @@ public class CardDexPurchaseCardOverlayManager : BigCardOverlayController
     [MethodImpl(MethodImplOptions.NoInlining)] public void ClosePurchaseCardOverlay() { OnDeActivate(); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void PurchaseCardButtonActions() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetAdjacentProvider(CardCollectionGalleryView provider) { adjacentProvider = provider; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Setup(ArchetypeDBCards stack) { stacks = new List<ArchetypeDBCards> { stack }; index = 0; gameObject.SetActive(true); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Setup(ArchetypeDBCards stack) { stacks = new List<ArchetypeDBCards> { stack }; index = 0; SelectedStack = stack; SelectedCard = stack?.GetPreferredDisplayCard(); gameObject.SetActive(true); }
     private AddCardPurchaseParts addCardPurchaseParts;
     private LocText countText;
     private CardCollectionGalleryView adjacentProvider;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Text;
 using HarmonyLib;
+using CardDatabase.DataAccess;
 using TPCI.Shared.Singletons;
 using UnityEngine;
 using PokemonTCGLiveAccessibility.Util;

@@ -6,6 +6,7 @@ using HarmonyLib;
 using TPCI.Localization;
 using TPCI.Rainier.Display;
 using TPCI.Rainier.Display.PostGameResults;
+using CardDatabase.DataAccess;
 using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.UI;

@@ -6,6 +6,7 @@ using PokemonTCGLiveAccessibility.Hooks;
 using PokemonTCGLiveAccessibility.Navigation;
 using PokemonTCGLiveAccessibility.Util;
 using TMPro;
+using CardDatabase.DataAccess;
 using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.UI;

@@ -6,6 +6,7 @@ using PokemonTCGLiveAccessibility.Navigation;
 using PokemonTCGLiveAccessibility.Util;
 using SharedLogicUtils.source.DataTypes;
 using TMPro;
+using CardDatabase.DataAccess;
 using TPCI.Shared.Singletons;
 using TPCI.UI.PlaySubGroups;
 using UnityEngine;
