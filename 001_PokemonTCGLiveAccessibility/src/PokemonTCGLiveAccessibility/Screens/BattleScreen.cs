@@ -51,6 +51,7 @@ namespace PokemonTCGLiveAccessibility.Screens
         private bool _doneVisible;
         private bool _doneFocused;
         private Card3D _ftueCard;
+        private bool _watchFailed;
 
         // The attack overlay while its actions are being walked.
         private bool _actionsOpen;
@@ -161,6 +162,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             _handIds = null;
             _doneVisible = _doneFocused = false;
             _ftueCard = null;
+            _watchFailed = false;
             _choices.Clear();
             _armNextTick = false;
             _attachMenu = null;
@@ -202,7 +204,9 @@ namespace PokemonTCGLiveAccessibility.Screens
         {
             if (_mgr == null) { Close(null); return; }
             if (_attachMenu != null && !_attachMenu.isOpen) EndAttach();
-            WatchBoard();
+            // A failing read is logged once per match, so it can't flood the log or block the keys.
+            try { WatchBoard(); }
+            catch (Exception e) { if (!_watchFailed) Log.Warn("BattleScreen: board watch threw: " + e.Message); _watchFailed = true; }
             if (!Application.isFocused) return;
             if (_armNextTick)
             {
