@@ -12,4 +12,8 @@ public class MatchManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public BaseCardOwner GetOwnerForBoardPos(BoardPos pos) { return default; }
     [MethodImpl(MethodImplOptions.NoInlining)] public bool TryGetCardNameFromEntityID(string entityID, out string name, bool b) { name = default; return default; }
     public CardTargetingHandler TargetingHandler { get; set; }
+    public AttackOverlay attackOverlay;
+    public CentralMessageBar MessageBarScreenSpace { get; set; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void StartGame() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void LoadEndBattleScreen() { }
 }

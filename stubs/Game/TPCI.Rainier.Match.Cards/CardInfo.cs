@@ -24,5 +24,7 @@ namespace TPCI.Rainier.Match.Cards
         public int totalHP;
         public int weaknessAmount;
         public List<object> weaknessTyping;
+        public List<BoardPos> placeableBoardPos = new List<BoardPos>();
+        public List<string> attachableEntities = new List<string>();
     }
 }
