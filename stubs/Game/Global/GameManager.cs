@@ -2,5 +2,5 @@
 using UnityEngine;
 public class GameManager : MonoBehaviour
 {
-    public AccessibilitySettings Accessibility { get; set; }
+    public AccessibilitySettings Accessibility { get; set; } = new AccessibilitySettings();
 }

@@ -8,7 +8,7 @@ using TPCI.Rainier.Match.Targeting;
 public class MatchManager : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)] public Card3D GetCard(string entityID, BoardPos pos = default(BoardPos), int index = -1, bool b1 = true, bool b2 = false) { return default; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public static MatchManager GetInstanceFromScene() { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public static MatchManager GetInstanceFromScene() { return FindAnyObjectByType<MatchManager>(); }
     [MethodImpl(MethodImplOptions.NoInlining)] public BaseCardOwner GetOwnerForBoardPos(BoardPos pos) { return default; }
     [MethodImpl(MethodImplOptions.NoInlining)] public bool TryGetCardNameFromEntityID(string entityID, out string name, bool b) { name = default; return default; }
     public CardTargetingHandler TargetingHandler { get; set; }
