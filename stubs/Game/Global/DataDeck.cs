@@ -5,5 +5,5 @@ using SharedSDKUtils;
 public class DataDeck
 {
     public DeckInfo WorkingDeck;
-    [MethodImpl(MethodImplOptions.NoInlining)] public bool IsValidQuick(GameMode mode) { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool IsValidQuick(GameMode mode) { return WorkingDeck != null && WorkingDeck.IsValid(mode, null); }
 }

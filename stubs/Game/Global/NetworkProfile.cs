@@ -2,5 +2,6 @@
 using System.Runtime.CompilerServices;
 public class NetworkProfile
 {
-    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetPlayerName() { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetPlayerName() { return playerName; }
+    public static string playerName;
 }

@@ -6,6 +6,6 @@ using TPCI.Localization;
 public class PageDragTab : MonoBehaviour
 {
     public Toggle toggle;
-    [MethodImpl(MethodImplOptions.NoInlining)] public string GetLocTextID() { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public string GetLocTextID() { return locTextObj != null ? locTextObj.resourceId : null; }
     private LocText locTextObj;
 }

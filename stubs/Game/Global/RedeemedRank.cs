@@ -2,5 +2,6 @@
 using System.Runtime.CompilerServices;
 public class RedeemedRank
 {
-    [MethodImpl(MethodImplOptions.NoInlining)] public int GetHighestClaimedRewardsTier() { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public int GetHighestClaimedRewardsTier() { return highestClaimedTier; }
+    public int highestClaimedTier = -1;
 }

@@ -2,5 +2,6 @@
 using System.Runtime.CompilerServices;
 public class ShopBuilder
 {
-    [MethodImpl(MethodImplOptions.NoInlining)] public PageDragManager GetPageDragManager() { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public PageDragManager GetPageDragManager() { return pageDragManager; }
+    public PageDragManager pageDragManager;
 }

@@ -3,5 +3,6 @@ using System.Runtime.CompilerServices;
 public class StatusEffect
 {
     public string actionName;
-    [MethodImpl(MethodImplOptions.NoInlining)] public string GetLocId() { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public string GetLocId() { return locId; }
+    public string locId;
 }

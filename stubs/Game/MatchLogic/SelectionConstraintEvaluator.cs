@@ -4,6 +4,7 @@ namespace MatchLogic
 {
     public class SelectionConstraintEvaluator<T>
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool AreMinimumConstraintsSatisfied() { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool AreMinimumConstraintsSatisfied() { return minimumSatisfied; }
+        public bool minimumSatisfied;
     }
 }

@@ -6,6 +6,7 @@ namespace MatchLogic
     {
         public LocParams locParams;
         public VariableSelectionSettings.SelectionMethod selectionMethod;
-        [MethodImpl(MethodImplOptions.NoInlining)] public string GetLocId() { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public string GetLocId() { return locId; }
+        public string locId;
     }
 }

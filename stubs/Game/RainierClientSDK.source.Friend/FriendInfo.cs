@@ -10,6 +10,6 @@ namespace RainierClientSDK.source.Friend
         public bool online;
         public FriendRequestType requestType;
         public string screenName;
-        [MethodImpl(MethodImplOptions.NoInlining)] public FriendDirectMatchContext GetFriendDirectMatchContext() { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public FriendDirectMatchContext GetFriendDirectMatchContext() { return new FriendDirectMatchContext(); }
     }
 }

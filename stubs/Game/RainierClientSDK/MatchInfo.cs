@@ -8,7 +8,8 @@ namespace RainierClientSDK
     {
         public PlayerInfo myPlayerInfo;
         public bool sendingMsg;
-        [MethodImpl(MethodImplOptions.NoInlining)] public object GetAction(string actionGUID) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public object GetAction(string actionGUID) { return actionGUID != null && actions.TryGetValue(actionGUID, out var a) ? a : null; }
         [MethodImpl(MethodImplOptions.NoInlining)] public List<CardEntity> GetMatchEntities(BoardPos pos) { return default; }
+        public Dictionary<string, object> actions = new Dictionary<string, object>();
     }
 }

@@ -5,6 +5,6 @@ namespace SharedLogicUtils.source.DataTypes.RankProgression.DataObjects
     public class LeagueData
     {
         public string leagueName;
-        public List<RankData> rankData;
+        public List<RankData> rankData = new List<RankData>();
     }
 }

@@ -4,7 +4,9 @@ namespace SharedLogicUtils.source.DataTypes
 {
     public class ItemSetReference
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public int GetAvailableCount() { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool IsUnlimited() { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public int GetAvailableCount() { return availableCount; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool IsUnlimited() { return unlimited; }
+        public int availableCount;
+        public bool unlimited;
     }
 }

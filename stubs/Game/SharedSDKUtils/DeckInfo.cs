@@ -8,6 +8,7 @@ namespace SharedSDKUtils
     {
         public string deckName;
         public int size;
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool IsValid(GameMode mode, ILogger logger) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool IsValid(GameMode mode, ILogger logger) { return isValid; }
+        public bool isValid;
     }
 }
