@@ -7,6 +7,6 @@ public class MatchNetworkParser
     public static event Action onOperationBatchComplete;
     public static event Action<MatchOperation, MatchOperation> onOperationComplete;
     [MethodImpl(MethodImplOptions.NoInlining)] public static bool PerformingAnimations() { return performingAnimations; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public static void ResetCachedStaticElements() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public static void ResetCachedStaticElements() { onOperationBatchComplete = null; onOperationComplete = null; }
     public static bool performingAnimations;
 }

@@ -5,5 +5,5 @@ public class ShopPageCodeCardScreen : ShopPageSubScreen
 {
     private TMP_InputField _scanResultInputField;
     private ScannedCardListView _scannedCardListView;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void PlayScanFXAnimations(string scannedCode) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PlayScanFXAnimations(int scanFXStep) { }
 }
