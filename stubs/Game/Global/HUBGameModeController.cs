@@ -1,5 +1,4 @@
 // Stand-in for the game's HUBGameModeController (only what the mods use).
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using System.Runtime.CompilerServices;
