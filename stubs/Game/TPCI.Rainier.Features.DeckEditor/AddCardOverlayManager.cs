@@ -17,8 +17,8 @@ namespace TPCI.Rainier.Features.DeckEditor
         private AnimatedSetActive uncraftableIndicator;
         [MethodImpl(MethodImplOptions.NoInlining)] public void Setup(ArchetypeDBCards archetype, ICardDataRow card, CardLocation location, GameMode mode, ArchetypeChangedDelegate onArchetypeChanged)
         {
-            SelectedStack = archetype;
-            SelectedCard = card;
+            if (!stacks.Contains(archetype)) stacks.Add(archetype);
+            index = stacks.IndexOf(archetype);
             gameObject.SetActive(true);
         }
         [MethodImpl(MethodImplOptions.NoInlining)] public void AddClicked() { }
