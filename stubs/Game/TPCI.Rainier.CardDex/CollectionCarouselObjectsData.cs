@@ -1,6 +1,5 @@
 // Stand-in for the game's CollectionCarouselObjectsData (only what the mods use).
 
-
 namespace TPCI.Rainier.CardDex
 {
     public class CollectionCarouselObjectsData

@@ -1,6 +1,5 @@
 // Stand-in for the game's GuidedBehaviorRunningStrategy (only what the mods use).
 
-
 namespace TPCI.Rainier.FTUE
 {
     public class GuidedBehaviorRunningStrategy

@@ -1,6 +1,5 @@
 // Stand-in for the game's CardDropAction (only what the mods use).
 
-
 namespace TPCI.Rainier.Features.DeckEditor.CardEditorDrag
 {
     public enum CardDropAction

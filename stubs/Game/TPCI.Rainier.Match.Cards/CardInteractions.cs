@@ -1,6 +1,5 @@
 // Stand-in for the game's CardInteractions (only what the mods use).
 
-
 namespace TPCI.Rainier.Match.Cards
 {
     public class CardInteractions

@@ -1,6 +1,5 @@
 // Stand-in for the game's PlayerPos (only what the mods use).
 
-
 namespace TPCI.Rainier.Match.Cards
 {
     public enum PlayerPos
