@@ -13,10 +13,15 @@ namespace TPCI.UI.News
         private Button closeButton;
         private int _currentPageIndex;
         public int TotalPageCount { get; set; } = 1;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Activate() { _currentPageIndex = 0; gameObject.SetActive(true); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Activate() { gameObject.SetActive(true); ShowPage(0); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnDeActivate() { gameObject.SetActive(false); }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void NextClicked() { if (_currentPageIndex < TotalPageCount - 1) _currentPageIndex++; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void PreviousClicked() { if (_currentPageIndex > 0) _currentPageIndex--; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void NextClicked() { if (_currentPageIndex < TotalPageCount - 1) ShowPage(_currentPageIndex + 1); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void PreviousClicked() { if (_currentPageIndex > 0) ShowPage(_currentPageIndex - 1); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void CloseClicked() { OnDeActivate(); }
+        private void ShowPage(int index)
+        {
+            _currentPageIndex = index;
+            if (closeButton != null) closeButton.gameObject.SetActive(index == TotalPageCount - 1);
+        }
     }
 }
