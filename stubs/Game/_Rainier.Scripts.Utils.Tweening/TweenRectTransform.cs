@@ -7,6 +7,7 @@ namespace _Rainier.Scripts.Utils.Tweening
     public class TweenRectTransform : MonoBehaviour
     {
         private RectTransform _rectTransform;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Play() { }
+        public Vector3 endBottomLeft, endTopRight;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Play() { if (_rectTransform != null) _rectTransform.SetWorldCorners(endBottomLeft, endTopRight); }
     }
 }
