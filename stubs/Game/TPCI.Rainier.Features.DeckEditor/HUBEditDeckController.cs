@@ -16,8 +16,8 @@ namespace TPCI.Rainier.Features.DeckEditor
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnActivate() { gameObject.SetActive(true); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnDeactivate() { gameObject.SetActive(false); }
         [MethodImpl(MethodImplOptions.NoInlining)] private void HideScreen() { OnDeactivate(); }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void AddCard(ICardDataRow card, bool b) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool CanAddCard(ICardDataRow card, GameMode mode) => true;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void RemoveCard(ICardDataRow card) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void AddCard(ICardDataRow card, bool b) { if (DataDeck?.WorkingDeck != null) DataDeck.WorkingDeck.size++; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool CanAddCard(ICardDataRow card, GameMode mode) => DataDeck?.WorkingDeck == null || DeckValidationManager.instance == null || DataDeck.WorkingDeck.size < DeckValidationManager.instance.GetDeckSizeForGameMode(mode);
+        [MethodImpl(MethodImplOptions.NoInlining)] public void RemoveCard(ICardDataRow card) { if (DataDeck?.WorkingDeck != null && DataDeck.WorkingDeck.size > 0) DataDeck.WorkingDeck.size--; }
     }
 }
