@@ -7,6 +7,7 @@ using HarmonyLib;
 using MelonLoader;
 using TPCI.Localization;
 using TPCI.Rainier.CardDex;
+using TPCI.Rainier.FTUE;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -393,7 +394,7 @@ namespace PokemonTCGLiveAccessibility.Screens
                     // + 5) % 5 = 4, the last group. Adding Count first keeps the dividend from
                     // going negative.
                     _activeGroup = (_activeGroup + (back ? -1 : 1) + _groups.Count) % _groups.Count;
-                    _groups[_activeGroup].FocusFirst(interrupt: true);
+                    _groups[_activeGroup].FocusFirst(interruptPrior: true);
                 }
                 return;
             }
@@ -474,7 +475,7 @@ namespace PokemonTCGLiveAccessibility.Screens
                 // user the summary, then queue the focused item behind it
                 // without interrupting.
                 _router.Speech.Say(ScreenSummary(), interrupt: true);
-                _groups[_activeGroup].FocusFirst(announce: true, interrupt: false);
+                _groups[_activeGroup].FocusFirst(announce: true, interruptPrior: false);
                 _hasAnnouncedAtAll = true;
                 return;
             }

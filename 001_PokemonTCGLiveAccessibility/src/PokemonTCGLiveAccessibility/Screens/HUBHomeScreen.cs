@@ -9,6 +9,8 @@ using PokemonTCGLiveAccessibility.Hooks;
 using PokemonTCGLiveAccessibility.Navigation;
 using PokemonTCGLiveAccessibility.Util;
 using TPCI.Coroutines;
+using TPCI.Rainier.FTUE;
+using TPCI.Shared.Singletons;
 using TPCI.UI.MenuCarousel;
 using UnityEngine;
 using UnityEngine.UI;
@@ -315,7 +317,7 @@ namespace PokemonTCGLiveAccessibility.Screens
                 {
                     _pendingEnterContent = false;
                     _activeGroup = _mainGroupIndex;
-                    _groups[_activeGroup].FocusFirstRow(restoreColumn: -1, announce: true);
+                    _groups[_activeGroup].FocusFirstRow(preferredColumn: -1, announce: true);
                     return;
                 }
                 else
@@ -688,7 +690,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             // Clear the arm before entering so it can't fire a second time.
             _pendingEnterContent = false;
             _activeGroup = _mainGroupIndex;
-            _groups[_activeGroup].FocusFirstRow(restoreColumn: -1, announce: true);
+            _groups[_activeGroup].FocusFirstRow(preferredColumn: -1, announce: true);
             return true;
         }
 

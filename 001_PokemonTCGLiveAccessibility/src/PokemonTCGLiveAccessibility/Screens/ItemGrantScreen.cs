@@ -6,9 +6,10 @@ using HarmonyLib;
 using TPCI.Localization;
 using TPCI.Rainier.Display;
 using TPCI.Rainier.Display.PostGameResults;
+using CardDatabase.DataAccess;
+using TPCI.Shared.Singletons;
 using UnityEngine;
 using UnityEngine.UI;
-using PokemonTCGLiveAccessibility.Services;
 using PokemonTCGLiveAccessibility.Util;
 
 namespace PokemonTCGLiveAccessibility.Screens
