@@ -1,0 +1,16 @@
+using System.Linq;
+using Xunit;
+
+public class CoreTests : MainModTest
+{
+    [Fact] // M1: started from its MelonInfo, every Install resolves its patches, and it says it is loaded.
+    public void ModStartsInstallsEveryHookAndSaysLoaded()
+    {
+        Assert.Contains("speak: PokemonTCGLiveAccessibility loaded", ModHarness.SpokenLog.Select(l => l.Substring(8)));
+        var log = ModHarness.LogText;
+        Assert.Contains("SimpleMessageScreen installed", log);
+        Assert.DoesNotContain("could not resolve", log, System.StringComparison.OrdinalIgnoreCase);
+        Assert.DoesNotContain("not found", log, System.StringComparison.OrdinalIgnoreCase);
+        Assert.DoesNotContain("Exception", log);
+    }
+}
