@@ -7,6 +7,6 @@ namespace TPCI.Rainier.Match.Cards
 {
     public class Board
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static BoardPos GetBoardPos(PlayerPos pos, PlayerID player) => default;
+        [MethodImpl(MethodImplOptions.NoInlining)] public static BoardPos GetBoardPos(PlayerPos pos, PlayerID player) => new BoardPos { pos = pos, player = player };
     }
 }
