@@ -369,6 +369,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             RefreshCards();
             if (_cards.Count == 0) { _router.Speech.Say("No card selected"); return; }
             List<string> lines = BattleBoardReader.DetailLines(_cards[_idx]);
+            if (lines.Count == 0) { _router.Speech.Say("No details"); return; }
             if (dir > 0 && _line >= lines.Count - 1) { _router.Speech.Say("Last line"); return; }
             _line = Mathf.Clamp(_line + dir, -1, lines.Count - 1);
             _router.Speech.Say(_line < 0 ? Describe(_idx) : lines[_line]);
