@@ -102,6 +102,23 @@ public class CoreHooksTests : MainModTest
         Assert.Empty(Spoken());
     }
 
+    [Fact] // Ranked intro: each side's league, rank and points; the top league reads Elo, a rank named like its league once.
+    public void MatchIntroReadsRanksInRankedMatches()
+    {
+        LocalizationManager.Instance = new LocalizationManager { strings = { ["lg_p"] = "Poke", ["rk_g"] = "Great", ["lg_m"] = "Master" } };
+        var cfg = new SharedLogicUtils.source.DataTypes.RankProgression.ConfigContent.LeagueConfigContent();
+        cfg.leagueData.Add(new LeagueData { leagueName = "lg_p", rankData = { new RankData { rankName = "rk_g", expLimit = 1000 } } });
+        cfg.leagueData.Add(new LeagueData { leagueName = "lg_m", rankData = { new RankData { rankName = "lg_m", expLimit = 9999 } } });
+        HUBLeagueTowerController.seasonConfigContent = new SeasonConfigContent { leagueConfigContent = cfg };
+        NetworkMatchController.gameplayType = MatchLogic.GameplayType.Ranked;
+        NetworkMatchController.isPlayer1 = true;
+        NetworkMatchController.playerDetails = new[] { new PlayerDetails { playerName = "Ash", playerExp = 5000, competitiveElo = 1500 }, new PlayerDetails { playerName = "", playerExp = 500 } };
+        Root("Versus").AddComponent<VersusScreenController>().LoadMatchInfo();
+        NetworkMatchController.gameplayType = default; NetworkMatchController.playerDetails = null;
+        HUBLeagueTowerController.seasonConfigContent = null; LocalizationManager.Instance = null;
+        Assert.Equal(new[] { "queue: Versus Opponent, Poke, Great, 500 rank points. You, Master, 1500 Elo" }, Spoken());
+    }
+
     [Fact] // M7: point gains and the rank-up milestone are announced; no gain says nothing.
     public void RankUpAnnouncesPointsAndMilestone()
     {
@@ -133,6 +150,31 @@ public class CoreHooksTests : MainModTest
         panel.Close(); Frame(); Frame();
         Assert.Equal(new[] { "speak: Tutorial", "queue: Next, 1 of 1" }, Spoken());
         menu.Unfocus(); menu.previousElement = null;
+        ManagerSingleton<FTUEManager>.instance = null;
+    }
+
+    [Fact] // Tutorial focus: a highlighted toggle is ticked in radio mode; a hidden control or a stopped tutorial presents nothing.
+    public void TutorialFallbackTicksAToggleAndSkipsHiddenOrStopped()
+    {
+        var root = Root("FTUE");
+        var menu = Tutorial(root);
+        var hidden = Button(root, "Hidden", "Hidden");
+        hidden.gameObject.SetActive(false);
+        menu.previousElement = new PreviousElementData { elements = new List<Selectable> { hidden } };
+        Frame();
+        Assert.Empty(Spoken());
+        var agree = Add<Toggle>(root, "Agree");
+        Text(agree.gameObject, "Text", "Agree");
+        menu.previousElement = new PreviousElementData { elements = new List<Selectable> { agree } };
+        Frame(); Spoken();
+        Frame(KeyCode.Return);
+        Assert.True(agree.isOn);
+        Assert.Equal(new[] { "speak: Agree, checked, 1 of 1" }, Spoken());
+        ManagerSingleton<FTUEManager>.instance.GuidedBehaviorSet.RunningStrategy.IsRunning = false;
+        menu.previousElement = new PreviousElementData { elements = new List<Selectable> { Button(root, "Next", "Next") } };
+        Frame();
+        Assert.Empty(Spoken());
+        menu.Unfocus();
         ManagerSingleton<FTUEManager>.instance = null;
     }
 
@@ -185,6 +227,24 @@ public class CoreHooksTests : MainModTest
         Assert.Equal(new[] { "Decks", "Shop" }, clicked);
         Frame(KeyCode.Alpha1);
         Assert.Equal(new[] { "speak: Home, selected" }, Spoken());
+    }
+
+    [Fact] // Hotkeys: nothing while a text field is selected; a tab that cannot be clicked is announced instead.
+    public void HotkeysSilentWhileTypingAndUnclickableTabAnnounced()
+    {
+        var hub = Root("Hub");
+        Currency(hub, CurrencyType.CURRENCY_TYPE_COINS, "5", 0);
+        var top = hub.AddComponent<HUBTopController_L>();
+        var tab = Add<PersistentNavButtonGroup>(hub, "ShopGroup");
+        tab.navButton = Button(tab.gameObject, "Shop", "Shop");
+        tab.navButton.interactable = false;
+        Set(top, "persistentNavButtons", new List<PersistentNavButtonGroup> { tab });
+        UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(Add<TMP_InputField>(hub, "Search").gameObject);
+        Frame(KeyCode.P); Frame(KeyCode.Alpha1);
+        Assert.Empty(Spoken());
+        UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(null);
+        Frame(KeyCode.Alpha1);
+        Assert.Equal(new[] { "speak: Shop, unavailable" }, Spoken());
     }
 
     private sealed class Entry : IBattleLogMainEntryData
