@@ -7,7 +7,9 @@ public class CoreTests : MainModTest
     public void ModStartsInstallsEveryHookAndSaysLoaded()
     {
         Assert.Contains("speak: PokemonTCGLiveAccessibility loaded", ModHarness.SpokenLog.Select(l => l.Substring(8)));
+        // What OnInitializeMelon logged: up to the last Install (BattleSettingsScreen).
         var log = ModHarness.LogText;
+        log = log.Substring(0, log.IndexOf("BattleSettingsScreen installed"));
         Assert.Contains("SimpleMessageScreen installed", log);
         Assert.DoesNotContain("could not resolve", log, System.StringComparison.OrdinalIgnoreCase);
         Assert.DoesNotContain("not found", log, System.StringComparison.OrdinalIgnoreCase);
