@@ -154,6 +154,22 @@ public class BattleScreenTests : MainModTest
         mgr.LoadEndBattleScreen();
     }
 
+    [Fact] // A match starting behind a tutorial dialogue waits silently under it and speaks when the dialogue ends.
+    public void MatchStartingBehindDialogueSpeaksWhenItEnds()
+    {
+        var dm = Root("Dialogue").AddComponent<DialogueManager>();
+        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = dm;
+        Set(dm, "currentDialogue", new object());
+        dm.lines.Add("Put Snorlax in play");
+        dm.SetSpeaker();
+        Says("speak: Put Snorlax in play");
+        var mgr = Start(out _, out _, behindDialogue: true);
+        dm.HideDialogue();
+        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = null;
+        Assert.StartsWith("speak: Battle. Your turn", SpokenText());
+        mgr.LoadEndBattleScreen();
+    }
+
     public override void Dispose()
     {
         NetworkMatchController.currentMatchInfo = null;
@@ -167,7 +183,7 @@ public class BattleScreenTests : MainModTest
     }
 
     // A started match: you hold Pikachu and Lightning Energy, Raichu is your active, your bench is empty, Snorlax is theirs.
-    private MatchManager Start(out Card3D pika, out Card3D raichu)
+    private MatchManager Start(out Card3D pika, out Card3D raichu, bool behindDialogue = false)
     {
         var root = Root("Match");
         var mgr = root.AddComponent<MatchManager>();
@@ -193,7 +209,8 @@ public class BattleScreenTests : MainModTest
         NetworkMatchController.currentMatchInfo = info;
         mgr.StartGame();
         Frame();
-        Assert.StartsWith("speak: Battle. Your turn", SpokenText());
+        string said = SpokenText();
+        if (behindDialogue) Assert.Equal("", said); else Assert.StartsWith("speak: Battle. Your turn", said);
         return mgr;
     }
 

@@ -38,6 +38,8 @@ namespace PokemonTCGLiveAccessibility.Screens
         private MatchManager _mgr;
         private bool _active;
         private bool _hintGiven;
+        // Opened under a dialogue: OnEnter stays silent and OnResume announces the board.
+        private bool _announcePending;
 
         // Board cursor: the zone picked with a letter key, its cards, the card and its detail line.
         private Zone _zone = Zone.MyHand;
@@ -137,7 +139,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             if (_active) return;
             _active = true;
             // Behind an open dialogue the board waits underneath and speaks when it surfaces.
-            if (_router.Active is DialogueScreen) _router.ActivateBackground(this);
+            if (_router.Active is DialogueScreen) { _announcePending = true; _router.ActivateBackground(this); }
             else _router.Activate(this);
         }
 
@@ -168,10 +170,12 @@ namespace PokemonTCGLiveAccessibility.Screens
             _attachMenu = null;
             _attachRefreshIn = 0;
             _init.Reset();
+            _announcePending = false;
         }
 
         public void OnEnter()
         {
+            if (_announcePending) return;
             string say = "Battle. " + TurnPhrase();
             if (!_hintGiven)
             {
@@ -185,7 +189,8 @@ namespace PokemonTCGLiveAccessibility.Screens
         public void OnResume()
         {
             RefreshCards();
-            if (_choices.Count > 0) SpeakChoice(interrupt: false);
+            if (_announcePending) { _announcePending = false; OnEnter(); }
+            else if (_choices.Count > 0) SpeakChoice(interrupt: false);
         }
 
         public void OnExit() { }
