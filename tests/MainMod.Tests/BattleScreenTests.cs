@@ -70,9 +70,10 @@ public class BattleScreenTests : MainModTest
         Spoken();
         Says("speak: Lightning Energy to Raichu", KeyCode.Return);
         Assert.Same(energy, mgr.TargetingHandler.targetedCard);
+        menu.handController.slots.Clear(); // the game attaches it
         ModHarness.Frames(6);
-        Says(energies.Replace("speak", "queue"));
-        Says("speak: Done, 2 of 2", KeyCode.Tab);
+        Says("queue: No energy left to attach | queue: Done, 1 of 1");
+        Says("speak: Done, 1 of 1", KeyCode.Tab);
         Frame(KeyCode.Return);
         Says("queue: Attaching finished");
         Assert.False(go.activeSelf);
@@ -154,8 +155,9 @@ public class BattleScreenTests : MainModTest
         mgr.LoadEndBattleScreen();
     }
 
-    [Fact] // A match starting behind a tutorial dialogue waits silently under it and speaks when the dialogue ends.
-    public void MatchStartingBehindDialogueSpeaksWhenItEnds()
+    [Fact] // A match starting behind a tutorial dialogue waits silently under it and speaks when the dialogue ends;
+    // the board closes when the match manager goes away without LoadEndBattleScreen.
+    public void BoardWaitsUnderDialogueAndClosesWithItsManager()
     {
         var dm = Root("Dialogue").AddComponent<DialogueManager>();
         TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = dm;
@@ -167,6 +169,28 @@ public class BattleScreenTests : MainModTest
         dm.HideDialogue();
         TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = null;
         Assert.StartsWith("speak: Battle. Your turn", SpokenText());
+        Object.Destroy(mgr.gameObject);
+        Says("", KeyCode.T);
+        Says("", KeyCode.T);
+    }
+
+    [Fact] // Under the tutorial its highlighted card is named, and Enter on any other card says which one it wants.
+    public void TutorialNamesItsCardAndRefusesOthers()
+    {
+        var mgr = Start(out var pika, out _);
+        var ftue = Child(mgr.gameObject, "FTUE").AddComponent<FTUEMatchManager>();
+        FTUEMatchManager.Instance = ftue;
+        ftue.focusedCard = pika;
+        mgr.TargetingHandler.SecondaryIsCardTargetable = c => c == pika;
+        Says("queue: Tutorial: Pikachu, Basic Pokémon");
+        Frame(KeyCode.C);
+        Frame(KeyCode.RightArrow);
+        Spoken();
+        Says("speak: The tutorial wants Pikachu, Basic Pokémon", KeyCode.Return);
+        Frame(KeyCode.LeftArrow);
+        Spoken();
+        Says("speak: Play Pikachu where? | queue: Your bench, 1 of 1", KeyCode.Return);
+        FTUEMatchManager.Instance = null;
         mgr.LoadEndBattleScreen();
     }
 
