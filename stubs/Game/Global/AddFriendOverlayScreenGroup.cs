@@ -6,9 +6,9 @@ using TMPro;
 using System.Runtime.CompilerServices;
 public class AddFriendOverlayScreenGroup : MonoBehaviour
 {
-    public UnityEvent<string> OnAddFriendFail;
-    public UnityEvent<string> OnAddFriendSuccess;
-    public UnityEvent OnClose;
+    public UnityEvent<string> OnAddFriendFail = new UnityEvent<string>();
+    public UnityEvent<string> OnAddFriendSuccess = new UnityEvent<string>();
+    public UnityEvent OnClose = new UnityEvent();
     [MethodImpl(MethodImplOptions.NoInlining)] public void Close() { gameObject.SetActive(false); OnClose?.Invoke(); }
     private TMP_InputField _inputField;
     private Button sendRequestButton;

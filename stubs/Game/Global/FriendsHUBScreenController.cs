@@ -8,7 +8,7 @@ using SharedLogicUtils.source.Services.Query.Contexts;
 using _Rainier.Scripts.Utils.Tweening;
 public class FriendsHUBScreenController : MonoBehaviour
 {
-    public UnityEvent OnOpenAddFriend;
+    public UnityEvent OnOpenAddFriend = new UnityEvent();
     [MethodImpl(MethodImplOptions.NoInlining)] public void OpenAddFriendOverlay() { OnOpenAddFriend?.Invoke(); }
     private TweenRectTransform tweenerClose;
     private List<FriendInfo> cachedFriends = new List<FriendInfo>();
