@@ -193,6 +193,142 @@ public class HubSocialTests : MainModTest
         Assert.Empty(Spoken());
     }
 
+    [Fact] // Home rules: Enter on an unselected tab selects it and dives into the content once it is rebuilt; a stale
+           // controller's OnDeactivate is ignored; a destroyed controller hands the router back.
+    public void HomeTabDiveStaleDeactivateAndDestroyedController()
+    {
+        var play = Home(out _);
+        play.OnActivate();
+        Frame(); Spoken();
+        Frame(K.RightArrow); Frame(K.Return);
+        Assert.Equal("speak: Ranked, not selected, 2 of 2 | speak: Ranked, selected, 2 of 2", SpokenText());
+        Frame(); Frame();
+        Assert.Equal("speak: Play, 1 of 1", SpokenText());
+        Root("Stale").AddComponent<HUBPlayScreenController>().OnDeactivate();
+        Frame(K.DownArrow);
+        Assert.Equal("speak: Decks, 1 of 1", SpokenText());
+        Object.Destroy(play.gameObject);
+        Frame(); Frame(K.UpArrow);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // Friends rules: a panel already on screen when the profile opens is not taken over until seen closed;
+           // with no friends the game's empty-state line is read; profile deactivation releases both screens.
+    public void FriendsPanelOpenAtStartEmptyStateAndProfileClose()
+    {
+        var profile = Profile(out var hub, out _);
+        Set(hub, "cachedFriends", new List<FriendInfo>());
+        var none = Child(hub.gameObject, "NoFriends");
+        Text(none, "Text", "No friends yet");
+        Set(hub, "noFriendsMessage", none);
+        SlideOn(hub);
+        profile.OnActivate();
+        Frame(); Spoken();
+        Frame(K.RightArrow);
+        Assert.Equal("speak: Hat B, 2 of 2", SpokenText());
+        hub.GetComponent<TweenRectTransform>().Play();
+        Frame(); SlideOn(hub); Frame(); Frame(K.DownArrow);
+        Assert.Equal("speak: Friends | queue: Add friend | speak: No friends yet", SpokenText());
+        profile.OnDeactivate();
+        Frame(K.UpArrow);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // Add friend rules: a failure id is spoken through its fallback; an overlay faded out without its close event hands back.
+    public void AddFriendFailureAndFadedOverlay()
+    {
+        var profile = Profile(out var hub, out _);
+        var overlay = Root("AddFriend").AddComponent<AddFriendOverlayScreenGroup>();
+        var fade = overlay.gameObject.AddComponent<CanvasGroup>();
+        Button(overlay.gameObject, "Send", "Send", () => overlay.OnAddFriendFail.Invoke("friend_max_friend_title"));
+        profile.OnActivate();
+        Frame(); Spoken();
+        hub.OpenAddFriendOverlay();
+        Frame(); Frame(K.Return);
+        Assert.Equal("speak: Add friend | queue: Send, 1 of 1 | speak: Your friend list is full", SpokenText());
+        fade.alpha = 0;
+        Frame();
+        Assert.Equal("queue: Hat A, 1 of 2", SpokenText());
+        profile.OnDeactivate();
+    }
+
+    [Fact] // Friend options rules: a hidden option and a full-screen blocker are left out, the close button is found
+           // without "close" in its name, and a second OnActivate re-reads the new header.
+    public void FriendOptionsSkipsHiddenOptionAndBlockerAndRereads()
+    {
+        var ov = Root("FriendOptions").AddComponent<FriendOptionsOverlayScreenGroup>();
+        var header = Text(ov.gameObject, "Header", "Ash");
+        Set(ov, "headerText", header);
+        Set(ov, "challengeOption", Button(ov.gameObject, "Challenge", "Challenge"));
+        var remove = Button(ov.gameObject, "Remove", "Remove");
+        remove.gameObject.SetActive(false);
+        Set(ov, "removeOption", remove);
+        var blocker = Button(ov.gameObject, "Blocker");
+        ((RectTransform)blocker.transform).SetWorldCorners(Vector3.zero, new Vector3(1920, 1080));
+        At(blocker, 0, 500);
+        At(Button(ov.gameObject, "Dismiss", "X"), 0, -100);
+        ov.OnActivate();
+        Frame(); Frame(K.DownArrow);
+        Assert.Equal("speak: Ash | speak: Challenge, 1 of 2 | speak: Close, 2 of 2", SpokenText());
+        header.text = "Misty";
+        ov.OnActivate();
+        Assert.Equal("speak: Misty | speak: Challenge, 1 of 2", SpokenText());
+        Frame(K.Escape); Frame(); Frame(K.DownArrow);
+        Assert.False(ov.gameObject.activeSelf);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // Matchmaking rules: no status texts speak a default; MatchCreated of another overlay is ignored; Escape does
+           // not cancel while the Cancel button is hidden; hiding the overlay hands back.
+    public void MatchmakingDefaultsForeignMatchAndHiddenCancel()
+    {
+        var mm = Root("Matchmaking").AddComponent<MatchmakingOverlay>();
+        var cancel = Button(mm.gameObject, "Cancel", "Cancel");
+        cancel.gameObject.SetActive(false);
+        Set(mm, "cancelButton", cancel.gameObject);
+        mm.OnActivate(null);
+        Root("Other").AddComponent<MatchmakingOverlay>().MatchCreated();
+        Frame(K.Escape);
+        Assert.Equal("speak: Searching for opponent", SpokenText());
+        Assert.True(mm.gameObject.activeSelf);
+        mm.gameObject.SetActive(false);
+        Frame(); Frame(K.Escape);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // Avatar category rules (Hair): Up past the grid walks to the tint slider (Left/Right step it), then the colour
+           // strip (Enter equips a swatch), Down comes back; Escape collapses the category through SetState.
+    public void AvatarHairSliderColorsAndEscape()
+    {
+        var ctrl = Root("HubProfile").AddComponent<HUBProfileController>();
+        Set(ctrl, "_currSortedItemData", new List<CustomizationData> { new AvatarCustomizationData { ID = "h1" } });
+        var groups = Add<AvatarGroupObjectsController>(ctrl.gameObject, "Groups");
+        Set(ctrl, "_avatarGroupObjectsController", groups);
+        var tint = Add<Slider>(groups.gameObject, "Tint");
+        tint.value = 0.5f;
+        Set(groups, "_colorHairSlider", tint);
+        var strip = Child(groups.gameObject, "HairColors");
+        var scroll = strip.AddComponent<ScrollRect>();
+        scroll.content = (RectTransform)Child(strip, "Content").transform;
+        var swatches = scroll.content.gameObject.AddComponent<ToggleGroup>();
+        for (int i = 0; i < 2; i++) { var t = Add<Toggle>(scroll.content.gameObject, "Swatch"); t.group = swatches; t.isOn = i == 0; }
+        Set(groups, "_colorGroupObjectDict", new Dictionary<ColorGroupID, ColorGroupObjects> {
+            [ColorGroupID.HairColor] = new ColorGroupObjects { _localGameObject = strip, _localScrollRect = scroll } });
+        ctrl.SelectCategory((AvatarCustomizationType)2);
+        Frame();
+        Assert.EndsWith(", equipped, 1 of 1", SpokenText());
+        Frame(K.UpArrow); Frame(K.RightArrow);
+        Assert.Equal("speak: Hair tint, 50 percent | speak: 55 percent", SpokenText());
+        Assert.Equal(0.55f, tint.value, 3);
+        Frame(K.UpArrow); Frame(K.RightArrow); Frame(K.Return);
+        Assert.Equal("speak: Hair color | queue: Color 1, equipped, 1 of 2 | speak: Color 2, available, 2 of 2 | speak: Color 2, equipped, 2 of 2", SpokenText());
+        Frame(K.DownArrow); Frame(K.Escape);
+        Assert.Equal("speak: Hair tint, 55 percent", SpokenText());
+        Assert.Equal(-1, (int)ctrl.currentType);
+        Frame(K.UpArrow);
+        Assert.Empty(Spoken());
+    }
+
     public override void Dispose()
     {
         HUBGameModeController.gameplayType = default;
