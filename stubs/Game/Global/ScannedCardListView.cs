@@ -4,5 +4,5 @@ using UnityEngine.Events;
 public class ScannedCardListView : MonoBehaviour
 {
     public int count;
-    public UnityEvent onListUpdated;
+    public UnityEvent onListUpdated = new UnityEvent();
 }
