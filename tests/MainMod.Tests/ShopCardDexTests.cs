@@ -4,6 +4,7 @@ using TMPro;
 using TPCI.Localization;
 using UnityEngine;
 using UnityEngine.UI;
+using SharedLogicUtils.source.DataTypes;
 using Xunit;
 
 public class ShopCardDexTests : MainModTest
@@ -40,6 +41,60 @@ public class ShopCardDexTests : MainModTest
         Assert.Equal("speak: Code accepted | speak: Reward added | queue: Rewards | queue: Pikachu deck, remove, 1 of 2", SpokenText());
         shop.OnDeactivate();
         Frame(KeyCode.DownArrow);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // ShopProductOverlayScreen: header, contents, the purchase and odds buttons; Back closes the overlay.
+    public void ProductOverlayReadsHeaderContentsAndButtons()
+    {
+        int odds = 0;
+        var root = Root("ProductOverlay");
+        root.SetActive(false);
+        var ov = root.AddComponent<ShopProductOverlay>();
+        ov.productHeader = Product(root, "Booster Bundle", "500", 0);
+        ov.productItemHolder = Child(root, "Items").transform;
+        var slot = Add<ProductItemSummarySlot>(ov.productItemHolder.gameObject, "Slot");
+        Set(slot, "currentItem", new ItemData { itemType = ItemData.ItemType.Booster, amount = 1 });
+        Set(slot, "numberOfItems", 6);
+        ov.boosterButton = At(Button(root, "Odds", null, () => odds++), 100, 0).gameObject;
+        ov.OnActivate();
+        Frame();
+        Assert.Equal("speak: Booster Bundle, 500 | queue: Contains booster pack times 6 | queue: Booster Bundle, 500, 1 of 2", SpokenText());
+        Frame(KeyCode.RightArrow);
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: Booster pack odds, 2 of 2", SpokenText());
+        Assert.Equal(1, odds);
+        Frame(KeyCode.Escape);
+        Assert.False(root.activeSelf);
+        Frame();
+        Frame(KeyCode.LeftArrow);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // BundlesOverlayScreen: the bundles in reading order; a new page is taken in silently, focus starting over; Back closes it.
+    public void BundlesOverlayWalksProductsAndPages()
+    {
+        int bought = 0;
+        var root = Root("Bundles");
+        root.SetActive(false);
+        var ov = root.AddComponent<BundlesOverlay>();
+        Product(root, "Deck Bundle", "800", 100);
+        var first = Product(root, "Trainer Kit", "300", 0, () => bought++);
+        ov.OnActivate();
+        Frame();
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: All bundles | queue: Trainer Kit, 300, 1 of 2", SpokenText());
+        Assert.Equal(1, bought);
+        UnityEngine.Object.Destroy(first.gameObject);
+        Product(root, "Card Sleeves", "50", 200);
+        Frame();
+        Frame(KeyCode.RightArrow);
+        Frame(KeyCode.RightArrow);
+        Assert.Equal("speak: Deck Bundle, 800, 1 of 2 | speak: Card Sleeves, 50, 2 of 2", SpokenText());
+        Frame(KeyCode.Escape);
+        Frame();
+        Frame(KeyCode.LeftArrow);
+        Assert.False(root.activeSelf);
         Assert.Empty(Spoken());
     }
 
