@@ -4,7 +4,10 @@ using TMPro;
 using TPCI.Localization;
 using UnityEngine;
 using UnityEngine.UI;
+using CardDatabase.DataAccess;
+using SharedLogicUtils.source.CardDex;
 using SharedLogicUtils.source.DataTypes;
+using TPCI.Rainier.CardDex;
 using Xunit;
 
 public class ShopCardDexTests : MainModTest
@@ -98,6 +101,83 @@ public class ShopCardDexTests : MainModTest
         Assert.Empty(Spoken());
     }
 
+    [Fact] // HUBCardDexScreen: summary and the card grid (by the scroller's columns), up into the view controls and the
+    // set carousel (Left/Right cycle sets), Enter on a card opens its detail overlay and closing it returns to the grid.
+    public void CardDexWalksGridViewAndCarousel()
+    {
+        var (dex, cards) = DexScene();
+        dex.OnActivate();
+        Frame();
+        Assert.Equal("speak: Card Dex, Scarlet & Violet, Base Set | queue: Card collection | queue: Sprigatito, Basic Pokémon, 2 owned, number 1, 1 of 5", SpokenText());
+        Frame(KeyCode.RightArrow);
+        Frame(KeyCode.DownArrow);
+        Frame(KeyCode.DownArrow);
+        Assert.Equal("speak: Card 2, Basic Pokémon, not owned, number 2, 2 of 5 | speak: Card 5, Basic Pokémon, not owned, number 5, 5 of 5", SpokenText());
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: Card details | queue: Card 5, Basic Pokémon, Base Set, not owned, exchangeable", SpokenText());
+        Frame(KeyCode.Escape);
+        Frame(KeyCode.UpArrow);
+        Frame(KeyCode.UpArrow);
+        Assert.Equal("speak: Card 2, Basic Pokémon, not owned, number 2, 2 of 5 | speak: View | queue: Set view, 1 of 1", SpokenText());
+        Frame(KeyCode.UpArrow);
+        Frame(KeyCode.RightArrow);
+        Assert.Equal("sv2", HUBCardDexScreenController.LoadedSetId);
+        Frame();
+        Frame(KeyCode.LeftArrow);
+        Assert.Equal("speak: Sets | queue: Base Set, 10 of 200 collected, set 1 of 2 | speak: Paldea Evolved, 0 of 190 collected, new cards, set 2 of 2 | speak: Base Set, 10 of 200 collected, set 1 of 2", SpokenText());
+        dex.OnDeactivate();
+        Frame(KeyCode.LeftArrow);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // CardDexCardOverlayScreen: the card, Left/Right flip the stack, Down to exchange and details; Back closes it.
+    public void CardOverlayFlipsStackAndWalksSections()
+    {
+        var ov = CardOverlay();
+        var stacks = Stacks();
+        ov.Setup(stacks[0]);
+        ov.stacks = stacks;
+        Frame(KeyCode.RightArrow);
+        Frame(KeyCode.LeftArrow);
+        Assert.Equal("speak: Card details | queue: Sprigatito, Basic Pokémon, Base Set, 2 owned, exchangeable | speak: Card 2, Basic Pokémon, Base Set, not owned, exchangeable | speak: Sprigatito, Basic Pokémon, Base Set, 2 owned, exchangeable", SpokenText());
+        Frame(KeyCode.DownArrow);
+        Frame(KeyCode.DownArrow);
+        Frame(KeyCode.DownArrow);
+        Assert.Equal("speak: Exchange | speak: Details | queue: 70 hit points | speak: Type Grass. Weakness none. Resistance none. Retreat cost 1", SpokenText());
+        Frame(KeyCode.Escape);
+        Assert.False(ov.gameObject.activeSelf);
+        Frame(KeyCode.RightArrow);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // CraftCardOverlayScreen over the card overlay: count up/down with cost, the minimum, confirm; when the game
+    // hides it with one more owned, the card overlay says "Exchanged" and reads the card.
+    public void CraftPopupStepsCountConfirmsAndHandsBack()
+    {
+        var ov = CardOverlay();
+        var stacks = Stacks();
+        ov.Setup(stacks[0]);
+        var popup = Root("PurchasePopup").AddComponent<CardPurchasePopupParts>();
+        popup.gameObject.SetActive(false);
+        Set(popup, "numOwned", 2);
+        Set(popup, "calculatedCurrencyAmount", 100);
+        Spoken();
+        popup.ShowPurchasePopup();
+        Frame(KeyCode.UpArrow);
+        Frame(KeyCode.DownArrow);
+        Frame(KeyCode.DownArrow);
+        Frame(KeyCode.Return);
+        Frame(KeyCode.UpArrow);
+        Assert.Equal("speak: Exchange. 1 card, cost 100 Credits, 2 owned | speak: 2 cards, cost 100 Credits | speak: 1 card, cost 100 Credits | speak: Minimum | speak: Exchanging", SpokenText());
+        Set(popup, "numOwned", 3);
+        stacks[0].ownedQuantities["sv1-1"] = 3;
+        popup.HidePurchasePopup();
+        Assert.Equal("speak: Exchanged | queue: Sprigatito, Basic Pokémon, Base Set, 3 owned, exchangeable", SpokenText());
+        ov.ClosePurchaseCardOverlay();
+        Frame(KeyCode.RightArrow);
+        Assert.Empty(Spoken());
+    }
+
     // ---- scene helpers ----
 
     static T At<T>(T c, float x, float y) where T : Component { c.transform.position = new Vector3(x, y); return c; }
@@ -147,5 +227,80 @@ public class ShopCardDexTests : MainModTest
             t.onValueChanged.AddListener(on => { if (!on) return; pdm.currentPage = page; for (int i = 0; i < pdm.screens.Count; i++) pdm.screens[i].SetActive(i == page); });
         }
         return (shop, redeem, list);
+    }
+
+    readonly LocalizationManager _loc = LocalizationManager.Instance;
+    readonly CardDatabaseManager _db = CardDatabaseManager.instance;
+    readonly OverlayManager _overlays = OverlayManager.instance;
+
+    public ShopCardDexTests()
+    {
+        LocalizationManager.Instance = new LocalizationManager { strings = { ["tcg_sv"] = "Scarlet & Violet", ["tcg_sv1"] = "Base Set", ["tcg_sv2"] = "Paldea Evolved" } };
+        CardDatabaseManager.instance = Root("CardDatabase").AddComponent<CardDatabaseManager>();
+    }
+
+    public override void Dispose()
+    {
+        base.Dispose();
+        LocalizationManager.Instance = _loc;
+        CardDatabaseManager.instance = _db;
+        OverlayManager.instance = _overlays;
+    }
+
+    // Five Basic Pokémon of set sv1, the first owned twice, each in the card database.
+    static List<ArchetypeDBCards> Stacks()
+    {
+        var list = new List<ArchetypeDBCards>();
+        for (int i = 1; i <= 5; i++)
+        {
+            var row = new CardDataRow { CardID = "sv1-" + i, LocalizedCardName = i == 1 ? "Sprigatito" : "Card " + i, DisplayCardNumber = "" + i, CardSetID = "sv1", CardStage = "Basic", HP = 70, CardTyping = "Grass", RetreatCost = 1 };
+            CardDatabaseManager.instance.cards[row.CardID] = row;
+            list.Add(new ArchetypeDBCards { Cards = { row } });
+        }
+        list[0].ownedQuantities["sv1-1"] = 2;
+        return list;
+    }
+
+    // The card detail overlay, closed, with its exchange button.
+    CardDexPurchaseCardOverlayManager CardOverlay()
+    {
+        var root = Root("CardOverlay");
+        root.SetActive(false);
+        var ov = root.AddComponent<CardDexPurchaseCardOverlayManager>();
+        Set(ov, "addCardPurchaseParts", Add<TPCI.Rainier.Features.DeckEditor.AddCardPurchaseParts>(Button(root, "Exchange").gameObject, "Parts"));
+        return ov;
+    }
+
+    // The card dex: series button and info above the set carousel (sv1, sv2), the view toggle below it, and the
+    // collection gallery of five cards in a three-column scroller; the overlay manager holds the detail overlay.
+    (HUBCardDexScreenController, List<ArchetypeDBCards>) DexScene()
+    {
+        var root = Root("CardDex");
+        var dex = root.AddComponent<HUBCardDexScreenController>();
+        var carousel = Add<CollectionSetCarousel>(root, "Carousel");
+        Set(carousel, "_carouselObjectsData", new List<CollectionCarouselObjectsData> {
+            new CollectionCarouselObjectsData { setId = "sv1", setProgress = new CardDexSetProgress { SetProgress = new() { [CardDexClassification.REGULAR] = new CardDexProgress { CardProgress = 10, CardTotal = 200 } } } },
+            new CollectionCarouselObjectsData { setId = "sv2", setProgress = new CardDexSetProgress { HasNewCards = true, SetProgress = new() { [CardDexClassification.REGULAR] = new CardDexProgress { CardTotal = 190 } } } } });
+        Set(dex, "_collectionSetCarousel", carousel);
+        Set(dex, "_seriesTitle", Loc(root, "SeriesTitle", "Scarlet & Violet"));
+        Set(dex, "_dexSeriesSelectBtn", At(Button(root, "SeriesBtn"), 0, 100));
+        Set(dex, "_cardDexInfoBtn", At(Button(root, "InfoBtn"), 100, 100));
+        var col = Add<HUBCollectionsScreenController>(root, "Collections");
+        Set(dex, "collectionsScreenController", col);
+        var master = At(Add<Toggle>(col.gameObject, "Master"), 0, -50);
+        Text(master.gameObject, "Label", "Set view");
+        Set(col, "classificationToggle", master);
+        var gallery = Add<CardCollectionGalleryView>(col.gameObject, "Gallery");
+        Set(col, "_cardCollectionGalleryView", gallery);
+        var window = Add<CardDexScrollerController>(gallery.gameObject, "Window");
+        Set(window, "numColumns", 3);
+        Set(gallery, "contentWindow", window);
+        var cards = Stacks();
+        Set(gallery, "curCollection", cards);
+        OverlayManager.instance = Root("Overlays").AddComponent<OverlayManager>();
+        OverlayManager.instance.cardDexPurchaseCardOverlay = CardOverlay();
+        HUBCardDexScreenController.LoadedSeriesId = "sv";
+        HUBCardDexScreenController.LoadedSetId = "sv1";
+        return (dex, cards);
     }
 }
