@@ -102,10 +102,11 @@ public class ShopCardDexTests : MainModTest
     }
 
     [Fact] // HUBCardDexScreen: summary and the card grid (by the scroller's columns), up into the view controls and the
-    // set carousel (Left/Right cycle sets), Enter on a card opens its detail overlay and closing it returns to the grid.
+    // sort picker and the set carousel (Left/Right cycle sets); Enter on a card opens its detail overlay, closing it returns.
     public void CardDexWalksGridViewAndCarousel()
     {
-        var (dex, cards) = DexScene();
+        string sortedBy = null;
+        var dex = DexScene(by => sortedBy = by);
         dex.OnActivate();
         Frame();
         Assert.Equal("speak: Card Dex, Scarlet & Violet, Base Set | queue: Card collection | queue: Sprigatito, Basic Pokémon, 2 owned, number 1, 1 of 5", SpokenText());
@@ -118,7 +119,15 @@ public class ShopCardDexTests : MainModTest
         Frame(KeyCode.Escape);
         Frame(KeyCode.UpArrow);
         Frame(KeyCode.UpArrow);
-        Assert.Equal("speak: Card 2, Basic Pokémon, not owned, number 2, 2 of 5 | speak: View | queue: Set view, 1 of 1", SpokenText());
+        Assert.Equal("speak: Card 2, Basic Pokémon, not owned, number 2, 2 of 5 | speak: View | queue: Sort, 2 of 2", SpokenText());
+        Frame(KeyCode.Return);
+        Frame();
+        Frame(KeyCode.DownArrow);
+        Frame(KeyCode.Return);
+        Frame(KeyCode.Escape);
+        Frame();
+        Assert.Equal("speak: Sort by | queue: Name, 1 of 2 | speak: Number, 2 of 2 | speak: Sort, 2 of 2", SpokenText());
+        Assert.Equal("Number", sortedBy);
         Frame(KeyCode.UpArrow);
         Frame(KeyCode.RightArrow);
         Assert.Equal("sv2", HUBCardDexScreenController.LoadedSetId);
@@ -271,9 +280,9 @@ public class ShopCardDexTests : MainModTest
         return ov;
     }
 
-    // The card dex: series button and info above the set carousel (sv1, sv2), the view toggle below it, and the
-    // collection gallery of five cards in a three-column scroller; the overlay manager holds the detail overlay.
-    (HUBCardDexScreenController, List<ArchetypeDBCards>) DexScene()
+    // The card dex: series button and info above the set carousel (sv1, sv2), the view toggle and sort button below it,
+    // the gallery of five cards in a three-column scroller with its sort overlay; the overlay manager holds the detail overlay.
+    HUBCardDexScreenController DexScene(Action<string> sortBy)
     {
         var root = Root("CardDex");
         var dex = root.AddComponent<HUBCardDexScreenController>();
@@ -295,12 +304,18 @@ public class ShopCardDexTests : MainModTest
         var window = Add<CardDexScrollerController>(gallery.gameObject, "Window");
         Set(window, "numColumns", 3);
         Set(gallery, "contentWindow", window);
-        var cards = Stacks();
-        Set(gallery, "curCollection", cards);
+        Set(gallery, "curCollection", Stacks());
+        At(Button(col.gameObject, "SortBtn", "Sort"), 100, -50);
+        gallery.SortingOverlay = Child(gallery.gameObject, "SortOverlay");
+        foreach (var by in new[] { "Name", "Number" }) At(Button(gallery.SortingOverlay, by, by, () => sortBy(by)), 0, by.Length * -10);
+        var blocker = Child(gallery.gameObject, "SortBlocker");
+        Set(gallery, "sortUIBlocker", blocker);
+        blocker.SetActive(false);
+        gallery.SortingOverlay.SetActive(false);
         OverlayManager.instance = Root("Overlays").AddComponent<OverlayManager>();
         OverlayManager.instance.cardDexPurchaseCardOverlay = CardOverlay();
         HUBCardDexScreenController.LoadedSeriesId = "sv";
         HUBCardDexScreenController.LoadedSetId = "sv1";
-        return (dex, cards);
+        return dex;
     }
 }

@@ -764,7 +764,7 @@ namespace PokemonTCGLiveAccessibility.Screens
                 // returns to Normal mode.
                 _sortNav.OnBack = () => _galleryView?.CloseSortingOverlay();
                 _router.Speech.Say("Sort by", interrupt: true);
-                _sortNav.FocusFirst(announce: true);
+                _sortNav.FocusFirst(announce: true, interruptPrior: false);
             }
             _sortNav.Tick();
         }
