@@ -167,6 +167,7 @@ public class ShopCardDexTests : MainModTest
         var stacks = Stacks();
         ov.Setup(stacks[0]);
         var popup = Root("PurchasePopup").AddComponent<CardPurchasePopupParts>();
+        popup.AnimatedSetActive = Add<AnimatedSetActive>(popup.gameObject, "Panel");
         popup.gameObject.SetActive(false);
         Set(popup, "numOwned", 2);
         Set(popup, "calculatedCurrencyAmount", 100);
