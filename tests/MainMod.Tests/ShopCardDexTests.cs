@@ -12,6 +12,27 @@ using Xunit;
 
 public class ShopCardDexTests : MainModTest
 {
+    readonly LocalizationManager _loc = LocalizationManager.Instance;
+    readonly CardDatabaseManager _db = CardDatabaseManager.instance;
+    readonly OverlayManager _overlays = OverlayManager.instance;
+    readonly (string, string) _loaded = (HUBCardDexScreenController.LoadedSeriesId, HUBCardDexScreenController.LoadedSetId);
+
+    // Set names in the localization table and an empty card database, both put back (with the loaded set) after.
+    public ShopCardDexTests()
+    {
+        LocalizationManager.Instance = new LocalizationManager { strings = { ["tcg_sv"] = "Scarlet & Violet", ["tcg_sv1"] = "Base Set", ["tcg_sv2"] = "Paldea Evolved" } };
+        CardDatabaseManager.instance = Root("CardDatabase").AddComponent<CardDatabaseManager>();
+    }
+
+    public override void Dispose()
+    {
+        base.Dispose();
+        LocalizationManager.Instance = _loc;
+        CardDatabaseManager.instance = _db;
+        OverlayManager.instance = _overlays;
+        (HUBCardDexScreenController.LoadedSeriesId, HUBCardDexScreenController.LoadedSetId) = _loaded;
+    }
+
     [Fact] // HUBShopScreen: products, the tab row switching pages, the redeem page with its scan result and rewards.
     public void ShopReadsTabsProductsAndRedeemPage()
     {
@@ -37,7 +58,7 @@ public class ShopCardDexTests : MainModTest
         Frame();
         var item = At(Child(list.gameObject, "Item").AddComponent<ScannedCardListViewItem>(), 0, -100);
         Set(item, "_rewardHeaderTextView", Loc(item.gameObject, "Header", "Pikachu deck"));
-        At(Button(item.gameObject, "Delete"), 0, -100).onClick.AddPersistentListener(redeem, "OnClickDeleteIcon");
+        Button(item.gameObject, "Delete").onClick.AddPersistentListener(redeem, "OnClickDeleteIcon");
         At(Button(redeem.gameObject, "CollectAll", "Collect all"), 0, -150).onClick.AddPersistentListener(redeem, "OnClickCollectAllButton");
         list.count = 1;
         list.onListUpdated.Invoke();
@@ -237,24 +258,6 @@ public class ShopCardDexTests : MainModTest
             t.onValueChanged.AddListener(on => { if (!on) return; pdm.currentPage = page; for (int i = 0; i < pdm.screens.Count; i++) pdm.screens[i].SetActive(i == page); });
         }
         return (shop, redeem, list);
-    }
-
-    readonly LocalizationManager _loc = LocalizationManager.Instance;
-    readonly CardDatabaseManager _db = CardDatabaseManager.instance;
-    readonly OverlayManager _overlays = OverlayManager.instance;
-
-    public ShopCardDexTests()
-    {
-        LocalizationManager.Instance = new LocalizationManager { strings = { ["tcg_sv"] = "Scarlet & Violet", ["tcg_sv1"] = "Base Set", ["tcg_sv2"] = "Paldea Evolved" } };
-        CardDatabaseManager.instance = Root("CardDatabase").AddComponent<CardDatabaseManager>();
-    }
-
-    public override void Dispose()
-    {
-        base.Dispose();
-        LocalizationManager.Instance = _loc;
-        CardDatabaseManager.instance = _db;
-        OverlayManager.instance = _overlays;
     }
 
     // Five Basic Pokémon of set sv1, the first owned twice, each in the card database.
