@@ -53,6 +53,81 @@ public class StartupScreensTests : MainModTest
         AssertLeft(KeyCode.RightArrow);
     }
 
+    [Fact] // LoadingScreen: UpdateLoadString speaks each new phrase once it moves (step > 0), counters stripped, and leaves on final.
+    public void LoadingSpeaksNewPhrasesAndLeavesOnFinal()
+    {
+        var sst = Root("Startup").AddComponent<StartupScreenText>();
+        var text = Text(sst.gameObject, "LoadingText", "Connecting");
+        Set(sst, "loadingText", text);
+        sst.UpdateLoadString(0, false);
+        Assert.Empty(Spoken());
+        text.text = "Loading assets 1/3"; sst.UpdateLoadString(1, false);
+        text.text = "Loading assets 2/3"; sst.UpdateLoadString(2, false);
+        text.text = "Ready"; sst.UpdateLoadString(3, true);
+        Assert.Equal("queue: Loading assets | queue: Ready", SpokenText());
+        text.text = "Loading assets 1/3"; sst.UpdateLoadString(1, false);
+        Assert.Equal("queue: Loading assets", SpokenText());
+        sst.UpdateLoadString(2, true);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // ConsentScreen: polled once InitializeConsentUI ran and the flow blocks; each MenuGroup step is read; Tab cycles the terms groups; Space ticks; confirm leaves.
+    public void ConsentWalksItsStepsAndLeaves()
+    {
+        var root = Root("Consent");
+        var flow = root.AddComponent<ConsentFlow>();
+        var cg = root.AddComponent<CanvasGroup>();
+        Set(flow, "canvasGroup", cg);
+        var intro = Child(root, "Intro").AddComponent<MenuGroup>();
+        var terms = Child(root, "Terms").AddComponent<MenuGroup>();
+        terms.gameObject.SetActive(false);
+        Text(intro.gameObject, "Head", "Welcome");
+        Button(intro.gameObject, "Next", "Next", () => { intro.gameObject.SetActive(false); terms.gameObject.SetActive(true); });
+        Text(terms.gameObject, "Head", "Please accept the terms");
+        Button(terms.gameObject, "Read", "Read the terms");
+        var tos = Add<Toggle>(terms.gameObject, "Tos"); Text(tos.gameObject, "L", "Terms of service");
+        var privacy = Add<Toggle>(terms.gameObject, "Privacy"); Text(privacy.gameObject, "L", "Privacy notice");
+        Set(flow, "tos", tos); Set(flow, "privacy", privacy);
+        Set(flow, "tosConfirm", Button(terms.gameObject, "Confirm", "Continue", () => cg.blocksRaycasts = false));
+        flow.InitializeConsentUI();
+        Frame();
+        Assert.Equal("speak: Welcome | queue: Next, 1 of 1", SpokenText());
+        Frame(KeyCode.Return); Frame();
+        Assert.Equal("speak: Please accept the terms | queue: Read the terms, 1 of 1", SpokenText());
+        Frame(KeyCode.Tab);
+        Assert.Equal("speak: Terms of service, unchecked, 1 of 2", SpokenText());
+        Frame(KeyCode.Space);
+        Assert.True(tos.isOn);
+        Assert.Equal("speak: checked", SpokenText());
+        Frame(KeyCode.Tab); Frame(KeyCode.Return);
+        Assert.Equal("speak: Continue, 1 of 1", SpokenText());
+        AssertLeft(KeyCode.Tab);
+    }
+
+    [Fact] // ModalContainerScreen: Open speaks title, body and the first body control; Tab moves to the bottom buttons; Escape closes a closing blocker.
+    public void ModalContainerReadsGroupsAndClosesOnBack()
+    {
+        var root = Root("Modal");
+        var modal = root.AddComponent<ModalElementContainer>();
+        Set(modal, "titleText", Loc(root, "Title", "Rewards"));
+        Set(modal, "bodyText", Loc(root, "Body", "Pick one"));
+        Button(root, "Info", "Details");
+        var ok = Button(root, "Ok", "Claim");
+        var no = Button(root, "No", "Skip");
+        no.transform.position = new Vector3(100, 0, 0);
+        Set(modal, "bottomButtons", new System.Collections.Generic.List<Button> { ok, no });
+        Set(modal, "backgroundBlockerState", ModalElementContainer.BlockerState.BlockAndClosesOnClick);
+        modal.Open();
+        Assert.Equal("speak: Rewards. Pick one | queue: Details, 1 of 1", SpokenText());
+        Frame(KeyCode.Tab);
+        Assert.Equal("speak: Claim, 1 of 2", SpokenText());
+        Frame(KeyCode.RightArrow);
+        Assert.Equal("speak: Skip, 2 of 2", SpokenText());
+        Frame(KeyCode.Escape);
+        Assert.False(root.activeSelf);
+        AssertLeft(KeyCode.Tab);
+    }
+
     // ---- helpers ----
 
     /// <summary>The screen has handed the router back: the keys it read do nothing more.</summary>
