@@ -128,6 +128,95 @@ public class StartupScreensTests : MainModTest
         AssertLeft(KeyCode.Tab);
     }
 
+    [Fact] // ProfessorTooltipScreen: ActivateWithText speaks the balloon, a chained text is spoken again, Enter dismisses it (OnDeActivate leaves).
+    public void ProfessorTooltipSpeaksAndDismisses()
+    {
+        var tip = Root("Tooltip").AddComponent<ProfessorTooltip>();
+        var loc = Loc(tip.gameObject, "Text", "Tap a card");
+        Set(tip, "tooltipText", loc);
+        tip.ActivateWithText("Tap a card");
+        Assert.Equal("speak: Tap a card", SpokenText());
+        loc.GetComponent<TMP_Text>().text = "Now attack";
+        tip.ActivateWithText("Now attack");
+        Assert.Equal("speak: Now attack", SpokenText());
+        Frame(KeyCode.Return); Frame();
+        Assert.False(tip.gameObject.activeSelf);
+        tip.gameObject.SetActive(true);
+        AssertLeft(KeyCode.Return);
+        Assert.True(tip.gameObject.activeSelf);
+    }
+
+    [Fact] // DialogueScreen: SetSpeaker speaks each line of the open dialogue; Enter advances through NextSpeaker; HideDialogue leaves.
+    public void DialogueSpeaksLinesAdvancesAndHides()
+    {
+        var dm = Root("Dialogue").AddComponent<DialogueManager>();
+        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = dm;
+        dm.lines.AddRange(new[] { "Hello", "I am Tommy", "Let us play", "Good luck" });
+        Set(dm, "hasExitCondition", true);
+        Set(dm, "currentDialogue", new object());
+        dm.SetSpeaker();
+        Assert.Equal("speak: Hello", SpokenText());
+        Frame(KeyCode.Return); // NextSpeaker twice, as the mod calls it
+        Assert.Equal("speak: I am Tommy | speak: Let us play", SpokenText());
+        dm.NextSpeaker();
+        Assert.Equal("speak: Good luck", SpokenText());
+        dm.HideDialogue();
+        AssertLeft(KeyCode.Return);
+        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = null;
+    }
+
+    [Fact] // ErrorOverlayScreen: OnActivate speaks the error and the action, then the first button; arrows walk; Enter clicks; closing leaves.
+    public void ErrorOverlaySpeaksAndCloses()
+    {
+        var ov = Root("Error").AddComponent<TPCI.UI.Screens.ErrorOverlay>();
+        Set(ov, "errorLocText", Loc(ov.gameObject, "Err", "Connection lost"));
+        Set(ov, "userActionText", Text(ov.gameObject, "Act", "Try again"));
+        Button(ov.gameObject, "Retry", "Retry", () => ov.OnDeActivate());
+        Button(ov.gameObject, "Quit", "Quit").transform.position = new Vector3(100, 0, 0);
+        ov.OnActivate();
+        Assert.Equal("speak: Connection lost. Try again | speak: Retry, 1 of 2", SpokenText());
+        Frame(KeyCode.RightArrow);
+        Assert.Equal("speak: Quit, 2 of 2", SpokenText());
+        Frame(KeyCode.LeftArrow); Frame(KeyCode.Return);
+        Assert.False(ov.gameObject.activeSelf);
+        AssertLeft(KeyCode.RightArrow);
+    }
+
+    [Fact] // ConfirmOverlayScreen: OnActivate speaks title and message, then the first button; Right moves; Escape cancels and leaves.
+    public void ConfirmOverlaySpeaksAndCancels()
+    {
+        var ov = Root("Confirm").AddComponent<ConfirmOverlay>();
+        Set(ov, "titleLocText", Loc(ov.gameObject, "Title", "Challenge"));
+        Set(ov, "messageLocText", Loc(ov.gameObject, "Msg", "Challenge this user?"));
+        Button(ov.gameObject, "Yes", "Yes");
+        Button(ov.gameObject, "No", "No").transform.position = new Vector3(100, 0, 0);
+        ov.OnActivate();
+        Assert.Equal("speak: Challenge. Challenge this user? | queue: Yes, 1 of 2", SpokenText());
+        Frame(KeyCode.RightArrow);
+        Assert.Equal("speak: No, 2 of 2", SpokenText());
+        Frame(KeyCode.Escape);
+        Assert.False(ov.gameObject.activeSelf);
+        AssertLeft(KeyCode.LeftArrow);
+    }
+
+    [Fact] // InfoPopupScreen: Activate speaks its texts (repeats once) and focuses the first button silently; Down moves; Escape closes and leaves.
+    public void InfoPopupSpeaksTextsAndCloses()
+    {
+        var pop = Root("Info").AddComponent<InfoPopup>();
+        Loc(pop.gameObject, "Head", "Daily bonus");
+        Loc(pop.gameObject, "Body", "Come back tomorrow").transform.position = new Vector3(0, -20, 0);
+        Loc(pop.gameObject, "Again", "Daily bonus").transform.position = new Vector3(0, -40, 0);
+        Button(pop.gameObject, "Ok", "OK").transform.position = new Vector3(0, -60, 0);
+        Button(pop.gameObject, "More", "More").transform.position = new Vector3(0, -80, 0);
+        pop.Activate();
+        Assert.Equal("speak: Daily bonus. Come back tomorrow", SpokenText());
+        Frame(KeyCode.DownArrow);
+        Assert.Equal("speak: More, 2 of 2", SpokenText());
+        Frame(KeyCode.Escape);
+        Assert.False(pop.gameObject.activeSelf);
+        AssertLeft(KeyCode.UpArrow);
+    }
+
     // ---- helpers ----
 
     /// <summary>The screen has handed the router back: the keys it read do nothing more.</summary>

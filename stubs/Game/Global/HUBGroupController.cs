@@ -5,5 +5,5 @@ using System.Runtime.CompilerServices;
 public class HUBGroupController : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)] public bool CanExit(Action onExit) { return true; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Deactivate() { gameObject.SetActive(false); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void Deactivate() { gameObject.SetActive(false); }
 }

@@ -4,5 +4,6 @@ public class OverlayScreenGroup : HUBGroupController
 {
     [MethodImpl(MethodImplOptions.NoInlining)] public void Activate() { OnActivate(); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnActivate() { gameObject.SetActive(true); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Deactivate() { OnDeActivate(); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnDeActivate() { gameObject.SetActive(false); }
 }
