@@ -217,6 +217,115 @@ public class StartupScreensTests : MainModTest
         AssertLeft(KeyCode.UpArrow);
     }
 
+    [Fact] // Router: a message over a modal drops the title it repeats; a stale message's Close is ignored; closing resumes the modal.
+    public void MessageOverModalDropsRepeatedTitleAndResumesIt()
+    {
+        var root = Root("Modal");
+        var modal = root.AddComponent<ModalElementContainer>();
+        Set(modal, "titleText", Loc(root, "Title", "Shop"));
+        Button(root, "Info", "Details");
+        modal.Open();
+        var stale = Root("Stale").AddComponent<SimpleMessage>();
+        var msg = Root("Msg").AddComponent<SimpleMessage>();
+        Set(msg, "messageTitleLoc", Loc(msg.gameObject, "Title", "shop "));
+        Set(msg, "messageTextLoc", Loc(msg.gameObject, "Body", "Not enough coins"));
+        Set(msg, "acceptButton", Button(msg.gameObject, "Accept", "OK", () => msg.Close()));
+        Spoken();
+        msg.OpenNewMessage("t", "m", "b", null, null, false);
+        Assert.Equal("speak: Not enough coins | queue: OK, 1 of 1", SpokenText());
+        stale.Close();
+        Frame(KeyCode.Escape);
+        Assert.True(msg.gameObject.activeSelf);
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: Details, 1 of 1", SpokenText());
+        modal.Close();
+        AssertLeft(KeyCode.DownArrow);
+    }
+
+    [Fact] // Fallbacks: no title reads the screen's name; empty overlays read their names; an error without a usable button closes its group on Back.
+    public void ScreensWithoutTextsSpeakTheirNames()
+    {
+        var ls = Root("LanguageSelect").AddComponent<LanguageSelect>();
+        Button(ls.gameObject, "Es", "Español");
+        ls.Initialize();
+        Assert.Equal("speak: Select Language | speak: Español, 1 of 1", SpokenText());
+        ls.hasPlayerSelectedLanguage = true;
+        Frame();
+        var err = Root("Error").AddComponent<TPCI.UI.Screens.ErrorOverlay>();
+        err.OnActivate();
+        Assert.Equal("speak: Error", SpokenText());
+        Frame(KeyCode.Escape); Frame();
+        Assert.False(err.gameObject.activeSelf);
+        var ok = Root("Confirm").AddComponent<ConfirmOverlay>();
+        Button(ok.gameObject, "Ok", "OK");
+        ok.OnActivate();
+        Assert.Equal("speak: Confirm | queue: OK, 1 of 1", SpokenText());
+        ok.OnDeActivate(); Frame();
+        Root("Info").AddComponent<InfoPopup>().Activate();
+        Assert.Equal("speak: Information", SpokenText());
+        AssertLeft(KeyCode.Escape);
+    }
+
+    [Fact] // Silent until the game shows it: a chosen language, a speaker with no dialogue, a consent flow that does not block.
+    public void ScreensStaySilentUntilShown()
+    {
+        var ls = Root("LanguageSelect").AddComponent<LanguageSelect>();
+        Button(ls.gameObject, "En", "English");
+        ls.hasPlayerSelectedLanguage = true;
+        ls.Initialize();
+        var dm = Root("Dialogue").AddComponent<DialogueManager>();
+        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = dm;
+        dm.lines.Add("Hello");
+        dm.SetSpeaker();
+        var flow = Root("Consent").AddComponent<ConsentFlow>();
+        var cg = flow.gameObject.AddComponent<CanvasGroup>();
+        cg.blocksRaycasts = false;
+        Set(flow, "canvasGroup", cg);
+        Button(Child(flow.gameObject, "Step").AddComponent<MenuGroup>().gameObject, "Next", "Next");
+        flow.InitializeConsentUI();
+        Frame();
+        Assert.Empty(Spoken());
+        cg.blocksRaycasts = true; Frame();
+        Assert.Equal("queue: Next, 1 of 1", SpokenText());
+        cg.blocksRaycasts = false;
+        AssertLeft(KeyCode.Return);
+        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = null;
+    }
+
+    [Fact] // Only its own object closes a screen: another overlay's OnDeActivate, another container's Close; a dialogue that ends unhidden leaves; BlockOnly ignores Back.
+    public void ScreensCloseOnlyOnTheirOwnObject()
+    {
+        var tip = Root("Tooltip").AddComponent<ProfessorTooltip>();
+        Set(tip, "tooltipText", Loc(tip.gameObject, "Text", "Tap"));
+        tip.ActivateWithText("Tap");
+        Root("Other").AddComponent<InfoPopup>().OnDeActivate();
+        Frame(KeyCode.Escape);
+        Assert.False(tip.gameObject.activeSelf);
+        var modal = Root("Modal").AddComponent<ModalElementContainer>();
+        Button(modal.gameObject, "Info", "Details");
+        Button(modal.gameObject, "Help", "Help").transform.position = new Vector3(0, -50, 0);
+        modal.Open();
+        Root("Other2").AddComponent<ModalElementContainer>().Close();
+        Frame(KeyCode.Escape);
+        Assert.True(modal.gameObject.activeSelf);
+        Spoken(); Frame(KeyCode.DownArrow);
+        Assert.Equal("speak: Help, 2 of 2", SpokenText());
+        modal.Close();
+        var dm = Root("Dialogue").AddComponent<DialogueManager>();
+        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = dm;
+        dm.lines.Add("Hello");
+        Set(dm, "currentDialogue", new object());
+        dm.SetSpeaker();
+        Set(dm, "currentDialogue", null);
+        Spoken();
+        AssertLeft(KeyCode.Return);
+        Set(dm, "currentDialogue", new object());
+        dm.SetSpeaker();
+        Assert.Equal("speak: Hello", SpokenText());
+        dm.HideDialogue();
+        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = null;
+    }
+
     // ---- helpers ----
 
     /// <summary>The screen has handed the router back: the keys it read do nothing more.</summary>
