@@ -165,6 +165,32 @@ public class StartupScreensTests : MainModTest
         TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = null;
     }
 
+    [Fact] // DialogueScreen: while the tutorial runs and the line cannot advance, it says the highlighted control, swallows Escape, and Enter presses it.
+    public void DialogueOffersTheTutorialActionWhenItCannotAdvance()
+    {
+        var ftue = Root("Ftue").AddComponent<TPCI.Rainier.FTUE.FTUEManager>();
+        ftue.GuidedBehaviorSet = new TPCI.Rainier.FTUE.GuidedBehaviorSet { RunningStrategy = new TPCI.Rainier.FTUE.GuidedBehaviorRunningStrategy { IsRunning = true } };
+        TPCI.Shared.Singletons.ManagerSingleton<TPCI.Rainier.FTUE.FTUEManager>.instance = ftue;
+        int played = 0;
+        var play = Button(ftue.gameObject, "Play", "Play Snorlax", () => played++);
+        var menu = ftue.gameObject.AddComponent<TPCI.Rainier.FTUE.MenuButtonController>();
+        menu.previousElement = new PreviousElementData { elements = new System.Collections.Generic.List<Selectable> { play } };
+        var dm = Root("Dialogue").AddComponent<DialogueManager>();
+        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = dm;
+        dm.lines.AddRange(new[] { "Put Snorlax in play", "Well done" });
+        Set(dm, "currentDialogue", new object());
+        dm.SetSpeaker();
+        Frame();
+        Assert.Equal("speak: Put Snorlax in play | queue: Play Snorlax", SpokenText());
+        Frame(KeyCode.Escape); Frame(KeyCode.Return);
+        Assert.Equal(1, played);
+        Assert.Empty(Spoken());
+        menu.Unfocus();
+        dm.HideDialogue();
+        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = null;
+        TPCI.Shared.Singletons.ManagerSingleton<TPCI.Rainier.FTUE.FTUEManager>.instance = null;
+    }
+
     [Fact] // ErrorOverlayScreen: OnActivate speaks the error and the action, then the first button; arrows walk; Enter clicks; closing leaves.
     public void ErrorOverlaySpeaksAndCloses()
     {
