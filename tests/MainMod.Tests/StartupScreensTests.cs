@@ -1,4 +1,7 @@
+using System.Collections.Generic;
 using TMPro;
+using TPCI.Rainier.FTUE;
+using TPCI.Shared.Singletons;
 using TPCI.Localization;
 using UnityEngine;
 using UnityEngine.UI;
@@ -13,7 +16,7 @@ public class StartupScreensTests : MainModTest
         var ls = root.AddComponent<LanguageSelect>();
         Text(root, "Title", "Choose a language").fontSize = 60;
         Text(root, "Hint", "You can change it later");
-        var en = Button(root, "En", "English", () => ls.hasPlayerSelectedLanguage = true);
+        Button(root, "En", "English", () => ls.hasPlayerSelectedLanguage = true);
         var fr = Button(root, "Fr", "French");
         fr.transform.position = new Vector3(0, -50, 0);
         Set(ls, "skipDebugButton", Button(root, "Skip", "Skip"));
@@ -115,7 +118,7 @@ public class StartupScreensTests : MainModTest
         var ok = Button(root, "Ok", "Claim");
         var no = Button(root, "No", "Skip");
         no.transform.position = new Vector3(100, 0, 0);
-        Set(modal, "bottomButtons", new System.Collections.Generic.List<Button> { ok, no });
+        Set(modal, "bottomButtons", new List<Button> { ok, no });
         Set(modal, "backgroundBlockerState", ModalElementContainer.BlockerState.BlockAndClosesOnClick);
         modal.Open();
         Assert.Equal("speak: Rewards. Pick one | queue: Details, 1 of 1", SpokenText());
@@ -150,7 +153,7 @@ public class StartupScreensTests : MainModTest
     public void DialogueSpeaksLinesAdvancesAndHides()
     {
         var dm = Root("Dialogue").AddComponent<DialogueManager>();
-        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = dm;
+        ManagerSingleton<DialogueManager>.instance = dm;
         dm.lines.AddRange(new[] { "Hello", "I am Tommy", "Let us play", "Good luck" });
         Set(dm, "hasExitCondition", true);
         Set(dm, "currentDialogue", new object());
@@ -162,21 +165,21 @@ public class StartupScreensTests : MainModTest
         Assert.Equal("speak: Good luck", SpokenText());
         dm.HideDialogue();
         AssertLeft(KeyCode.Return);
-        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = null;
+        ManagerSingleton<DialogueManager>.instance = null;
     }
 
     [Fact] // DialogueScreen: while the tutorial runs and the line cannot advance, it says the highlighted control, swallows Escape, and Enter presses it.
     public void DialogueOffersTheTutorialActionWhenItCannotAdvance()
     {
-        var ftue = Root("Ftue").AddComponent<TPCI.Rainier.FTUE.FTUEManager>();
-        ftue.GuidedBehaviorSet = new TPCI.Rainier.FTUE.GuidedBehaviorSet { RunningStrategy = new TPCI.Rainier.FTUE.GuidedBehaviorRunningStrategy { IsRunning = true } };
-        TPCI.Shared.Singletons.ManagerSingleton<TPCI.Rainier.FTUE.FTUEManager>.instance = ftue;
+        var ftue = Root("Ftue").AddComponent<FTUEManager>();
+        ftue.GuidedBehaviorSet = new GuidedBehaviorSet { RunningStrategy = new GuidedBehaviorRunningStrategy { IsRunning = true } };
+        ManagerSingleton<FTUEManager>.instance = ftue;
         int played = 0;
         var play = Button(ftue.gameObject, "Play", "Play Snorlax", () => played++);
-        var menu = ftue.gameObject.AddComponent<TPCI.Rainier.FTUE.MenuButtonController>();
-        menu.previousElement = new PreviousElementData { elements = new System.Collections.Generic.List<Selectable> { play } };
+        var menu = ftue.gameObject.AddComponent<MenuButtonController>();
+        menu.previousElement = new PreviousElementData { elements = new List<Selectable> { play } };
         var dm = Root("Dialogue").AddComponent<DialogueManager>();
-        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = dm;
+        ManagerSingleton<DialogueManager>.instance = dm;
         dm.lines.AddRange(new[] { "Put Snorlax in play", "Well done" });
         Set(dm, "currentDialogue", new object());
         dm.SetSpeaker();
@@ -187,8 +190,8 @@ public class StartupScreensTests : MainModTest
         Assert.Empty(Spoken());
         menu.Unfocus();
         dm.HideDialogue();
-        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = null;
-        TPCI.Shared.Singletons.ManagerSingleton<TPCI.Rainier.FTUE.FTUEManager>.instance = null;
+        ManagerSingleton<DialogueManager>.instance = null;
+        ManagerSingleton<FTUEManager>.instance = null;
     }
 
     [Fact] // ErrorOverlayScreen: OnActivate speaks the error and the action, then the first button; arrows walk; Enter clicks; closing leaves.
@@ -300,7 +303,7 @@ public class StartupScreensTests : MainModTest
         ls.hasPlayerSelectedLanguage = true;
         ls.Initialize();
         var dm = Root("Dialogue").AddComponent<DialogueManager>();
-        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = dm;
+        ManagerSingleton<DialogueManager>.instance = dm;
         dm.lines.Add("Hello");
         dm.SetSpeaker();
         var flow = Root("Consent").AddComponent<ConsentFlow>();
@@ -315,7 +318,7 @@ public class StartupScreensTests : MainModTest
         Assert.Equal("queue: Next, 1 of 1", SpokenText());
         cg.blocksRaycasts = false;
         AssertLeft(KeyCode.Return);
-        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = null;
+        ManagerSingleton<DialogueManager>.instance = null;
     }
 
     [Fact] // Only its own object closes a screen: another overlay's OnDeActivate, another container's Close; a dialogue that ends unhidden leaves; BlockOnly ignores Back.
@@ -338,7 +341,7 @@ public class StartupScreensTests : MainModTest
         Assert.Equal("speak: Help, 2 of 2", SpokenText());
         modal.Close();
         var dm = Root("Dialogue").AddComponent<DialogueManager>();
-        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = dm;
+        ManagerSingleton<DialogueManager>.instance = dm;
         dm.lines.Add("Hello");
         Set(dm, "currentDialogue", new object());
         dm.SetSpeaker();
@@ -349,7 +352,7 @@ public class StartupScreensTests : MainModTest
         dm.SetSpeaker();
         Assert.Equal("speak: Hello", SpokenText());
         dm.HideDialogue();
-        TPCI.Shared.Singletons.ManagerSingleton<DialogueManager>.instance = null;
+        ManagerSingleton<DialogueManager>.instance = null;
     }
 
     // ---- helpers ----
