@@ -61,7 +61,7 @@ namespace PokemonTCGLiveAccessibility.Screens
 
                 var parts = new List<string>();
                 parts.Add("Mulligans");
-                parts.Add($"{who} had to take {count} mulligan{(count == 1 ? "" : "s")} before drawing a Basic Pokémon.");
+                parts.Add($"{who} had to take {count} mulligan{(count == 1 ? "" : "s")} before drawing a Basic Pokémon");
                 for (int i = 0; i < mulligans.Count; i++)
                 {
                     var names = ResolveNames(mulligans[i]);
