@@ -135,12 +135,99 @@ public class MatchScreensTests : MainModTest
         Frame();
     }
 
+    [Fact] // BattlePrompt, choosing cards: one option per card name, Enter marks the next copy, Done submits and hands back.
+    public void PromptChoosingCardsMarksStacksAndSubmits()
+    {
+        var (mgr, cards) = Match(("e1", "Pikachu"), ("e2", "Pikachu"), ("e3", "Potion"));
+        var owner = Child(mgr.gameObject, "Selection").AddComponent<SelectionCardOwner>();
+        owner.ownedCards.AddRange(cards);
+        mgr.owners[new BoardPos { pos = PlayerPos.UNKNOWN }] = owner;
+        var group = Group(2, "e1", "e2", "e3");
+        mgr.TargetingHandler.OnCardTargeted += c => group.selectedOptions.Add(new EntityOption { entityID = c.entityID });
+        var overlay = Open<EntitySelectionOverlay>(new EntitySelection { selectionGroups = new() { group }, totalMinAmount = 2, totalMaxAmount = 2 });
+        Assert.Equal("speak: Choose 2 cards | queue: Pikachu, 2 available, 1 of 3", SpokenText());
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: Selected Pikachu, 1 of 2 chosen", SpokenText());
+        Frame(KeyCode.RightArrow);
+        Frame(KeyCode.LeftArrow);
+        Assert.Equal("speak: Potion, 1 available, 2 of 3 | speak: Pikachu, 1 available, 1 selected, 1 of 3", SpokenText());
+        Frame(KeyCode.Return);
+        Frame(KeyCode.Tab);
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: Selected Pikachu, 2 of 2 chosen | speak: Done, 3 of 3", SpokenText());
+        Assert.False(overlay.isOpen);
+        Frame();
+        Assert.True(Left("BattlePrompt"));
+    }
+
+    [Fact] // BattlePrompt, prize cards: face-down options; the second mark of a take-2 submits the menu.
+    public void PromptPrizeCardsMarksAndSubmitsAtTheCount()
+    {
+        var root = Root("Prizes");
+        var prizes = root.AddComponent<PrizeController>();
+        for (int i = 0; i < 3; i++) prizes.prizeCards.Add(Card(root, "z" + i, "Prize"));
+        var menu = Child(root, "Menu").AddComponent<PrizeCardSelectionMenu>();
+        Set(menu, "_currentPrizeOwner", prizes);
+        menu.OnlyGroup = new SelectionGroup { maxAmount = 2, minAmount = -1, validOptions = Enumerable.Range(0, 3).Select(i => new EntityOption { cardAddress = new CardAddress { index = i } }).ToList().AsReadOnly() };
+        menu.IsAwaitingSelection = true;
+        Opener(menu).RunSelectionRequest(new PlayerSelection { variableSelection = new EntitySelection() });
+        Frame();
+        Assert.Equal("speak: Take 2 prize cards | queue: Prize card, 1 of 4", SpokenText());
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: Prize selected, 1 of 2; choose 1 more", SpokenText());
+        Frame(KeyCode.Alpha3);
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: Prize card, 3 of 4", SpokenText());
+        Assert.False(menu.IsAwaitingSelection);
+        Frame();
+        Assert.True(Left("BattlePrompt"));
+    }
+
+    [Fact] // BattlePrompt, a card in play: Enter clicks the chosen Pokémon through its override listener and submits.
+    public void PromptCardInPlayClicksTheChosenPokemon()
+    {
+        var (mgr, cards) = Match(("p1", "Pikachu"), ("p2", "Bulbasaur"));
+        var group = Group(1, "p1", "p2");
+        foreach (var c in cards) c.Interactions = new CardInteractions { OverrideClickListener = new Click(k => group.selectedOptions.Add(new EntityOption { entityID = k.entityID })) };
+        var menu = Open<BoardSelectionMenu>(new EntitySelection { selectionGroups = new() { group } });
+        Assert.Equal("speak: Choose a Pokémon | queue: Pikachu, 1 of 2", SpokenText());
+        Frame(KeyCode.RightArrow);
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: Bulbasaur, 2 of 2", SpokenText());
+        Assert.Equal("p2", group.selectedOptions.Single().entityID);
+        Assert.False(menu.isOpen);
+        Frame();
+        Assert.True(Left("BattlePrompt"));
+    }
+
+    [Fact] // BattlePrompt, an attack: options read name, damage and text; Enter selects the overlay's index.
+    public void PromptAttackReadsActionsAndSelectsByIndex()
+    {
+        Match(("p1", "Pikachu"));
+        var db = Root("Db").AddComponent<CardDatabase.DataAccess.CardDatabaseManager>();
+        db.actions[101] = new CardDatabase.DataAccess.CardActionDataRow { Name = "Gnaw", Damage = "10" };
+        db.actions[102] = new CardDatabase.DataAccess.CardActionDataRow { Name = "Thunder Shock", Damage = "20", Text = "Flip a coin." };
+        CardDatabase.DataAccess.CardDatabaseManager.instance = db;
+        NetworkMatchController.currentMatchInfo = new RainierClientSDK.MatchInfo { actions = { ["g1"] = new CardAction(), ["g2"] = new CardAction() } };
+        var sel = new ActionSelection { options = new() { new ActionOption { actionSourceID = "101", actionGUID = "g1", parentEntityID = "p1" }, new ActionOption { actionSourceID = "102", actionGUID = "g2", parentEntityID = "p1" } } };
+        var overlay = Open<ActionSelectionOverlay>(sel, "p1");
+        Assert.Equal("speak: Pikachu. Choose an attack | queue: Gnaw, 10 damage, 1 of 2", SpokenText());
+        Frame(KeyCode.RightArrow);
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: Thunder Shock, 20 damage. Flip a coin, 2 of 2", SpokenText());
+        Assert.Equal(1, overlay.selectedIndex);
+        Frame();
+        Assert.True(Left("BattlePrompt"));
+    }
+
     // ---------- scene helpers ----------
 
     public override void Dispose()
     {
         FTUEManager.instance = null;
         LocalizationManager.Instance = null;
+        CardDatabase.DataAccess.CardDatabaseManager.instance = null;
+        NetworkMatchController.currentMatchInfo = null;
         base.Dispose();
     }
 
@@ -164,6 +251,43 @@ public class MatchScreensTests : MainModTest
         foreach (var (id, name) in cards) hand.ownedCards.Add(Card(root, id, name));
         mgr.owners[default] = hand;
         return mgr;
+    }
+
+    /// <summary>A match whose active spot holds the given cards, with a targeting handler.</summary>
+    private (MatchManager, List<Card3D>) Match(params (string id, string name)[] cards)
+    {
+        var mgr = Board(cards);
+        mgr.TargetingHandler = new TPCI.Rainier.Match.Targeting.CardTargetingHandler();
+        return (mgr, mgr.owners[default].ownedCards);
+    }
+
+    private static SelectionGroup Group(int max, params string[] ids) => new SelectionGroup
+    {
+        maxAmount = max, selectedOptions = new List<EntityOption>(),
+        validOptions = ids.Select(id => new EntityOption { cardAddress = new CardAddress { entityID = id } }).ToList().AsReadOnly()
+    };
+
+    private SelectionOverlayOpener Opener(MonoBehaviour overlay)
+    {
+        var opener = Root("Opener").AddComponent<SelectionOverlayOpener>();
+        opener.overlays.Add(overlay);
+        return opener;
+    }
+
+    /// <summary>Shows a selection menu of type T and asks the opener to run the selection, as the match does.</summary>
+    private T Open<T>(VariableSelection sel, string origin = null) where T : BattleMenu
+    {
+        var menu = Root(typeof(T).Name).AddComponent<T>();
+        Opener(menu).RunSelectionRequest(new PlayerSelection { variableSelection = sel, originCardEntityID = origin });
+        Frame();
+        return menu;
+    }
+
+    private sealed class Click : IOverrideCardClickListener
+    {
+        private readonly System.Action<Card3D> _on;
+        public Click(System.Action<Card3D> on) => _on = on;
+        public void OnCardClicked(Card3D card, bool b) => _on(card);
     }
 
     private static Card3D Card(GameObject parent, string id, string name)

@@ -5,9 +5,9 @@ using UnityEngine;
 
 namespace TPCI.Rainier.Match.Cards
 {
-    public class ActionSelectionOverlay : MonoBehaviour, ISelectionRequestHandler
+    public class ActionSelectionOverlay : BattleMenu
     {
         public int selectedIndex = -1;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void SelectOption(int index) { selectedIndex = index; gameObject.SetActive(false); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void SelectOption(int index) { selectedIndex = index; isOpen = false; gameObject.SetActive(false); }
     }
 }

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace TPCI.Rainier.Match.Cards
 {
-    public class ActivePromotionDragMenu : MonoBehaviour, ISelectionRequestHandler, ISupportsAutoPlacement
+    public class ActivePromotionDragMenu : BattleMenu, ISupportsAutoPlacement
     {
         public bool IsAutoPlacementSupported { get; set; }
     }

@@ -5,8 +5,8 @@ using UnityEngine;
 
 namespace TPCI.Rainier.Match.Cards
 {
-    public class BoardSelectionMenu : MonoBehaviour, ISelectionRequestHandler
+    public class BoardSelectionMenu : BattleMenu
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] private void SubmitSelection() { gameObject.SetActive(false); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void SubmitSelection() { isOpen = false; gameObject.SetActive(false); }
     }
 }

@@ -5,8 +5,8 @@ using UnityEngine;
 
 namespace TPCI.Rainier.Match.Cards
 {
-    public class EntitySelectionOverlay : MonoBehaviour, ISelectionRequestHandler
+    public class EntitySelectionOverlay : BattleMenu
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public void SubmitClicked() { gameObject.SetActive(false); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void SubmitClicked() { isOpen = false; gameObject.SetActive(false); }
     }
 }

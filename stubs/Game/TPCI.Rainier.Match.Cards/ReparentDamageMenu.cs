@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace TPCI.Rainier.Match.Cards
 {
-    public class ReparentDamageMenu : MonoBehaviour, ISelectionRequestHandler
+    public class ReparentDamageMenu : BattleMenu
     {
         private ReparentDamageConstraintEvaluator constraintEvaluator;
         private bool isWaitingForUpdate;
@@ -15,6 +15,6 @@ namespace TPCI.Rainier.Match.Cards
         [MethodImpl(MethodImplOptions.NoInlining)] public void ReactToSuccessfulPlacement(Card3D placedDamage, ICardPlacementReceiver receiver) { damageController.damageCards.Remove(placedDamage); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void UnlimitedConfirm() { }
         [MethodImpl(MethodImplOptions.NoInlining)] private void TriggerOnDamageDistributionSourceChangedEvent(Card3D source, bool b) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] private void CompleteReparentingAction() { gameObject.SetActive(false); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void CompleteReparentingAction() { isOpen = false; gameObject.SetActive(false); }
     }
 }

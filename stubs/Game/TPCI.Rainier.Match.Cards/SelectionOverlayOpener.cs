@@ -13,7 +13,7 @@ namespace TPCI.Rainier.Match.Cards
         [MethodImpl(MethodImplOptions.NoInlining)] public ISelectionRequestHandler RunSelectionRequest(PlayerSelection selectionRequest)
         {
             foreach (var o in overlays)
-                if (o is ISelectionRequestHandler h && o.gameObject.activeInHierarchy) return h;
+                if (o is ISelectionRequestHandler h && o.gameObject.activeInHierarchy) { if (o is BattleMenu m) m.isOpen = true; return h; }
             return null;
         }
     }

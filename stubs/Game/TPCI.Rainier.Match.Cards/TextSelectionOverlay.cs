@@ -6,11 +6,11 @@ using UnityEngine;
 
 namespace TPCI.Rainier.Match.Cards
 {
-    public class TextSelectionOverlay : MonoBehaviour, ISelectionRequestHandler
+    public class TextSelectionOverlay : BattleMenu
     {
         public List<string> options = new List<string>();
         public int selectedIndex = -1;
         [MethodImpl(MethodImplOptions.NoInlining)] public List<string> GetOptions() => options;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void SelectOption(int index) { selectedIndex = index; gameObject.SetActive(false); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void SelectOption(int index) { selectedIndex = index; isOpen = false; gameObject.SetActive(false); }
     }
 }
