@@ -220,11 +220,101 @@ public class MatchScreensTests : MainModTest
         Assert.True(Left("BattlePrompt"));
     }
 
+    [Fact] // BattlePrompt, damage counters: Enter picks up a tray counter for the chosen Pokémon; the KbPlacementInitiator drops it
+    // there; ReactToSuccessfulPlacement reports it, UnlimitedConfirm re-reads the menu, Done completes and hands back.
+    public void PromptDamageCountersPlacedOnTheChosenPokemon()
+    {
+        var (mgr, cards) = Match(("p1", "Pikachu"), ("p2", "Charmander"));
+        var (menu, ds) = DamageMenu(mgr, 2, "p1", "p2");
+        Assert.Equal("speak: Put 2 damage counters on your opponent's Pokémon | queue: Put damage on Pikachu, 1 of 3", SpokenText());
+        Frame(KeyCode.RightArrow);
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: Put damage on Charmander, 2 of 3", SpokenText());
+        Place(mgr, menu, ds, cards);
+        Assert.Equal("speak: Charmander has 10 damage. | queue: Put damage on Pikachu, 1 of 3", SpokenText());
+        menu.UnlimitedConfirm();
+        Assert.Equal("speak: Ready for the next counter | queue: Put damage on Pikachu, 1 of 3", SpokenText());
+        Frame(KeyCode.Tab);
+        Frame(KeyCode.Return);
+        Assert.False(menu.isOpen);
+        Frame();
+        Assert.True(Left("BattlePrompt"));
+    }
+
+    [Fact] // BattlePrompt, tutorial damage: a drop parked while the coach blocks the counter goes through when FocusBlockDrag
+    // lifts the block, and again when DragDamageBlockCards unblocks the tray.
+    public void PromptTutorialDamageDropWaitsForTheCoach()
+    {
+        var (mgr, cards) = Match(("p1", "Pikachu"));
+        var (menu, ds) = DamageMenu(mgr, 2, "p1");
+        var ftue = Root("FtueMatch").AddComponent<FTUEMatchManager>();
+        FTUEMatchManager.Instance = ftue;
+        var coach = FTUEManager.instance = Root("Ftue").AddComponent<FTUEManager>();
+        var state = new FTUEDragDamage();
+        coach.AddToCurrentRunningStates(state);
+        mgr.TargetingHandler.SecondaryIsCardTargetable = c => !c.blockDrag;
+        var tray = menu.GetDamageController().damageCards;
+        foreach (var counter in tray) counter.blockDrag = true;
+        ftue.focusedCard = tray[0];
+        Spoken();
+        Frame(KeyCode.Return);
+        Assert.Null(mgr.TargetingHandler.targetedCard);
+        tray[0].FocusBlockDrag(false);
+        Place(mgr, menu, ds, cards);
+        Assert.StartsWith("speak: Pikachu has 10 damage.", SpokenText());
+        ftue.focusedCard = tray[0];
+        Frame(KeyCode.Return);
+        Assert.Null(mgr.TargetingHandler.targetedCard);
+        tray[0].blockDrag = false;
+        ftue.DragDamageBlockCards(false);
+        Place(mgr, menu, ds, cards);
+        Assert.StartsWith("speak: Pikachu has 20 damage.", SpokenText());
+        menu.isOpen = false;
+    }
+
+    [Fact] // BattlePrompt, placing energy: the attach prompt goes to the board, which picks an energy, then the Pokémon, and the
+    // KbPlacementInitiator drops it there; Done completes the menu.
+    public void PromptPlacingEnergyHandedToTheBoard()
+    {
+        var (mgr, cards) = Match(("p1", "Pikachu"));
+        mgr.StartGame();
+        Spoken();
+        var menu = Root("AttachMenu").AddComponent<AttachmentDistributionSelectionMenu>();
+        menu.handController = Child(menu.gameObject, "Hand").AddComponent<HandController>();
+        var energy = Card(menu.gameObject, "en1", "Lightning Energy");
+        energy.cardInfo.isEnergy = true;
+        menu.handController.slots.Add(new HandCardSlot { cards = { energy } });
+        menu.validReceivers.Add(cards[0]);
+        LocalizationManager.Instance = new LocalizationManager { strings = { ["attach_q"] = "Attach up to 2 energy" } };
+        Opener(menu).RunSelectionRequest(new PlayerSelection { variableSelection = new ReparentSelection { locId = "attach_q" } });
+        Frame();
+        Assert.Equal("speak: Attach up to 2 energy | queue: Choose an energy to attach, or Done | queue: Lightning Energy, Energy, 1 of 2", SpokenText());
+        Frame(KeyCode.Return);
+        Assert.Contains("speak: Attach Lightning Energy to which Pokémon? | queue: Pikachu", SpokenText());
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: Lightning Energy to Pikachu", SpokenText());
+        Frame();
+        ICardPlacementReceiver placedOn = null;
+        mgr.TargetingHandler.EvaluatePlacement(cards, (c, r) => placedOn = r);
+        Assert.Same(cards[0], placedOn);
+        menu.handController.slots.Clear();
+        ModHarness.Frames(5);
+        Assert.Equal("queue: No energy left to attach | queue: Done, 1 of 1", SpokenText());
+        Frame(KeyCode.Tab);
+        Frame(KeyCode.Return);
+        Assert.False(menu.isOpen);
+        Frame();
+        Assert.Contains("Attaching finished", SpokenText());
+        mgr.LoadEndBattleScreen();
+    }
+
     // ---------- scene helpers ----------
 
     public override void Dispose()
     {
+        FTUEManager.instance?.ForceRestartFTUEFromStart();
         FTUEManager.instance = null;
+        FTUEMatchManager.Instance = null;
         LocalizationManager.Instance = null;
         CardDatabase.DataAccess.CardDatabaseManager.instance = null;
         NetworkMatchController.currentMatchInfo = null;
@@ -267,6 +357,36 @@ public class MatchScreensTests : MainModTest
         validOptions = ids.Select(id => new EntityOption { cardAddress = new CardAddress { entityID = id } }).ToList().AsReadOnly()
     };
 
+    /// <summary>A put-on damage menu with two tray counters and the given valid receivers, opened by the opener.</summary>
+    private (ReparentDamageMenu, DamageSelection) DamageMenu(MatchManager mgr, int count, params string[] receivers)
+    {
+        var eval = new ReparentDamageConstraintEvaluator { minimumSatisfied = true };
+        eval.validDamageReceivers.AddRange(receivers);
+        var menu = Root("DamageMenu").AddComponent<ReparentDamageMenu>();
+        Set(menu, "constraintEvaluator", eval);
+        for (int i = 0; i < 2; i++) menu.GetDamageController().damageCards.Add(Card(menu.gameObject, "dc" + i, "Damage counter"));
+        var ds = new DamageSelection { maxMovableDamageTotal = count, fromDamageSelections = new(), finalDamageSelections = new() };
+        Opener(menu).RunSelectionRequest(new PlayerSelection { variableSelection = ds });
+        Frame();
+        return (menu, ds);
+    }
+
+    /// <summary>The game's placement step a frame after the pick-up: the counter lands where the initiator points, the
+    /// match records one more counter there and the menu reacts.</summary>
+    private static void Place(MatchManager mgr, ReparentDamageMenu menu, DamageSelection ds, List<Card3D> receivers)
+    {
+        Frame();
+        Assert.NotNull(mgr.TargetingHandler.targetedCard);
+        mgr.TargetingHandler.EvaluatePlacement(receivers, (c, r) =>
+        {
+            var eid = ((Card3D)r).entityID;
+            var f = ds.finalDamageSelections.FirstOrDefault(x => x.entityID == eid);
+            if (f == null) ds.finalDamageSelections.Add(f = new DamageSelectionFinal { entityID = eid });
+            f.newDamageCounters++;
+            menu.ReactToSuccessfulPlacement(c, r);
+        });
+    }
+
     private SelectionOverlayOpener Opener(MonoBehaviour overlay)
     {
         var opener = Root("Opener").AddComponent<SelectionOverlayOpener>();
@@ -295,6 +415,7 @@ public class MatchScreensTests : MainModTest
         var c = Add<Card3D>(parent, name);
         c.entityID = id;
         c.cardInfo = new CardInfo { cardName = name };
+        c.IsPublic = true;
         return c;
     }
 }
