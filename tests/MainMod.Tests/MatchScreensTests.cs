@@ -308,6 +308,72 @@ public class MatchScreensTests : MainModTest
         mgr.LoadEndBattleScreen();
     }
 
+    [Fact] // BattlePrompt, moving damage: pick the source, then the target; the first drop clicks the source to start lifting.
+    public void PromptMoveDamageFromSourceToTarget()
+    {
+        var (mgr, cards) = Match(("p1", "Pikachu"), ("p2", "Charmander"));
+        var menu = Root("DamageMenu").AddComponent<ReparentDamageMenu>();
+        var eval = new ReparentDamageConstraintEvaluator { distributableDamageCards = { "p1", "p2" }, validDamageReceivers = { "p2" } };
+        Set(menu, "constraintEvaluator", eval);
+        menu.GetDamageController().damageCards.Add(Card(menu.gameObject, "dc0", "Damage counter"));
+        cards[0].Interactions = new CardInteractions { OverrideClickListener = new DistributeDamageFromCardOnClick { controller = menu.GetDamageController() } };
+        var ds = new DamageSelection { fromDamageSelections = new() { new DamageSelectionEntry() }, finalDamageSelections = new() };
+        Opener(menu).RunSelectionRequest(new PlayerSelection { variableSelection = ds });
+        Frame();
+        Assert.Equal("speak: Move damage counters from one Pokémon to another | queue: Move damage from Pikachu, 1 of 2", SpokenText());
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: Move damage from Pikachu to which Pokémon? | queue: Move damage to Charmander, 1 of 2", SpokenText());
+        Frame(KeyCode.Return);
+        Assert.Equal("p1", menu.GetDamageController().CurrentDistributingEndpoint.EndpointID);
+        Place(mgr, menu, ds, cards);
+        Assert.Equal("speak: Charmander has 10 damage. | queue: Move damage to Charmander, 1 of 2", SpokenText());
+        menu.isOpen = false;
+    }
+
+    [Fact] // BattlePrompt, new Active Pokémon: Enter targets the chosen bench Pokémon; the game moving it closes the prompt.
+    public void PromptNewActivePokemonTargetsTheChoice()
+    {
+        var (mgr, cards) = Match(("p1", "Pikachu"), ("p2", "Bulbasaur"));
+        var menu = Open<ActivePromotionDragMenu>(new EntitySelection { selectionGroups = new() { Group(1, "p1", "p2") } });
+        Assert.Equal("speak: Choose a Pokémon to switch to the Active spot | queue: Pikachu, 1 of 2", SpokenText());
+        mgr.TargetingHandler.OnCardTargeted += c => menu.isOpen = c != cards[1];
+        Frame(KeyCode.Alpha2);
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: Bulbasaur, 2 of 2", SpokenText());
+        Assert.Same(cards[1], mgr.TargetingHandler.targetedCard);
+        Frame();
+        Assert.True(Left("BattlePrompt"));
+    }
+
+    [Fact] // BattlePrompt rules: text options are localized; a card prompt with no valid cards offers a lone Done; a selection
+    // no builder knows is spoken and left to the game.
+    public void PromptTextEmptyAndUnsupportedSelections()
+    {
+        Match(("p1", "Pikachu"));
+        LocalizationManager.Instance = new LocalizationManager { strings = { ["coin_heads"] = "Heads", ["coin_tails"] = "Tails" } };
+        var text = Root("Text").AddComponent<TextSelectionOverlay>();
+        text.options.AddRange(new[] { "coin_heads", "REMOVED_OPTION", "coin_tails" });
+        Opener(text).RunSelectionRequest(new PlayerSelection { variableSelection = new VariableSelection() });
+        Frame();
+        Frame(KeyCode.RightArrow);
+        Frame(KeyCode.Return);
+        Assert.Equal("queue: Heads, 1 of 2 | speak: Tails, 2 of 2", SpokenText());
+        Assert.Equal(2, text.selectedIndex);
+        Frame();
+
+        var empty = Open<EntitySelectionOverlay>(new EntitySelection { selectionGroups = new() { Group(1) }, totalMaxAmount = 1 });
+        Assert.Equal("speak: Choose a card. There are no valid cards to choose | queue: Done, 1 of 1", SpokenText());
+        Frame(KeyCode.Return);
+        Assert.False(empty.isOpen);
+        Frame();
+
+        var other = Open<EntitySelectionOverlay>(new DamageSelection());
+        Assert.Equal("queue: A choice is required. This selection isn't supported yet.", SpokenText());
+        Frame(KeyCode.Return);
+        Assert.True(other.isOpen);
+        Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(ModHarness.LogText.Substring(_logStart), "Screen → BattlePrompt").Count);
+    }
+
     // ---------- scene helpers ----------
 
     public override void Dispose()
