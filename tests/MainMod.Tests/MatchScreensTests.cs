@@ -374,6 +374,25 @@ public class MatchScreensTests : MainModTest
         Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(ModHarness.LogText.Substring(_logStart), "Screen → BattlePrompt").Count);
     }
 
+    [Fact] // Rules: Escape on the board with no battle menu in the scene says so and the board keeps the keys; rewards shown
+    // outside a match result stay silent.
+    public void BattleMenuMissingAndRewardsOutsideResultsStaySilent()
+    {
+        var mgr = Board(("e1", "Pikachu"));
+        mgr.StartGame();
+        Spoken();
+        Frame(KeyCode.Escape);
+        Assert.Equal("speak: Battle menu unavailable", SpokenText());
+        Frame(KeyCode.Escape);
+        Assert.Equal("speak: Battle menu unavailable", SpokenText());
+        mgr.LoadEndBattleScreen();
+        Frame();
+        Spoken();
+        Root("Rewards").AddComponent<MatchRewardView>().SetupAndShow();
+        Frame();
+        Assert.Empty(Spoken());
+    }
+
     // ---------- scene helpers ----------
 
     public override void Dispose()
