@@ -112,7 +112,117 @@ public class HubMenusRewardsTests : MainModTest
         Assert.Empty(Spoken());
     }
 
-    public override void Dispose() { base.Dispose(); System.IO.File.WriteAllText("/tmp/hub2log.txt", ModHarness.LogText); }
+    [Fact] // NewsOverlayScreen: each page is read with its count, title and body; Right/Left turn pages, Enter on the last
+    // page closes the overlay.
+    public void NewsReadsPagesTurnsThemAndClosesOnTheLast()
+    {
+        var root = Root("News");
+        root.SetActive(false);
+        var news = root.AddComponent<TPCI.UI.News.NewsOverlay>();
+        news.TotalPageCount = 2;
+        Set(news, "headerLoc", Lt(root, "Header", "Patch notes"));
+        Set(news, "newsPage", Text(root, "Page", "New cards arrive").transform);
+        Set(news, "closeButton", Button(root, "Close", "Got it"));
+        news.Activate();
+        Frame();
+        Assert.Equal(new[] { "speak: Page 1 of 2. Patch notes. New cards arrive" }, Spoken());
+        Frame(KeyCode.RightArrow);
+        Frame();
+        Assert.Equal(new[] { "speak: Page 2 of 2. Patch notes. New cards arrive. Got it" }, Spoken());
+        Frame(KeyCode.LeftArrow);
+        Frame(KeyCode.Return);
+        Frame();
+        Assert.Equal(new[] { "speak: Page 1 of 2. Patch notes. New cards arrive", "speak: Page 2 of 2. Patch notes. New cards arrive. Got it" }, Spoken());
+        Frame(KeyCode.Return);
+        Assert.False(root.activeSelf);
+        Frame(KeyCode.RightArrow);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // GiftOverlayScreen: the popup reads its titles, gift and reward count; Up/Down step the lines, Enter claims.
+    public void GiftReadsItsLinesAndEnterClaims()
+    {
+        var root = Root("Gift");
+        root.SetActive(false);
+        var gift = root.AddComponent<GiftGrantingOverlay>();
+        Set(gift, "superTitleLoc", Lt(root, "Super", "A gift for you"));
+        Set(gift, "titleLoc", Lt(root, "Title", "Welcome back"));
+        Set(gift, "giftNameLoc", Lt(root, "Name", "Pikachu sleeve"));
+        var holder = Child(root, "Rewards");
+        Child(holder, "R1"); Child(holder, "R2");
+        Set(gift, "rewardHolder", holder.transform);
+        Set(gift, "claimButton", Button(root, "Claim", "Claim", gift.OnDeActivate));
+        gift.ActivateGiftPopup();
+        Frame();
+        Assert.Equal(new[] { "speak: A gift for you. Welcome back. Pikachu sleeve. 2 rewards" }, Spoken());
+        Frame(KeyCode.DownArrow); Frame(KeyCode.DownArrow); Frame(KeyCode.UpArrow);
+        Assert.Equal(new[] { "speak: A gift for you", "speak: Welcome back", "speak: A gift for you" }, Spoken());
+        Frame(KeyCode.Return);
+        Assert.False(root.activeSelf);
+        Frame(KeyCode.DownArrow);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // RewardOverlayScreen: a content overlay reads its title, count and reward slots, then its buttons; a textless
+    // button reads "Close"; Enter on OK runs the game's CloseScreen.
+    public void RewardOverlayReadsTitleRewardsAndClosesThroughItsButton()
+    {
+        var root = Root("RewardOverlays");
+        root.SetActive(false);
+        var ctrl = root.AddComponent<RewardOverlaysController>();
+        var ov = Add<ContentItemRewardOverlay>(root, "NewItems");
+        ov.titleTxt = Lt(ov.gameObject, "Title", "New Items");
+        ov.contentCountTxt = Lt(ov.gameObject, "Count", "3 items");
+        ov.rewardHolder = Child(ov.gameObject, "Slots").transform;
+        Slot(ov.rewardHolder.gameObject, SharedLogicUtils.source.DataTypes.ItemData.ItemType.Sleeve, 2);
+        Slot(ov.rewardHolder.gameObject, SharedLogicUtils.source.DataTypes.ItemData.ItemType.Deck, 1);
+        Button(ov.gameObject, "OK", "OK", ctrl.CloseScreen).transform.localPosition = new Vector3(0, -100, 0);
+        Button(ov.gameObject, "X");
+        ctrl.activeOverlay = ov;
+        Manager().currentOverlay = ov;
+        ctrl.ActivateCustomView();
+        Frame();
+        Assert.Equal(new[] { "speak: New Items, 3 items, card sleeve times 2, deck", "queue: Close, 1 of 2" }, Spoken());
+        Frame(KeyCode.DownArrow);
+        Assert.Equal(new[] { "speak: OK, 2 of 2" }, Spoken());
+        Frame(KeyCode.Return);
+        Assert.False(root.activeSelf);
+        Frame(KeyCode.UpArrow);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // SeasonResetOverlayScreen: the season-end overlay reads title, league, trophies and rewards, then Continue;
+    // it leaves once the overlay is no longer the current one.
+    public void SeasonResetReadsTheSeasonAndLeavesWhenClosed()
+    {
+        var root = Root("SeasonEnd");
+        var setter = root.AddComponent<SeasonEndRewardsSetter>();
+        var ov = Add<OverlayScreenGroup>(root, "SeasonResetOverlay");
+        ov.gameObject.SetActive(false);
+        setter.screenOverlays = new ScreenOverlays { seasonResetOverlay = ov };
+        Set(setter, "titleLoc", Lt(ov.gameObject, "Title", "Season over"));
+        Set(setter, "leagueNamePlate", Lt(ov.gameObject, "League", "Great League"));
+        Set(setter, "seasonRankNewTrophyCount", Lt(ov.gameObject, "Trophies", "3 trophies"));
+        var holder = Child(ov.gameObject, "Rewards");
+        Slot(holder, SharedLogicUtils.source.DataTypes.ItemData.ItemType.Content, 4);
+        Set(setter, "rewardHolder", holder.transform);
+        int pressed = 0;
+        Set(setter, "continueButton", Button(ov.gameObject, "Continue", "Continue", () => pressed++));
+        var mgr = Manager();
+        mgr.currentOverlay = ov;
+        setter.OpenSeasonResetOverlay();
+        Frame();
+        Assert.Equal(new[] { "speak: Season over, Great League, 3 trophies, booster pack times 4", "queue: Continue, 1 of 1" }, Spoken());
+        Frame(KeyCode.Return);
+        Assert.Equal(1, pressed);
+        mgr.CloseOverlay(ov);
+        Frame();
+        Frame(KeyCode.Return);
+        Assert.Equal(1, pressed);
+        Assert.Empty(Spoken());
+    }
+
+    public override void Dispose() { if (OverlayManager.instance != null) Object.Destroy(OverlayManager.instance); OverlayManager.instance = null; base.Dispose(); System.IO.File.WriteAllText("/tmp/hub2log.txt", ModHarness.LogText); }
 
     private static Slider Slider(GameObject parent, string name, float value, float y)
     {
@@ -121,6 +231,23 @@ public class HubMenusRewardsTests : MainModTest
         s.transform.localPosition = new Vector3(0, y, 0);
         return s;
     }
+
+    /// <summary>A LocText over the TMP text it drives, as the game's labels are built.</summary>
+    private static LocText Lt(GameObject parent, string name, string text)
+    {
+        var loc = Text(parent, name, text).gameObject.AddComponent<LocText>();
+        loc.CurrentText = text;
+        return loc;
+    }
+
+    private static void Slot(GameObject parent, SharedLogicUtils.source.DataTypes.ItemData.ItemType type, int count)
+    {
+        var slot = Add<ProductItemSummarySlot>(parent, "Slot");
+        Set(slot, "currentItem", new SharedLogicUtils.source.DataTypes.ItemData { itemType = type, amount = 1 });
+        Set(slot, "numberOfItems", count);
+    }
+
+    private static OverlayManager Manager() => OverlayManager.instance = new GameObject("OverlayManager").AddComponent<OverlayManager>();
 
     private static void Loc(string id, string text) => (LocalizationManager.Instance ??= new LocalizationManager()).strings[id] = text;
 
