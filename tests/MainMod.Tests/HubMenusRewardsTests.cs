@@ -222,6 +222,49 @@ public class HubMenusRewardsTests : MainModTest
         Assert.Empty(Spoken());
     }
 
+    [Fact] // ItemGrantScreen: each granted item is announced (a card with "New" and its detail lines), Right reaches Collect
+    // All, Enter presses it, the totals are read and Enter closes them.
+    public void ItemGrantAnnouncesItemsCollectsAllAndClosesTheTotals()
+    {
+        var db = CardDatabase.DataAccess.CardDatabaseManager.instance = new GameObject("Db").AddComponent<CardDatabase.DataAccess.CardDatabaseManager>();
+        var potion = new CardDatabase.DataAccess.CardDataRow { LocalizedCardName = "Potion", Category = CardDatabase.DataAccess.CardCategory.Trainer };
+        potion.actionInfos.Add(new CardDatabase.DataAccess.CardDataRow.ActionInfo { LocalizedName = "Heal", LocalizedDescription = "Heal 30 damage." });
+        db.cards["potion"] = potion;
+        var root = Root("ItemGrant");
+        root.SetActive(false);
+        var grant = root.AddComponent<ContentItemGrantingOverlay>();
+        var sleeve = Add<ContentItemRewardController>(root, "Sleeve");
+        var ui = Add<ContentItemRewardUI>(sleeve.gameObject, "UI");
+        Set(ui, "titleTxt", Text(ui.gameObject, "Title", "Pikachu sleeve"));
+        Set(ui, "footerTxt", Text(ui.gameObject, "Footer", "Card sleeve"));
+        Set(sleeve, "ui", ui);
+        var card = Add<ContentItemRewardController>(root, "Card");
+        Set(card, "itemData", new GrantedItem { clientId = "potion", isNewCard = true });
+        var results = Add<ContentItemResultsDisplay>(root, "Results");
+        results.gameObject.SetActive(false);
+        Set(grant, "resultsDisplay", results);
+        Set(results, "cardsCollectedContainer", Child(results.gameObject, "Cards"));
+        Set(results, "cardCountTxt", Text(results.gameObject, "Count", "12"));
+        grant.collectAllButton = Button(root, "CollectAll", "Collect All", () => results.gameObject.SetActive(true));
+        grant.currentItem = sleeve;
+        grant.Activate();
+        Frame();
+        Assert.Equal(new[] { "speak: Pikachu sleeve, Card sleeve" }, Spoken());
+        grant.currentItem = card;
+        Frame();
+        Frame(KeyCode.DownArrow);
+        Frame(KeyCode.UpArrow);
+        Assert.Equal(new[] { "speak: New, Potion, Trainer", "speak: Heal. Heal 30 damage.", "speak: New, Potion, Trainer" }, Spoken());
+        Frame(KeyCode.RightArrow);
+        Frame(KeyCode.Return);
+        Frame();
+        Assert.Equal(new[] { "speak: Collect All", "speak: Collected. Total collected: 12 cards. Done" }, Spoken());
+        Frame(KeyCode.Return);
+        Assert.False(root.activeSelf);
+        Object.Destroy(db);
+        CardDatabase.DataAccess.CardDatabaseManager.instance = null;
+    }
+
     public override void Dispose() { if (OverlayManager.instance != null) Object.Destroy(OverlayManager.instance); OverlayManager.instance = null; base.Dispose(); System.IO.File.WriteAllText("/tmp/hub2log.txt", ModHarness.LogText); }
 
     private static Slider Slider(GameObject parent, string name, float value, float y)
