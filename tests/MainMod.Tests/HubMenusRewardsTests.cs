@@ -265,6 +265,49 @@ public class HubMenusRewardsTests : MainModTest
         CardDatabase.DataAccess.CardDatabaseManager.instance = null;
     }
 
+    [Fact] // LeagueTowerScreen: the tower reads the season, timer and rank, lands on the current rank; Right/Left walk the
+    // ladder, Up reaches the header buttons; OnDeactivate hands the router back.
+    public void LeagueTowerReadsSeasonWalksTheLadderAndHeader()
+    {
+        Loc("lg_great", "Great League"); Loc("lg_ultra", "Ultra League"); Loc("rk_g1", "Great 1"); Loc("rk_g2", "Great 2"); Loc("rk_u1", "Ultra 1");
+        var lc = new SharedLogicUtils.source.DataTypes.RankProgression.ConfigContent.LeagueConfigContent();
+        lc.leagueData.Add(League("lg_great", ("rk_g1", 100u), ("rk_g2", 200u)));
+        lc.leagueData.Add(League("lg_ultra", ("rk_u1", 300u)));
+        HUBLeagueTowerController.seasonConfigContent = new SeasonConfigContent { leagueConfigContent = lc };
+        RainierClientSDK.source.SeasonRank.SeasonRank.exp = 150;
+        var root = Root("LeagueTower");
+        root.SetActive(false);
+        var tower = root.AddComponent<HUBLeagueTowerController>();
+        Set(tower, "seasonTitleText", Lt(root, "Title", "Season 3"));
+        var timer = Add<TimeLeftDisplay>(root, "Timer");
+        Set(tower, "seasonTimer", timer);
+        Set(timer, "timeLeftText", Lt(timer.gameObject, "Left", "5 days"));
+        Button(root, "InfoButton");
+        Button(root, "BackButton").transform.localPosition = new Vector3(100, 0, 0);
+        Button(Add<LeagueRankGroupParts>(root, "Rank").gameObject, "RankButton");
+        tower.OnActivate(null);
+        Frame();
+        Assert.Equal(new[] { "speak: League tower. Season 3. 5 days. Great League, Great 2, 150 rank points, 50 points to next rank",
+            "queue: Great League, Great 2, 200 points, current rank, 2 of 3" }, Spoken());
+        Frame(KeyCode.RightArrow); Frame(KeyCode.RightArrow); Frame(KeyCode.LeftArrow); Frame(KeyCode.LeftArrow);
+        Assert.Equal(new[] { "speak: Ultra League, Ultra 1, 300 points, locked, 3 of 3", "speak: Great League, Great 2, 200 points, current rank, 2 of 3",
+            "speak: Great League, Great 1, 100 points, achieved, 1 of 3" }, Spoken());
+        Frame(KeyCode.UpArrow); Frame(KeyCode.RightArrow);
+        Assert.Equal(new[] { "speak: League options", "queue: Season information, 1 of 2", "speak: Back, 2 of 2" }, Spoken());
+        tower.OnDeactivate(null);
+        Frame(KeyCode.LeftArrow);
+        Assert.Empty(Spoken());
+        HUBLeagueTowerController.seasonConfigContent = null;
+        RainierClientSDK.source.SeasonRank.SeasonRank.exp = 0;
+    }
+
+    private static SharedLogicUtils.source.DataTypes.RankProgression.DataObjects.LeagueData League(string name, params (string rank, uint exp)[] ranks)
+    {
+        var l = new SharedLogicUtils.source.DataTypes.RankProgression.DataObjects.LeagueData { leagueName = name };
+        foreach (var (rank, exp) in ranks) l.rankData.Add(new SharedLogicUtils.source.DataTypes.RankProgression.DataObjects.RankData { rankName = rank, expLimit = exp });
+        return l;
+    }
+
     public override void Dispose() { if (OverlayManager.instance != null) Object.Destroy(OverlayManager.instance); OverlayManager.instance = null; base.Dispose(); System.IO.File.WriteAllText("/tmp/hub2log.txt", ModHarness.LogText); }
 
     private static Slider Slider(GameObject parent, string name, float value, float y)

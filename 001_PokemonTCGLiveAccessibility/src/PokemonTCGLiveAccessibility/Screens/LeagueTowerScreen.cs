@@ -46,7 +46,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             public string Status = ""; // "current rank" / "achieved" / "locked"
         }
         private readonly List<Tier> _tiers = new List<Tier>();
-        private int _tierIndex;
+        private int _tierIndex = -1;   // -1 until the first build lands on the current rank
         private int _subIndexAtPause = -1;
 
         public LeagueTowerScreen(ScreenRouter router)
