@@ -308,6 +308,60 @@ public class HubMenusRewardsTests : MainModTest
         return l;
     }
 
+    [Fact] // HUBExpansionChallengeScreen: the pass reads its status and lands on the daily quests; Down crosses into the
+    // rewards (collect all, then tiers with reward and state), Enter claims a tier, Up/Tab reach the header.
+    public void BattlePassReadsStatusQuestsAndTiers()
+    {
+        Loc("sleeve_pika", "Pikachu sleeve");
+        var root = Root("BattlePass");
+        root.SetActive(false);
+        var bp = root.AddComponent<HUBExpansionChallengeScreenController>();
+        bp.header = new ExpansionChallengeHeaderView { timeLeft = Add<TimeLeftDisplay>(root, "Timer") };
+        Set(bp.header.timeLeft, "timeLeftText", Lt(bp.header.timeLeft.gameObject, "Left", "3 days"));
+        bp.exp = new ExpProgressView { rankText = Lt(root, "Rank", "4"), expText = Lt(root, "Exp", "200/1000") };
+        Button(root, "InfoButton").transform.localPosition = new Vector3(0, 300, 0);
+        bp.quests = Add<TPCI.Rainier.BattlePass.DailyQuestsController>(root, "Quests");
+        var quest = Add<DailyQuestPanelParts>(bp.quests.gameObject, "QuestA");
+        Set(bp.quests, "questPanelA", quest);
+        Set(quest, "_fullPanelButton", Button(quest.gameObject, "Full"));
+        Set(quest, "questDescriptionText", Lt(quest.gameObject, "Desc", "Win 3 battles"));
+        Set(quest, "questProgressText", Lt(quest.gameObject, "Progress", "1/3"));
+        Set(quest, "xpRewardAmountText", Lt(quest.gameObject, "Xp", "500"));
+        bp.quests.transform.localPosition = new Vector3(0, 200, 0);
+        bp.tiers = Add<TPCI.Rainier.BattlePass.ExpansionChallengeTiersController>(root, "Tiers");
+        var holder = Child(bp.tiers.gameObject, "CollectAll");
+        Set(bp.tiers, "collectAllHolder", holder);
+        Button(holder, "Btn", "Collect");
+        bp.tiers.Scroller = Add<EnhancedUI.EnhancedScroller.EnhancedScroller>(bp.tiers.gameObject, "Scroller");
+        int claimed = 0;
+        var views = new EnhancedUI.EnhancedScroller.EnhancedScrollerCellView[2];
+        for (int r = 1; r <= 2; r++)
+        {
+            var v = Add<ExpansionChallengeTierView>(bp.tiers.Scroller.gameObject, "Tier" + r);
+            v.rank = r;
+            v.indexTxt_Unlocked = Lt(v.gameObject, "Index", r.ToString());
+            v.tierRewardController = new TierRewardController { RewardButton = Button(v.gameObject, "Reward", null, () => claimed++) };
+            v.transform.localPosition = new Vector3(0, -100 * r, 0);
+            bp.tiers.rankRewards[r] = new[] { new SharedLogicUtils.source.DataTypes.ItemData { itemType = SharedLogicUtils.source.DataTypes.ItemData.ItemType.Sleeve, contentLocId = "sleeve_pika", amount = r } };
+            views[r - 1] = v;
+        }
+        bp.tiers.Scroller.ActiveCellViews = new EnhancedUI.SmallList<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView> { Count = 2, data = views };
+        bp.serverData = new TPCI.Rainier.BattlePass.ExpansionChallengeServerData { highestUnlockedRank = 1, highestRedeemedRank = new RedeemedRank() };
+        bp.OnActivate();
+        Frame();
+        Assert.Equal(new[] { "speak: Battle Pass, ends in 3 days, level 4, 200 of 1000 experience", "queue: Daily quests",
+            "queue: Win 3 battles, 1 of 3, reward 500 experience, 1 of 1" }, Spoken());
+        Frame(KeyCode.DownArrow); Frame(KeyCode.DownArrow); Frame(KeyCode.Return); Frame(KeyCode.DownArrow);
+        Assert.Equal(new[] { "speak: Rewards", "queue: Collect all rewards, 1 of 3", "speak: Tier 1, Pikachu sleeve, ready to collect, 2 of 3",
+            "speak: Tier 2, Pikachu sleeve times 2, locked, 3 of 3" }, Spoken());
+        Assert.Equal(1, claimed);
+        Frame(KeyCode.Tab);
+        Assert.Equal(new[] { "speak: Battle Pass", "queue: Battle Pass, ends in 3 days, level 4, 200 of 1000 experience, information, 1 of 1" }, Spoken());
+        bp.OnDeactivate();
+        Frame(KeyCode.Tab);
+        Assert.Empty(Spoken());
+    }
+
     public override void Dispose() { if (OverlayManager.instance != null) Object.Destroy(OverlayManager.instance); OverlayManager.instance = null; base.Dispose(); System.IO.File.WriteAllText("/tmp/hub2log.txt", ModHarness.LogText); }
 
     private static Slider Slider(GameObject parent, string name, float value, float y)
