@@ -362,6 +362,41 @@ public class HubMenusRewardsTests : MainModTest
         Assert.Empty(Spoken());
     }
 
+    [Fact] // LearningLabSection: with Learn To Play selected, the home screen reads the lab's level and rows; Down/Right read
+    // rows and descriptions, Enter drills into a classroom or runs a lesson, Backspace steps back a level.
+    public void LearningLabReadsLevelsDrillsRunsAndStepsBack()
+    {
+        Loc("ll_root", "Learning Lab"); Loc("ll_basics", "Basics"); Loc("ll_basics_d", "Start here"); Loc("ll_a", "Energy"); Loc("ll_b", "Attacks");
+        var was = HUBGameModeController.gameplayType;
+        HUBGameModeController.gameplayType = MatchLogic.GameplayType.LearnToPlayLessons;
+        var basics = new _Rainier.Features.LearningLab.ClassroomData { NameLocId = "ll_basics", DescriptionLocId = "ll_basics_d", Difficulty = "Beginner",
+            LearningLabData = new List<_Rainier.Features.LearningLab.ILearningLabData> { Lesson("ll_a", 0), Lesson("ll_b", 1) } };
+        var top = new _Rainier.Features.LearningLab.ClassroomData { NameLocId = "ll_root", LearningLabData = new List<_Rainier.Features.LearningLab.ILearningLabData> { basics, Lesson("ll_a", 1) } };
+        var lab = Root("LearningLab");
+        var list = Add<_Rainier.Features.LearningLab.LearningLabClassroomListDisplay>(lab, "List");
+        var ctrl = lab.AddComponent<_Rainier.Features.LearningLab.LearningLabScreenController>();
+        ctrl.classroomListDisplay = list;
+        Set(list, "learningLabScreenController", ctrl);
+        Set(list, "backButton", Button(lab, "Back"));
+        ctrl.ClassroomButtonAction(top);
+        var home = Root("Home").AddComponent<TPCI.UI.MenuCarousel.HUBPlayScreenController>();
+        home.OnActivate();
+        Frame();
+        Assert.Equal(new[] { "speak: Home", "queue: Learning Lab", "queue: Basics, Beginner, 1 of 2 lessons, 1 of 2" }, Spoken());
+        Frame(KeyCode.RightArrow); Frame(KeyCode.DownArrow);
+        Assert.Equal(new[] { "speak: Start here", "speak: Energy, not complete, 2 of 2" }, Spoken());
+        Frame(KeyCode.UpArrow); Frame(KeyCode.Return); Frame(KeyCode.Return);
+        Assert.Equal(new[] { "speak: Basics, Beginner, 1 of 2 lessons, 1 of 2", "speak: Basics", "queue: Energy, complete, 1 of 2" }, Spoken());
+        Assert.Equal("ll_a_key", ctrl.runningLessonKey);
+        Frame(KeyCode.Backspace);
+        Assert.Equal(new[] { "speak: Learning Lab", "queue: Basics, Beginner, 1 of 2 lessons, 1 of 2" }, Spoken());
+        home.OnDeactivate();
+        HUBGameModeController.gameplayType = was;
+    }
+
+    private static _Rainier.Features.LearningLab.LessonData Lesson(string name, int status) =>
+        new _Rainier.Features.LearningLab.LessonData { NameLocId = name, LessonKey = name + "_key", LessonStatus = (SharedLogicUtils.source.LearningLab.LessonStatus)status };
+
     public override void Dispose() { if (OverlayManager.instance != null) Object.Destroy(OverlayManager.instance); OverlayManager.instance = null; base.Dispose(); System.IO.File.WriteAllText("/tmp/hub2log.txt", ModHarness.LogText); }
 
     private static Slider Slider(GameObject parent, string name, float value, float y)
