@@ -397,6 +397,124 @@ public class HubMenusRewardsTests : MainModTest
     private static _Rainier.Features.LearningLab.LessonData Lesson(string name, int status) =>
         new _Rainier.Features.LearningLab.LessonData { NameLocId = name, LessonKey = name + "_key", LessonStatus = (SharedLogicUtils.source.LearningLab.LessonStatus)status };
 
+    [Fact] // ItemGrantScreen rules: an item's name read once its title lands; a sealed booster reads its name and size, Enter
+    // opens it card by card (an unknown card by its id); hiding the overlay without OnDeActivate releases the screen.
+    public void ItemGrantWaitsForTitlesAndOpensBoostersCardByCard()
+    {
+        Loc("pack_sv1", "Scarlet booster");
+        var root = Root("ItemGrant");
+        root.SetActive(false);
+        var grant = root.AddComponent<ContentItemGrantingOverlay>();
+        var item = Add<ContentItemRewardController>(root, "Item");
+        var ui = Add<ContentItemRewardUI>(item.gameObject, "UI");
+        var title = Text(ui.gameObject, "Title", "");
+        Set(ui, "titleTxt", title);
+        Set(item, "ui", ui);
+        var pack = Add<ContentItemRewardController_Booster>(root, "Pack");
+        pack.numberOfCards = 2;
+        Set(pack, "itemData", new GrantedItem { clientId = "pack_sv1" });
+        Set(pack, "cardsData", new List<GrantedItem> { new GrantedItem { clientId = "sv1-001" }, new GrantedItem { clientId = "sv1-002" } });
+        Set(pack, "interaction", Add<BoosterPackInteraction>(pack.gameObject, "Interaction"));
+        grant.currentItem = item;
+        grant.Activate();
+        Frame();
+        Assert.Empty(Spoken());
+        title.text = "Deck box";
+        Frame();
+        Assert.Equal(new[] { "speak: Deck box" }, Spoken());
+        grant.currentItem = pack;
+        Frame();
+        Frame(KeyCode.Return); Frame();
+        Frame(KeyCode.Return); Frame();
+        Assert.Equal(new[] { "speak: Scarlet booster, 2 cards", "speak: sv1-001", "speak: sv1-002" }, Spoken());
+        root.SetActive(false);
+        Frame();
+        Frame(KeyCode.Return);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // HUBSettingsScreen rules: nothing is read while the overlay's show animation has no content yet; arrows on the
+    // resolution only preview it (leaving puts it back, Enter applies it); picking a tab swaps to its panel and its
+    // toggles turn on with Right and off with Left.
+    public void SettingsWaitForContentPreviewResolutionAndSwapTabs()
+    {
+        Loc("overflow_settings", "Settings"); Loc("overflow_video_options", "Video"); Loc("overflow_resolution", "Resolution");
+        Loc("tab_game", "Game"); Loc("tab_a11y", "Accessibility");
+        var menu = Menu(out _);
+        var root = Root("SettingsOverlay");
+        root.SetActive(false);
+        Set(menu, "_oldSettingsController", root.AddComponent<OverlayScreenGroup>());
+        var anim = root.AddComponent<AnimatedSetActive>();
+        var tabbed = Add<HUBTabbedSettingsController>(root, "Tabs");
+        var game = Add<HUBOverflowSettingsController>(root, "GamePanel");
+        game.gameObject.SetActive(false);
+        var res = Add<TMP_Dropdown>(game.gameObject, "Res");
+        res.options.Add(new TMP_Dropdown.OptionData("1280 by 720"));
+        res.options.Add(new TMP_Dropdown.OptionData("1920 by 1080"));
+        int applied = 0;
+        res.onValueChanged.AddListener(_ => applied++);
+        Set(game, "_resolutionsSelector", res);
+        var a11y = Add<HUBOverflowAccessibilitySettingsController>(root, "A11yPanel");
+        a11y.gameObject.SetActive(false);
+        var row = Child(a11y.gameObject, "BoardRow");
+        Lt(row, "RowTitle", "Board animations");
+        var board = Add<Toggle>(row, "Toggle");
+        board.isOn = true;
+        var value = Lt(row, "Value", "On");
+        board.onValueChanged.AddListener(on => value.CurrentText = on ? "On" : "Off");
+        Set(a11y, "_gameBoardAnimsVFXToggle", board);
+        Set(a11y, "_gameBoardAnimsVFXLabel", value);
+        Set(a11y, "_gameBoardAnimsDescription", Lt(row, "Desc", "Moves on the board are animated"));
+        var types = new[] { HUBTabbedSettingsController.SettingsType.Game, HUBTabbedSettingsController.SettingsType.Accessibility };
+        var options = new Dictionary<HUBTabbedSettingsController.SettingsType, PageDragTab>();
+        var group = Add<ToggleGroup>(tabbed.gameObject, "Group");
+        for (int i = 0; i < 2; i++)
+        {
+            var tab = Add<PageDragTab>(tabbed.gameObject, "Tab" + i);
+            tab.transform.localPosition = new Vector3(100 * i, 100, 0);
+            var label = Add<LocText>(tab.gameObject, "Label");
+            label.resourceId = i == 0 ? "tab_game" : "tab_a11y";
+            Set(tab, "locTextObj", label);
+            tab.toggle = tab.gameObject.AddComponent<Toggle>();
+            tab.toggle.group = group;
+            var type = types[i];
+            tab.toggle.onValueChanged.AddListener(on =>
+            {
+                if (!on) return;
+                Set(tabbed, "_currentSettingsType", type);
+                game.gameObject.SetActive(type == types[0]);
+                a11y.gameObject.SetActive(type == types[1]);
+            });
+            options[type] = tab;
+        }
+        Set(tabbed, "_options", options);
+        Set(tabbed, "_panels", new Dictionary<HUBTabbedSettingsController.SettingsType, GameObject> { [types[0]] = game.gameObject, [types[1]] = a11y.gameObject });
+        options[types[0]].toggle.isOn = true;
+        game.gameObject.SetActive(false);
+        menu.OnClickSettings(Root("Overlays").AddComponent<OverlayManager>());
+        Frame();
+        Assert.Empty(Spoken());
+        game.gameObject.SetActive(true);
+        anim.currentlyVisible = true;
+        Frame();
+        Assert.Equal(new[] { "speak: Settings", "queue: Video", "queue: Resolution, 1280 by 720, 1 of 1" }, Spoken());
+        Frame(KeyCode.RightArrow);
+        Frame(KeyCode.UpArrow);
+        Frame();
+        Assert.Equal(0, res.value);
+        Frame(KeyCode.DownArrow); Frame(KeyCode.RightArrow); Frame(KeyCode.Return);
+        Assert.Equal((1, 1), (res.value, applied));
+        Assert.Equal(new[] { "speak: Resolution, 1920 by 1080", "speak: Game, selected, 1 of 2", "speak: Video",
+            "queue: Resolution, 1280 by 720, 1 of 1", "speak: Resolution, 1920 by 1080" }, Spoken());
+        Frame(KeyCode.UpArrow); Frame(KeyCode.RightArrow); Frame(KeyCode.Return);
+        Assert.Equal(new[] { "speak: Game, selected, 1 of 2", "speak: Accessibility, not selected, 2 of 2", "speak: Accessibility, selected, 2 of 2",
+            "speak: Settings", "queue: Accessibility", "queue: Board animations, On, Moves on the board are animated, 1 of 1" }, Spoken());
+        Frame(KeyCode.LeftArrow); Frame(KeyCode.LeftArrow); Frame(KeyCode.RightArrow);
+        Assert.Equal(new[] { "speak: Board animations, Off, Moves on the board are animated, 1 of 1", "speak: Board animations, On, Moves on the board are animated, 1 of 1" }, Spoken());
+        Frame(KeyCode.Escape);
+        Assert.False(root.activeSelf);
+    }
+
     public override void Dispose() { if (OverlayManager.instance != null) Object.Destroy(OverlayManager.instance); OverlayManager.instance = null; base.Dispose(); System.IO.File.WriteAllText("/tmp/hub2log.txt", ModHarness.LogText); }
 
     private static Slider Slider(GameObject parent, string name, float value, float y)
