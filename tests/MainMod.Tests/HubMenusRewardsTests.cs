@@ -515,6 +515,56 @@ public class HubMenusRewardsTests : MainModTest
         Assert.False(root.activeSelf);
     }
 
+    [Fact] // RewardOverlayScreen rules: a custom view reads a bare tier number as "Tier n" and its message; a second
+    // ActivateCustomView re-reads; another controller's CloseScreen is ignored; an overlay covered by another leaves.
+    public void RewardCustomViewsRereadAndLeaveWhenCovered()
+    {
+        var root = Root("RewardOverlays");
+        var ctrl = root.AddComponent<RewardOverlaysController>();
+        var other = Add<RewardOverlaysController>(root, "Other");
+        var ov = Add<OverlayScreenGroup>(root, "Badge");
+        Button(ov.gameObject, "Ok", "Great");
+        var view = Add<SingleTierCustomView>(ov.gameObject, "View");
+        view.tierTxt = Lt(view.gameObject, "Tier", "3");
+        view.bottomMessageTxt = Lt(view.gameObject, "Msg", "Badge earned");
+        ctrl.activeOverlay = ov;
+        ctrl.activeCustomView = view;
+        var mgr = Manager();
+        mgr.currentOverlay = ov;
+        ctrl.ActivateCustomView();
+        Frame();
+        view.tierTxt.GetComponent<TMP_Text>().text = "Gold tier";
+        ctrl.ActivateCustomView();
+        other.CloseScreen();
+        Frame(KeyCode.DownArrow);
+        Assert.Equal(new[] { "speak: Tier 3, Badge earned", "queue: Great, 1 of 1", "speak: Gold tier, Badge earned", "queue: Great, 1 of 1" }, Spoken());
+        mgr.currentOverlay = Add<OverlayScreenGroup>(root, "Cover");
+        Frame();
+        mgr.currentOverlay = ov;
+        Frame(KeyCode.DownArrow);
+        Assert.Empty(Spoken());
+        ctrl.CloseScreen();
+    }
+
+    [Fact] // GiftOverlayScreen rules: a second popup replaces the first and is read; a stale popup closing is ignored; without
+    // a claim button Enter says it can't claim; hiding the popup without OnDeActivate releases the screen.
+    public void GiftSwapsPopupsIgnoresStaleClosesAndSaysWhenItCannotClaim()
+    {
+        var first = Root("Gift1").AddComponent<GiftGrantingOverlay>();
+        Set(first, "titleLoc", Lt(first.gameObject, "Title", "First gift"));
+        var second = Root("Gift2").AddComponent<GiftGrantingOverlay>();
+        Set(second, "titleLoc", Lt(second.gameObject, "Title", "Second gift"));
+        first.ActivateGiftPopup();
+        second.ActivateGiftPopup();
+        first.OnDeActivate();
+        Frame(KeyCode.Return);
+        Assert.Equal(new[] { "speak: First gift", "speak: Second gift", "speak: Can't claim the gift" }, Spoken());
+        second.gameObject.SetActive(false);
+        Frame();
+        Frame(KeyCode.Return);
+        Assert.Empty(Spoken());
+    }
+
     public override void Dispose() { if (OverlayManager.instance != null) Object.Destroy(OverlayManager.instance); OverlayManager.instance = null; base.Dispose(); System.IO.File.WriteAllText("/tmp/hub2log.txt", ModHarness.LogText); }
 
     private static Slider Slider(GameObject parent, string name, float value, float y)
