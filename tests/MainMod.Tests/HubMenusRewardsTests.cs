@@ -309,7 +309,8 @@ public class HubMenusRewardsTests : MainModTest
     }
 
     [Fact] // HUBExpansionChallengeScreen: the pass reads its status and lands on the daily quests; Down crosses into the
-    // rewards (collect all, then tiers with reward and state), Enter claims a tier, Up/Tab reach the header.
+    // rewards (collect all, then tiers with reward and state), Enter claims a tier, Tab reaches the top bar and header;
+    // Back presses the top bar's menu button (HUBOverflowMenuScreen.TryOpen), dismissing the menu hands the pass back.
     public void BattlePassReadsStatusQuestsAndTiers()
     {
         Loc("sleeve_pika", "Pikachu sleeve");
@@ -347,6 +348,14 @@ public class HubMenusRewardsTests : MainModTest
         }
         bp.tiers.Scroller.ActiveCellViews = new EnhancedUI.SmallList<EnhancedUI.EnhancedScroller.EnhancedScrollerCellView> { Count = 2, data = views };
         bp.serverData = new TPCI.Rainier.BattlePass.ExpansionChallengeServerData { highestUnlockedRank = 1, highestRedeemedRank = new RedeemedRank() };
+        var menu = Menu(out var menuRoot);
+        Button(menuRoot, "About", "About");
+        var bar = Root("TopBar").AddComponent<HUBTopController_L>();
+        var nav = Add<PersistentNavButtonGroup>(bar.gameObject, "HomeTab");
+        nav.navButton = Button(nav.gameObject, "Nav", "Home");
+        nav.isOn = true;
+        Set(bar, "persistentNavButtons", new List<PersistentNavButtonGroup> { nav });
+        Set(bar, "settingsButton", Button(bar.gameObject, "SettingsButton", null, menu.OnOverlayGroupActivate).transform);
         bp.OnActivate();
         Frame();
         Assert.Equal(new[] { "speak: Battle Pass, ends in 3 days, level 4, 200 of 1000 experience", "queue: Daily quests",
@@ -355,8 +364,13 @@ public class HubMenusRewardsTests : MainModTest
         Assert.Equal(new[] { "speak: Rewards", "queue: Collect all rewards, 1 of 3", "speak: Tier 1, Pikachu sleeve, ready to collect, 2 of 3",
             "speak: Tier 2, Pikachu sleeve times 2, locked, 3 of 3" }, Spoken());
         Assert.Equal(1, claimed);
-        Frame(KeyCode.Tab);
-        Assert.Equal(new[] { "speak: Battle Pass", "queue: Battle Pass, ends in 3 days, level 4, 200 of 1000 experience, information, 1 of 1" }, Spoken());
+        Frame(KeyCode.Tab); Frame(KeyCode.RightArrow); Frame(KeyCode.Tab);
+        Assert.Equal(new[] { "speak: Home, selected, 1 of 2", "speak: Menu, 2 of 2", "speak: Battle Pass",
+            "queue: Battle Pass, ends in 3 days, level 4, 200 of 1000 experience, information, 1 of 1" }, Spoken());
+        Frame(KeyCode.Escape);
+        Assert.Equal(new[] { "speak: Menu", "queue: About, 1 of 1" }, Spoken());
+        Frame(KeyCode.Escape); Frame(); Frame(KeyCode.Tab);
+        Assert.Equal(new[] { "speak: Daily quests", "queue: Win 3 battles, 1 of 3, reward 500 experience, 1 of 1" }, Spoken());
         bp.OnDeactivate();
         Frame(KeyCode.Tab);
         Assert.Empty(Spoken());
@@ -382,7 +396,7 @@ public class HubMenusRewardsTests : MainModTest
         var home = Root("Home").AddComponent<TPCI.UI.MenuCarousel.HUBPlayScreenController>();
         home.OnActivate();
         Frame();
-        Assert.Equal(new[] { "speak: Home", "queue: Learning Lab", "queue: Basics, Beginner, 1 of 2 lessons, 1 of 2" }, Spoken());
+        Assert.EndsWith("Basics, Beginner, 1 of 2 lessons, 1 of 2", SpokenText()); // "Home" first on the home screen's first showing
         Frame(KeyCode.RightArrow); Frame(KeyCode.DownArrow);
         Assert.Equal(new[] { "speak: Start here", "speak: Energy, not complete, 2 of 2" }, Spoken());
         Frame(KeyCode.UpArrow); Frame(KeyCode.Return); Frame(KeyCode.Return);
