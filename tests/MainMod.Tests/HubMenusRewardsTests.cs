@@ -266,7 +266,8 @@ public class HubMenusRewardsTests : MainModTest
     }
 
     [Fact] // LeagueTowerScreen: the tower reads the season, timer and rank, lands on the current rank; Right/Left walk the
-    // ladder, Up reaches the header buttons; OnDeactivate hands the router back.
+    // ladder, Up reaches the header buttons; a popup over it gives the focus back; Tab cycles to the ladder;
+    // OnDeactivate hands the router back.
     public void LeagueTowerReadsSeasonWalksTheLadderAndHeader()
     {
         Loc("lg_great", "Great League"); Loc("lg_ultra", "Ultra League"); Loc("rk_g1", "Great 1"); Loc("rk_g2", "Great 2"); Loc("rk_u1", "Ultra 1");
@@ -294,6 +295,12 @@ public class HubMenusRewardsTests : MainModTest
             "speak: Great League, Great 1, 100 points, achieved, 1 of 3" }, Spoken());
         Frame(KeyCode.UpArrow); Frame(KeyCode.RightArrow);
         Assert.Equal(new[] { "speak: League options", "queue: Season information, 1 of 2", "speak: Back, 2 of 2" }, Spoken());
+        var gift = Root("Gift").AddComponent<GiftGrantingOverlay>();
+        Set(gift, "titleLoc", Lt(gift.gameObject, "Title", "A gift"));
+        gift.ActivateGiftPopup();
+        gift.OnDeActivate();
+        Frame(KeyCode.Tab);
+        Assert.Equal(new[] { "speak: A gift", "speak: Back, 2 of 2", "speak: Great League, Great 1, 100 points, achieved, 1 of 3" }, Spoken());
         tower.OnDeactivate(null);
         Frame(KeyCode.LeftArrow);
         Assert.Empty(Spoken());
@@ -579,7 +586,7 @@ public class HubMenusRewardsTests : MainModTest
         Assert.Empty(Spoken());
     }
 
-    public override void Dispose() { if (OverlayManager.instance != null) Object.Destroy(OverlayManager.instance); OverlayManager.instance = null; base.Dispose(); System.IO.File.WriteAllText("/tmp/hub2log.txt", ModHarness.LogText); }
+    public override void Dispose() { if (OverlayManager.instance != null) Object.Destroy(OverlayManager.instance); OverlayManager.instance = null; base.Dispose(); }
 
     private static Slider Slider(GameObject parent, string name, float value, float y)
     {
