@@ -226,7 +226,7 @@ public class HubMenusRewardsTests : MainModTest
     // All, Enter presses it, the totals are read and Enter closes them.
     public void ItemGrantAnnouncesItemsCollectsAllAndClosesTheTotals()
     {
-        var db = CardDatabase.DataAccess.CardDatabaseManager.instance = new GameObject("Db").AddComponent<CardDatabase.DataAccess.CardDatabaseManager>();
+        var db = CardDatabase.DataAccess.CardDatabaseManager.instance = Root("Db").AddComponent<CardDatabase.DataAccess.CardDatabaseManager>();
         var potion = new CardDatabase.DataAccess.CardDataRow { LocalizedCardName = "Potion", Category = CardDatabase.DataAccess.CardCategory.Trainer };
         potion.actionInfos.Add(new CardDatabase.DataAccess.CardDataRow.ActionInfo { LocalizedName = "Heal", LocalizedDescription = "Heal 30 damage." });
         db.cards["potion"] = potion;
@@ -261,7 +261,6 @@ public class HubMenusRewardsTests : MainModTest
         Assert.Equal(new[] { "speak: Collect All", "speak: Collected. Total collected: 12 cards. Done" }, Spoken());
         Frame(KeyCode.Return);
         Assert.False(root.activeSelf);
-        Object.Destroy(db);
         CardDatabase.DataAccess.CardDatabaseManager.instance = null;
     }
 
@@ -586,7 +585,7 @@ public class HubMenusRewardsTests : MainModTest
         Assert.Empty(Spoken());
     }
 
-    public override void Dispose() { if (OverlayManager.instance != null) Object.Destroy(OverlayManager.instance); OverlayManager.instance = null; base.Dispose(); }
+    public override void Dispose() { OverlayManager.instance = null; base.Dispose(); }
 
     private static Slider Slider(GameObject parent, string name, float value, float y)
     {
@@ -611,7 +610,7 @@ public class HubMenusRewardsTests : MainModTest
         Set(slot, "numberOfItems", count);
     }
 
-    private static OverlayManager Manager() => OverlayManager.instance = new GameObject("OverlayManager").AddComponent<OverlayManager>();
+    private OverlayManager Manager() => OverlayManager.instance = Root("OverlayManager").AddComponent<OverlayManager>();
 
     private static void Loc(string id, string text) => (LocalizationManager.Instance ??= new LocalizationManager()).strings[id] = text;
 
