@@ -71,11 +71,12 @@ public class HubMenusRewardsTests : MainModTest
     }
 
     [Fact] // HUBSettingsScreen: the tabbed settings open on the Game panel's Sound section; Right moves a slider, Down the
-    // next one, Tab the next section; Escape closes the overlay.
+    // next one and on into the languages (the current one said so), Tab the next section; Escape closes the overlay.
     public void SettingsSpeakSectionMoveSlidersAndClose()
     {
         Loc("overflow_settings", "Settings"); Loc("settings_sound", "Sound"); Loc("settings_music", "Music");
         Loc("settings_sfx", "Effects"); Loc("global_back", "Back"); Loc("tab_game", "Game");
+        Loc("settings_language", "Language"); Loc("lang_en", "English"); Loc("lang_fr", "French");
         var menu = Menu(out _);
         var mgr = Root("Overlays").AddComponent<OverlayManager>();
         var root = Root("SettingsOverlay");
@@ -95,13 +96,21 @@ public class HubMenusRewardsTests : MainModTest
         Set(tabbed, "_panels", new Dictionary<HUBTabbedSettingsController.SettingsType, GameObject> { [HUBTabbedSettingsController.SettingsType.Game] = panel.gameObject });
         Set(panel, "_musicSlider", Slider(panel.gameObject, "Music", 0.5f, 100));
         Set(panel, "_sfxSlider", Slider(panel.gameObject, "Sfx", 1f, 50));
+        foreach (var (tag, y) in new[] { ("en", 0), ("fr", -50) })
+        {
+            var lb = Add<LanguageSelectionButton>(panel.gameObject, "Lang" + tag);
+            (lb.localeLabel, lb.localeTag) = ("lang_" + tag, tag);
+            Set(lb, "_myButton", lb.gameObject.AddComponent<Button>());
+            lb.transform.localPosition = new Vector3(0, y, 0);
+        }
         menu.OnClickSettings(mgr);
         Frame();
         Assert.Equal(new[] { "speak: Settings", "queue: Sound", "queue: Music, 50 percent, 1 of 2" }, Spoken());
         Frame(KeyCode.RightArrow);
         Assert.Equal(new[] { "speak: Music, 60 percent, 1 of 2" }, Spoken());
         Frame(KeyCode.DownArrow);
-        Assert.Equal(new[] { "speak: Effects, 100 percent, 2 of 2" }, Spoken());
+        Frame(KeyCode.DownArrow); Frame(KeyCode.DownArrow);
+        Assert.Equal(new[] { "speak: Effects, 100 percent, 2 of 2", "speak: Language", "queue: English, current, 1 of 2", "speak: French, 2 of 2" }, Spoken());
         Frame(KeyCode.Tab);
         Assert.Equal(new[] { "speak: Back, 1 of 1" }, Spoken());
         Frame(KeyCode.Tab);
