@@ -575,6 +575,35 @@ public class HubMenusRewardsTests : MainModTest
         ctrl.CloseScreen();
     }
 
+    [Fact] // RewardOverlayScreen FTUE rule: while the tutorial spotlights one of the overlay's buttons only that button is
+    // listed and read; when the spotlight leaves, the full list is back and the title is read again.
+    public void RewardOverlayNarrowsToTheTutorialsButton()
+    {
+        var ftue = Root("Ftue").AddComponent<TPCI.Rainier.FTUE.FTUEManager>();
+        ftue.GuidedBehaviorSet = new TPCI.Rainier.FTUE.GuidedBehaviorSet { RunningStrategy = new TPCI.Rainier.FTUE.GuidedBehaviorRunningStrategy { IsRunning = true } };
+        TPCI.Rainier.FTUE.FTUEManager.instance = ftue;
+        var mbc = Root("MenuButtons").AddComponent<TPCI.Rainier.FTUE.MenuButtonController>();
+        var root = Root("RewardOverlays");
+        var ctrl = root.AddComponent<RewardOverlaysController>();
+        var ov = Add<ContentItemRewardOverlay>(root, "Overlay");
+        ov.titleTxt = Lt(ov.gameObject, "Title", "Tutorial reward");
+        Button(ov.gameObject, "Later", "Later");
+        var claim = Button(ov.gameObject, "Claim", "Claim");
+        claim.transform.localPosition = new Vector3(0, -100, 0);
+        ctrl.activeOverlay = ov;
+        Manager().currentOverlay = ov;
+        ctrl.ActivateCustomView();
+        mbc.previousElement = new PreviousElementData { elements = new List<Selectable> { claim }, isOverlay = true };
+        Frame(KeyCode.UpArrow);
+        Assert.Equal(new[] { "speak: Tutorial reward", "queue: Later, 1 of 2", "speak: Claim, 1 of 1" }, Spoken());
+        mbc.Unfocus();
+        Frame(KeyCode.DownArrow);
+        Frame(KeyCode.DownArrow);
+        Assert.Equal(new[] { "speak: Tutorial reward", "speak: Later, 1 of 2", "speak: Claim, 2 of 2" }, Spoken());
+        TPCI.Rainier.FTUE.FTUEManager.instance = null;
+        ctrl.CloseScreen();
+    }
+
     [Fact] // GiftOverlayScreen rules: a second popup replaces the first and is read; a stale popup closing is ignored; without
     // a claim button Enter says it can't claim; hiding the popup without OnDeActivate releases the screen.
     public void GiftSwapsPopupsIgnoresStaleClosesAndSaysWhenItCannotClaim()

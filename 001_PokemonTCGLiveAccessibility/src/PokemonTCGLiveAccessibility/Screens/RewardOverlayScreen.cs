@@ -155,8 +155,9 @@ namespace PokemonTCGLiveAccessibility.Screens
             // With a single tutorial target there is nothing to move to sideways, so horizontal
             // movement is turned off.
             _nav.AllowHorizontal = ftueTarget == null;
-            if (!announce) return;
             var title = speakTitle ? OverlayTitle() : null;
+            // Without announce only the title is said (the tutorial spotlight left), and no item is focused.
+            if (!announce) { if (!string.IsNullOrWhiteSpace(title)) _router.Speech.Say(title, true); return; }
             if (!string.IsNullOrWhiteSpace(title))
             {
                 _router.Speech.Say(title, true);
