@@ -1,5 +1,8 @@
 using System.Collections.Generic;
+using _Rainier.Scripts.UI.FrontEnd;
+using CardDatabase.DataAccess;
 using SharedSDKUtils;
+using TPCI.Rainier.Features.DeckEditor;
 using TPCI.Rainier.Features.DeckManager;
 using UnityEngine;
 using UnityEngine.UI;
@@ -26,6 +29,44 @@ public class DeckBnbTests : MainModTest
         Assert.Empty(Spoken());
     }
 
+    [Fact] // HUBEditDeckScreen: OnActivate; Setup shows the exchange button; Tab cycles; a card removed and added from the keyboard.
+    public void EditDeckCyclesSectionsAndMovesCards()
+    {
+        var c = EditDeck(out var pika, out var lpb, out var exchanged);
+        c.OnActivate();
+        Frame();
+        Says("speak: Deck editor. Fire. 1 of 60 cards, invalid. | queue: Card Library | queue: Pikachu, 1 in deck, 2 owned, 1 of 2");
+        lpb.Setup("Exchange all unowned", 300);
+        Frame(KeyCode.Tab);
+        Says("speak: Deck options | queue: Sort, 1 of 2");
+        Frame(KeyCode.DownArrow);
+        Says("speak: Exchange all unowned, 300 Credits, 2 of 2");
+        Frame(KeyCode.Return);
+        Assert.True(exchanged[0]);
+        Frame(KeyCode.Tab);
+        Says("speak: Category | queue: All, not selected, 1 of 2");
+        Frame(KeyCode.Tab);
+        Says("speak: Deck | queue: Pikachu, 1 in deck, 2 owned, 1 of 1");
+        Frame(KeyCode.Return);
+        Says("speak: Holding Pikachu");
+        Frame(KeyCode.Tab);
+        Says("speak: Card Library | queue: Pikachu, 1 in deck, 2 owned, 1 of 2");
+        Frame(KeyCode.Return);
+        Says("speak: Removed Pikachu, 0 in deck | queue: Card Library | queue: Pikachu, 2 owned, 1 of 2");
+        Frame(KeyCode.Return);
+        Says("speak: Holding Pikachu");
+        Frame(KeyCode.Tab);
+        Says("speak: Deck, empty");
+        Frame(KeyCode.Return);
+        Says("speak: Added Pikachu, 1 in deck | queue: Pikachu, 1 in deck, 2 owned, 1 of 2");
+        Frame(KeyCode.Escape);
+        Assert.False(c.gameObject.activeSelf);
+        Frame(KeyCode.Tab);
+        Assert.Empty(Spoken());
+    }
+
+    public override void Dispose() { CardDatabaseManager.instance = null; base.Dispose(); }
+
     private static void Says(string expected) { var s = SpokenText(); Assert.True(s == expected, s); }
 
     private HUBDeckSelectController DeckSelect(out DeckSelectEntry a, out DeckSelectEntry b, out Button edit)
@@ -41,6 +82,42 @@ public class DeckBnbTests : MainModTest
         Set(c, "deckPanel", panel);
         return c;
     }
+
+    private HUBEditDeckController EditDeck(out ArchetypeDBCards pika, out LabeledPurchaseButton lpb, out bool[] exchanged)
+    {
+        var root = Root("EditDeck");
+        var c = root.AddComponent<HUBEditDeckController>();
+        CardDatabaseManager.instance = root.AddComponent<CardDatabaseManager>();
+        pika = Stack("Pikachu", 1, 2, 1);
+        var pk = pika;
+        c.DataDeck = new DataDeck { WorkingDeck = new DeckInfo { deckName = "Fire", size = 1 }, cards = { pika } };
+        c.CollectionDrawer = new CollectionDrawer { cards = { pika, Stack("Charmander", 2, 1, 0) } };
+        At(Button(root, "Sort", "Sort"), 0, 100);
+        var cats = Add<GlobalCategorySelector>(root, "Categories");
+        foreach (var n in new[] { "All", "Trainer" }) { var t = Add<Toggle>(cats.gameObject, n); Text(t.gameObject, "Label", n); At(t, n.Length, 50); }
+        lpb = Add<LabeledPurchaseButton>(Add<CraftUnownedCardsButtonController>(root, "Craft").gameObject, "Purchase");
+        var content = Child(lpb.gameObject, "Content");
+        var x = exchanged = new bool[1];
+        var b = Button(content, "ExchangeButton", null, () => x[0] = true);
+        At(b, 50, 100);
+        content.SetActive(false);
+        Set(lpb.GetComponentInParent<CraftUnownedCardsButtonController>(), "purchaseButton", lpb);
+        Set(lpb, "button", b);
+        Set(lpb, "buttonContent", content);
+        Set(lpb, "buttonLabel", Text(content, "Label", ""));
+        Set(lpb, "costLabel", Text(content, "Cost", ""));
+        return c;
+    }
+
+    private static ArchetypeDBCards Stack(string name, int id, int owned, int inDeck)
+    {
+        var s = new ArchetypeDBCards { Cards = { new CardDataRow { CardID = "c" + id, ArchetypeID = id, LocalizedCardName = name } } };
+        s.ownedQuantities["c" + id] = owned;
+        if (inDeck > 0) s.deckQuantities["c" + id] = inDeck;
+        return s;
+    }
+
+    private static void At(Component c, float x, float y) => ((RectTransform)c.transform).SetWorldCorners(new Vector3(x, y), new Vector3(x + 8, y + 8));
 
     private static DeckSelectEntry Entry(DeckSelectList list, string name, bool valid, float x)
     {

@@ -6,6 +6,6 @@ namespace TPCI.Rainier.Features.DeckEditor
 {
     public class CardSortHelper
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static ArchetypeDBCards[] SortDeck(DataDeck deck, CardCategory category) => new ArchetypeDBCards[0];
+        [MethodImpl(MethodImplOptions.NoInlining)] public static ArchetypeDBCards[] SortDeck(DataDeck deck, CardCategory category) => deck.cards.FindAll(s => s.TotalDeckQuantity() > 0).ToArray();
     }
 }

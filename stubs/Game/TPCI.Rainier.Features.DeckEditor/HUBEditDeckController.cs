@@ -16,8 +16,8 @@ namespace TPCI.Rainier.Features.DeckEditor
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnActivate() { gameObject.SetActive(true); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnDeactivate() { gameObject.SetActive(false); }
         [MethodImpl(MethodImplOptions.NoInlining)] private void HideScreen() { OnDeactivate(); }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void AddCard(ICardDataRow card, bool b) { if (DataDeck?.WorkingDeck != null) DataDeck.WorkingDeck.size++; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void AddCard(ICardDataRow card, bool b) { if (DataDeck?.WorkingDeck == null) return; DataDeck.WorkingDeck.size++; var s = DataDeck.cards.Find(c => c.HasCard(card)) ?? CollectionDrawer?.cards.Find(c => c.HasCard(card)); if (s == null) return; if (!DataDeck.cards.Contains(s)) DataDeck.cards.Add(s); s.deckQuantities[card.CardID] = s.TotalDeckQuantityForSpecificCard(card.CardID) + 1; }
         [MethodImpl(MethodImplOptions.NoInlining)] public bool CanAddCard(ICardDataRow card, GameMode mode) => DataDeck?.WorkingDeck == null || DeckValidationManager.instance == null || DataDeck.WorkingDeck.size < DeckValidationManager.instance.GetDeckSizeForGameMode(mode);
-        [MethodImpl(MethodImplOptions.NoInlining)] public void RemoveCard(ICardDataRow card) { if (DataDeck?.WorkingDeck != null && DataDeck.WorkingDeck.size > 0) DataDeck.WorkingDeck.size--; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void RemoveCard(ICardDataRow card) { var s = DataDeck?.cards.Find(c => c.HasCard(card)); if (s == null || s.TotalDeckQuantityForSpecificCard(card.CardID) == 0) return; DataDeck.WorkingDeck.size--; s.deckQuantities[card.CardID]--; }
     }
 }
