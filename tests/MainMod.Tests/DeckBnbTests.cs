@@ -35,7 +35,7 @@ public class DeckBnbTests : MainModTest
         var c = EditDeck(out var pika, out var lpb, out var exchanged);
         c.OnActivate();
         Frame();
-        Says("speak: Deck editor. Fire. 1 of 60 cards, invalid. | queue: Card Library | queue: Pikachu, 1 in deck, 2 owned, 1 of 2");
+        Says("speak: Deck editor. Fire. 1 of 60 cards, invalid. | queue: Card Library | queue: Pikachu, Trainer, 1 in deck, 2 owned, 1 of 2");
         lpb.Setup("Exchange all unowned", 300);
         Frame(KeyCode.Tab);
         Says("speak: Deck options | queue: Sort, 1 of 2");
@@ -46,22 +46,45 @@ public class DeckBnbTests : MainModTest
         Frame(KeyCode.Tab);
         Says("speak: Category | queue: All, not selected, 1 of 2");
         Frame(KeyCode.Tab);
-        Says("speak: Deck | queue: Pikachu, 1 in deck, 2 owned, 1 of 1");
+        Says("speak: Deck | queue: Pikachu, Trainer, 1 in deck, 2 owned, 1 of 1");
         Frame(KeyCode.Return);
         Says("speak: Holding Pikachu");
         Frame(KeyCode.Tab);
-        Says("speak: Card Library | queue: Pikachu, 1 in deck, 2 owned, 1 of 2");
+        Says("speak: Card Library | queue: Pikachu, Trainer, 1 in deck, 2 owned, 1 of 2");
         Frame(KeyCode.Return);
-        Says("speak: Removed Pikachu, 0 in deck | queue: Card Library | queue: Pikachu, 2 owned, 1 of 2");
+        Says("speak: Removed Pikachu, 0 in deck | queue: Card Library | queue: Pikachu, Trainer, 2 owned, 1 of 2");
         Frame(KeyCode.Return);
         Says("speak: Holding Pikachu");
         Frame(KeyCode.Tab);
         Says("speak: Deck, empty");
         Frame(KeyCode.Return);
-        Says("speak: Added Pikachu, 1 in deck | queue: Pikachu, 1 in deck, 2 owned, 1 of 2");
+        Says("speak: Added Pikachu, 1 in deck | queue: Pikachu, Trainer, 1 in deck, 2 owned, 1 of 2");
         Frame(KeyCode.Escape);
         Assert.False(c.gameObject.activeSelf);
         Frame(KeyCode.Tab);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // AddCardOverlayScreen: Setup speaks the card; +/- change its count, Right flips; Escape closes it through OnDeActivate.
+    public void AddCardOverlayAddsRemovesAndFlips()
+    {
+        var o = Root("AddCard").AddComponent<AddCardOverlayManager>();
+        CardDatabaseManager.instance = o.gameObject.AddComponent<CardDatabaseManager>();
+        var pika = Stack("Pikachu", 1, 2, 1);
+        o.stacks.Add(pika);
+        o.stacks.Add(Stack("Charmander", 2, 0, 0));
+        o.Setup(pika, pika.Cards[0], AddCardOverlayManager.CardLocation.Collection, default, null);
+        Frame();
+        Says("speak: Card details | queue: Pikachu, Trainer, 1 in deck, 2 owned");
+        Frame(KeyCode.Equals);
+        Says("speak: Added, 2 in deck");
+        Frame(KeyCode.Minus);
+        Says("speak: Removed, 1 in deck");
+        Frame(KeyCode.RightArrow);
+        Says("speak: Charmander, Trainer, 0 in deck, not owned");
+        Frame(KeyCode.Escape);
+        Assert.False(o.gameObject.activeSelf);
+        Frame(KeyCode.Equals);
         Assert.Empty(Spoken());
     }
 
@@ -111,7 +134,9 @@ public class DeckBnbTests : MainModTest
 
     private static ArchetypeDBCards Stack(string name, int id, int owned, int inDeck)
     {
-        var s = new ArchetypeDBCards { Cards = { new CardDataRow { CardID = "c" + id, ArchetypeID = id, LocalizedCardName = name } } };
+        var row = new CardDataRow { CardID = "c" + id, ArchetypeID = id, LocalizedCardName = name, Category = CardCategory.Trainer };
+        if (CardDatabaseManager.instance != null) CardDatabaseManager.instance.cards[row.CardID] = row;
+        var s = new ArchetypeDBCards { Cards = { row } };
         s.ownedQuantities["c" + id] = owned;
         if (inDeck > 0) s.deckQuantities["c" + id] = inDeck;
         return s;

@@ -19,10 +19,12 @@ namespace TPCI.Rainier.Features.DeckEditor
         {
             if (!stacks.Contains(archetype)) stacks.Add(archetype);
             index = stacks.IndexOf(archetype);
+            SelectedStack = archetype;
+            SelectedCard = card;
             gameObject.SetActive(true);
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void AddClicked() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void RemoveClicked() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void AddClicked() { SelectedStack.deckQuantities[SelectedCard.CardID] = SelectedStack.TotalDeckQuantityForSpecificCard(SelectedCard.CardID) + 1; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void RemoveClicked() { if (SelectedStack.TotalDeckQuantityForSpecificCard(SelectedCard.CardID) > 0) SelectedStack.deckQuantities[SelectedCard.CardID]--; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void PurchaseCardButtonActions() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void CloseAddCardOverlay() { OnDeActivate(); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnDeActivate() { gameObject.SetActive(false); }
