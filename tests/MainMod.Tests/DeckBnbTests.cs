@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using _Rainier.Scripts.UI.FrontEnd;
 using CardDatabase.DataAccess;
+using _Rainier.Scripts.UI.DeckEditor.Collection;
 using SharedSDKUtils;
+using TPCI.Localization;
 using TPCI.Rainier.Features.DeckEditor;
 using TPCI.Rainier.Features.DeckManager;
 using UnityEngine;
@@ -88,6 +90,64 @@ public class DeckBnbTests : MainModTest
         Assert.Empty(Spoken());
     }
 
+    [Fact] // DeckStatsOverlayScreen: OnActivate speaks the record and first button; Right, Enter clicks; Escape deactivates it.
+    public void DeckStatsOverlayReadsRecordAndCloses()
+    {
+        var o = Overlay<DeckStatsOverlayController>("Reset", "Done");
+        Set(o, "winsLabel", Loc(o, "5"));
+        Set(o, "lossesLabel", Loc(o, "3"));
+        Set(o, "winLossRatioLabel", Loc(o, "62%"));
+        o.OnActivate();
+        Frame();
+        Says("speak: Deck stats. 5 wins, 3 losses, win rate 62% | queue: Reset, 1 of 2");
+        Frame(KeyCode.RightArrow);
+        Says("speak: Done, 2 of 2");
+        Frame(KeyCode.Return);
+        Assert.Equal("Done", _clicked);
+        Frame(KeyCode.Escape);
+        Assert.False(o.gameObject.activeSelf);
+        Frame(KeyCode.Return);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // CraftAllConfirmOverlayScreen: OnActivate speaks header and cost; Enter confirms; Escape deactivates it.
+    public void CraftAllConfirmOverlayConfirmsAndCloses()
+    {
+        var o = Overlay<CraftAllConfirmOverlay>("Exchange", "Cancel");
+        Set(o, "headerLabel", Text(o.gameObject, "Header", "Exchange 3 cards?"));
+        Set(o, "costLabel", Text(o.gameObject, "Cost", "900"));
+        o.OnActivate();
+        Frame();
+        Says("speak: Exchange 3 cards?. cost 900 | queue: Exchange, 1 of 2");
+        Frame(KeyCode.Return);
+        Assert.Equal("Exchange", _clicked);
+        Frame(KeyCode.Escape);
+        Assert.False(o.gameObject.activeSelf);
+        Frame(KeyCode.Return);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // DeckValidityOverlayScreen: OnActivate speaks summary and drawer lines with its close/exit buttons; Escape deactivates it.
+    public void DeckValidityOverlayReadsProblemsAndCloses()
+    {
+        var o = Overlay<DeckValidityOverlay>("Close", "Exit");
+        Set(o, "leftCancelCloseLocText", Loc(o.transform.Find("Close").gameObject, "Close"));
+        Set(o, "exitButton", o.transform.Find("Exit").GetComponent<Button>());
+        Set(o, "bottomSummary", Loc(o, "2 problems"));
+        var drawer = Child(o.gameObject, "Drawer");
+        Text(drawer, "Line", "Deck has 58 cards");
+        Set(o, "deckValidityDrawer", drawer.transform);
+        o.OnActivate();
+        Frame();
+        Says("speak: Deck validation. 2 problems. Deck has 58 cards | queue: Close, 1 of 2");
+        Frame(KeyCode.RightArrow);
+        Says("speak: Exit, 2 of 2");
+        Frame(KeyCode.Escape);
+        Assert.False(o.gameObject.activeSelf);
+        Frame(KeyCode.Return);
+        Assert.Empty(Spoken());
+    }
+
     public override void Dispose() { CardDatabaseManager.instance = null; base.Dispose(); }
 
     private static void Says(string expected) { var s = SpokenText(); Assert.True(s == expected, s); }
@@ -143,6 +203,24 @@ public class DeckBnbTests : MainModTest
     }
 
     private static void At(Component c, float x, float y) => ((RectTransform)c.transform).SetWorldCorners(new Vector3(x, y), new Vector3(x + 8, y + 8));
+
+    private string _clicked;
+
+    private T Overlay<T>(params string[] buttons) where T : Component
+    {
+        var o = Root(typeof(T).Name).AddComponent<T>();
+        for (int i = 0; i < buttons.Length; i++) { var n = buttons[i]; At(Button(o.gameObject, n, n, () => _clicked = n), i * 20, 0); }
+        return o;
+    }
+
+    private static LocText Loc(Component parent, string text) => Loc(parent.gameObject, text);
+
+    private static LocText Loc(GameObject parent, string text)
+    {
+        var t = Add<LocText>(parent, "Loc");
+        t.CurrentText = text;
+        return t;
+    }
 
     private static DeckSelectEntry Entry(DeckSelectList list, string name, bool valid, float x)
     {
