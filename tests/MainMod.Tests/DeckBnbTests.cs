@@ -148,6 +148,25 @@ public class DeckBnbTests : MainModTest
         Assert.Empty(Spoken());
     }
 
+    [Fact] // LandscapeDeckOptionsScreen: ShowPopup(name) speaks the deck and the first labelled option; Down, Enter; Escape deactivates it.
+    public void LandscapeDeckOptionsWalksOptionsAndCloses()
+    {
+        var o = Overlay<LandscapeDeckOptions>("Rename", "Delete");
+        At(Button(o.gameObject, "Icon"), -20, 0);
+        Set(o, "deckNameText", Loc(o, ""));
+        o.ShowPopup("Fire deck");
+        Frame();
+        Says("speak: Deck options. Fire deck | queue: Rename, 2 of 3");
+        Frame(KeyCode.DownArrow);
+        Says("speak: Delete, 3 of 3");
+        Frame(KeyCode.Return);
+        Assert.Equal("Delete", _clicked);
+        Frame(KeyCode.Escape);
+        Assert.False(o.gameObject.activeSelf);
+        Frame(KeyCode.Return);
+        Assert.Empty(Spoken());
+    }
+
     public override void Dispose() { CardDatabaseManager.instance = null; base.Dispose(); }
 
     private static void Says(string expected) { var s = SpokenText(); Assert.True(s == expected, s); }
@@ -202,7 +221,11 @@ public class DeckBnbTests : MainModTest
         return s;
     }
 
-    private static void At(Component c, float x, float y) => ((RectTransform)c.transform).SetWorldCorners(new Vector3(x, y), new Vector3(x + 8, y + 8));
+    private static void At(Component c, float x, float y)
+    {
+        c.transform.position = new Vector3(x + 4, y + 4);
+        ((RectTransform)c.transform).SetWorldCorners(new Vector3(x, y), new Vector3(x + 8, y + 8));
+    }
 
     private string _clicked;
 

@@ -6,5 +6,5 @@ public class LandscapeDeckOptions : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)] public void Deactivate() { gameObject.SetActive(false); }
     private LocText deckNameText;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void ShowPopup(string deckName) { gameObject.SetActive(true); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ShowPopup(string deckName) { if (deckNameText != null) deckNameText.CurrentText = deckName; gameObject.SetActive(true); }
 }
