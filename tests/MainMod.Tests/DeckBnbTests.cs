@@ -167,6 +167,26 @@ public class DeckBnbTests : MainModTest
         Assert.Empty(Spoken());
     }
 
+    [Fact] // BnbPopupScreen: Activate speaks the popup's texts and first button; Right, Enter; Escape clicks its close button.
+    public void BnbPopupReadsTextsAndCancels()
+    {
+        var o = Overlay<BuildAndBattlePurchaseOverlay>("Buy", "Close");
+        At(Text(o.gameObject, "Title", "Buy a Build & Battle Box"), 0, 50);
+        o.transform.Find("Close").GetComponent<Button>().onClick.AddListener(o.OnDeActivate);
+        o.Activate();
+        Frame();
+        Frame();
+        Says("speak: Buy a Build & Battle Box | queue: Buy, 1 of 2");
+        Frame(KeyCode.Return);
+        Assert.Equal("Buy", _clicked);
+        Frame(KeyCode.RightArrow);
+        Says("speak: Close, 2 of 2");
+        Frame(KeyCode.Escape);
+        Assert.False(o.gameObject.activeSelf);
+        Frame(KeyCode.Return);
+        Assert.Empty(Spoken());
+    }
+
     public override void Dispose() { CardDatabaseManager.instance = null; base.Dispose(); }
 
     private static void Says(string expected) { var s = SpokenText(); Assert.True(s == expected, s); }
