@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using _Rainier.Scripts.UI.FrontEnd;
 using CardDatabase.DataAccess;
+using _Rainier.Features.BuildAndBattle;
 using _Rainier.Scripts.UI.DeckEditor.Collection;
 using SharedSDKUtils;
 using TPCI.Localization;
@@ -187,7 +188,34 @@ public class DeckBnbTests : MainModTest
         Assert.Empty(Spoken());
     }
 
-    public override void Dispose() { CardDatabaseManager.instance = null; base.Dispose(); }
+    [Fact] // BnbLobbyScreen: found by its poll, speaks header, progress, timer and first button; Down, Enter; hidden, it hands back.
+    public void BnbLobbyFoundByPollWalksButtons()
+    {
+        var canvas = Root("Canvas");
+        canvas.AddComponent<Canvas>();
+        var c = Add<HUBBnbLobbyRunController>(canvas, "Lobby");
+        Set(c, "lobbyHeaderText", Text(c.gameObject, "Header", "Round 2"));
+        var timer = Add<BnbTimerDisplay>(c.gameObject, "Timer");
+        Set(c, "timerDisplay", timer);
+        Set(timer, "titleText", Text(timer.gameObject, "Title", "Ends in"));
+        Set(timer, "timeLeftText", Text(timer.gameObject, "Left", "3d"));
+        BnbDataManager.instance = canvas.AddComponent<BnbDataManager>();
+        BnbDataManager.instance.eventMatchCount = 5;
+        BnbDataManager.instance.matchResults.AddRange(new object[] { 1, 2 });
+        At(Button(canvas, "HomeButton"), 0, 100);
+        At(Button(c.gameObject, "Play", "Play", () => _clicked = "Play"), 0, 0);
+        Frame();
+        Says("speak: Build and Battle lobby. Round 2. 2 of 5 matches. Ends in 3d | queue: Home, 1 of 2");
+        Frame(KeyCode.DownArrow);
+        Says("speak: Play, 2 of 2");
+        Frame(KeyCode.Return);
+        Assert.Equal("Play", _clicked);
+        c.gameObject.SetActive(false);
+        Frame(KeyCode.Return);
+        Assert.Empty(Spoken());
+    }
+
+    public override void Dispose() { CardDatabaseManager.instance = null; BnbDataManager.instance = null; base.Dispose(); }
 
     private static void Says(string expected) { var s = SpokenText(); Assert.True(s == expected, s); }
 
