@@ -215,6 +215,46 @@ public class DeckBnbTests : MainModTest
         Assert.Empty(Spoken());
     }
 
+    [Fact] // BnbPlaySection: the home screen in Build and Battle speaks timer and instructions; Right pages, Down reads Play with its fee, Enter plays.
+    public void BnbPlaySectionPagesInstructionsAndPlays()
+    {
+        var root = Root("PlayScreen");
+        var home = root.AddComponent<TPCI.UI.MenuCarousel.HUBPlayScreenController>();
+        Set(home, "gameModeController", Add<HUBGameModeController>(root, "Modes"));
+        HUBGameModeController.gameplayType = MatchLogic.GameplayType.BladesAndBows;
+        var hub = Add<HUBBnBBuyInScreenController>(root, "BuyIn");
+        var screen = Add<BnbBuyInScreen>(hub.gameObject, "Screen");
+        var carousel = Add<InstructionCarousel>(screen.gameObject, "Carousel");
+        var caption = Text(carousel.gameObject, "Caption", "Build a deck from a box");
+        Set(carousel, "captionDisplay", caption);
+        var pips = new[] { Add<Toggle>(carousel.gameObject, "Pip1"), Add<Toggle>(carousel.gameObject, "Pip2") };
+        pips[0].isOn = true;
+        Button(carousel.gameObject, "NextButton", null, () => { caption.text = "Win matches for prizes"; pips[0].isOn = false; pips[1].isOn = true; });
+        var buy = Add<BnbEventBuyInButton>(screen.gameObject, "EventBuyIn");
+        Set(buy, "button", Button(buy.gameObject, "Button", "Play", () => _clicked = "Play"));
+        Text(buy.gameObject, "Fee", "500");
+        Set(screen, "instructionCarousel", carousel);
+        Set(screen, "eventBuyInButton", buy);
+        var timer = Add<BnbTimerDisplay>(hub.gameObject, "Timer");
+        Set(timer, "titleText", Text(timer.gameObject, "Title", "Ends in"));
+        Set(timer, "timeLeftText", Text(timer.gameObject, "Left", "2d"));
+        Set(hub, "timerDisplay", timer);
+        Set(hub, "buyInScreen", screen);
+        home.OnActivate();
+        Frame();
+        Says("speak: Home | queue: Ends in 2d | queue: Instructions, page 1 of 2, Build a deck from a box");
+        Frame(KeyCode.RightArrow);
+        Frame();
+        Says("speak: page 2 of 2, Win matches for prizes");
+        Frame(KeyCode.DownArrow);
+        Says("speak: Play, 500");
+        Frame(KeyCode.Return);
+        Assert.Equal("Play", _clicked);
+        home.OnDeactivate();
+        Frame(KeyCode.UpArrow);
+        Assert.Empty(Spoken());
+    }
+
     public override void Dispose() { CardDatabaseManager.instance = null; BnbDataManager.instance = null; base.Dispose(); }
 
     private static void Says(string expected) { var s = SpokenText(); Assert.True(s == expected, s); }
