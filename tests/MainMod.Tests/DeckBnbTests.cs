@@ -255,7 +255,69 @@ public class DeckBnbTests : MainModTest
         Assert.Empty(Spoken());
     }
 
-    public override void Dispose() { CardDatabaseManager.instance = null; BnbDataManager.instance = null; base.Dispose(); }
+    [Fact] // Deck select rules: another controller's OnDeactivate is ignored; Up past the top row reaches the grouping tabs; in a challenge Escape leaves.
+    public void DeckSelectKeepsItsOwnControllerAndLeavesInChallenge()
+    {
+        var c = DeckSelect(out _, out _, out _);
+        var tabs = Child(c.gameObject, "Grouping");
+        Text(Add<Toggle>(tabs, "Standard").gameObject, "Label", "Standard");
+        Set(c, "deckGroupingToggleGroup", tabs.transform);
+        Set(c, "returnToFriendJoinMatchButton", Button(c.gameObject, "Return", "Return"));
+        c.OnActivate();
+        Frame();
+        Spoken();
+        Root("Other").AddComponent<HUBDeckSelectController>().OnDeactivate();
+        Frame(KeyCode.UpArrow);
+        Says("speak: Deck grouping | queue: Standard, not selected, 1 of 1");
+        Frame(KeyCode.Escape);
+        Assert.False(c.gameObject.activeSelf);
+        Frame(KeyCode.DownArrow);
+        Assert.Empty(Spoken());
+    }
+
+    [Fact] // Deck editor rules: Enter in the list a card came from cancels; a full deck refuses the card; Escape drops a held card.
+    public void EditDeckCancelsAndRefusesAFullDeck()
+    {
+        var c = EditDeck(out _, out _, out _);
+        DeckValidationManager.instance = c.gameObject.AddComponent<DeckValidationManager>();
+        DeckValidationManager.instance.deckSize = 1;
+        c.OnActivate();
+        Frame();
+        Spoken();
+        Frame(KeyCode.Return);
+        Frame(KeyCode.Return);
+        Says("speak: Holding Pikachu | speak: Cancelled holding Pikachu");
+        Frame(KeyCode.Return);
+        Frame(KeyCode.Tab);
+        Spoken();
+        Frame(KeyCode.Return);
+        Says("speak: Can't add Pikachu right now, the deck is full | queue: Pikachu, Trainer, 1 in deck, 2 owned, 1 of 2");
+        Frame(KeyCode.Return);
+        Spoken();
+        Frame(KeyCode.Escape);
+        Says("speak: Cancelled holding Pikachu");
+        Assert.Equal(1, c.DataDeck.WorkingDeck.size);
+        c.OnDeactivate();
+    }
+
+    [Fact] // Add card rules: Setup while open reads the new card; Minus with none in the deck says so.
+    public void AddCardOverlayRereadsOnSetupAndRefusesBelowZero()
+    {
+        var o = Root("AddCard").AddComponent<AddCardOverlayManager>();
+        CardDatabaseManager.instance = o.gameObject.AddComponent<CardDatabaseManager>();
+        var pika = Stack("Pikachu", 1, 2, 1);
+        var charm = Stack("Charmander", 2, 1, 0);
+        o.Setup(pika, pika.Cards[0], AddCardOverlayManager.CardLocation.Deck, default, null);
+        Frame();
+        Spoken();
+        o.Setup(charm, charm.Cards[0], AddCardOverlayManager.CardLocation.Collection, default, null);
+        Says("speak: Charmander, Trainer, 0 in deck, 1 owned");
+        Frame(KeyCode.Minus);
+        Says("speak: None in deck");
+        o.CloseAddCardOverlay();
+    }
+
+    public override void Dispose() { CardDatabaseManager.instance = null; BnbDataManager.instance = null; DeckValidationManager.instance = null; base.Dispose(); }
 
     private static void Says(string expected) { var s = SpokenText(); Assert.True(s == expected, s); }
 
