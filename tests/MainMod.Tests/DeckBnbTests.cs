@@ -300,21 +300,25 @@ public class DeckBnbTests : MainModTest
         c.OnDeactivate();
     }
 
-    [Fact] // Add card rules: Setup while open reads the new card; Minus with none in the deck says so.
-    public void AddCardOverlayRereadsOnSetupAndRefusesBelowZero()
+    [Fact] // Add card rules, over the editor: Setup while open reads the new card; Minus with none in the deck says so; Escape resumes the editor.
+    public void AddCardOverEditorRereadsRefusesAndHandsBack()
     {
-        var o = Root("AddCard").AddComponent<AddCardOverlayManager>();
-        CardDatabaseManager.instance = o.gameObject.AddComponent<CardDatabaseManager>();
-        var pika = Stack("Pikachu", 1, 2, 1);
-        var charm = Stack("Charmander", 2, 1, 0);
+        var c = EditDeck(out var pika, out _, out _);
+        c.OnActivate();
+        Frame();
+        var o = Add<AddCardOverlayManager>(c.gameObject, "AddCard");
         o.Setup(pika, pika.Cards[0], AddCardOverlayManager.CardLocation.Deck, default, null);
         Frame();
         Spoken();
+        var charm = c.CollectionDrawer.cards[1];
         o.Setup(charm, charm.Cards[0], AddCardOverlayManager.CardLocation.Collection, default, null);
         Says("speak: Charmander, Trainer, 0 in deck, 1 owned");
         Frame(KeyCode.Minus);
         Says("speak: None in deck");
-        o.CloseAddCardOverlay();
+        Frame(KeyCode.Escape);
+        Frame();
+        Says("speak: Pikachu, Trainer, 1 in deck, 2 owned, 1 of 2");
+        c.OnDeactivate();
     }
 
     public override void Dispose() { CardDatabaseManager.instance = null; BnbDataManager.instance = null; DeckValidationManager.instance = null; base.Dispose(); }
@@ -326,6 +330,9 @@ public class DeckBnbTests : MainModTest
         var root = Root("DeckSelect");
         var c = root.AddComponent<HUBDeckSelectController>();
         var list = Add<DeckSelectList>(root, "List");
+        var create = Child(list.gameObject, "CreateDeck");
+        At(Button(create, "Create", "Create a deck"), -10, 0);
+        Set(list, "createDeckPrefab", create);
         a = Entry(list, "Alpha", false, 0);
         b = Entry(list, "Beta", true, 10);
         var panel = Add<DeckSelectPanel>(root, "Panel");
