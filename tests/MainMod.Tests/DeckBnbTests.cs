@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using _Rainier.Scripts.UI.FrontEnd;
 using CardDatabase.DataAccess;
 using _Rainier.Features.BuildAndBattle;
@@ -16,7 +15,7 @@ public class DeckBnbTests : MainModTest
     [Fact] // HUBDeckSelectScreen: OnActivate speaks the screen and first deck; arrows, Tab, Enter; OnDeactivate hands back.
     public void DeckSelectWalksDecksAndOpensEditor()
     {
-        var c = DeckSelect(out var alpha, out var beta, out var edit);
+        var c = DeckSelect(out var beta);
         c.OnActivate();
         Frame();
         Says("speak: Decks | queue: Alpha, invalid, 1 of 2");
@@ -35,7 +34,7 @@ public class DeckBnbTests : MainModTest
     [Fact] // HUBEditDeckScreen: OnActivate; Setup shows the exchange button; Tab cycles; a card removed and added from the keyboard.
     public void EditDeckCyclesSectionsAndMovesCards()
     {
-        var c = EditDeck(out var pika, out var lpb, out var exchanged);
+        var c = EditDeck(out _, out var lpb);
         c.OnActivate();
         Frame();
         Says("speak: Deck editor. Fire. 1 of 60 cards, invalid. | queue: Card Library | queue: Pikachu, Trainer, 1 in deck, 2 owned, 1 of 2");
@@ -45,7 +44,7 @@ public class DeckBnbTests : MainModTest
         Frame(KeyCode.DownArrow);
         Says("speak: Exchange all unowned, 300 Credits, 2 of 2");
         Frame(KeyCode.Return);
-        Assert.True(exchanged[0]);
+        Assert.Equal("Exchange", _clicked);
         Frame(KeyCode.Tab);
         Says("speak: Category | queue: All, not selected, 1 of 2");
         Frame(KeyCode.Tab);
@@ -132,7 +131,7 @@ public class DeckBnbTests : MainModTest
     public void DeckValidityOverlayReadsProblemsAndCloses()
     {
         var o = Overlay<DeckValidityOverlay>("Close", "Exit");
-        Set(o, "leftCancelCloseLocText", Loc(o.transform.Find("Close").gameObject, "Close"));
+        Set(o, "leftCancelCloseLocText", Loc(o.transform.Find("Close"), "Close"));
         Set(o, "exitButton", o.transform.Find("Exit").GetComponent<Button>());
         Set(o, "bottomSummary", Loc(o, "2 problems"));
         var drawer = Child(o.gameObject, "Drawer");
@@ -258,7 +257,7 @@ public class DeckBnbTests : MainModTest
     [Fact] // Deck select rules: another controller's OnDeactivate is ignored; Up past the top row reaches the grouping tabs; in a challenge Escape leaves.
     public void DeckSelectKeepsItsOwnControllerAndLeavesInChallenge()
     {
-        var c = DeckSelect(out _, out _, out _);
+        var c = DeckSelect(out _);
         var tabs = Child(c.gameObject, "Grouping");
         Text(Add<Toggle>(tabs, "Standard").gameObject, "Label", "Standard");
         Set(c, "deckGroupingToggleGroup", tabs.transform);
@@ -278,7 +277,7 @@ public class DeckBnbTests : MainModTest
     [Fact] // Deck editor rules: Enter in the list a card came from cancels; a full deck refuses the card; Escape drops a held card.
     public void EditDeckCancelsAndRefusesAFullDeck()
     {
-        var c = EditDeck(out _, out _, out _);
+        var c = EditDeck(out _, out _);
         DeckValidationManager.instance = c.gameObject.AddComponent<DeckValidationManager>();
         DeckValidationManager.instance.deckSize = 1;
         c.OnActivate();
@@ -303,7 +302,7 @@ public class DeckBnbTests : MainModTest
     [Fact] // Add card rules, over the editor: Setup while open reads the new card; Minus with none in the deck says so; Escape resumes the editor.
     public void AddCardOverEditorRereadsRefusesAndHandsBack()
     {
-        var c = EditDeck(out var pika, out _, out _);
+        var c = EditDeck(out var pika, out _);
         c.OnActivate();
         Frame();
         var o = Add<AddCardOverlayManager>(c.gameObject, "AddCard");
@@ -325,7 +324,7 @@ public class DeckBnbTests : MainModTest
 
     private static void Says(string expected) { var s = SpokenText(); Assert.True(s == expected, s); }
 
-    private HUBDeckSelectController DeckSelect(out DeckSelectEntry a, out DeckSelectEntry b, out Button edit)
+    private HUBDeckSelectController DeckSelect(out DeckSelectEntry b)
     {
         var root = Root("DeckSelect");
         var c = root.AddComponent<HUBDeckSelectController>();
@@ -333,22 +332,21 @@ public class DeckBnbTests : MainModTest
         var create = Child(list.gameObject, "CreateDeck");
         At(Button(create, "Create", "Create a deck"), -10, 0);
         Set(list, "createDeckPrefab", create);
-        a = Entry(list, "Alpha", false, 0);
+        Entry(list, "Alpha", false, 0);
         b = Entry(list, "Beta", true, 10);
         var panel = Add<DeckSelectPanel>(root, "Panel");
-        edit = Button(panel.gameObject, "EditButton", "Edit deck");
+        Button(panel.gameObject, "EditButton", "Edit deck");
         Set(c, "deckList", list);
         Set(c, "deckPanel", panel);
         return c;
     }
 
-    private HUBEditDeckController EditDeck(out ArchetypeDBCards pika, out LabeledPurchaseButton lpb, out bool[] exchanged)
+    private HUBEditDeckController EditDeck(out ArchetypeDBCards pika, out LabeledPurchaseButton lpb)
     {
         var root = Root("EditDeck");
         var c = root.AddComponent<HUBEditDeckController>();
         CardDatabaseManager.instance = root.AddComponent<CardDatabaseManager>();
         pika = Stack("Pikachu", 1, 2, 1);
-        var pk = pika;
         c.DataDeck = new DataDeck { WorkingDeck = new DeckInfo { deckName = "Fire", size = 1 }, cards = { pika } };
         c.CollectionDrawer = new CollectionDrawer { cards = { pika, Stack("Charmander", 2, 1, 0) } };
         At(Button(root, "Sort", "Sort"), 0, 100);
@@ -356,8 +354,7 @@ public class DeckBnbTests : MainModTest
         foreach (var n in new[] { "All", "Trainer" }) { var t = Add<Toggle>(cats.gameObject, n); Text(t.gameObject, "Label", n); At(t, n.Length, 50); }
         lpb = Add<LabeledPurchaseButton>(Add<CraftUnownedCardsButtonController>(root, "Craft").gameObject, "Purchase");
         var content = Child(lpb.gameObject, "Content");
-        var x = exchanged = new bool[1];
-        var b = Button(content, "ExchangeButton", null, () => x[0] = true);
+        var b = Button(content, "ExchangeButton", null, () => _clicked = "Exchange");
         At(b, 50, 100);
         content.SetActive(false);
         Set(lpb.GetComponentInParent<CraftUnownedCardsButtonController>(), "purchaseButton", lpb);
@@ -393,11 +390,9 @@ public class DeckBnbTests : MainModTest
         return o;
     }
 
-    private static LocText Loc(Component parent, string text) => Loc(parent.gameObject, text);
-
-    private static LocText Loc(GameObject parent, string text)
+    private static LocText Loc(Component parent, string text)
     {
-        var t = Add<LocText>(parent, "Loc");
+        var t = Add<LocText>(parent.gameObject, "Loc");
         t.CurrentText = text;
         return t;
     }
@@ -406,7 +401,7 @@ public class DeckBnbTests : MainModTest
     {
         var e = Add<DeckSelectEntry>(list.gameObject, name);
         e.storedDeck = new DeckInfo { deckName = name, isValid = valid };
-        ((RectTransform)e.transform).SetWorldCorners(new Vector3(x, 0), new Vector3(x + 8, 10));
+        At(e, x, 0);
         list.ActiveDeckEntries.Add(e);
         return e;
     }
