@@ -320,6 +320,23 @@ public class DeckBnbTests : MainModTest
         c.OnDeactivate();
     }
 
+    [Fact] // Bnb popup rule: buttons that show after the popup opened are announced once they appear.
+    public void BnbPopupAnnouncesLateButtonsOnly()
+    {
+        var o = Overlay<BuildAndBattleBoxOpeningPopup>();
+        Text(o.gameObject, "Title", "Opening box");
+        o.Activate();
+        Frame();
+        Frame();
+        Says("speak: Opening box");
+        Button(o.gameObject, "Continue", "Continue");
+        Frame();
+        Says("speak: Opening box | queue: Continue, 1 of 1");
+        o.OnDeActivate();
+        Frame(KeyCode.RightArrow);
+        Assert.Empty(Spoken());
+    }
+
     public override void Dispose() { CardDatabaseManager.instance = null; BnbDataManager.instance = null; DeckValidationManager.instance = null; base.Dispose(); }
 
     private static void Says(string expected) { var s = SpokenText(); Assert.True(s == expected, s); }
