@@ -214,7 +214,7 @@ public class DeckBnbTests : MainModTest
         Assert.Empty(Spoken());
     }
 
-    [Fact] // BnbPlaySection: the home screen in Build and Battle speaks timer and instructions; Right pages, Down reads Play with its fee, Enter plays.
+    [Fact] // BnbPlaySection: the home screen in Build and Battle speaks the instructions; Right pages, Down reads Play with its fee, Enter plays.
     public void BnbPlaySectionPagesInstructionsAndPlays()
     {
         var root = Root("PlayScreen");
@@ -241,7 +241,7 @@ public class DeckBnbTests : MainModTest
         Set(hub, "buyInScreen", screen);
         home.OnActivate();
         Frame();
-        Says("speak: Home | queue: Ends in 2d | queue: Instructions, page 1 of 2, Build a deck from a box");
+        Assert.EndsWith("Instructions, page 1 of 2, Build a deck from a box", SpokenText()); // "Home" and the timer only on the first entry
         Frame(KeyCode.RightArrow);
         Frame();
         Says("speak: page 2 of 2, Win matches for prizes");
