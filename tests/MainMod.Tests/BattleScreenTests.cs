@@ -48,7 +48,7 @@ public class BattleScreenTests : MainModTest
         Says("queue: Match over", KeyCode.T);
     }
 
-    [Fact] // Energy attach handed over by BattlePromptScreen: the energy, back, the energy, the Pokémon, then Done.
+    [Fact] // Energy attach handed over by BattlePromptScreen: its prompt, the energy, back, the energy, the Pokémon (dropped there), then Done.
     public void AttachPromptPicksEnergyThenPokemonThenDone()
     {
         var mgr = Start(out _, out var raichu);
@@ -61,17 +61,23 @@ public class BattleScreenTests : MainModTest
         menu.validReceivers.Add(raichu);
         var opener = Child(mgr.gameObject, "Opener").AddComponent<SelectionOverlayOpener>();
         opener.overlays.Add(menu);
-        opener.RunSelectionRequest(new PlayerSelection());
+        TPCI.Localization.LocalizationManager.Instance = new TPCI.Localization.LocalizationManager { strings = { ["attach_q"] = "Attach up to 2 energy" } };
+        opener.RunSelectionRequest(new PlayerSelection { variableSelection = new ReparentSelection { locId = "attach_q" } });
+        TPCI.Localization.LocalizationManager.Instance = null;
         const string energies = "speak: Choose an energy to attach, or Done | queue: Lightning Energy, Energy, 1 of 2";
-        Says(energies);
+        Says("speak: Attach up to 2 energy | queue: Choose an energy to attach, or Done | queue: Lightning Energy, Energy, 1 of 2");
         Says("speak: Attach Lightning Energy to which Pokémon? | queue: Raichu, 120 of 120 hit points, 1 of 1", KeyCode.Return);
         Says(energies, KeyCode.Escape);
         Frame(KeyCode.Return);
         Spoken();
         Says("speak: Lightning Energy to Raichu", KeyCode.Return);
         Assert.Same(energy, mgr.TargetingHandler.targetedCard);
+        Frame();
+        ICardPlacementReceiver placedOn = null;
+        mgr.TargetingHandler.EvaluatePlacement(new List<Card3D> { raichu }, (c, r) => placedOn = r);
+        Assert.Same(raichu, placedOn);
         menu.handController.slots.Clear(); // the game attaches it
-        ModHarness.Frames(6);
+        ModHarness.Frames(5);
         Says("queue: No energy left to attach | queue: Done, 1 of 1");
         Says("speak: Done, 1 of 1", KeyCode.Tab);
         Frame(KeyCode.Return);

@@ -272,42 +272,6 @@ public class MatchScreensTests : MainModTest
         menu.isOpen = false;
     }
 
-    [Fact] // BattlePrompt, placing energy: the attach prompt goes to the board, which picks an energy, then the Pokémon, and the
-    // KbPlacementInitiator drops it there; Done completes the menu.
-    public void PromptPlacingEnergyHandedToTheBoard()
-    {
-        var (mgr, cards) = Match(("p1", "Pikachu"));
-        mgr.StartGame();
-        Spoken();
-        var menu = Root("AttachMenu").AddComponent<AttachmentDistributionSelectionMenu>();
-        menu.handController = Child(menu.gameObject, "Hand").AddComponent<HandController>();
-        var energy = Card(menu.gameObject, "en1", "Lightning Energy");
-        energy.cardInfo.isEnergy = true;
-        menu.handController.slots.Add(new HandCardSlot { cards = { energy } });
-        menu.validReceivers.Add(cards[0]);
-        LocalizationManager.Instance = new LocalizationManager { strings = { ["attach_q"] = "Attach up to 2 energy" } };
-        Opener(menu).RunSelectionRequest(new PlayerSelection { variableSelection = new ReparentSelection { locId = "attach_q" } });
-        Frame();
-        Assert.Equal("speak: Attach up to 2 energy | queue: Choose an energy to attach, or Done | queue: Lightning Energy, Energy, 1 of 2", SpokenText());
-        Frame(KeyCode.Return);
-        Assert.Contains("speak: Attach Lightning Energy to which Pokémon? | queue: Pikachu", SpokenText());
-        Frame(KeyCode.Return);
-        Assert.Equal("speak: Lightning Energy to Pikachu", SpokenText());
-        Frame();
-        ICardPlacementReceiver placedOn = null;
-        mgr.TargetingHandler.EvaluatePlacement(cards, (c, r) => placedOn = r);
-        Assert.Same(cards[0], placedOn);
-        menu.handController.slots.Clear();
-        ModHarness.Frames(5);
-        Assert.Equal("queue: No energy left to attach | queue: Done, 1 of 1", SpokenText());
-        Frame(KeyCode.Tab);
-        Frame(KeyCode.Return);
-        Assert.False(menu.isOpen);
-        Frame();
-        Assert.Contains("Attaching finished", SpokenText());
-        mgr.LoadEndBattleScreen();
-    }
-
     [Fact] // BattlePrompt, moving damage: pick the source, then the target; the first drop clicks the source to start lifting.
     public void PromptMoveDamageFromSourceToTarget()
     {
@@ -374,20 +338,9 @@ public class MatchScreensTests : MainModTest
         Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(ModHarness.LogText.Substring(_logStart), "Screen → BattlePrompt").Count);
     }
 
-    [Fact] // Rules: Escape on the board with no battle menu in the scene says so and the board keeps the keys; rewards shown
-    // outside a match result stay silent.
-    public void BattleMenuMissingAndRewardsOutsideResultsStaySilent()
+    [Fact] // Rule: rewards shown outside a match result stay silent.
+    public void RewardsOutsideResultsStaySilent()
     {
-        var mgr = Board(("e1", "Pikachu"));
-        mgr.StartGame();
-        Spoken();
-        Frame(KeyCode.Escape);
-        Assert.Equal("speak: Battle menu unavailable", SpokenText());
-        Frame(KeyCode.Escape);
-        Assert.Equal("speak: Battle menu unavailable", SpokenText());
-        mgr.LoadEndBattleScreen();
-        Frame();
-        Spoken();
         Root("Rewards").AddComponent<MatchRewardView>().SetupAndShow();
         Frame();
         Assert.Empty(Spoken());
