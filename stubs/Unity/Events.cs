@@ -15,7 +15,6 @@ namespace UnityEngine.Events
 
         public int GetPersistentEventCount() => _persistent.Count;
         public string GetPersistentMethodName(int index) => _persistent[index].method;
-        public Object GetPersistentTarget(int index) => _persistent[index].target;
         /// <summary>Host-facing: adds a listener as one set up in the editor (target's method by name).</summary>
         public void AddPersistentListener(Object target, string methodName) => _persistent.Add((target, methodName));
         public abstract void RemoveAllListeners();

@@ -1,4 +1,4 @@
-// Stands in for Unity's UnityEngine.UI API: Graphic, Text, Image, Selectable, Button, Toggle, ToggleGroup.
+// Stands in for Unity's UnityEngine.UI API: Graphic, Text, Selectable, Button, Toggle, ToggleGroup.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.Events;
@@ -6,38 +6,17 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public abstract class Graphic : UIBehaviour
-    {
-        public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>(true);
-    }
-    public abstract class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; }
+    public abstract class Graphic : UIBehaviour { }
+    public abstract class MaskableGraphic : Graphic { }
     public class Text : MaskableGraphic
     {
         string _text = "";
         public virtual string text { get => _text; set => _text = value ?? ""; }
-        public int fontSize { get; set; } = 14;
-    }
-    public class Image : MaskableGraphic
-    {
-        public Sprite sprite { get; set; }
-        public float fillAmount { get; set; } = 1f;
     }
 
-    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    public class Selectable : UIBehaviour, ISelectHandler, IDeselectHandler
     {
-        static readonly List<Selectable> s_all = new List<Selectable>();
-        public static Selectable[] allSelectablesArray => s_all.ToArray();
-        public static int allSelectableCount => s_all.Count;
-
         public bool interactable { get; set; } = true;
-        public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
-
-        protected override void OnEnable() => s_all.Add(this);
-        protected override void OnDisable() => s_all.Remove(this);
 
         // Interactable unless a CanvasGroup on this object or above forbids it.
         public virtual bool IsInteractable()
@@ -45,10 +24,7 @@ namespace UnityEngine.UI
             if (!interactable) return false;
             for (var t = transform; t != null; t = t.parent)
                 foreach (var g in t.GetComponents<CanvasGroup>())
-                {
                     if (g.enabled && !g.interactable) return false;
-                    if (g.ignoreParentGroups) return true;
-                }
             return true;
         }
 
@@ -60,26 +36,20 @@ namespace UnityEngine.UI
         }
         public virtual void OnSelect(BaseEventData eventData) { }
         public virtual void OnDeselect(BaseEventData eventData) { }
-        public virtual void OnPointerDown(PointerEventData eventData) { }
-        public virtual void OnPointerUp(PointerEventData eventData) { }
-        public virtual void OnPointerEnter(PointerEventData eventData) { }
-        public virtual void OnPointerExit(PointerEventData eventData) { }
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable, ISubmitHandler
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
         void Press() { if (IsActive() && IsInteractable()) onClick.Invoke(); }
-        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData == null || eventData.button == PointerEventData.InputButton.Left) Press(); }
         public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
-    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Toggle : Selectable, ISubmitHandler
     {
         public class ToggleEvent : UnityEvent<bool> { }
         public ToggleEvent onValueChanged = new ToggleEvent();
-        public Graphic graphic;
         bool _isOn;
         ToggleGroup _group;
 
@@ -109,7 +79,6 @@ namespace UnityEngine.UI
             if (sendCallback) onValueChanged.Invoke(_isOn);
         }
         void InternalToggle() { if (IsActive() && IsInteractable()) isOn = !isOn; }
-        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData == null || eventData.button == PointerEventData.InputButton.Left) InternalToggle(); }
         public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
     }
 
@@ -125,14 +94,5 @@ namespace UnityEngine.UI
                 if (t != toggle) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
         }
         public bool AnyTogglesOn() => _toggles.Any(t => t.isOn);
-        public IEnumerable<Toggle> ActiveToggles() => _toggles.Where(t => t.isOn);
-        public Toggle GetFirstActiveToggle() => ActiveToggles().FirstOrDefault();
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool old = allowSwitchOff;
-            allowSwitchOff = true;
-            foreach (var t in _toggles.ToArray()) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
-            allowSwitchOff = old;
-        }
     }
 }

@@ -1,6 +1,5 @@
-// Stands in for Unity's engine API: Application, Screen, Debug, GUIUtility, Camera, Canvas, CanvasGroup, Animator, Sprite.
+// Stands in for Unity's engine API: Application, Screen, Debug, GUIUtility, Camera, Canvas, CanvasGroup, Animator; the SceneManagement namespace.
 using System;
-using System.IO;
 
 namespace UnityEngine
 {
@@ -8,18 +7,12 @@ namespace UnityEngine
     {
         /// <summary>Host-facing setter: whether the game window has focus (default true).</summary>
         public static bool isFocused { get; set; } = true;
-        public static bool isPlaying => true;
-        public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Game_Data");
-        public static string persistentDataPath => Path.Combine(Path.GetTempPath(), "unity-persistent");
-        public static string version => "0";
-        public static void Quit() { }
     }
 
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; }
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public static class Debug
@@ -39,15 +32,12 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public static Camera main => FindAnyObjectByType<Camera>();
     }
 
     public class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
-        public int sortingOrder { get; set; }
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
         public Canvas rootCanvas
         {
             get { var top = this; for (var t = transform.parent; t != null; t = t.parent) if (t.GetComponent<Canvas>() is { } c) top = c; return top; }
@@ -60,15 +50,11 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public struct AnimatorStateInfo
     {
         internal string _name;
-        public float normalizedTime { get; internal set; }
-        public float length => 1f;
-        public int shortNameHash => Animator.StringToHash(_name ?? "");
         public bool IsName(string name) => name == _name;
     }
 
@@ -78,34 +64,18 @@ namespace UnityEngine
         bool _inTransition;
 
         /// <summary>Host-facing: sets the current state of every layer.</summary>
-        public void SetCurrentState(string stateName, float normalizedTime = 0f, bool inTransition = false)
+        public void SetCurrentState(string stateName, bool inTransition = false)
         {
-            _state = new AnimatorStateInfo { _name = stateName, normalizedTime = normalizedTime };
+            _state = new AnimatorStateInfo { _name = stateName };
             _inTransition = inTransition;
         }
-        public void Play(string stateName, int layer = -1, float normalizedTime = 0f) => SetCurrentState(stateName, normalizedTime);
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => _state;
         public bool IsInTransition(int layerIndex) => _inTransition;
-        public static int StringToHash(string name) => name.GetHashCode();
     }
-
-    public class Sprite : Object { }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
-
-    public struct Scene
-    {
-        public string name { get; internal set; }
-        public int buildIndex { get; internal set; }
-        public bool IsValid() => name != null;
-    }
-
-    public static class SceneManager
-    {
-        static Scene s_active = new Scene { name = "Main" };
-        public static Scene GetActiveScene() => s_active;
-    }
+    // Only the namespace is used (the mods import it).
+    public struct Scene { }
 }

@@ -20,9 +20,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)_components[0];
         public GameObject gameObject => this;
-        public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
-        public bool CompareTag(string tag) => this.tag == tag;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform._parent == null || transform._parent.gameObject.activeInHierarchy);
 
@@ -62,25 +59,15 @@ namespace UnityEngine
         static IEnumerable<T> Of<T>(IEnumerable<GameObject> objects) => objects.SelectMany(g => g._components.ToArray()).OfType<T>();
 
         public T GetComponent<T>() => _components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => _components.FirstOrDefault(type.IsInstanceOfType);
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T[] GetComponents<T>() => _components.OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(_components.OfType<T>()); }
-        public Component[] GetComponents(Type type) => _components.Where(type.IsInstanceOfType).ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Of<T>(Tree(includeInactive)).FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => Of<Component>(Tree(includeInactive)).FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Of<T>(Tree(includeInactive)).ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(Of<T>(Tree(includeInactive))); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Of<Component>(Tree(includeInactive)).Where(type.IsInstanceOfType).ToArray();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => Of<T>(Ancestry(includeInactive)).FirstOrDefault();
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => Of<Component>(Ancestry(includeInactive)).FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => Of<T>(Ancestry(includeInactive)).ToArray();
 
         public static GameObject Find(string name) => Live<GameObject>(false).FirstOrDefault(g => g.name == name);
-        public static GameObject FindWithTag(string tag) => Live<GameObject>(false).FirstOrDefault(g => g.tag == tag);
 
         internal void DestroyTree()
         {
@@ -102,26 +89,15 @@ namespace UnityEngine
         internal GameObject _gameObject;
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
-        public bool CompareTag(string tag) => _gameObject.CompareTag(tag);
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => _gameObject.GetComponents(results);
-        public Component[] GetComponents(Type type) => _gameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => _gameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => _gameObject.GetComponentsInChildren(includeInactive, result);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => _gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => _gameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => _gameObject.GetComponentInParent(type, includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => _gameObject.GetComponentsInParent<T>(includeInactive);
 
         internal void DestroyComponent()
         {

@@ -26,25 +26,18 @@ namespace UnityEngine
 
     public static class Input
     {
-        static HashSet<KeyCode> s_down = new HashSet<KeyCode>(), s_held = new HashSet<KeyCode>(), s_up = new HashSet<KeyCode>();
+        static HashSet<KeyCode> s_down = new HashSet<KeyCode>(), s_held = new HashSet<KeyCode>();
 
         /// <summary>Host-facing: the keys for this frame. down = pressed this frame (also held); held = held only.
-        /// Replaced by the next call; keys held before and not now count as released (GetKeyUp).</summary>
+        /// Replaced by the next call.</summary>
         public static void SetFrameKeys(IEnumerable<KeyCode> down, IEnumerable<KeyCode> held = null)
         {
             s_down = new HashSet<KeyCode>(down ?? Enumerable.Empty<KeyCode>());
-            var now = new HashSet<KeyCode>(s_down.Concat(held ?? Enumerable.Empty<KeyCode>()));
-            s_up = new HashSet<KeyCode>(s_held.Where(k => !now.Contains(k)));
-            s_held = now;
+            s_held = new HashSet<KeyCode>(s_down.Concat(held ?? Enumerable.Empty<KeyCode>()));
         }
 
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
         public static bool anyKeyDown => s_down.Count > 0;
-        public static bool anyKey => s_held.Count > 0;
-        public static Vector3 mousePosition => Vector3.zero;
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
     }
 }

@@ -24,7 +24,6 @@ namespace UnityEngine
             return c;
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null && routine._owner == this) routine._done = true; }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in s_running) if (c._owner == this && c._root == routine) c._done = true; }
         public void StopAllCoroutines() { foreach (var c in s_running) if (c._owner == this) c._done = true; }
 
         /// <summary>Host-facing: call once per frame; moves each running coroutine on by one step.</summary>
@@ -45,12 +44,11 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour _owner;
-        internal readonly IEnumerator _root;
         internal bool _done;
         readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         Coroutine _waitFor;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { _owner = owner; _root = routine; _stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { _owner = owner; _stack.Push(routine); }
 
         // Runs until the routine yields for a frame, waits on another coroutine, or ends.
         internal void Step()
@@ -71,43 +69,12 @@ namespace UnityEngine
                     {
                         case IEnumerator nested: _stack.Push(nested); continue;
                         case Coroutine other: _waitFor = other; continue;
-                        default: return; // null, WaitForSeconds, WaitForEndOfFrame, ...: one frame
+                        default: return; // null or any other value: one frame
                     }
                 }
             }
             catch (Exception e) { _done = true; Debug.LogException(e); }
         }
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction { public WaitForSeconds(float seconds) { } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        bool _waited;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting { get { if (_waited) { _waited = false; return false; } return _waited = true; } }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
     }
 
     public static class Time

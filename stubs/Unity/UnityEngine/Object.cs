@@ -45,7 +45,6 @@ namespace UnityEngine
             else obj.MarkDestroyed();
         }
         internal void MarkDestroyed() { _destroyed = true; s_live.Remove(this); }
-        public static void DontDestroyOnLoad(Object target) { }
 
         static bool Visible(Object o, bool includeInactive) =>
             includeInactive || o switch { GameObject g => g.activeInHierarchy, Component c => c.gameObject != null && c.gameObject.activeInHierarchy, _ => true };
@@ -53,17 +52,9 @@ namespace UnityEngine
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Live<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => Live<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindObjectsByType(type, FindObjectsInactive.Exclude, sortMode);
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) =>
-            Live<Object>(findObjectsInactive == FindObjectsInactive.Include).Where(type.IsInstanceOfType).ToArray();
         public static T FindAnyObjectByType<T>() where T : Object => Live<T>(false).FirstOrDefault();
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => Live<T>(findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindAnyObjectByType<T>(findObjectsInactive);
-        public static T FindObjectOfType<T>() where T : Object => FindAnyObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => Live<T>(includeInactive).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => Live<T>(false).ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Live<T>(includeInactive).ToArray();
     }
 
     public class ScriptableObject : Object
@@ -80,7 +71,6 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live<T>(true).ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live<Object>(true).Where(type.IsInstanceOfType).ToArray();
     }
 
     // Calls a parameterless message method (Awake, OnEnable, ...) declared anywhere in the type chain, any visibility.
@@ -102,12 +92,4 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
     }
-
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-    [AttributeUsage(AttributeTargets.Field)] public class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public class SpaceAttribute : Attribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type requiredComponent) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
 }

@@ -10,7 +10,6 @@ namespace UnityEngine
         internal readonly List<Transform> _children = new List<Transform>();
 
         public Vector3 localPosition { get; set; }
-        public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 position
         {
             get => _parent == null ? localPosition : _parent.position + localPosition;
@@ -31,8 +30,6 @@ namespace UnityEngine
             if (was != gameObject.activeInHierarchy) PropagateActive(!was);
         }
 
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t._parent) if (t == parent) return true; return false; }
         public Transform Find(string n)
@@ -45,16 +42,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent._children.IndexOf(this);
-        public void SetSiblingIndex(int index)
-        {
-            if (_parent == null) return;
-            _parent._children.Remove(this);
-            _parent._children.Insert(Mathf.Clamp(index, 0, _parent._children.Count), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (var c in _children.ToArray()) c.SetParent(null); }
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
 
         // Sends OnEnable/OnDisable down the subtree whose active-in-hierarchy state just changed.
@@ -73,12 +60,6 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         Vector3 _bottomLeft, _topRight;
-        public Vector2 anchoredPosition { get; set; }
-        public Vector2 sizeDelta { get; set; }
-        public Vector2 anchorMin { get; set; }
-        public Vector2 anchorMax { get; set; }
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-        public Rect rect => new Rect(0, 0, _topRight.x - _bottomLeft.x, _topRight.y - _bottomLeft.y);
 
         /// <summary>Host-facing: where this rect sits on screen (nothing is laid out here).</summary>
         public void SetWorldCorners(Vector3 bottomLeft, Vector3 topRight) { _bottomLeft = bottomLeft; _topRight = topRight; }
@@ -94,11 +75,5 @@ namespace UnityEngine
     public static class RectTransformUtility
     {
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => new Vector2(worldPoint.x, worldPoint.y);
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint)
-        {
-            var c = new Vector3[4];
-            rect.GetWorldCorners(c);
-            return screenPoint.x >= c[0].x && screenPoint.x <= c[2].x && screenPoint.y >= c[0].y && screenPoint.y <= c[2].y;
-        }
     }
 }
