@@ -7,7 +7,6 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     public abstract class UnityEventBase
     {
@@ -17,7 +16,6 @@ namespace UnityEngine.Events
         public string GetPersistentMethodName(int index) => _persistent[index].method;
         /// <summary>Host-facing: adds a listener as one set up in the editor (target's method by name).</summary>
         public void AddPersistentListener(Object target, string methodName) => _persistent.Add((target, methodName));
-        public abstract void RemoveAllListeners();
 
         // Calls each persistent target's method by name: with the argument when it takes one, else without.
         protected void InvokePersistent(object[] args)
@@ -43,7 +41,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction> _calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => _calls.Add(call);
         public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public override void RemoveAllListeners() => _calls.Clear();
         public void Invoke()
         {
             InvokePersistent(Array.Empty<object>());
@@ -56,24 +53,10 @@ namespace UnityEngine.Events
         readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
         public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
-        public override void RemoveAllListeners() => _calls.Clear();
         public void Invoke(T0 arg0)
         {
             InvokePersistent(new object[] { arg0 });
             foreach (var c in _calls.ToArray()) c(arg0);
-        }
-    }
-
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        readonly List<UnityAction<T0, T1>> _calls = new List<UnityAction<T0, T1>>();
-        public void AddListener(UnityAction<T0, T1> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => _calls.Remove(call);
-        public override void RemoveAllListeners() => _calls.Clear();
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            InvokePersistent(new object[] { arg0, arg1 });
-            foreach (var c in _calls.ToArray()) c(arg0, arg1);
         }
     }
 }

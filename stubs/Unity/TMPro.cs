@@ -1,6 +1,5 @@
 // Stands in for TextMeshPro's API (TMPro): TMP_Text, TextMeshProUGUI, TMP_InputField, TMP_Dropdown.
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -15,7 +14,6 @@ namespace TMPro
         public float fontSize { get; set; } = 36f;
     }
     public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text { }
 
     public class TMP_InputField : Selectable, ISubmitHandler
     {
@@ -60,7 +58,6 @@ namespace TMPro
 
         public List<OptionData> options { get; set; } = new List<OptionData>();
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
-        public TMP_Text captionText { get; set; }
 
         public int value { get => _value; set => SetValue(value, true); }
         public void SetValueWithoutNotify(int input) => SetValue(input, false);
@@ -71,9 +68,6 @@ namespace TMPro
             RefreshShownValue();
             if (sendCallback) onValueChanged.Invoke(_value);
         }
-        public void RefreshShownValue()
-        {
-            if (captionText != null) captionText.text = options.Count > 0 ? options[Mathf.Clamp(_value, 0, options.Count - 1)].text ?? "" : "";
-        }
+        public void RefreshShownValue() { }
     }
 }

@@ -80,19 +80,8 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; private set; }
-        public static float unscaledTime { get; private set; }
-        public static float deltaTime { get; private set; } = 1f / 60f;
-        public static float unscaledDeltaTime { get; private set; } = 1f / 60f;
-        public static float realtimeSinceStartup { get; private set; }
-        public static int frameCount { get; private set; }
-        public static float timeScale { get; set; } = 1f;
 
         /// <summary>Host-facing: advances the clock by one frame of dt seconds.</summary>
-        public static void Step(float dt = 1f / 60f)
-        {
-            frameCount++;
-            unscaledDeltaTime = dt; deltaTime = dt * timeScale;
-            unscaledTime += dt; realtimeSinceStartup += dt; time += deltaTime;
-        }
+        public static void Step(float dt = 1f / 60f) => time += dt;
     }
 }

@@ -1,4 +1,4 @@
-// Stands in for Unity's engine API: Object (live-object registry, destroy, find), ScriptableObject, Resources, attributes.
+// Stands in for Unity's engine API: Object (live-object registry, destroy, find), Resources.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -55,17 +55,6 @@ namespace UnityEngine
         public static T FindAnyObjectByType<T>() where T : Object => Live<T>(false).FirstOrDefault();
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => Live<T>(findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>();
-    }
-
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
-        {
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
-            Messages.Send(so, "Awake"); Messages.Send(so, "OnEnable");
-            return so;
-        }
     }
 
     public static class Resources
