@@ -18,5 +18,6 @@ public class FriendsHUBScreenController : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void AcceptFriendRequestAsync(string friendId) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnSelectDeclineFriendRequest(string friendId) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OpenSendJoinMatchOverlay(string friendId, bool isChallenge, FriendDirectMatchContext context) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public int GetPrestigeForFriend(FriendInfo friend) { return 0; }
+    public Dictionary<string, int> prestige = new Dictionary<string, int>();
+    [MethodImpl(MethodImplOptions.NoInlining)] public int GetPrestigeForFriend(FriendInfo friend) { return friend != null && prestige.TryGetValue(friend.id ?? "", out int p) ? p : 0; }
 }

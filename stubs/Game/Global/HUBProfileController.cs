@@ -20,7 +20,8 @@ public class HUBProfileController : MonoBehaviour
     private Animator _itemsMenu;
     public AvatarCustomizationType currentType;
     public HashSet<string> ownedIds = new HashSet<string>();
-    [MethodImpl(MethodImplOptions.NoInlining)] public int GetIndexForEquippedCustOfCurrentType() { return 0; }
+    public int equippedIndex;
+    [MethodImpl(MethodImplOptions.NoInlining)] public int GetIndexForEquippedCustOfCurrentType() { return equippedIndex; }
     [MethodImpl(MethodImplOptions.NoInlining)] public bool IsOwned(AvatarCustomizationData data) { return data != null && ownedIds.Contains(data.ID); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SelectCategory(AvatarCustomizationType category) { currentType = category; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ResetFromClose() { }
