@@ -6,7 +6,6 @@ using HarmonyLib;
 using MatchLogic;
 using RainierClientSDK;
 using TPCI.Rainier.Match.Cards;
-using TPCI.Rainier.Match.Cards.Ownership;
 using TPCI.Rainier.Match.Targeting;
 using UnityEngine;
 using UnityEngine.UI;
