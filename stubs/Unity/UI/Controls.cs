@@ -10,33 +10,19 @@ namespace UnityEngine.UI
         float _min, _max = 1f, _value;
 
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
-        public float minValue { get => _min; set { _min = value; Set(_value, true); } }
-        public float maxValue { get => _max; set { _max = value; Set(_value, true); } }
-        public float value { get => _value; set => Set(value, true); }
-        protected virtual void Set(float input, bool sendCallback)
+        public float minValue { get => _min; set { _min = value; Set(_value); } }
+        public float maxValue { get => _max; set { _max = value; Set(_value); } }
+        public float value { get => _value; set => Set(value); }
+        void Set(float input)
         {
             float v = Mathf.Clamp(input, _min, _max);
             if (_value == v) return;
             _value = v;
-            if (sendCallback) onValueChanged.Invoke(v);
+            onValueChanged.Invoke(v);
         }
     }
 
-    public class Scrollbar : Selectable
-    {
-        public class ScrollEvent : UnityEvent<float> { }
-        float _value;
-        public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
-        public float value { get => _value; set => Set(value, true); }
-        public void SetValueWithoutNotify(float input) => Set(input, false);
-        void Set(float input, bool sendCallback)
-        {
-            float v = Mathf.Clamp01(input);
-            if (_value == v) return;
-            _value = v;
-            if (sendCallback) onValueChanged.Invoke(v);
-        }
-    }
+    public class Scrollbar : Selectable { }
 
     public class ScrollRect : UIBehaviour
     {

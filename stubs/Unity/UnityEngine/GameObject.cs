@@ -67,7 +67,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => Of<T>(Ancestry(includeInactive)).FirstOrDefault();
 
-        public static GameObject Find(string name) => Live<GameObject>(false).FirstOrDefault(g => g.name == name);
 
         internal void DestroyTree()
         {

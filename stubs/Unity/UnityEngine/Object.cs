@@ -35,9 +35,7 @@ namespace UnityEngine
         public static bool operator !=(Object x, Object y) => !(x == y);
         public static implicit operator bool(Object exists) => Alive(exists);
 
-        public static void Destroy(Object obj) => DestroyImmediate(obj);
-        public static void Destroy(Object obj, float t) => DestroyImmediate(obj);
-        public static void DestroyImmediate(Object obj)
+        public static void Destroy(Object obj)
         {
             if (!Alive(obj)) return;
             if (obj is GameObject go) go.DestroyTree();
