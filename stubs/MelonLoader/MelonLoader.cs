@@ -60,12 +60,6 @@ namespace MelonLoader
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public string Developer { get; }
-        public string Name { get; }
-
-        public MelonGameAttribute(string developer = null, string name = null)
-        {
-            Developer = developer; Name = name;
-        }
+        public MelonGameAttribute(string developer = null, string name = null) { }
     }
 }
