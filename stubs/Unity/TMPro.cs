@@ -15,34 +15,9 @@ namespace TMPro
     }
     public class TextMeshProUGUI : TMP_Text { }
 
-    public class TMP_InputField : Selectable, ISubmitHandler
+    public class TMP_InputField : TextEntryField<TMP_InputField.OnChangeEvent>
     {
         public class OnChangeEvent : UnityEvent<string> { }
-        string _text = "";
-        int _caret;
-
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public Graphic placeholder { get; set; }
-        public bool isFocused { get; private set; }
-
-        public string text
-        {
-            get => _text;
-            set
-            {
-                value ??= "";
-                if (value == _text) return;
-                _text = value;
-                _caret = Mathf.Clamp(_caret, 0, _text.Length);
-                onValueChanged.Invoke(value);
-            }
-        }
-        public int caretPosition { get => _caret; set => _caret = Mathf.Clamp(value, 0, _text.Length); }
-
-        public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
-        public override void OnSelect(BaseEventData eventData) => ActivateInputField();
-        public override void OnDeselect(BaseEventData eventData) => isFocused = false;
-        public virtual void OnSubmit(BaseEventData eventData) { if (!isFocused) ActivateInputField(); }
     }
 
     public class TMP_Dropdown : Selectable

@@ -29,13 +29,13 @@ namespace UnityEngine.UI
         public RectTransform content { get; set; }
     }
 
-    public class InputField : Selectable, ISubmitHandler
+    // The text entry both InputField and TMP_InputField offer; each names its own change event.
+    public abstract class TextEntryField<TChange> : Selectable, ISubmitHandler where TChange : UnityEvent<string>, new()
     {
-        public class OnChangeEvent : UnityEvent<string> { }
         string _text = "";
         int _caret;
 
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public TChange onValueChanged { get; set; } = new TChange();
         public Graphic placeholder { get; set; }
         public bool isFocused { get; private set; }
 
@@ -57,6 +57,11 @@ namespace UnityEngine.UI
         public override void OnSelect(BaseEventData eventData) => ActivateInputField();
         public override void OnDeselect(BaseEventData eventData) => isFocused = false;
         public virtual void OnSubmit(BaseEventData eventData) { if (!isFocused) ActivateInputField(); }
+    }
+
+    public class InputField : TextEntryField<InputField.OnChangeEvent>
+    {
+        public class OnChangeEvent : UnityEvent<string> { }
     }
 
     public static class LayoutRebuilder
