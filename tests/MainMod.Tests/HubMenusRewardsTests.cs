@@ -463,12 +463,13 @@ public class HubMenusRewardsTests : MainModTest
     }
 
     [Fact] // HUBSettingsScreen rules: nothing is read while the overlay's show animation has no content yet; arrows on the
-    // resolution only preview it (leaving puts it back, Enter applies it); picking a tab swaps to its panel and its
-    // toggles turn on with Right and off with Left.
+    // resolution only preview it (leaving puts it back, Enter applies it); a toggle says its state, Enter flips it;
+    // picking a tab swaps to its panel and its toggles turn on with Right and off with Left.
     public void SettingsWaitForContentPreviewResolutionAndSwapTabs()
     {
         Loc("overflow_settings", "Settings"); Loc("overflow_video_options", "Video"); Loc("overflow_resolution", "Resolution");
-        Loc("tab_game", "Game"); Loc("tab_a11y", "Accessibility");
+        Loc("tab_game", "Game"); Loc("tab_a11y", "Accessibility"); Loc("overflow_windowed", "Windowed mode");
+        Loc("settings_toggle_on", "On"); Loc("settings_toggle_off", "Off");
         var menu = Menu(out _);
         var root = Root("SettingsOverlay");
         root.SetActive(false);
@@ -483,6 +484,9 @@ public class HubMenusRewardsTests : MainModTest
         int applied = 0;
         res.onValueChanged.AddListener(_ => applied++);
         Set(game, "_resolutionsSelector", res);
+        var windowed = Add<Toggle>(game.gameObject, "Windowed");
+        windowed.transform.localPosition = new Vector3(0, -50, 0);
+        Set(game, "_fullScreenToggle", windowed);
         var a11y = Add<HUBOverflowAccessibilitySettingsController>(root, "A11yPanel");
         a11y.gameObject.SetActive(false);
         var row = Child(a11y.gameObject, "BoardRow");
@@ -526,7 +530,7 @@ public class HubMenusRewardsTests : MainModTest
         game.gameObject.SetActive(true);
         anim.currentlyVisible = true;
         Frame();
-        Assert.Equal(new[] { "speak: Settings", "queue: Video", "queue: Resolution, 1280 by 720, 1 of 1" }, Spoken());
+        Assert.Equal(new[] { "speak: Settings", "queue: Video", "queue: Resolution, 1280 by 720, 1 of 2" }, Spoken());
         Frame(KeyCode.RightArrow);
         Frame(KeyCode.UpArrow);
         Frame();
@@ -534,9 +538,11 @@ public class HubMenusRewardsTests : MainModTest
         Frame(KeyCode.DownArrow); Frame(KeyCode.RightArrow); Frame(KeyCode.Return);
         Assert.Equal((1, 1), (res.value, applied));
         Assert.Equal(new[] { "speak: Resolution, 1920 by 1080", "speak: Game, selected, 1 of 2", "speak: Video",
-            "queue: Resolution, 1280 by 720, 1 of 1", "speak: Resolution, 1920 by 1080" }, Spoken());
-        Frame(KeyCode.UpArrow); Frame(KeyCode.RightArrow); Frame(KeyCode.Return);
-        Assert.Equal(new[] { "speak: Game, selected, 1 of 2", "speak: Accessibility, not selected, 2 of 2", "speak: Accessibility, selected, 2 of 2",
+            "queue: Resolution, 1280 by 720, 1 of 2", "speak: Resolution, 1920 by 1080" }, Spoken());
+        Frame(KeyCode.DownArrow); Frame(KeyCode.Return);
+        Assert.Equal(new[] { "speak: Windowed mode, Off, 2 of 2", "speak: Windowed mode, On, 2 of 2" }, Spoken());
+        Frame(KeyCode.UpArrow); Frame(KeyCode.UpArrow); Frame(KeyCode.RightArrow); Frame(KeyCode.Return);
+        Assert.Equal(new[] { "speak: Resolution, 1920 by 1080, 1 of 2", "speak: Game, selected, 1 of 2", "speak: Accessibility, not selected, 2 of 2", "speak: Accessibility, selected, 2 of 2",
             "speak: Settings", "queue: Accessibility", "queue: Board animations, On, Moves on the board are animated, 1 of 1" }, Spoken());
         Frame(KeyCode.LeftArrow); Frame(KeyCode.LeftArrow); Frame(KeyCode.RightArrow);
         Assert.Equal(new[] { "speak: Board animations, Off, Moves on the board are animated, 1 of 1", "speak: Board animations, On, Moves on the board are animated, 1 of 1" }, Spoken());

@@ -3,5 +3,5 @@ using UnityEngine;
 using System.Runtime.CompilerServices;
 public class CardFoilAnimSetting : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetDescription(CardFoilAnimOption option) { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetDescription(CardFoilAnimOption option) { return "settings_card_foil_anim_" + (int)option + "_desc"; }
 }

@@ -3,5 +3,5 @@ using UnityEngine;
 using System.Runtime.CompilerServices;
 public class GameBoardAnimSetting : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetDescription(bool value) { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetDescription(bool value) { return value ? "settings_board_anim_on_desc" : "settings_board_anim_off_desc"; }
 }

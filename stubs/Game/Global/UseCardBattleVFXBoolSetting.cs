@@ -3,5 +3,5 @@ using UnityEngine;
 using System.Runtime.CompilerServices;
 public class UseCardBattleVFXBoolSetting : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetDescriptionForCardBattleVFX(bool value) { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetDescriptionForCardBattleVFX(bool value) { return value ? "settings_card_battle_vfx_on_desc" : "settings_card_battle_vfx_off_desc"; }
 }

@@ -3,5 +3,5 @@ using UnityEngine;
 using System.Runtime.CompilerServices;
 public class UseFrontEndVFXBoolSetting : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetDescriptionForFrontEndVFX(bool value) { return default; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetDescriptionForFrontEndVFX(bool value) { return value ? "settings_front_end_vfx_on_desc" : "settings_front_end_vfx_off_desc"; }
 }
