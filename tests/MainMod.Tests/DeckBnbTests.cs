@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using _Rainier.Scripts.UI.FrontEnd;
 using CardDatabase.DataAccess;
 using _Rainier.Features.BuildAndBattle;
 using _Rainier.Scripts.UI.DeckEditor.Collection;
+using MatchLogic;
 using SharedSDKUtils;
 using TPCI.Localization;
 using TPCI.Rainier.Features.DeckEditor;
@@ -12,15 +14,19 @@ using Xunit;
 
 public class DeckBnbTests : MainModTest
 {
-    [Fact] // HUBDeckSelectScreen: OnActivate speaks the screen and first deck; arrows, Tab, Enter; OnDeactivate hands back.
+    [Fact] // HUBDeckSelectScreen: OnActivate speaks the screen and first deck; arrows (a deck names the modes it is active for), Tab, Enter; OnDeactivate hands back.
     public void DeckSelectWalksDecksAndOpensEditor()
     {
         var c = DeckSelect(out var beta);
+        GameMode standard = new GameMode(), expanded = new GameMode();
+        HUBGameModeController.orderedGameModes.AddRange(new[] { standard, expanded });
+        HUBDeckSelectController.activeDecks[standard] = HUBDeckSelectController.activeDecks[expanded] = beta.storedDeck;
+        LocalizationManager.Instance = new LocalizationManager { strings = { ["game_mode_0"] = "Standard", ["game_mode_1"] = "Expanded" } };
         c.OnActivate();
         Frame();
         Says("speak: Decks | queue: Alpha, invalid, 1 of 2");
         Frame(KeyCode.RightArrow);
-        Says("speak: Beta, valid, 2 of 2");
+        Says("speak: Beta, valid, active for Standard and Expanded, 2 of 2");
         Assert.Same(beta, c.selectedEntry);
         Frame(KeyCode.Return);
         Assert.Same(beta.storedDeck, c.openedDeck);
@@ -299,6 +305,34 @@ public class DeckBnbTests : MainModTest
         c.OnDeactivate();
     }
 
+    [Fact] // Deck editor rules: I on a library card opens its details through the drawer's scroll; after a category change
+    // the library says it is loading until the drawer's new cards arrive, then reads the first.
+    public void EditDeckOpensLibraryDetailsAndWaitsForANewCategory()
+    {
+        var c = EditDeck(out var pika, out _);
+        var o = Add<AddCardOverlayManager>(c.gameObject, "AddCard");
+        var stub = Add<CardStubParts>(c.gameObject, "PikachuStub");
+        stub.CardButton = Button(stub.gameObject, "CardButton", null, () => o.Setup(pika, pika.Cards[0], AddCardOverlayManager.CardLocation.Collection, default, null));
+        c.CollectionDrawer.cardButtons["c1"] = stub;
+        var trainer = c.GetComponentInChildren<GlobalCategorySelector>().transform.Find("Trainer").GetComponent<Toggle>();
+        trainer.onValueChanged.AddListener(on => { c.GetComponentInChildren<GlobalCategorySelector>().CurrentVal = CardCategory.Trainer; c.CollectionDrawer.cards = new List<ArchetypeDBCards>(); });
+        c.OnActivate();
+        Frame();
+        Spoken();
+        Frame(KeyCode.I);
+        Says("speak: Card details | queue: Pikachu, Trainer, 1 in deck, 2 owned");
+        Frame(KeyCode.Escape);
+        Frame();
+        Spoken();
+        Frame(KeyCode.Tab); Frame(KeyCode.Tab); Frame(KeyCode.RightArrow); Frame(KeyCode.Return);
+        Spoken();
+        Frame(KeyCode.Tab); Frame(KeyCode.Tab);
+        Says("speak: Deck | queue: Pikachu, Trainer, 1 in deck, 2 owned, 1 of 1 | speak: Card Library, loading");
+        c.CollectionDrawer.cards = new List<ArchetypeDBCards> { Stack("Potion", 3, 1, 0) };
+        Says("queue: Potion, Trainer, 1 owned, 1 of 1");
+        c.OnDeactivate();
+    }
+
     [Fact] // Add card rules, over the editor: Setup while open reads the new card; Minus with none in the deck says so; Escape resumes the editor.
     public void AddCardOverEditorRereadsRefusesAndHandsBack()
     {
@@ -337,7 +371,12 @@ public class DeckBnbTests : MainModTest
         Assert.Empty(Spoken());
     }
 
-    public override void Dispose() { CardDatabaseManager.instance = null; BnbDataManager.instance = null; DeckValidationManager.instance = null; base.Dispose(); }
+    public override void Dispose()
+    {
+        CardDatabaseManager.instance = null; BnbDataManager.instance = null; DeckValidationManager.instance = null; LocalizationManager.Instance = null;
+        HUBGameModeController.orderedGameModes.Clear(); HUBDeckSelectController.activeDecks.Clear();
+        base.Dispose();
+    }
 
     private static void Says(string expected) { var s = SpokenText(); Assert.True(s == expected, s); }
 

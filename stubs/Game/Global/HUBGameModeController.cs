@@ -7,7 +7,8 @@ public class HUBGameModeController : MonoBehaviour
 {
     public static GameMode gameMode;
     public static GameplayType gameplayType;
-    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetGameModeLocString(GameMode mode) { return default; }
+    // A mode holds no name here, so its id comes from its place among the modes the host lists.
+    [MethodImpl(MethodImplOptions.NoInlining)] public static string GetGameModeLocString(GameMode mode) { int i = orderedGameModes.IndexOf(mode); return i < 0 ? null : "game_mode_" + i; }
     [MethodImpl(MethodImplOptions.NoInlining)] public static IEnumerable<GameMode> GetOrderedGameModes() { return orderedGameModes; }
     private GameObject PlayButtonContainer;
     private GameObject BottomElements;

@@ -60,7 +60,7 @@ namespace PokemonTCGLiveAccessibility.Screens
         private int _libIndex = -1;
         private int _libCount;
         private bool _libAwaitingLoad;
-        private bool _collectionCallbackRegistered;
+        private CollectionDrawer _collectionCallbackDrawer;
         private readonly List<string> _lines = new List<string>();
         private int _lineIndex = -1;
         private string _exchangeLabel = "Exchange all unowned";
@@ -315,12 +315,12 @@ namespace PokemonTCGLiveAccessibility.Screens
             if (_filterAnim == null) _filterAnim = ReflectAnim(_controller, "landscapeFilterOverlay");
             RebuildTopNav(refocus: null);
 
-            // Registered only once per screen instance, because RebuildSections runs on every
-            // enter, resume and placement and would otherwise stack the callbacks.
-            if (!_collectionCallbackRegistered && _controller.CollectionDrawer != null)
+            // Registered only once per drawer, because RebuildSections runs on every enter, resume
+            // and placement and would otherwise stack the callbacks. A new controller's drawer gets its own.
+            if (_collectionCallbackDrawer != _controller.CollectionDrawer && _controller.CollectionDrawer != null)
             {
                 _controller.CollectionDrawer.AddCollectionChangedCallback(OnCollectionChanged);
-                _collectionCallbackRegistered = true;
+                _collectionCallbackDrawer = _controller.CollectionDrawer;
             }
 
             RefreshDeck();
