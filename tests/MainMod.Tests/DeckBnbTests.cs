@@ -314,8 +314,12 @@ public class DeckBnbTests : MainModTest
         var stub = Add<CardStubParts>(c.gameObject, "PikachuStub");
         stub.CardButton = Button(stub.gameObject, "CardButton", null, () => o.Setup(pika, pika.Cards[0], AddCardOverlayManager.CardLocation.Collection, default, null));
         c.CollectionDrawer.cardButtons["c1"] = stub;
-        var trainer = c.GetComponentInChildren<GlobalCategorySelector>().transform.Find("Trainer").GetComponent<Toggle>();
-        trainer.onValueChanged.AddListener(on => { c.GetComponentInChildren<GlobalCategorySelector>().CurrentVal = CardCategory.Trainer; c.CollectionDrawer.cards = new List<ArchetypeDBCards>(); });
+        var cats = c.GetComponentInChildren<GlobalCategorySelector>();
+        cats.transform.Find("Trainer").GetComponent<Toggle>().onValueChanged.AddListener(on =>
+        {
+            cats.CurrentVal = CardCategory.Trainer;
+            c.CollectionDrawer.cards = new List<ArchetypeDBCards>();
+        });
         c.OnActivate();
         Frame();
         Spoken();

@@ -12,7 +12,7 @@ public class CollectionDrawer
     // Scrolling is instant here: the card's button in the library (null when the library has none) is handed on at once.
     [MethodImpl(MethodImplOptions.NoInlining)] public void ScrollToCard(string cardId, Action<CardStubParts> onDone) { onDone?.Invoke(cardId != null && cardButtons.TryGetValue(cardId, out var b) ? b : null); }
     // Replacing the cards (a category change, a first load) tells every registered callback the new count.
-    public List<ArchetypeDBCards> cards { get => _cards; set { _cards = value ?? new List<ArchetypeDBCards>(); collectionChanged?.Invoke(_cards.Count); } }
+    public List<ArchetypeDBCards> cards { get => _cards; set { _cards = value; collectionChanged?.Invoke(value.Count); } }
     public Dictionary<string, CardStubParts> cardButtons = new Dictionary<string, CardStubParts>();
     private List<ArchetypeDBCards> _cards = new List<ArchetypeDBCards>();
     private Action<int> collectionChanged;

@@ -316,8 +316,9 @@ namespace PokemonTCGLiveAccessibility.Screens
             RebuildTopNav(refocus: null);
 
             // Registered only once per drawer, because RebuildSections runs on every enter, resume
-            // and placement and would otherwise stack the callbacks. A new controller's drawer gets its own.
-            if (_collectionCallbackDrawer != _controller.CollectionDrawer && _controller.CollectionDrawer != null)
+            // and placement and would otherwise stack the callbacks. A new controller's drawer is
+            // registered too.
+            if (_controller.CollectionDrawer != null && _controller.CollectionDrawer != _collectionCallbackDrawer)
             {
                 _controller.CollectionDrawer.AddCollectionChangedCallback(OnCollectionChanged);
                 _collectionCallbackDrawer = _controller.CollectionDrawer;
