@@ -280,7 +280,8 @@ public class DeckBnbTests : MainModTest
         Assert.Empty(Spoken());
     }
 
-    [Fact] // Deck editor rules: Enter in the list a card came from cancels; a full deck refuses the card; Escape drops a held card.
+    [Fact] // Deck editor rules: Enter in the list a card came from cancels; a full deck refuses the card; Escape drops a held card;
+    // Back while the game can't exit yet leaves the editor open until the game runs the kept exit.
     public void EditDeckCancelsAndRefusesAFullDeck()
     {
         var c = EditDeck(out _, out _);
@@ -302,7 +303,13 @@ public class DeckBnbTests : MainModTest
         Frame(KeyCode.Escape);
         Says("speak: Cancelled holding Pikachu");
         Assert.Equal(1, c.DataDeck.WorkingDeck.size);
-        c.OnDeactivate();
+        c.canExit = false;
+        Frame(KeyCode.Escape);
+        Assert.True(c.gameObject.activeSelf);
+        c.pendingExit();
+        Assert.False(c.gameObject.activeSelf);
+        Frame(KeyCode.Tab);
+        Assert.Empty(Spoken());
     }
 
     [Fact] // Deck editor rules: I on a library card opens its details through the drawer's scroll; after a category change

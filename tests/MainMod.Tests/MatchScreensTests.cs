@@ -200,6 +200,28 @@ public class MatchScreensTests : MainModTest
         Assert.True(Left("BattlePrompt"));
     }
 
+    [Fact] // BattlePrompt, an energy on a Pokémon in play, targetable only while that Pokémon's stack shows: Enter puts the
+    // other stack away, clicks the Pokémon, then marks the energy.
+    public void PromptBoardAttachedEnergyBringsItsStackIntoView()
+    {
+        var (menu, group) = AttachedEnergyPrompt(shows: true);
+        menu.attachmentDistributor = new Stack("p2");
+        Frame(KeyCode.Return);
+        for (int i = 0; i < 10; i++) Frame();
+        Assert.Equal("speak: Selected Grass Energy, 1 of 2 chosen", SpokenText());
+        Assert.Equal("e1", group.selectedOptions.Single().entityID);
+    }
+
+    [Fact] // BattlePrompt, an energy on a Pokémon in play: when clicking the Pokémon shows no stack, the mark gives up.
+    public void PromptBoardAttachedEnergyGivesUpWhenNoStackShows()
+    {
+        var (menu, group) = AttachedEnergyPrompt(shows: false);
+        Frame(KeyCode.Return);
+        for (int i = 0; i < 120; i++) Frame();
+        Assert.Equal("speak: Couldn't select that energy", SpokenText());
+        Assert.Empty(group.selectedOptions);
+    }
+
     [Fact] // BattlePrompt, an attack: options read name, damage and text; Enter selects the overlay's index.
     public void PromptAttackReadsActionsAndSelectsByIndex()
     {
@@ -423,6 +445,27 @@ public class MatchScreensTests : MainModTest
             f.newDamageCounters++;
             menu.ReactToSuccessfulPlacement(c, r);
         });
+    }
+
+    /// <summary>A take-2 board-attached prompt for a Grass Energy on Venusaur ex (p1), targetable only while p1's stack
+    /// shows; clicking Venusaur shows its stack when <paramref name="shows"/> is set.</summary>
+    private (BoardAttachedCardSelectionMenu, SelectionGroup) AttachedEnergyPrompt(bool shows)
+    {
+        var (mgr, cards) = Match(("p1", "Venusaur ex"), ("p2", "Pikachu"), ("e1", "Grass Energy"));
+        var group = Group(2, "e1");
+        group.validOptions[0].parentEntityID = "p1";
+        mgr.TargetingHandler.OnCardTargeted += c => group.selectedOptions.Add(new EntityOption { entityID = c.entityID });
+        var menu = Open<BoardAttachedCardSelectionMenu>(new EntitySelection { selectionGroups = new() { group }, totalMaxAmount = 2 });
+        mgr.TargetingHandler.SecondaryIsCardTargetable = c => menu.attachmentDistributor?.CurrentDistributingEndpoint.EndpointID == "p1";
+        cards[0].Interactions = new CardInteractions { OverrideClickListener = new Click(k => { if (shows) menu.attachmentDistributor = new Stack(k.entityID); }) };
+        Assert.Equal("speak: Choose up to 2 cards | queue: Venusaur ex. Grass Energy, 1 of 2", SpokenText());
+        return (menu, group);
+    }
+
+    private sealed class Stack : ICardDistributor
+    {
+        public Stack(string pokemon) => CurrentDistributingEndpoint = new DistributingEndpoint { EndpointID = pokemon };
+        public DistributingEndpoint CurrentDistributingEndpoint { get; }
     }
 
     private SelectionOverlayOpener Opener(MonoBehaviour overlay)

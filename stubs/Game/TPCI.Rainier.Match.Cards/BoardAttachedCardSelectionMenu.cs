@@ -5,7 +5,9 @@ namespace TPCI.Rainier.Match.Cards
 {
     public class BoardAttachedCardSelectionMenu : EntitySelectionOverlay
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public object GetAttachmentDistributor() => default;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void ReturnCardsInSelectionModeToTinyBoard() { }
+        // The distributor of the Pokémon stack the host shows (it sets this when its click shows one); null when none shows.
+        public ICardDistributor attachmentDistributor;
+        [MethodImpl(MethodImplOptions.NoInlining)] public object GetAttachmentDistributor() => attachmentDistributor;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void ReturnCardsInSelectionModeToTinyBoard() { attachmentDistributor = null; }
     }
 }
