@@ -39,7 +39,7 @@ internal static class BattleLogPatcher
         harmony.Patch(rebuildMethod,
             postfix: new HarmonyMethod(AccessTools.Method(typeof(BattleLogPatcher), nameof(ResetCachedStaticElements_Postfix))));
 
-        var addMethod = AccessTools.Method(typeof(MatchNetworkParser), nameof(MatchNetworkParser.OperationComplete));
+        var addMethod = AccessTools.Method(typeof(BattleLog), "AddMainEntries");
         if (addMethod != null)
         {
             harmony.Patch(addMethod,
@@ -47,7 +47,7 @@ internal static class BattleLogPatcher
         }
         else
         {
-            FileLogger.LogError("[PTCGAccess] BattleLog: MatchNetworkParser.OperationComplete not found (battle-log announcements disabled).");
+            FileLogger.LogError("[PTCGAccess] BattleLog: BattleLog.AddMainEntries not found (battle-log announcements disabled).");
         }
 
         SubscribeOperationCallbacks();
