@@ -139,7 +139,7 @@ namespace Accessibility
         [DllImport("user32.dll", EntryPoint = "SetWindowPos", SetLastError = true)]
         private static extern bool SetWindowPos(IntPtr hWnd, IntPtr insertAfter, int x, int y, int width, int height, uint flags);
 
-        [DllImport("user32.dll", EntryPoint = "CallWindowProc")]
+        [DllImport("user32.dll", EntryPoint = "CallWindowProcW")]
         private static extern IntPtr CallWindowProc(IntPtr previousProc, IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
 
         [DllImport("user32.dll", EntryPoint = "DefWindowProc")]
