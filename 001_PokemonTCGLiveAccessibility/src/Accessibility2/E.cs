@@ -261,6 +261,7 @@ namespace Accessibility2 {
         if (!h.IsHandlerOpen()) {
           return;
         }
+        h.submitted = false;
         h.BuildDamageOptions();
         h.index = 0;
         h.detailIndex = -1;
@@ -535,8 +536,9 @@ namespace Accessibility2 {
           },
         });
       }
-      // A single prize is taken when chosen, so a submit entry is only added for more than one.
-      if (this.prizeMax > 1) {
+      // A single required prize is taken when chosen, so a submit entry is only added for more
+      // than one or when fewer than one is required.
+      if (this.prizeMax > 1 || this.prizeMin < 1) {
         this.options.Add(new SelectionOption {
           Label = StringTable.Fa(),
           IsSubmit = true,
