@@ -154,6 +154,7 @@ internal sealed class DialogueReader : INamedTarget
 
     public void Exit()
     {
+        this.lastSpokenText = string.Empty;
         this.Speak();
     }
 
@@ -228,7 +229,6 @@ internal sealed class DialogueReader : INamedTarget
         if
         (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter) || Input.GetKeyDown(KeyCode.Space) || Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Backspace))
         {
-            DialogueReader.Manager?.NextSpeaker();
             DialogueReader.Manager?.NextSpeaker();
         }
     }
