@@ -153,7 +153,7 @@ namespace Accessibility2
 
             GameObject artRoot = Field<GameObject>(activeOverlay, "itemArtHolder");
             bool hasVisibleArt = artRoot != null && artRoot.activeInHierarchy;
-            return hasVisibleArt ? Strings.SingleProduct_Title + title + Strings.SingleProduct_TitleNoImageSuffix : Strings.SingleProduct_Title + title;
+            return hasVisibleArt ? Strings.SingleProduct_Title + title : Strings.SingleProduct_Title + title + Strings.SingleProduct_TitleNoImageSuffix;
         }
 
         private static string GetText(TMP_Text text)
