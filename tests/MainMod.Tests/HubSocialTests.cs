@@ -234,7 +234,8 @@ public class HubSocialTests : MainModTest
         Assert.Empty(Spoken());
     }
 
-    [Fact] // Add friend rules: a failure id is spoken through its fallback; an overlay faded out without its close event hands back.
+    [Fact] // Add friend rules: an overlay still fading in waits; a failure id is spoken through its fallback; an overlay
+           // faded out without its close event hands back.
     public void AddFriendFailureAndFadedOverlay()
     {
         var profile = Profile(out var hub, out _);
@@ -243,7 +244,11 @@ public class HubSocialTests : MainModTest
         Button(overlay.gameObject, "Send", "Send", () => overlay.OnAddFriendFail.Invoke("friend_max_friend_title"));
         profile.OnActivate();
         Frame(); Spoken();
+        fade.alpha = 0; // still fading in
         hub.OpenAddFriendOverlay();
+        Frame();
+        Assert.Empty(Spoken());
+        fade.alpha = 1;
         Frame(); Frame(K.Return);
         Assert.Equal("speak: Add friend | queue: Send, 1 of 1 | speak: Your friend list is full", SpokenText());
         fade.alpha = 0;

@@ -77,6 +77,8 @@ namespace PokemonTCGLiveAccessibility.Screens
             // A lookup that failed when the open was requested is retried here; Rebuild copes with
             // a null overlay by leaving the groups empty.
             if (inst._overlay == null) inst._overlay = inst.FindOverlay();
+            // Activation waits until the popup is actually shown, so Tick does not end it early.
+            if (!IsVisible(inst._overlay)) return;
 
             inst._active = true;
             inst._router.Activate(inst);
