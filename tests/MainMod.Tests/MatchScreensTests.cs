@@ -160,7 +160,7 @@ public class MatchScreensTests : MainModTest
         Assert.True(Left("BattlePrompt"));
     }
 
-    [Fact] // BattlePrompt, prize cards: face-down options; the second mark of a take-2 submits the menu.
+    [Fact] // BattlePrompt, prize cards: face-down options; the second mark of a take-2 submits the menu; a take-up-to-1 waits for Done.
     public void PromptPrizeCardsMarksAndSubmitsAtTheCount()
     {
         var root = Root("Prizes");
@@ -181,6 +181,20 @@ public class MatchScreensTests : MainModTest
         Assert.False(menu.IsAwaitingSelection);
         Frame();
         Assert.True(Left("BattlePrompt"));
+
+        // Up to one prize, none required: the mark waits for Done.
+        menu = Child(root, "Optional").AddComponent<PrizeCardSelectionMenu>();
+        Set(menu, "_currentPrizeOwner", prizes);
+        menu.OnlyGroup = new SelectionGroup { maxAmount = 1, minAmount = 0, validOptions = Enumerable.Range(0, 3).Select(i => new EntityOption { cardAddress = new CardAddress { index = i } }).ToList().AsReadOnly() };
+        menu.IsAwaitingSelection = true;
+        Opener(menu).RunSelectionRequest(new PlayerSelection { variableSelection = new EntitySelection() });
+        Frame();
+        Assert.Equal("speak: Take a prize card | queue: Prize card, 1 of 4", SpokenText());
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: Prize selected, 1 of 1", SpokenText());
+        Frame(KeyCode.Tab);
+        Frame(KeyCode.Return);
+        Assert.False(menu.IsAwaitingSelection);
     }
 
     [Fact] // BattlePrompt, a card in play: Enter clicks the chosen Pokémon through its override listener and submits.
@@ -243,7 +257,7 @@ public class MatchScreensTests : MainModTest
     }
 
     [Fact] // BattlePrompt, damage counters: Enter picks up a tray counter for the chosen Pokémon; the KbPlacementInitiator drops it
-    // there; ReactToSuccessfulPlacement reports it, UnlimitedConfirm re-reads the menu, Done completes and hands back.
+    // there; ReactToSuccessfulPlacement reports it, UnlimitedConfirm re-reads the menu, also after Done; Done completes and hands back.
     public void PromptDamageCountersPlacedOnTheChosenPokemon()
     {
         var (mgr, cards) = Match(("p1", "Pikachu"), ("p2", "Charmander"));
@@ -256,6 +270,16 @@ public class MatchScreensTests : MainModTest
         Assert.Equal("speak: Charmander has 10 damage. | queue: Put damage on Pikachu, 1 of 3", SpokenText());
         menu.UnlimitedConfirm();
         Assert.Equal("speak: Ready for the next counter | queue: Put damage on Pikachu, 1 of 3", SpokenText());
+        Frame(KeyCode.Tab);
+        Frame(KeyCode.Return);
+        Assert.False(menu.isOpen);
+        Assert.Equal("speak: Done, 3 of 3", SpokenText());
+        menu.isOpen = true; // a repeatable effect reopens the menu after Done
+        menu.gameObject.SetActive(true);
+        menu.UnlimitedConfirm();
+        Assert.Equal("speak: Ready for the next counter | queue: Put damage on Pikachu, 1 of 3", SpokenText());
+        Frame(KeyCode.RightArrow);
+        Assert.Equal("speak: Put damage on Charmander, 2 of 3", SpokenText());
         Frame(KeyCode.Tab);
         Frame(KeyCode.Return);
         Assert.False(menu.isOpen);

@@ -286,6 +286,7 @@ namespace PokemonTCGLiveAccessibility.Screens
                 {
                     return;
                 }
+                s._submitted = false;
                 s.RebuildDamageOptions();
                 s._idx = 0;
                 s._line = -1;
@@ -630,9 +631,9 @@ namespace PokemonTCGLiveAccessibility.Screens
                 Card3D card = ctrl?.GetPrivateCardAtIndex(opts[idx].cardAddress.index);
                 _options.Add(new Option { Name = "Prize card", Card = card, Choose = () => MarkPrize(prize, idx) });
             }
-            // Done only when more than one prize may be taken. A single prize (min and max 1)
-            // submits on its first mark.
-            if (_prizeMax > 1)
+            // Done only when more than one prize may be taken or none is required. A single
+            // prize (min and max 1) submits on its first mark.
+            if (_prizeMax > 1 || _prizeMin < 1)
             {
                 _options.Add(new Option { Name = "Done", IsDone = true, Choose = () => SubmitPrize(prize) });
             }
