@@ -56,7 +56,7 @@ namespace PokemonTCGLiveAccessibility.Screens
         /// With _index -1 (empty grid) the column is reported as 0.
         /// </summary>
         public int CurrentColumn { get { int c = Columns(); return c > 0 && _index >= 0 ? _index % c : 0; } }
-        public bool IsAtTopRow { get { return _index >= 0 && _index < Columns(); } }
+        public bool IsAtTopRow { get { return Cards().Count == 0 || _index < Columns(); } }
         public bool IsAtBottomRow {
             get {
                 int n = Cards().Count;
