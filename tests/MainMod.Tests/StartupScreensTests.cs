@@ -154,15 +154,15 @@ public class StartupScreensTests : MainModTest
     {
         var dm = Root("Dialogue").AddComponent<DialogueManager>();
         ManagerSingleton<DialogueManager>.instance = dm;
-        dm.lines.AddRange(new[] { "Hello", "I am Tommy", "Let us play", "Good luck" });
+        dm.lines.AddRange(new[] { "Hello", "I am Tommy", "Let us play" });
         Set(dm, "hasExitCondition", true);
         Set(dm, "currentDialogue", new object());
         dm.SetSpeaker();
         Assert.Equal("speak: Hello", SpokenText());
-        Frame(KeyCode.Return); // NextSpeaker twice, as the mod calls it
-        Assert.Equal("speak: I am Tommy | speak: Let us play", SpokenText());
+        Frame(KeyCode.Return);
+        Assert.Equal("speak: I am Tommy", SpokenText());
         dm.NextSpeaker();
-        Assert.Equal("speak: Good luck", SpokenText());
+        Assert.Equal("speak: Let us play", SpokenText());
         dm.HideDialogue();
         AssertLeft(KeyCode.Return);
         ManagerSingleton<DialogueManager>.instance = null;

@@ -139,6 +139,7 @@ namespace PokemonTCGLiveAccessibility.Screens
 
         public void RespeakAll()
         {
+            _lastSpoken = string.Empty;
             AnnounceCurrent();
         }
 
@@ -204,7 +205,6 @@ namespace PokemonTCGLiveAccessibility.Screens
                 || Input.GetKeyDown(KeyCode.Space) || Input.GetKeyDown(KeyCode.Escape)
                 || Input.GetKeyDown(KeyCode.Backspace))
             {
-                Manager?.NextSpeaker();
                 Manager?.NextSpeaker();
             }
         }
