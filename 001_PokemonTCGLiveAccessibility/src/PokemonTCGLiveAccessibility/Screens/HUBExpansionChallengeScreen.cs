@@ -377,9 +377,9 @@ namespace PokemonTCGLiveAccessibility.Screens
             _activeGroup = -1;
             _questsGroupIndex = -1;
             _firstContentGroupIndex = -1;
-            // The signature is refreshed so that, once the FTUE ends, Tick only rebuilds if
-            // content really changed.
-            _lastContentSig = ContentSig();
+            // The signature is cleared so that, once the FTUE ends, Tick rebuilds the normal
+            // groups.
+            _lastContentSig = string.Empty;
 
             var target = FTUEHook.FocusedElement;
             _lastFtueTarget = target;
