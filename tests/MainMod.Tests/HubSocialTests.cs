@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using _Rainier.Scripts.Utils.Tweening;
 using MatchLogic;
 using RainierClientSDK.source.Friend;
@@ -194,7 +195,8 @@ public class HubSocialTests : MainModTest
     }
 
     [Fact] // Home rules: Enter on an unselected tab selects it and dives into the content once it is rebuilt; a stale
-           // controller's OnDeactivate is ignored; a destroyed controller hands the router back.
+           // controller's OnDeactivate is ignored; a tutorial spotlight narrows the screen until the tutorial ends; a
+           // destroyed controller hands the router back.
     public void HomeTabDiveStaleDeactivateAndDestroyedController()
     {
         var play = Home(out _);
@@ -207,6 +209,12 @@ public class HubSocialTests : MainModTest
         Root("Stale").AddComponent<HUBPlayScreenController>().OnDeactivate();
         Frame(K.DownArrow);
         Assert.Equal("speak: Decks, 1 of 1", SpokenText());
+        var spotlight = Spotlight(play.GetComponentsInChildren<Button>().First(b => b.name == "Play"));
+        Assert.Equal("speak: Play, 1 of 1", SpokenText());
+        EndTutorial(spotlight);
+        Assert.Equal("speak: Ranked, selected, 2 of 2", SpokenText());
+        Frame(K.UpArrow);
+        Assert.Equal("speak: Home, selected, 1 of 1", SpokenText());
         Object.Destroy(play.gameObject);
         Frame(); Frame(K.UpArrow);
         Assert.Empty(Spoken());

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using TMPro;
+using TPCI.Rainier.FTUE;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -77,4 +78,22 @@ public abstract class MainModTest : IDisposable
     protected static string SpokenText() => string.Join(" | ", ModHarness.TakeSpoken());
 
     protected static void Frame(params KeyCode[] keys) => ModHarness.Frame(keys);
+
+    /// <summary>Runs the tutorial and has it spotlight one control; ending the spotlight's tutorial runs it to the end.</summary>
+    protected MenuButtonController Spotlight(Selectable target)
+    {
+        var ftue = Root("Ftue").AddComponent<FTUEManager>();
+        ftue.GuidedBehaviorSet = new GuidedBehaviorSet { RunningStrategy = new GuidedBehaviorRunningStrategy { IsRunning = true } };
+        FTUEManager.instance = ftue;
+        var spotlight = ftue.gameObject.AddComponent<MenuButtonController>();
+        spotlight.previousElement = new PreviousElementData { elements = new List<Selectable> { target } };
+        return spotlight;
+    }
+
+    protected static void EndTutorial(MenuButtonController spotlight)
+    {
+        FTUEManager.instance.GuidedBehaviorSet.RunningStrategy.IsRunning = false;
+        spotlight.Unfocus();
+        FTUEManager.instance = null;
+    }
 }

@@ -836,13 +836,21 @@ namespace PokemonTCGLiveAccessibility.Screens
         {
             if (!_active) return;
             if (_controller == null) return;
-            // Repeat events for the same element are ignored so focus is not rebuilt and
-            // re-announced.
-            if (FTUEHook.FocusedElement == _lastFtueTarget) return;
             if (FTUEHook.FtueIsRunning)
             {
+                // Repeat events for the same element are ignored so focus is not rebuilt and
+                // re-announced.
+                if (FTUEHook.FocusedElement == _lastFtueTarget) return;
                 RebuildForFtue();
+                return;
             }
+            // The FTUE has ended: leave the single-element layout and restore the normal groups.
+            if (_lastFtueTarget == null) return;
+            _lastFtueTarget = null;
+            RebuildGroups();
+            if (_groups.Count == 0) { _activeGroup = -1; return; }
+            _activeGroup = PickDefaultGroup();
+            FocusDefaultGroup(announce: true, interruptPrior: true);
         }
 
         private void StartFtueSettlementWait()
