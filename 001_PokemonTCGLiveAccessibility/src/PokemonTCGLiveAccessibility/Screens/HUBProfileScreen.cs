@@ -316,16 +316,25 @@ namespace PokemonTCGLiveAccessibility.Screens
                 return;
             }
 
-            // Repeated notifications for the same target are ignored, so the single-widget group
-            // is not rebuilt and re-announced each time.
-            if (FTUEHook.FocusedElement == _lastFtueTarget)
-            {
-                return;
-            }
-
             if (FTUEHook.FtueIsRunning)
             {
+                // Repeated notifications for the same target are ignored, so the single-widget group
+                // is not rebuilt and re-announced each time.
+                if (FTUEHook.FocusedElement == _lastFtueTarget)
+                {
+                    return;
+                }
                 RebuildForFtue();
+            }
+            else if (_lastFtueTarget != null || _groups.Count == 0)
+            {
+                _lastFtueTarget = null;
+                RebuildGroups();
+                if (_groups.Count > 0)
+                {
+                    _activeGroup = PickDefaultGroup();
+                    _groups[_activeGroup].FocusFirst(announce: true, interruptPrior: true);
+                }
             }
         }
 
