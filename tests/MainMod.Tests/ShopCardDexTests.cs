@@ -33,7 +33,8 @@ public class ShopCardDexTests : MainModTest
         (HUBCardDexScreenController.LoadedSeriesId, HUBCardDexScreenController.LoadedSetId) = _loaded;
     }
 
-    [Fact] // HUBShopScreen: products, the tab row switching pages, the redeem page with its scan result and rewards.
+    [Fact] // HUBShopScreen: products, a tutorial spotlight until the tutorial ends, the tab row switching pages, the redeem
+           // page with its scan result and rewards.
     public void ShopReadsTabsProductsAndRedeemPage()
     {
         int bought = 0;
@@ -41,6 +42,12 @@ public class ShopCardDexTests : MainModTest
         shop.OnActivate();
         Frame();
         Assert.Equal("speak: Shop, Featured | queue: Daily deals | queue: Booster Bundle, 500, 1 of 2", SpokenText());
+        var spotlight = Spotlight(shop.GetComponentInChildren<Toggle>());
+        Assert.Equal("speak: Featured, checked, 1 of 1", SpokenText());
+        EndTutorial(spotlight);
+        Frame();
+        Frame(KeyCode.DownArrow);
+        Assert.Equal("speak: Daily deals | queue: Booster Bundle, 500, 1 of 2", SpokenText());
         Frame(KeyCode.RightArrow);
         Frame(KeyCode.Return);
         Assert.Equal("speak: Elite Box, 1200, 2 of 2", SpokenText());

@@ -438,9 +438,9 @@ namespace PokemonTCGLiveAccessibility.Screens
             _activeGroup = -1;
             _tabGroupIndex = -1;
             _firstContentGroupIndex = -1;
-            // The signature is refreshed so that once the FTUE ends, Tick does not treat the
-            // unchanged page as new content.
-            _lastContentSig = ContentSig();
+            // The signature is cleared so that once the FTUE ends, Tick treats the page as
+            // new content and rebuilds the full groups.
+            _lastContentSig = string.Empty;
             var target = FTUEHook.FocusedElement;
             _lastFtueTarget = target;
             if (target == null || !target.isActiveAndEnabled) return;
