@@ -312,6 +312,7 @@ namespace PokemonTCGLiveAccessibility.Screens
         /// </summary>
         private static void CountLessons(List<ILearningLabData> list, ref int done, ref int total)
         {
+            if (list == null) return;
             foreach (ILearningLabData item in list)
             {
                 if (item is LessonData l)
