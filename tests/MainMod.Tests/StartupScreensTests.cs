@@ -321,7 +321,7 @@ public class StartupScreensTests : MainModTest
         ManagerSingleton<DialogueManager>.instance = null;
     }
 
-    [Fact] // Only its own object closes a screen: another overlay's OnDeActivate, another container's Close; a dialogue that ends unhidden leaves; BlockOnly ignores Back.
+    [Fact] // Only its own object closes a screen: another overlay's OnDeActivate, another container's Close (an inner modal's hands the outer one back); a dialogue that ends unhidden leaves; BlockOnly ignores Back.
     public void ScreensCloseOnlyOnTheirOwnObject()
     {
         var tip = Root("Tooltip").AddComponent<ProfessorTooltip>();
@@ -339,6 +339,11 @@ public class StartupScreensTests : MainModTest
         Assert.True(modal.gameObject.activeSelf);
         Spoken(); Frame(KeyCode.DownArrow);
         Assert.Equal("speak: Help, 2 of 2", SpokenText());
+        var inner = Root("Inner").AddComponent<ModalElementContainer>();
+        inner.Open();
+        inner.Close();
+        Frame(KeyCode.DownArrow);
+        Assert.Equal("queue: Details, 1 of 2 | speak: Help, 2 of 2", SpokenText());
         modal.Close();
         var dm = Root("Dialogue").AddComponent<DialogueManager>();
         ManagerSingleton<DialogueManager>.instance = dm;

@@ -21,6 +21,7 @@ namespace PokemonTCGLiveAccessibility.Screens
 
         private readonly ScreenRouter _router;
         private ModalElementContainer _modal;
+        private readonly Stack<ModalElementContainer> _outerModals = new Stack<ModalElementContainer>();
 
         public string Name { get; } = "Modal";
 
@@ -56,6 +57,8 @@ namespace PokemonTCGLiveAccessibility.Screens
         private static void Open_Postfix(ModalElementContainer __instance)
         {
             if (_instance == null) return;
+            if (_instance._modal != null && _instance._modal != __instance)
+                _instance._outerModals.Push(_instance._modal);
             _instance._modal = __instance;
             // Typically sits ON TOP of the game screen underneath.  Push so its
             // controls intercept Tab/Esc and stop leaking to the game scene.
@@ -67,6 +70,14 @@ namespace PokemonTCGLiveAccessibility.Screens
             // Only the modal this handler opened may deactivate it. A different container closing,
             // for example an inner pop-up, must not pop the outer one.
             if (_instance == null || _instance._modal != __instance) return;
+            // The modal underneath takes over again, unless it was closed meanwhile.
+            while (_instance._outerModals.Count > 0)
+            {
+                _instance._modal = _instance._outerModals.Pop();
+                if (_instance._modal == null || !_instance._modal.gameObject.activeInHierarchy) continue;
+                _instance.OnEnter();
+                return;
+            }
             _instance._router.Deactivate(_instance);
             _instance._modal = null;
         }
