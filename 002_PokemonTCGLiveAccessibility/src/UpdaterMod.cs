@@ -133,8 +133,8 @@ internal sealed class UpdaterScreen
             _notesDate = GetField<TMP_Text?>(_releaseNotesView, "dateText");
         }
 
-        // Only buttons active right now are added. A button that becomes active later is not in
-        // the list, so FocusButton cannot reach it.
+        // Only buttons active right now are added. The list is rebuilt when Play or Retry becomes
+        // usable, so FocusButton can reach it.
         RebuildNav();
         // Focus is placed on the first item without speaking it, so the status line spoken on the
         // same tick is not cut off.
@@ -238,12 +238,18 @@ internal sealed class UpdaterScreen
     {
         bool play = _play != null && _play.isActiveAndEnabled && _play.interactable;
         if (play && !_playWasUsable)
+        {
+            RebuildNav();
             FocusButton(_play!);
+        }
         _playWasUsable = play;
 
         bool retry = _retry != null && _retry.isActiveAndEnabled && _retry.interactable;
         if (retry && !_retryWasUsable)
+        {
+            RebuildNav();
             FocusButton(_retry!);
+        }
         _retryWasUsable = retry;
     }
 

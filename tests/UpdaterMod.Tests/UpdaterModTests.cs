@@ -59,6 +59,7 @@ static class Scene
         Play = NewButton(root, "PlayButton", "Play");
         Play.onClick.AddListener(() => PlayClicks++);
         Retry.interactable = Play.interactable = false;
+        Play.gameObject.SetActive(false); // shown once the update is done
 
         var comp = root.AddComponent<UpdaterComponent>();
         Set(comp, "statusLocText", Status.transform);
@@ -192,11 +193,12 @@ public class UpdaterModTests
         Frame(KeyCode.DownArrow);
         Frame(KeyCode.Tab);
         FrameHolding(KeyCode.LeftShift, KeyCode.Tab);
-        Assert.Equal(new[] { "speak: Support, 2 of 4", "speak: Retry, unavailable, 3 of 4", "speak: Support, 2 of 4" }, TakeSpoken());
+        Assert.Equal(new[] { "speak: Support, 2 of 3", "speak: Retry, unavailable, 3 of 3", "speak: Support, 2 of 3" }, TakeSpoken());
         int clicks = Scene.SupportClicks;
         Frame(KeyCode.Return);
         Assert.Equal(clicks + 1, Scene.SupportClicks);
 
+        Scene.Play.gameObject.SetActive(true);
         Scene.Play.interactable = true;
         Frame();
         Assert.Equal(new[] { "queue: Play, 4 of 4" }, TakeSpoken());
