@@ -134,7 +134,9 @@ namespace PokemonTCGLiveAccessibility.Screens
             // The special-group indices are reset, so the Series and View Enter handling and the
             // grid default don't point into the single-item FTUE list.
             _seriesGroupIndex = _viewGroupIndex = _gridGroupIndex = -1;
-            _lastContentSig = ContentSig();
+            // The signature is cleared so that, once the FTUE ends, Tick rebuilds the normal
+            // groups.
+            _lastContentSig = string.Empty;
             var target = FTUEHook.FocusedElement;
             _lastFtueTarget = target;
             // With no live target, the groups stay empty and _activeGroup stays -1. Tick then
