@@ -357,6 +357,7 @@ namespace Accessibility2
         /// </summary>
         private static void AccumulateLessons(System.Collections.Generic.List<ILearningLabData> data, ref LessonTally tally)
         {
+            if (data == null) { return; }
             foreach (ILearningLabData item in data)
             {
                 LessonData lessonData = item as LessonData;
