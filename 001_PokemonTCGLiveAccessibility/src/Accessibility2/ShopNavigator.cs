@@ -568,7 +568,8 @@ namespace Accessibility2
             this.currentGroup = -1;
             this.tabGroup = -1;
             this.contentGroup = -1;
-            this.lastScreenKey = this.GetScreenKey();
+            // The key is cleared so that once the tutorial ends, Reset rebuilds the full groups.
+            this.lastScreenKey = string.Empty;
 
             UnityEngine.UI.Selectable focused = FtueState.FocusedElement;
             this.ftueFocus = focused;
