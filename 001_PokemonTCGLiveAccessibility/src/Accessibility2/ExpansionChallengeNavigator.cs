@@ -418,9 +418,9 @@ namespace Accessibility2 {
             this.groupIndex = -1;
             this.questGroupIndex = -1;
             this.defaultGroupIndex = -1;
-            // The signature is taken here so Reset does not read the switch to tutorial mode as a
-            // state change once the tutorial ends.
-            this.lastState = this.GetStateSignature();
+            // The signature is cleared so that, once the tutorial ends, Reset rebuilds the full
+            // groups.
+            this.lastState = string.Empty;
             UnityEngine.UI.Selectable r = FtueState.FocusedElement;
             // Stored even when null or inactive, so OnFocusedElementChanged ignores repeats of the
             // same element.
