@@ -580,9 +580,9 @@ namespace Accessibility2
             modeTabs = (((UnityEngine.Object)gameModeController != (UnityEngine.Object)null)
                 ? gameModeController!.GetComponentsInChildren<PageDragTab>(false)
                 : null);
-            // The signature is refreshed here so that the first Reset after the tutorial ends does
-            // not see a stale value and rebuild straight away.
-            lastContainerSignature = GetContainerSignature();
+            // The signature is cleared so that the first Reset after the tutorial ends rebuilds the
+            // full menus.
+            lastContainerSignature = string.Empty;
             Selectable? focusedElement = FtueState.FocusedElement;
             // The element is saved even when it is inactive, so that OnFocusedElementChanged
             // ignores repeat events for the same element.
