@@ -1029,7 +1029,9 @@ namespace Accessibility2
             sections.Clear();
             sectionIndex = -1;
             upperSectionIndex = lowerSectionIndex = gallerySectionIndex = -1;
-            lastSnapshot = GetStateSnapshot();
+            // The snapshot is cleared so that, once the tutorial ends, Reset rebuilds the full
+            // sections.
+            lastSnapshot = string.Empty;
             var element = FtueState.FocusedElement;
             ftueFocusedElement = element;
             if (element == null || !element.isActiveAndEnabled)
