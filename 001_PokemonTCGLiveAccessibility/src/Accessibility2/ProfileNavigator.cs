@@ -309,6 +309,17 @@ namespace Accessibility2
             {
                 BuildSingleGroupLayout();
             }
+            else if (m_focusedFtueSelectable != null || m_groups.Count == 0)
+            {
+                // The FTUE has ended: the single-element layout is replaced by the normal groups.
+                m_focusedFtueSelectable = null;
+                RefreshGroups();
+                if (m_groups.Count > 0)
+                {
+                    m_groupIndex = GetCurrentGroupIndex();
+                    m_groups[m_groupIndex].MoveHorizontal(true, true);
+                }
+            }
         }
 
         public void Exit()
