@@ -91,7 +91,7 @@ namespace Accessibility2
         {
             get
             {
-                return this.selectedIndex >= 0 && this.selectedIndex < this.GetColumnCount();
+                return this.GetCards().Count == 0 || this.selectedIndex < this.GetColumnCount();
             }
         }
 
