@@ -33,6 +33,7 @@ namespace Accessibility2
         private readonly ScreenManager screenManager;
 
         private ModalElementContainer container;
+        private readonly Stack<ModalElementContainer> outerContainers = new Stack<ModalElementContainer>();
 
         public string Name => StringTable.ok();
 
@@ -84,6 +85,11 @@ namespace Accessibility2
                 return;
             }
 
+            if (instance.container != null && instance.container != __instance)
+            {
+                instance.outerContainers.Push(instance.container);
+            }
+
             // Activate reads the container, so it has to be assigned before the navigator is
             // pushed.
             instance.container = __instance;
@@ -96,6 +102,19 @@ namespace Accessibility2
             // still tracked.
             if (instance == null || instance.container != __instance)
             {
+                return;
+            }
+
+            // The dialog underneath takes over again, unless it was closed meanwhile.
+            while (instance.outerContainers.Count > 0)
+            {
+                instance.container = instance.outerContainers.Pop();
+                if (instance.container == null || !instance.container.gameObject.activeInHierarchy)
+                {
+                    continue;
+                }
+
+                instance.Activate();
                 return;
             }
 
