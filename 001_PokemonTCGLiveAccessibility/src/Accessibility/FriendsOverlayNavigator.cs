@@ -95,6 +95,12 @@ namespace Accessibility
                 navigator.overlay = navigator.FindOverlay();
             }
 
+            // Pushes only once the popup is actually shown, so Reset does not pop it straight away.
+            if (!IsOverlayVisible(navigator.overlay))
+            {
+                return;
+            }
+
             navigator.isPushed = true;
             navigator.screenManager.Push(navigator);
         }
