@@ -152,7 +152,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     private static void ResetFromClose_Postfix(HUBProfileController __instance)
     {
         // Unity's overloaded == is used so a destroyed controller also counts as different.
-        if (instance != null && !((UnityEngine.Object)(object)instance.profileController != (UnityEngine.Object)(object)__instance))
+        if (instance != null && !(instance.profileController != __instance))
         {
             instance.Detach();
         }
@@ -272,7 +272,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     {
         firstTab = null;
         secondTab = null;
-        if (!HasTabs(category) || (UnityEngine.Object)(object)profileController == (UnityEngine.Object)null)
+        if (!HasTabs(category) || profileController == null)
         {
             return;
         }
@@ -297,13 +297,13 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     private void FindTabToggles(string fieldName, string firstName, string secondName)
     {
         TPCI.Avatar.Customizations.AvatarGroupObjectsController avatarGroupObjectsController = HarmonyLib.AccessTools.Field(typeof(HUBProfileController), Localization2.StringTable.Eg())?.GetValue(profileController) as TPCI.Avatar.Customizations.AvatarGroupObjectsController;
-        if ((UnityEngine.Object)(object)avatarGroupObjectsController == (UnityEngine.Object)null)
+        if (avatarGroupObjectsController == null)
         {
             FileLogger.Log(string.Format(Localization2.StringTable.EH(), category));
             return;
         }
         GameObject gameObject = HarmonyLib.AccessTools.Field(typeof(TPCI.Avatar.Customizations.AvatarGroupObjectsController), fieldName)?.GetValue(avatarGroupObjectsController) as GameObject;
-        if ((UnityEngine.Object)(object)gameObject == (UnityEngine.Object)null)
+        if (gameObject == null)
         {
             FileLogger.Log(Localization2.StringTable.Eh() + fieldName + Localization2.StringTable.EI());
             return;
@@ -339,40 +339,40 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
         else
         {
             EnhancedUI.EnhancedScroller.EnhancedScroller obj = HarmonyLib.AccessTools.Field(typeof(HUBProfileController), Localization2.StringTable.EL())?.GetValue(profileController) as EnhancedUI.EnhancedScroller.EnhancedScroller;
-            transform = (((UnityEngine.Object)(object)obj != (UnityEngine.Object)null) ? ((Component)(object)obj).transform : null);
+            transform = ((obj != null) ? obj.transform : null);
         }
-        if ((UnityEngine.Object)(object)transform == (UnityEngine.Object)null)
+        if (transform == null)
         {
             FileLogger.Log(string.Format(Localization2.StringTable.El(), category));
             return;
         }
-        for (Transform parent = transform.parent; (UnityEngine.Object)(object)parent != (UnityEngine.Object)null; parent = parent.parent)
+        for (Transform parent = transform.parent; parent != null; parent = parent.parent)
         {
-            ColoredEventTriggerToggle[] componentsInChildren = ((Component)(object)parent).GetComponentsInChildren<ColoredEventTriggerToggle>(true);
+            ColoredEventTriggerToggle[] componentsInChildren = parent.GetComponentsInChildren<ColoredEventTriggerToggle>(true);
             ColoredEventTriggerToggle firstToggle = null;
             ColoredEventTriggerToggle secondToggle = null;
             ColoredEventTriggerToggle[] array = componentsInChildren;
             foreach (ColoredEventTriggerToggle candidate in array)
             {
-                if ((UnityEngine.Object)(object)candidate == (UnityEngine.Object)null)
+                if (candidate == null)
                 {
                     continue;
                 }
-                string name = ((Component)(object)candidate).gameObject.name;
-                if ((UnityEngine.Object)(object)firstToggle == (UnityEngine.Object)null && string.Equals(name, Localization2.StringTable.Ee(), StringComparison.OrdinalIgnoreCase))
+                string name = candidate.gameObject.name;
+                if (firstToggle == null && string.Equals(name, Localization2.StringTable.Ee(), StringComparison.OrdinalIgnoreCase))
                 {
                     firstToggle = candidate;
                 }
-                else if ((UnityEngine.Object)(object)secondToggle == (UnityEngine.Object)null && string.Equals(name, Localization2.StringTable.EF(), StringComparison.OrdinalIgnoreCase))
+                else if (secondToggle == null && string.Equals(name, Localization2.StringTable.EF(), StringComparison.OrdinalIgnoreCase))
                 {
                     secondToggle = candidate;
                 }
             }
-            if ((UnityEngine.Object)(object)firstToggle != (UnityEngine.Object)null && (UnityEngine.Object)(object)secondToggle != (UnityEngine.Object)null)
+            if (firstToggle != null && secondToggle != null)
             {
                 firstTab = firstToggle.MyToggle;
                 secondTab = secondToggle.MyToggle;
-                FileLogger.Log(string.Format(Localization2.StringTable.EM(), ((UnityEngine.Object)(object)parent).name, category));
+                FileLogger.Log(string.Format(Localization2.StringTable.EM(), parent.name, category));
                 return;
             }
         }
@@ -381,13 +381,13 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
 
     private static UnityEngine.UI.Toggle FindToggle(Transform root, string name)
     {
-        Transform[] componentsInChildren = ((Component)(object)root).GetComponentsInChildren<Transform>(true);
+        Transform[] componentsInChildren = root.GetComponentsInChildren<Transform>(true);
         foreach (Transform transform in componentsInChildren)
         {
-            if (!((UnityEngine.Object)(object)transform == (UnityEngine.Object)null) && string.Equals(((Component)(object)transform).gameObject.name, name, StringComparison.OrdinalIgnoreCase))
+            if (!(transform == null) && string.Equals(transform.gameObject.name, name, StringComparison.OrdinalIgnoreCase))
             {
-                UnityEngine.UI.Toggle component = ((Component)(object)transform).GetComponent<UnityEngine.UI.Toggle>();
-                if ((UnityEngine.Object)(object)component != (UnityEngine.Object)null)
+                UnityEngine.UI.Toggle component = transform.GetComponent<UnityEngine.UI.Toggle>();
+                if (component != null)
                 {
                     return component;
                 }
@@ -400,9 +400,9 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     {
         get
         {
-            if ((UnityEngine.Object)(object)firstTab != (UnityEngine.Object)null)
+            if (firstTab != null)
             {
-                return (UnityEngine.Object)(object)secondTab != (UnityEngine.Object)null;
+                return secondTab != null;
             }
             return false;
         }
@@ -427,12 +427,12 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     {
         colorToggles.Clear();
         colorGroupLabel = string.Empty;
-        if (!HasColorGroups(category) || (UnityEngine.Object)(object)profileController == (UnityEngine.Object)null)
+        if (!HasColorGroups(category) || profileController == null)
         {
             return;
         }
         TPCI.Avatar.Customizations.AvatarGroupObjectsController avatarGroupObjectsController = HarmonyLib.AccessTools.Field(typeof(HUBProfileController), Localization2.StringTable.Eg())?.GetValue(profileController) as TPCI.Avatar.Customizations.AvatarGroupObjectsController;
-        if ((UnityEngine.Object)(object)avatarGroupObjectsController == (UnityEngine.Object)null)
+        if (avatarGroupObjectsController == null)
         {
             return;
         }
@@ -446,24 +446,24 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
         UnityEngine.UI.ScrollRect scrollRect = null;
         foreach (System.Collections.DictionaryEntry entry in dictionary)
         {
-            if (entry.Value is TPCI.Avatar.Customizations.ColorGroupObjects colorGroupObjects && !((UnityEngine.Object)(object)colorGroupObjects._localGameObject == (UnityEngine.Object)null) && colorGroupObjects._localGameObject.activeInHierarchy)
+            if (entry.Value is TPCI.Avatar.Customizations.ColorGroupObjects colorGroupObjects && !(colorGroupObjects._localGameObject == null) && colorGroupObjects._localGameObject.activeInHierarchy)
             {
                 colorGroupID = (TPCI.Avatar.Customizations.ColorGroupID)entry.Key;
                 scrollRect = colorGroupObjects._localScrollRect;
                 break;
             }
         }
-        if ((UnityEngine.Object)(object)scrollRect == (UnityEngine.Object)null || (UnityEngine.Object)(object)scrollRect.content == (UnityEngine.Object)null)
+        if (scrollRect == null || scrollRect.content == null)
         {
             FileLogger.Log(string.Format(Localization2.StringTable.En(), category));
             return;
         }
         // Passing false skips inactive toggles, so the count matches what is on screen.
-        UnityEngine.UI.Toggle[] componentsInChildren = ((Component)(object)scrollRect.content).GetComponentsInChildren<UnityEngine.UI.Toggle>(false);
+        UnityEngine.UI.Toggle[] componentsInChildren = scrollRect.content.GetComponentsInChildren<UnityEngine.UI.Toggle>(false);
         UnityEngine.UI.Toggle[] array = componentsInChildren;
         foreach (UnityEngine.UI.Toggle toggle in array)
         {
-            if ((UnityEngine.Object)(object)toggle != (UnityEngine.Object)null)
+            if (toggle != null)
             {
                 colorToggles.Add(toggle);
             }
@@ -485,24 +485,24 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
         };
     }
 
-    private bool BackAvailable => (UnityEngine.Object)(object)backButton != (UnityEngine.Object)null;
+    private bool BackAvailable => backButton != null;
 
     private void FindBackButton()
     {
         backButton = null;
-        if ((UnityEngine.Object)(object)profileController == (UnityEngine.Object)null)
+        if (profileController == null)
         {
             return;
         }
         TPCI.Avatar.Customizations.AvatarGroupObjectsController avatarGroupObjectsController = HarmonyLib.AccessTools.Field(typeof(HUBProfileController), Localization2.StringTable.Eg())?.GetValue(profileController) as TPCI.Avatar.Customizations.AvatarGroupObjectsController;
-        if ((UnityEngine.Object)(object)avatarGroupObjectsController == (UnityEngine.Object)null)
+        if (avatarGroupObjectsController == null)
         {
             FileLogger.Log(Localization2.StringTable.Eq());
             return;
         }
         System.Reflection.FieldInfo fieldInfo = HarmonyLib.AccessTools.Field(typeof(TPCI.Avatar.Customizations.AvatarGroupObjectsController), Localization2.StringTable.ER());
         backButton = ((fieldInfo != null) ? fieldInfo.GetValue(avatarGroupObjectsController) : null) as UnityEngine.UI.Button;
-        if ((UnityEngine.Object)(object)backButton == (UnityEngine.Object)null)
+        if (backButton == null)
         {
             FileLogger.Log(Localization2.StringTable.Er());
         }
@@ -539,12 +539,12 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     {
         sliders.Clear();
         sliderLabels.Clear();
-        if (!HasSliders(category) || (UnityEngine.Object)(object)profileController == (UnityEngine.Object)null)
+        if (!HasSliders(category) || profileController == null)
         {
             return;
         }
         TPCI.Avatar.Customizations.AvatarGroupObjectsController controller = HarmonyLib.AccessTools.Field(typeof(HUBProfileController), Localization2.StringTable.Eg())?.GetValue(profileController) as TPCI.Avatar.Customizations.AvatarGroupObjectsController;
-        if ((UnityEngine.Object)(object)controller == (UnityEngine.Object)null)
+        if (controller == null)
         {
             return;
         }
@@ -591,7 +591,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     {
         for (int i = 0; i < colorToggles.Count; i++)
         {
-            if ((UnityEngine.Object)(object)colorToggles[i] != (UnityEngine.Object)null && colorToggles[i].isOn)
+            if (colorToggles[i] != null && colorToggles[i].isOn)
             {
                 return i;
             }
@@ -613,7 +613,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     {
         // A lost controller means the customization screen is gone, so the navigator removes
         // itself.
-        if ((UnityEngine.Object)(object)profileController == (UnityEngine.Object)null)
+        if (profileController == null)
         {
             Detach();
         }
@@ -787,7 +787,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
                 colorIndex = 0;
             }
             UnityEngine.UI.Toggle toggle = colorToggles[colorIndex];
-            if ((UnityEngine.Object)(object)toggle != (UnityEngine.Object)null)
+            if (toggle != null)
             {
                 toggle.Select();
             }
@@ -810,7 +810,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     private string DescribeColor(int index, int count)
     {
         UnityEngine.UI.Toggle toggle = colorToggles[index];
-        string state = ((((UnityEngine.Object)(object)toggle != (UnityEngine.Object)null) && toggle.isOn) ? Localization2.StringTable.Ez() : Localization2.StringTable.EZ());
+        string state = (((toggle != null) && toggle.isOn) ? Localization2.StringTable.Ez() : Localization2.StringTable.EZ());
         return string.Format(Localization2.StringTable.eA(), index + 1, state, index + 1, count);
     }
 
@@ -819,7 +819,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
         if (colorIndex >= 0 && colorIndex < colorToggles.Count)
         {
             UnityEngine.UI.Toggle toggle = colorToggles[colorIndex];
-            if (!((UnityEngine.Object)(object)toggle == (UnityEngine.Object)null))
+            if (!(toggle == null))
             {
                 if (!toggle.isOn)
                 {
@@ -930,7 +930,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
 
     private void AnnounceBack()
     {
-        if ((UnityEngine.Object)(object)backButton != (UnityEngine.Object)null)
+        if (backButton != null)
         {
             backButton.Select();
         }
@@ -939,7 +939,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
 
     private void PressBack()
     {
-        if (!((UnityEngine.Object)(object)backButton == (UnityEngine.Object)null))
+        if (!(backButton == null))
         {
             backButton.onClick?.Invoke();
         }
@@ -998,7 +998,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     private void AnnounceSlider(bool alsoAnnounceOption)
     {
         UnityEngine.UI.Slider currentSlider = CurrentSlider;
-        if (!((UnityEngine.Object)(object)currentSlider == (UnityEngine.Object)null))
+        if (!(currentSlider == null))
         {
             currentSlider.Select();
             // Assumes a 0–1 slider. Example: 0.35 is read as 35 percent.
@@ -1022,7 +1022,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     private void AdjustSlider(int direction)
     {
         UnityEngine.UI.Slider currentSlider = CurrentSlider;
-        if (!((UnityEngine.Object)(object)currentSlider == (UnityEngine.Object)null))
+        if (!(currentSlider == null))
         {
             float value = UnityEngine.Mathf.Clamp01(currentSlider.value + (float)direction * SliderStep);
             if (!UnityEngine.Mathf.Approximately(value, currentSlider.value))
@@ -1058,7 +1058,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     private void AnnounceTab()
     {
         UnityEngine.UI.Selectable selectable = ((tabIndex == 0) ? firstTab : secondTab);
-        if (!((UnityEngine.Object)(object)selectable == (UnityEngine.Object)null))
+        if (!(selectable == null))
         {
             selectable.Select();
             screenManager.Speech.A(string.Format(Localization2.StringTable.eD(), GetTabLabel(tabIndex), tabIndex + 1), true);
@@ -1072,7 +1072,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     private void ActivateTab()
     {
         UnityEngine.UI.Selectable selectable = ((tabIndex == 0) ? firstTab : secondTab);
-        if (!((UnityEngine.Object)(object)selectable == (UnityEngine.Object)null))
+        if (!(selectable == null))
         {
             if (selectable is UnityEngine.UI.Toggle toggle)
             {
@@ -1147,14 +1147,14 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
 
     private int GetColumnCount()
     {
-        if ((UnityEngine.Object)(object)profileController == (UnityEngine.Object)null || columnCountField == null)
+        if (profileController == null || columnCountField == null)
         {
             return 1;
         }
         try
         {
             // A null field value counts as 1 column, and values below 1 are raised to 1.
-            return Math.Max(1, (int)(columnCountField.GetValue(profileController) ?? ((object)1)));
+            return Math.Max(1, (int)(columnCountField.GetValue(profileController) ?? 1));
         }
         catch
         {
@@ -1178,7 +1178,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     /// </summary>
     private int CountAccessoryColumns()
     {
-        if ((UnityEngine.Object)(object)profileController == (UnityEngine.Object)null || cellsField == null)
+        if (profileController == null || cellsField == null)
         {
             return 1;
         }
@@ -1194,7 +1194,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
             int columns = 0;
             foreach (object item in list)
             {
-                if (item is Component { } component && !((UnityEngine.Object)(object)component == (UnityEngine.Object)null) && component.gameObject.activeInHierarchy)
+                if (item is Component { } component && !(component == null) && component.gameObject.activeInHierarchy)
                 {
                     float y = component.transform.position.y;
                     if (float.IsNaN(firstRowY))
@@ -1228,7 +1228,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     /// </summary>
     private void SelectCurrentItem()
     {
-        if (!((UnityEngine.Object)(object)profileController == (UnityEngine.Object)null))
+        if (!(profileController == null))
         {
             profileController.SelectItemByIndex(itemIndex, true);
             if (selectedIndexField?.GetValue(profileController) is int selected && selected >= 0)
@@ -1241,7 +1241,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
 
     private void CloseCustomization()
     {
-        if (!((UnityEngine.Object)(object)profileController == (UnityEngine.Object)null))
+        if (!(profileController == null))
         {
             // Category -1 is the closed state, which SelectCategory_Postfix also treats as a
             // close.
@@ -1252,7 +1252,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
 
     private System.Collections.IList GetItems()
     {
-        if ((UnityEngine.Object)(object)profileController == (UnityEngine.Object)null || itemsField == null)
+        if (profileController == null || itemsField == null)
         {
             return null;
         }
@@ -1264,7 +1264,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     /// </summary>
     private int GetEquippedIndex()
     {
-        if ((UnityEngine.Object)(object)profileController == (UnityEngine.Object)null || equippedIndexMethod == null)
+        if (profileController == null || equippedIndexMethod == null)
         {
             return 0;
         }
@@ -1288,7 +1288,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
     /// </summary>
     private bool IsOwned(AvatarCustomizationData data)
     {
-        if ((UnityEngine.Object)(object)profileController == (UnityEngine.Object)null || ownedMethod == null)
+        if (profileController == null || ownedMethod == null)
         {
             return false;
         }
@@ -1309,7 +1309,7 @@ internal sealed class AvatarCustomizationNavigator : INamedTarget
 
     private void Announce(bool announce)
     {
-        if ((UnityEngine.Object)(object)profileController == (UnityEngine.Object)null)
+        if (profileController == null)
         {
             return;
         }

@@ -166,7 +166,7 @@ namespace Accessibility2
         {
             // The back button is found by its object name among the active buttons; if none
             // matches, Escape does nothing.
-            Button button = this.GetActiveButtons().FirstOrDefault((Button h) => BuildAndBattleOverlayNavigator.IsBackButtonName(((UnityEngine.Object)h.gameObject).name));
+            Button button = this.GetActiveButtons().FirstOrDefault((Button h) => BuildAndBattleOverlayNavigator.IsBackButtonName(h.gameObject.name));
             if (button != null && button.isActiveAndEnabled)
             {
                 button.onClick.Invoke();
@@ -219,7 +219,7 @@ namespace Accessibility2
             // The count and ordered names of the active buttons; any button appearing,
             // disappearing or being renamed changes it.
             return list.Count.ToString() + StringTable.hp() + string.Join(StringTable.hQ(), from h in list
-                                                   select ((UnityEngine.Object)h.gameObject).name);
+                                                   select h.gameObject.name);
         }
 
         private static bool IsBackButtonName(string name)

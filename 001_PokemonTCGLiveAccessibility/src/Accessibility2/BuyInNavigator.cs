@@ -86,11 +86,11 @@ namespace Accessibility2
                 // construction stay null or absent until a new navigator is built.
                 var buttons = raw.GetComponentsInChildren<Button>(false);
                 this.leftButton = buttons
-                    .FirstOrDefault((Button b) => ((UnityEngine.Object)b).name.IndexOf(StringTable.pg(), StringComparison.OrdinalIgnoreCase) >= 0);
+                    .FirstOrDefault((Button b) => b.name.IndexOf(StringTable.pg(), StringComparison.OrdinalIgnoreCase) >= 0);
                 this.rightButton = buttons
-                    .FirstOrDefault((Button b) => ((UnityEngine.Object)b).name.IndexOf(StringTable.pH(), StringComparison.OrdinalIgnoreCase) >= 0);
+                    .FirstOrDefault((Button b) => b.name.IndexOf(StringTable.pH(), StringComparison.OrdinalIgnoreCase) >= 0);
                 this.toggles = raw.GetComponentsInChildren<Toggle>(false)
-                    .Where((Toggle t) => ((UnityEngine.Object)t).name.IndexOf(StringTable.ph(), StringComparison.OrdinalIgnoreCase) >= 0)
+                    .Where((Toggle t) => t.name.IndexOf(StringTable.ph(), StringComparison.OrdinalIgnoreCase) >= 0)
                     .ToArray();
             }
 
@@ -373,8 +373,8 @@ namespace Accessibility2
         {
             // Hidden header or body parts are skipped so stale text under inactive objects is not
             // read.
-            string value = (this.detailsHeader != null && ((Component)this.detailsHeader).gameObject.activeInHierarchy) ? this.detailsHeader.text?.Trim() : null;
-            string value2 = (this.detailsBody != null && ((Component)this.detailsBody).gameObject.activeInHierarchy) ? this.detailsBody.text?.Trim() : null;
+            string value = (this.detailsHeader != null && this.detailsHeader.gameObject.activeInHierarchy) ? this.detailsHeader.text?.Trim() : null;
+            string value2 = (this.detailsBody != null && this.detailsBody.gameObject.activeInHierarchy) ? this.detailsBody.text?.Trim() : null;
             IEnumerable<string> source = new string[]
             {
                 value,

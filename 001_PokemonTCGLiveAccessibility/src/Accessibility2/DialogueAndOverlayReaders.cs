@@ -41,7 +41,7 @@ internal sealed class DialogueReader : INamedTarget
         get
         {
             DialogueManager manager = DialogueReader.Manager;
-            if ((Object)manager != (Object)null)
+            if (manager != null)
             {
                 // The dialogue counts as open whenever the reflected field is non-null. A missing
                 // field means it never counts as open.
@@ -192,7 +192,7 @@ internal sealed class DialogueReader : INamedTarget
         {
             // Speaks the focused element only when focus changes, so Reset being called repeatedly
             // does not repeat it.
-            if ((Object)selectable != (Object)this.lastFocused)
+            if (selectable != this.lastFocused)
             {
                 this.lastFocused = selectable;
                 this.manager.Speech.A(GridNavigator.DescribeSelectable(selectable), false);
@@ -235,7 +235,7 @@ internal sealed class DialogueReader : INamedTarget
 
     private static bool IsUsable(Selectable selectable)
     {
-        if ((Object)selectable != (Object)null && selectable.isActiveAndEnabled && selectable.IsInteractable())
+        if (selectable != null && selectable.isActiveAndEnabled && selectable.IsInteractable())
         {
             if (!(selectable is Button))
             {
@@ -251,7 +251,7 @@ internal sealed class DialogueReader : INamedTarget
     private static bool IsChoiceActive()
     {
         DialogueManager manager = DialogueReader.Manager;
-        if ((Object)manager == (Object)null)
+        if (manager == null)
         {
             return true;
         }
@@ -288,7 +288,7 @@ internal sealed class DialogueReader : INamedTarget
     private static string GetDialogueText()
     {
         DialogueManager manager = DialogueReader.Manager;
-        if ((Object)manager == (Object)null)
+        if (manager == null)
         {
             return null;
         }
@@ -387,7 +387,7 @@ internal sealed class ErrorOverlayReader : INamedTarget
 
     public string GetDescription()
     {
-        if (!((Object)this.overlay == (Object)null))
+        if (!(this.overlay == null))
         {
             return string.Format("Error overlay. Button {0}. {1}", this.navigator.Index, this.GetMessage());
         }
@@ -401,7 +401,7 @@ internal sealed class ErrorOverlayReader : INamedTarget
     /// </summary>
     public void Reset()
     {
-        if ((Object)this.overlay == (Object)null || !this.overlay.gameObject.activeInHierarchy)
+        if (this.overlay == null || !this.overlay.gameObject.activeInHierarchy)
         {
             this.isPushed = false;
             this.manager.Remove(this);
@@ -424,13 +424,13 @@ internal sealed class ErrorOverlayReader : INamedTarget
     private void Dismiss()
     {
         Button button = this.navigator.Items.OfType<Button>().FirstOrDefault();
-        if ((Object)button != (Object)null && button.isActiveAndEnabled && button.IsInteractable())
+        if (button != null && button.isActiveAndEnabled && button.IsInteractable())
         {
             button.onClick?.Invoke();
         }
         else
         {
-            if ((Object)this.overlay != (Object)null)
+            if (this.overlay != null)
             {
                 ((HUBGroupController)this.overlay).Deactivate();
             }
@@ -439,7 +439,7 @@ internal sealed class ErrorOverlayReader : INamedTarget
 
     private void Refresh(bool refreshAnnouncement)
     {
-        if ((Object)this.overlay == (Object)null || !this.overlay.gameObject.activeInHierarchy)
+        if (this.overlay == null || !this.overlay.gameObject.activeInHierarchy)
         {
             return;
         }
@@ -470,7 +470,7 @@ internal sealed class ErrorOverlayReader : INamedTarget
 
     private string GetMessage()
     {
-        if ((Object)this.overlay == (Object)null)
+        if (this.overlay == null)
         {
             return "";
         }
@@ -497,7 +497,7 @@ internal sealed class ErrorOverlayReader : INamedTarget
 
     private static string GetText(LocText locText)
     {
-        string text = (Object)locText != (Object)null ? locText.CurrentText : null;
+        string text = locText != null ? locText.CurrentText : null;
         if (!string.IsNullOrWhiteSpace(text))
         {
             return text;
@@ -508,7 +508,7 @@ internal sealed class ErrorOverlayReader : INamedTarget
 
     private static string GetText(TMP_Text textComponent)
     {
-        string text = (Object)textComponent != (Object)null ? textComponent.text : null;
+        string text = textComponent != null ? textComponent.text : null;
         if (!string.IsNullOrWhiteSpace(text))
         {
             return text;
@@ -635,7 +635,7 @@ internal sealed class FriendOptionsReader : INamedTarget
 
     public string GetDescription()
     {
-        if (!((Object)this.overlay == (Object)null))
+        if (!(this.overlay == null))
         {
             return string.Format("Friend options. Button {0}. {1}", this.navigator.Index, this.GetHeader());
         }
@@ -649,7 +649,7 @@ internal sealed class FriendOptionsReader : INamedTarget
     /// </summary>
     public void Reset()
     {
-        if ((Object)this.overlay == (Object)null || !this.overlay.gameObject.activeInHierarchy)
+        if (this.overlay == null || !this.overlay.gameObject.activeInHierarchy)
         {
             this.isPushed = false;
             this.manager.Remove(this);
@@ -665,7 +665,7 @@ internal sealed class FriendOptionsReader : INamedTarget
         // Enter on the Close entry closes the overlay here rather than through the navigator, so
         // GetLabel's "Close" label always matches what the key does. Space is not handled in this
         // branch.
-        if ((Object)this.closeTarget != (Object)null && (Object)this.navigator.Current == (Object)this.closeTarget && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)))
+        if (this.closeTarget != null && this.navigator.Current == this.closeTarget && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)))
         {
             this.Close();
         }
@@ -682,7 +682,7 @@ internal sealed class FriendOptionsReader : INamedTarget
 
     private void Refresh(bool refreshAnnouncement)
     {
-        if ((Object)this.overlay == (Object)null || !this.overlay.gameObject.activeInHierarchy)
+        if (this.overlay == null || !this.overlay.gameObject.activeInHierarchy)
         {
             return;
         }
@@ -695,13 +695,13 @@ internal sealed class FriendOptionsReader : INamedTarget
         // Buttons already listed go into this set so the scan below does not add them twice, and
         // LogButtons can mark them as shown.
         HashSet<Button> shown = new HashSet<Button>();
-        if ((Object)button != (Object)null && button.isActiveAndEnabled)
+        if (button != null && button.isActiveAndEnabled)
         {
             list.Add(button);
             shown.Add(button);
         }
 
-        if ((Object)button2 != (Object)null && button2.isActiveAndEnabled)
+        if (button2 != null && button2.isActiveAndEnabled)
         {
             list.Add(button2);
             shown.Add(button2);
@@ -720,7 +720,7 @@ internal sealed class FriendOptionsReader : INamedTarget
         this.closeTarget = (from candidate in buttons
             where candidate.gameObject.name.ToLowerInvariant().Contains("close")
             select candidate).FirstOrDefault() ?? buttons.FirstOrDefault();
-        if ((Object)this.closeTarget != (Object)null)
+        if (this.closeTarget != null)
         {
             list.Add(this.closeTarget);
         }
@@ -745,7 +745,7 @@ internal sealed class FriendOptionsReader : INamedTarget
 
     private string GetLabel(Selectable selectable)
     {
-        if ((Object)selectable != (Object)this.closeTarget)
+        if (selectable != this.closeTarget)
         {
             return GridNavigator.DescribeSelectable(selectable);
         }
@@ -757,7 +757,7 @@ internal sealed class FriendOptionsReader : INamedTarget
     {
         TMP_Text header = FriendOptionsReader.GetField<TMP_Text>(this.overlay, "headerText");
         // A blank header falls back to Name, so GetHeader never returns empty.
-        string text = ((Object)header != (Object)null) ? header.text : null;
+        string text = (header != null) ? header.text : null;
         if (!string.IsNullOrWhiteSpace(text))
         {
             return text.Trim();
@@ -771,9 +771,9 @@ internal sealed class FriendOptionsReader : INamedTarget
         Transform parent = button.transform.parent;
         // Walks up only to the overlay root, so buttons inside another button's subtree are
         // treated as nested and left out of the list.
-        while ((Object)parent != (Object)null && (Object)parent != (Object)root)
+        while (parent != null && parent != root)
         {
-            if ((Object)parent.GetComponent<Button>() != (Object)null)
+            if (parent.GetComponent<Button>() != null)
             {
                 return true;
             }
@@ -810,7 +810,7 @@ internal sealed class FriendOptionsReader : INamedTarget
 
     private void LogButtons(HashSet<Button> shown)
     {
-        if ((Object)this.overlay == (Object)null)
+        if (this.overlay == null)
         {
             return;
         }

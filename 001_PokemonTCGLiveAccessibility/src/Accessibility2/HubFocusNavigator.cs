@@ -60,11 +60,11 @@ namespace Accessibility2
                 FileLogger.LogError(StringTable.lx());
                 return;
             }
-            harmony.Patch((MethodBase)methodInfo, null, new HarmonyMethod(AccessTools.Method(typeof(HubFocusNavigator), StringTable.IA())));
+            harmony.Patch(methodInfo, null, new HarmonyMethod(AccessTools.Method(typeof(HubFocusNavigator), StringTable.IA())));
             MethodInfo? methodInfo2 = AccessTools.Method(typeof(HUBPlayScreenController), StringTable.Jy());
             if (methodInfo2 != null)
             {
-                harmony.Patch((MethodBase)methodInfo2, null, new HarmonyMethod(AccessTools.Method(typeof(HubFocusNavigator), StringTable.Dq())));
+                harmony.Patch(methodInfo2, null, new HarmonyMethod(AccessTools.Method(typeof(HubFocusNavigator), StringTable.Dq())));
             }
 
             FileLogger.Log(StringTable.lY());
@@ -226,7 +226,7 @@ namespace Accessibility2
         {
             // Once the screen controller is gone, the navigator takes itself off the screen stack,
             // so a destroyed screen is not driven.
-            if ((UnityEngine.Object)screenController == (UnityEngine.Object)null)
+            if (screenController == null)
             {
                 containerOpen = false;
                 menuManager.Remove(this);
@@ -321,7 +321,7 @@ namespace Accessibility2
                     // when that menu fits the selected mode and the mode animation has stopped. In
                     // every other case the tab is submitted and the jump waits for
                     // TryJumpToContent on a later frame.
-                    if ((UnityEngine.Object)toggle != (UnityEngine.Object)null && toggle.isOn && IsContentMenuReady() && IsModeAnimationIdle())
+                    if (toggle != null && toggle.isOn && IsContentMenuReady() && IsModeAnimationIdle())
                     {
                         announcedInitially = false;
                         currentMenu = fuseDepositMenuIndex;
@@ -374,44 +374,44 @@ namespace Accessibility2
             fuseDepositMenuIndex = -1;
             learnModeMenu = null;
             fuseDepositMenu = null;
-            if ((UnityEngine.Object)screenController == (UnityEngine.Object)null)
+            if (screenController == null)
             {
                 lastContainerSignature = GetContainerSignature();
                 return;
             }
             HUBGameModeController? gameModeController = GetComponentInParentField<HUBGameModeController>(screenController, StringTable.lz());
-            modeTabs = (((UnityEngine.Object)gameModeController != (UnityEngine.Object)null)
+            modeTabs = ((gameModeController != null)
                 ? gameModeController!.GetComponentsInChildren<PageDragTab>(false)
                 : null);
             HashSet<Selectable> containerModeListItems = new HashSet<Selectable>();
             List<Selectable> candidates = new List<Selectable>();
             HUBTopController_L hUBTopController_L = UnityEngine.Object.FindAnyObjectByType<HUBTopController_L>();
-            if ((UnityEngine.Object)hUBTopController_L != (UnityEngine.Object)null)
+            if (hUBTopController_L != null)
             {
                 List<PersistentNavButtonGroup>? list = GetComponentInParentField<List<PersistentNavButtonGroup>>(hUBTopController_L, StringTable.aS());
                 if (list != null)
                 {
                     foreach (PersistentNavButtonGroup item in list)
                     {
-                        Button? button = (((UnityEngine.Object)item != (UnityEngine.Object)null) ? GetComponentInParentField<Button>(item, StringTable.Kg()) : null);
-                        if ((UnityEngine.Object)button != (UnityEngine.Object)null && ((Behaviour)button!).isActiveAndEnabled && ((Selectable)button).IsInteractable())
+                        Button? button = ((item != null) ? GetComponentInParentField<Button>(item, StringTable.Kg()) : null);
+                        if (button != null && button!.isActiveAndEnabled && button.IsInteractable())
                         {
-                            candidates.Add((Selectable)button);
+                            candidates.Add(button);
                         }
                     }
                 }
 
                 Transform? transform = GetComponentInParentField<Transform>(hUBTopController_L, StringTable.KH());
-                Button? button2 = (((UnityEngine.Object)transform != (UnityEngine.Object)null) ? ((Component)transform!).GetComponent<Button>() : null);
-                if ((UnityEngine.Object)button2 != (UnityEngine.Object)null && ((Behaviour)button2!).isActiveAndEnabled && ((Selectable)button2).IsInteractable())
+                Button? button2 = ((transform != null) ? transform!.GetComponent<Button>() : null);
+                if (button2 != null && button2!.isActiveAndEnabled && button2.IsInteractable())
                 {
-                    candidates.Add((Selectable)button2);
+                    candidates.Add(button2);
                 }
             }
 
             if (candidates.Count > 0)
             {
-                List<Selectable> items = candidates.OrderBy(delegate (Selectable s) { return GetScreenOrder(((Component)s).transform); }).ToList();
+                List<Selectable> items = candidates.OrderBy(delegate (Selectable s) { return GetScreenOrder(s.transform); }).ToList();
                 foreach (Selectable item2 in items)
                 {
                     containerModeListItems.Add(item2);
@@ -420,9 +420,9 @@ namespace Accessibility2
                 AddMenu(items, SelectableLabelResolver.GetNavGroupLabel, radioToggleMode: false);
             }
 
-            if ((UnityEngine.Object)gameModeController != (UnityEngine.Object)null)
+            if (gameModeController != null)
             {
-                List<Selectable> items2 = (from t in ((Component)gameModeController!).GetComponentsInChildren<PageDragTab>(false).Select((PageDragTab t) => t.toggle).Where((Toggle t) => (UnityEngine.Object)t != (UnityEngine.Object)null && ((Behaviour)t).isActiveAndEnabled).Cast<Selectable>()
+                List<Selectable> items2 = (from t in gameModeController!.GetComponentsInChildren<PageDragTab>(false).Select((PageDragTab t) => t.toggle).Where((Toggle t) => t != null && t.isActiveAndEnabled).Cast<Selectable>()
                                            orderby GetScreenOrder(t.transform)
                                            select t).ToList();
                 foreach (Selectable item3 in items2)
@@ -440,10 +440,10 @@ namespace Accessibility2
             }
 
             Transform? excludedRoot = null;
-            if ((UnityEngine.Object)gameModeController != (UnityEngine.Object)null)
+            if (gameModeController != null)
             {
                 GameObject? gameObject = GetComponentInParentField<GameObject>(gameModeController!, StringTable.Ma());
-                if ((UnityEngine.Object)gameObject != (UnityEngine.Object)null && gameObject!.activeInHierarchy)
+                if (gameObject != null && gameObject!.activeInHierarchy)
                 {
                     excludedRoot = gameObject.transform;
                 }
@@ -484,7 +484,7 @@ namespace Accessibility2
             // Buttons under the excluded root were kept out of the popup menu and get their own
             // menu here. Items already in an earlier menu are skipped, so no control appears
             // twice.
-            if ((UnityEngine.Object)excludedRoot != (UnityEngine.Object)null)
+            if (excludedRoot != null)
             {
                 List<Selectable> items3 = (from s in excludedRoot!.GetComponentsInChildren<Selectable>(false)
                                            where s is Button || s is Toggle
@@ -504,35 +504,35 @@ namespace Accessibility2
         private void PopulateNormalPopupMenu(HUBGameModeController? gameModeController, HashSet<Selectable> containerModeListItems, Transform? excludedRoot)
         {
             List<Selectable> popupCandidates = new List<Selectable>();
-            popupCandidates.AddRange(((Component)screenController!).GetComponentsInChildren<Selectable>(false));
-            if ((UnityEngine.Object)gameModeController != (UnityEngine.Object)null)
+            popupCandidates.AddRange(screenController!.GetComponentsInChildren<Selectable>(false));
+            if (gameModeController != null)
             {
-                popupCandidates.AddRange(((Component)gameModeController!).GetComponentsInChildren<Selectable>(false));
+                popupCandidates.AddRange(gameModeController!.GetComponentsInChildren<Selectable>(false));
             }
-            GameObject? popupRoot = (((UnityEngine.Object)gameModeController != (UnityEngine.Object)null) ? GetComponentInParentField<GameObject>(gameModeController!, StringTable.MB()) : null);
-            if ((UnityEngine.Object)popupRoot != (UnityEngine.Object)null && popupRoot!.activeInHierarchy)
+            GameObject? popupRoot = ((gameModeController != null) ? GetComponentInParentField<GameObject>(gameModeController!, StringTable.MB()) : null);
+            if (popupRoot != null && popupRoot!.activeInHierarchy)
             {
                 popupCandidates.AddRange(popupRoot.GetComponentsInChildren<Selectable>(false));
             }
             HUBRankedController rankedController = UnityEngine.Object.FindAnyObjectByType<HUBRankedController>();
-            if ((UnityEngine.Object)rankedController != (UnityEngine.Object)null)
+            if (rankedController != null)
             {
                 Button? rankedButton = GetComponentInParentField<Button>(rankedController, StringTable.Mb());
-                if ((UnityEngine.Object)rankedButton != (UnityEngine.Object)null)
+                if (rankedButton != null)
                 {
-                    popupCandidates.Add((Selectable)rankedButton!);
+                    popupCandidates.Add(rankedButton!);
                 }
             }
             // Distinct is needed because the screen controller and the mode controller may share
             // child objects. Items already placed in the top or tab menus are dropped, so each
             // control sits in exactly one menu.
             List<Selectable> popupItems = popupCandidates
-                .Where((Selectable s) => (UnityEngine.Object)s != (UnityEngine.Object)null)
+                .Where((Selectable s) => s != null)
                 .Distinct()
                 .Where((Selectable s) => !containerModeListItems.Contains(s))
                 .Where((Selectable s) => s is Button || s is Toggle)
                 .Where((Selectable s) => s.isActiveAndEnabled)
-                .Where((Selectable s) => (UnityEngine.Object)excludedRoot == (UnityEngine.Object)null || !s.transform.IsChildOf(excludedRoot))
+                .Where((Selectable s) => excludedRoot == null || !s.transform.IsChildOf(excludedRoot))
                 .OrderBy((Selectable s) => GetScreenOrder(s.transform))
                 .ToList();
             if (popupItems.Count > 0)
@@ -574,10 +574,10 @@ namespace Accessibility2
             fuseDepositMenuIndex = -1;
             learnModeMenu = null;
             fuseDepositMenu = null;
-            HUBGameModeController? gameModeController = (((UnityEngine.Object)screenController != (UnityEngine.Object)null)
+            HUBGameModeController? gameModeController = ((screenController != null)
                 ? GetComponentInParentField<HUBGameModeController>(screenController!, StringTable.lz())
                 : null);
-            modeTabs = (((UnityEngine.Object)gameModeController != (UnityEngine.Object)null)
+            modeTabs = ((gameModeController != null)
                 ? gameModeController!.GetComponentsInChildren<PageDragTab>(false)
                 : null);
             // The signature is cleared so that the first Reset after the tutorial ends rebuilds the
@@ -587,7 +587,7 @@ namespace Accessibility2
             // The element is saved even when it is inactive, so that OnFocusedElementChanged
             // ignores repeat events for the same element.
             ftueSavedFocus = focusedElement;
-            if ((UnityEngine.Object)focusedElement == (UnityEngine.Object)null || !((Behaviour)focusedElement!).isActiveAndEnabled)
+            if (focusedElement == null || !focusedElement!.isActiveAndEnabled)
             {
                 return;
             }
@@ -622,9 +622,9 @@ namespace Accessibility2
                 PageDragTab[] array = modeTabs;
                 foreach (PageDragTab pageDragTab in array)
                 {
-                    if ((UnityEngine.Object)pageDragTab != (UnityEngine.Object)null && (UnityEngine.Object)pageDragTab.toggle != (UnityEngine.Object)null && pageDragTab.toggle.isOn)
+                    if (pageDragTab != null && pageDragTab.toggle != null && pageDragTab.toggle.isOn)
                     {
-                        text = ((UnityEngine.Object)((Component)pageDragTab).gameObject).name;
+                        text = pageDragTab.gameObject.name;
                         break;
                     }
                 }
@@ -636,7 +636,7 @@ namespace Accessibility2
 
         private string GetButtonSignature()
         {
-            if ((UnityEngine.Object)screenController == (UnityEngine.Object)null)
+            if (screenController == null)
             {
                 return StringTable.R();
             }
@@ -646,7 +646,7 @@ namespace Accessibility2
 
             void Accumulate(Component? component)
             {
-                if ((UnityEngine.Object)component == (UnityEngine.Object)null)
+                if (component == null)
                 {
                     return;
                 }
@@ -655,13 +655,13 @@ namespace Accessibility2
                 {
                     if (selectable is Button || selectable is Toggle)
                     {
-                        if (((Behaviour)selectable).isActiveAndEnabled)
+                        if (selectable.isActiveAndEnabled)
                         {
                             buttonCount++;
                             // XOR of the name hashes does not depend on order, so reordering the
                             // buttons leaves the signature unchanged. Two buttons with the same
                             // name cancel out, so the count is kept alongside the hash.
-                            nameHash ^= ((object)((UnityEngine.Object)((Component)selectable).gameObject).name).GetHashCode();
+                            nameHash ^= selectable.gameObject.name.GetHashCode();
                         }
                     }
                 }
@@ -732,13 +732,13 @@ namespace Accessibility2
 
         private bool IsModeAnimationIdle()
         {
-            HUBGameModeController? componentInParentField = (((UnityEngine.Object)screenController != (UnityEngine.Object)null) ? GetComponentInParentField<HUBGameModeController>(screenController!, StringTable.lz()) : null);
-            if ((UnityEngine.Object)componentInParentField == (UnityEngine.Object)null)
+            HUBGameModeController? componentInParentField = ((screenController != null) ? GetComponentInParentField<HUBGameModeController>(screenController!, StringTable.lz()) : null);
+            if (componentInParentField == null)
             {
                 return true;
             }
             Animator? componentInParentField2 = GetComponentInParentField<Animator>(componentInParentField!, StringTable.MD());
-            if ((UnityEngine.Object)componentInParentField2 == (UnityEngine.Object)null || !((Behaviour)componentInParentField2!).isActiveAndEnabled)
+            if (componentInParentField2 == null || !componentInParentField2!.isActiveAndEnabled)
             {
                 return true;
             }
@@ -827,26 +827,26 @@ namespace Accessibility2
             // Only the first 20 item names are logged. The rest are logged as a count: 25 items
             // give 20 names plus a note of 5 more.
             string arg = string.Join(StringTable.d(), from s in items.Take(20)
-                                                      select ((UnityEngine.Object)s != (UnityEngine.Object)null) ? s.gameObject.name : StringTable.Mz());
+                                                      select (s != null) ? s.gameObject.name : StringTable.Mz());
             string arg2 = ((items.Count > 20) ? string.Format(StringTable.lw(), items.Count - 20) : string.Empty);
             FileLogger.Log(string.Format(StringTable.ME(), menus.Count, items.Count, arg, arg2));
         }
 
         private static bool IsExcludedByName(Selectable target)
         {
-            return ((UnityEngine.Object)((Component)target).gameObject).name.IndexOf(StringTable.Me(), StringComparison.OrdinalIgnoreCase) >= 0;
+            return target.gameObject.name.IndexOf(StringTable.Me(), StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         private static string GetCarouselLabel(Selectable target)
         {
-            if (((UnityEngine.Object)((Component)target).gameObject).name.IndexOf(StringTable.MF(), StringComparison.OrdinalIgnoreCase) >= 0)
+            if (target.gameObject.name.IndexOf(StringTable.MF(), StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return StringTable.Mf();
             }
             string text = GridNavigator.GetLabel(target);
-            MenuCarouselElementUi componentInParent = ((Component)target).GetComponentInParent<MenuCarouselElementUi>();
+            MenuCarouselElementUi componentInParent = target.GetComponentInParent<MenuCarouselElementUi>();
             // Marks the carousel entry whose game mode matches the one currently selected.
-            if ((UnityEngine.Object)componentInParent != (UnityEngine.Object)null && componentInParent.GameMode == HUBGameModeController.gameMode)
+            if (componentInParent != null && componentInParent.GameMode == HUBGameModeController.gameMode)
             {
                 text += StringTable.BM();
             }
@@ -856,8 +856,8 @@ namespace Accessibility2
         private static string GetModeTabLabel(Selectable target)
         {
             string? text = null;
-            PageDragTab component = ((Component)target).GetComponent<PageDragTab>();
-            if ((UnityEngine.Object)component != (UnityEngine.Object)null)
+            PageDragTab component = target.GetComponent<PageDragTab>();
+            if (component != null)
             {
                 string locTextID = component.GetLocTextID();
                 if (!string.IsNullOrEmpty(locTextID))
@@ -873,8 +873,8 @@ namespace Accessibility2
             }
             if (string.IsNullOrEmpty(text))
             {
-                TMP_Text componentInChildren = ((Component)target).GetComponentInChildren<TMP_Text>(false);
-                text = ((!((UnityEngine.Object)componentInChildren != (UnityEngine.Object)null) || string.IsNullOrEmpty(componentInChildren.text)) ? ((UnityEngine.Object)((Component)target).gameObject).name : componentInChildren.text);
+                TMP_Text componentInChildren = target.GetComponentInChildren<TMP_Text>(false);
+                text = ((!(componentInChildren != null) || string.IsNullOrEmpty(componentInChildren.text)) ? target.gameObject.name : componentInChildren.text);
             }
             Toggle? toggle = target as Toggle;
             bool flag = (((object?)toggle != null) && toggle!.isOn);
@@ -899,7 +899,7 @@ namespace Accessibility2
 
         private void OnFocusedElementChanged()
         {
-            if (!containerOpen || (UnityEngine.Object)screenController == (UnityEngine.Object)null || (UnityEngine.Object)FtueState.FocusedElement == (UnityEngine.Object)ftueSavedFocus)
+            if (!containerOpen || screenController == null || FtueState.FocusedElement == ftueSavedFocus)
             {
                 return;
             }
@@ -950,8 +950,8 @@ namespace Accessibility2
             // step is speaking by then, the hub announcement is skipped so it does not talk over
             // it.
             FTUEManager ftueManager = ManagerSingleton<FTUEManager>.instance;
-            Animator? ftueAnimator = (((UnityEngine.Object)ftueManager != (UnityEngine.Object)null) ? ((Component)ftueManager).GetComponent<Animator>() : null);
-            while (FtueState.FtueIsRunning && (UnityEngine.Object)ftueAnimator != (UnityEngine.Object)null && !((Behaviour)ftueAnimator!).enabled)
+            Animator? ftueAnimator = ((ftueManager != null) ? ftueManager.GetComponent<Animator>() : null);
+            while (FtueState.FtueIsRunning && ftueAnimator != null && !ftueAnimator!.enabled)
             {
                 yield return null;
             }

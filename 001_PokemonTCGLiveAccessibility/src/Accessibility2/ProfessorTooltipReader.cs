@@ -78,7 +78,7 @@ namespace Accessibility2
             }
             // The deactivate postfix fires for every overlay group, so only the tooltip this
             // reader holds ends the screen.
-            if (instance.tooltip != (Object)__instance)
+            if (instance.tooltip != __instance)
             {
                 return;
             }
