@@ -51,8 +51,8 @@ namespace Accessibility2 {
         
         private int defaultGroupIndex = -1;
         
-        public  ExpansionChallengeNavigator( ScreenManager r) {
-            this.screens = r;
+        public  ExpansionChallengeNavigator( ScreenManager screenManager) {
+            this.screens = screenManager;
             ExpansionChallengeNavigator.instance = this;
         }
         
@@ -62,23 +62,23 @@ namespace Accessibility2 {
             }
         }
         
-        public static void  Install( HarmonyLib.Harmony r,  ScreenManager w) {
+        public static void  Install( HarmonyLib.Harmony harmony,  ScreenManager screenManager) {
             // The constructor stores itself in the static instance that the static Harmony
             // postfixes use.
-            _ = new ExpansionChallengeNavigator( w);
-            System.Reflection.MethodInfo aa = HarmonyLib.AccessTools.Method( typeof( HUBExpansionChallengeScreenController), StringTable.dh());
+            _ = new ExpansionChallengeNavigator( screenManager);
+            System.Reflection.MethodInfo activateMethod = HarmonyLib.AccessTools.Method( typeof( HUBExpansionChallengeScreenController), StringTable.dh());
             // Without the activate method nothing would ever push this target, so installation
             // stops and logs.
-            if ((aa == (System.Reflection.MethodInfo)null)) {
+            if ((activateMethod == null)) {
                 FileLogger.LogError( StringTable.lc());
                 return;
             }
-            r.Patch( ( System.Reflection.MethodBase) aa, postfix: new HarmonyLib.HarmonyMethod( HarmonyLib.AccessTools.Method( typeof( ExpansionChallengeNavigator), StringTable.IA())));
+            harmony.Patch( activateMethod, postfix: new HarmonyLib.HarmonyMethod( HarmonyLib.AccessTools.Method( typeof( ExpansionChallengeNavigator), StringTable.IA())));
             // The deactivate patch is optional; without it, Reset removes the target once screen
             // is null.
-            System.Reflection.MethodInfo ab = HarmonyLib.AccessTools.Method( typeof( HUBExpansionChallengeScreenController), StringTable.Jy());
-            if ((ab != (System.Reflection.MethodInfo)null)) {
-                r.Patch( ( System.Reflection.MethodBase) ab, postfix: new HarmonyLib.HarmonyMethod( HarmonyLib.AccessTools.Method( typeof( ExpansionChallengeNavigator), StringTable.Dq())));
+            System.Reflection.MethodInfo deactivateMethod = HarmonyLib.AccessTools.Method( typeof( HUBExpansionChallengeScreenController), StringTable.Jy());
+            if ((deactivateMethod != null)) {
+                harmony.Patch( deactivateMethod, postfix: new HarmonyLib.HarmonyMethod( HarmonyLib.AccessTools.Method( typeof( ExpansionChallengeNavigator), StringTable.Dq())));
             }
             FileLogger.Log( StringTable.lD());
         }
@@ -116,9 +116,9 @@ namespace Accessibility2 {
             // While the tutorial has an active focused element, only that element is offered and
             // the normal groups are not built.
             if (FtueState.FtueIsRunning) {
-                UnityEngine.UI.Selectable r = FtueState.FocusedElement;
-                if (((r != null) 
-                            && r.isActiveAndEnabled)) {
+                UnityEngine.UI.Selectable focusedElement = FtueState.FocusedElement;
+                if (((focusedElement != null) 
+                            && focusedElement.isActiveAndEnabled)) {
                     this.FollowFtueFocus();
                     return;
                 }
@@ -140,9 +140,9 @@ namespace Accessibility2 {
         
         public void  Focus() {
             if (FtueState.FtueIsRunning) {
-                UnityEngine.UI.Selectable r = FtueState.FocusedElement;
-                if (((r != null) 
-                            && r.isActiveAndEnabled)) {
+                UnityEngine.UI.Selectable focusedElement = FtueState.FocusedElement;
+                if (((focusedElement != null) 
+                            && focusedElement.isActiveAndEnabled)) {
                     this.FollowFtueFocus();
                     return;
                 }
@@ -186,15 +186,15 @@ namespace Accessibility2 {
         }
         
         private void  RestoreFocus() {
-            GridNavigator r = this.groups[this.groupIndex];
+            GridNavigator group = this.groups[this.groupIndex];
             // The saved index is range-checked against the current group, because the group may
             // have shrunk since Enter.
             if (((this.savedItemIndex >= 0) 
-                        && (this.savedItemIndex < r.Count))) {
-                r.SelectItemAt( this.savedItemIndex, false, true);
+                        && (this.savedItemIndex < group.Count))) {
+                group.SelectItemAt( this.savedItemIndex, false, true);
                 return;
             }
-            r.MoveVertical( false, true);
+            group.MoveVertical( false, true);
         }
         
         // Re-announces the screen summary and the current item.
@@ -210,11 +210,11 @@ namespace Accessibility2 {
             if ((this.screen == null)) {
                 return StringTable.ld();
             }
-            int r = ((this.groups.Count > 0) 
+            int itemIndex = ((this.groups.Count > 0) 
                         && (this.groupIndex >= 0))
                         ? this.groups[this.groupIndex].Index
                         : -1;
-            return string.Format( StringTable.lE(), this.groupIndex, r, this.GetStateSignature());
+            return string.Format( StringTable.lE(), this.groupIndex, itemIndex, this.GetStateSignature());
         }
         
         // Rebuilds on state changes, then routes Tab / Shift+Tab and arrow keys between groups.
@@ -235,11 +235,11 @@ namespace Accessibility2 {
             // tutorial the groups hold just the tutorial's focused element and a rebuild would
             // replace it with the full screen.
             if (!FtueState.FtueIsRunning) {
-                string r = this.GetStateSignature();
+                string state = this.GetStateSignature();
                 // A changed signature rebuilds and returns without handling keys this frame, so a
                 // key press is never routed into groups that are about to be replaced.
-                if ((r != this.lastState)) {
-                    this.lastState = r;
+                if ((state != this.lastState)) {
+                    this.lastState = state;
                     this.RebuildKeepingGroup();
                     return;
                 }
@@ -249,15 +249,15 @@ namespace Accessibility2 {
             }
             // Safe to index here because every path that leaves groups non-empty also sets
             // groupIndex inside its range.
-            GridNavigator w = this.groups[this.groupIndex];
+            GridNavigator group = this.groups[this.groupIndex];
             if (UnityEngine.Input.GetKeyDown( UnityEngine.KeyCode.Tab)) {
-                bool aa = (UnityEngine.Input.GetKey( UnityEngine.KeyCode.LeftShift) 
+                bool shiftHeld = (UnityEngine.Input.GetKey( UnityEngine.KeyCode.LeftShift) 
                             || UnityEngine.Input.GetKey( UnityEngine.KeyCode.RightShift));
                 if ((this.groups.Count > 1)) {
                     // Adding groups.Count before the modulo keeps the index non-negative when
                     // Shift+Tab steps back from group 0, e.g. (0 - 1 + 3) % 3 = 2 with three
                     // groups.
-                    this.groupIndex = ((((this.groupIndex + (aa ? -1 : 1)) 
+                    this.groupIndex = ((((this.groupIndex + (shiftHeld ? -1 : 1)) 
                                     + this.groups.Count) 
                                     % this.groups.Count));
                     this.groups[this.groupIndex].MoveHorizontal( true, true);
@@ -268,27 +268,27 @@ namespace Accessibility2 {
             // otherwise the key falls through to the group's own navigation below.
             if ((UnityEngine.Input.GetKeyDown( UnityEngine.KeyCode.UpArrow) 
                         && ((this.groupIndex > 0) 
-                        && w.IsAtTopRow))) {
-                int ab = w.CurrentColumn;
+                        && group.IsAtTopRow))) {
+                int column = group.CurrentColumn;
                 this.groupIndex = (this.groupIndex - 1);
                 // The column is carried over so vertical movement between groups keeps roughly the
                 // same horizontal position.
-                this.groups[this.groupIndex].MoveToColumn( ab, true, true);
+                this.groups[this.groupIndex].MoveToColumn( column, true, true);
                 return;
             }
             if ((UnityEngine.Input.GetKeyDown( UnityEngine.KeyCode.DownArrow) 
                         && ((this.groupIndex < (this.groups.Count - 1)) 
-                        && w.IsAtBottomRow))) {
-                int ac = w.CurrentColumn;
+                        && group.IsAtBottomRow))) {
+                int column = group.CurrentColumn;
                 this.groupIndex = (this.groupIndex + 1);
                 // Down enters the next group through MoveToRow with the old column, unlike Up,
                 // which uses MoveToColumn.
-                this.groups[this.groupIndex].MoveToRow( ac, true, true);
+                this.groups[this.groupIndex].MoveToRow( column, true, true);
                 return;
             }
             // Reached when no group switch happened this frame, including Up on the first group or
             // Down on the last.
-            w.ResetPosition();
+            group.ResetPosition();
         }
         
         // Announces the screen summary the first time, afterwards only the current item.
@@ -323,7 +323,7 @@ namespace Accessibility2 {
                 this.lastState = this.GetStateSignature();
                 return;
             }
-            System.Collections.Generic.HashSet<UnityEngine.UI.Selectable> r = new System.Collections.Generic.HashSet<UnityEngine.UI.Selectable>();
+            System.Collections.Generic.HashSet<UnityEngine.UI.Selectable> groupedSelectables = new System.Collections.Generic.HashSet<UnityEngine.UI.Selectable>();
             System.Collections.Generic.List<UnityEngine.UI.Selectable> landmarks = new System.Collections.Generic.List<UnityEngine.UI.Selectable>();
             HUBTopController_L hubTopController = UnityEngine.Object.FindAnyObjectByType<HUBTopController_L>();
             if ((hubTopController != null)) {
@@ -355,27 +355,27 @@ namespace Accessibility2 {
                 // the order of the reflected list.
                 List<UnityEngine.UI.Selectable> orderedRegularLandmarkList = landmarks.OrderBy( selectable => ExpansionChallengeNavigator.GetScreenOrder( selectable.transform)).ToList();
                 foreach ( UnityEngine.UI.Selectable selectable in orderedRegularLandmarkList) {
-                    _ = r.Add( selectable);
+                    _ = groupedSelectables.Add( selectable);
                 }
                 this.AddGroup( orderedRegularLandmarkList, new GridNavigator.LabelResolver( SelectableLabelResolver.GetNavGroupLabel), null);
             }
             List<UnityEngine.UI.Selectable> questItems = this.GetQuestButtons();
-            foreach ( UnityEngine.UI.Selectable r2 in questItems) {
-                _ = r.Add( r2);
+            foreach ( UnityEngine.UI.Selectable questItem in questItems) {
+                _ = groupedSelectables.Add( questItem);
             }
             // Read before GetOtherButtons so it can be passed in and skipped there, because it
             // belongs in the tier group.
             UnityEngine.UI.Button collectAll = this.GetCollectAllButton();
             List<UnityEngine.UI.Selectable> tierRewards = this.GetTierButtons();
-            foreach ( UnityEngine.UI.Selectable r3 in tierRewards) {
-                _ = r.Add( r3);
+            foreach ( UnityEngine.UI.Selectable tierReward in tierRewards) {
+                _ = groupedSelectables.Add( tierReward);
             }
             // Must run after quest and tier buttons are added to the set, since the set is what
             // keeps them out of the other group; landmarks are excluded the same way.
-            List<UnityEngine.UI.Selectable> others = this.GetOtherButtons( r, collectAll);
+            List<UnityEngine.UI.Selectable> others = this.GetOtherButtons( groupedSelectables, collectAll);
             if ((others.Count > 0)) {
-                foreach ( UnityEngine.UI.Selectable r4 in others) {
-                    _ = r.Add( r4);
+                foreach ( UnityEngine.UI.Selectable other in others) {
+                    _ = groupedSelectables.Add( other);
                 }
                 // The other group is added before the quest and tier groups, so group order is
                 // landmarks, others, quests, tiers, and Up/Down walks them in that order.
@@ -421,19 +421,19 @@ namespace Accessibility2 {
             // The signature is cleared so that, once the tutorial ends, Reset rebuilds the full
             // groups.
             this.lastState = string.Empty;
-            UnityEngine.UI.Selectable r = FtueState.FocusedElement;
+            UnityEngine.UI.Selectable focusedElement = FtueState.FocusedElement;
             // Stored even when null or inactive, so OnFocusedElementChanged ignores repeats of the
             // same element.
-            this.ftueFocus = r;
-            if (((r == null) 
-                        || !r.isActiveAndEnabled)) {
+            this.ftueFocus = focusedElement;
+            if (((focusedElement == null) 
+                        || !focusedElement.isActiveAndEnabled)) {
                 return;
             }
             this.AddGroup( new System.Collections.Generic.List<UnityEngine.UI.Selectable>{
-                        r}, null);
+                        focusedElement}, null);
             this.groupIndex = 0;
             // A toggle as the focus uses radio toggle mode in the group.
-            this.groups[0].RadioToggleMode = (r is UnityEngine.UI.Toggle);
+            this.groups[0].RadioToggleMode = (focusedElement is UnityEngine.UI.Toggle);
             this.groups[0].MoveHorizontal( true, true);
         }
         
@@ -527,12 +527,12 @@ namespace Accessibility2 {
         }
         
         private System.Collections.Generic.List<DailyQuestPanelParts> GetQuestPanels() {
-            System.Collections.Generic.List<DailyQuestPanelParts> r = new System.Collections.Generic.List<DailyQuestPanelParts>();
+            System.Collections.Generic.List<DailyQuestPanelParts> panels = new System.Collections.Generic.List<DailyQuestPanelParts>();
             DailyQuestsController controller = ((this.screen != null) 
                         ? this.screen.quests
                         : null);
             if ((controller == null)) {
-                return r;
+                return panels;
             }
             // Only these three named fields are read, so the quest list never holds more than
             // three panels; missing fields are skipped.
@@ -543,15 +543,15 @@ namespace Accessibility2 {
             foreach ( string fieldName in fieldNames) {
                 DailyQuestPanelParts parts = ExpansionChallengeNavigator.GetField<DailyQuestPanelParts>( controller, fieldName);
                 if ((parts != null)) {
-                    r.Add( parts);
+                    panels.Add( parts);
                 }
             }
-            return r;
+            return panels;
         }
         
         // Collects the active quest rows' buttons.
         private System.Collections.Generic.List<UnityEngine.UI.Selectable> GetQuestButtons() {
-            System.Collections.Generic.List<UnityEngine.UI.Selectable> r = new System.Collections.Generic.List<UnityEngine.UI.Selectable>();
+            System.Collections.Generic.List<UnityEngine.UI.Selectable> buttons = new System.Collections.Generic.List<UnityEngine.UI.Selectable>();
             foreach ( DailyQuestPanelParts parts in this.GetQuestPanels()) {
                 if (((parts == null) 
                             || !parts.gameObject.activeInHierarchy)) {
@@ -560,10 +560,10 @@ namespace Accessibility2 {
                 UnityEngine.UI.Button button = ExpansionChallengeNavigator.GetField<UnityEngine.UI.Button>( parts, StringTable.li());
                 if (((button != null) 
                             && button.isActiveAndEnabled)) {
-                    r.Add( button);
+                    buttons.Add( button);
                 }
             }
-            return r;
+            return buttons;
         }
         
         // The active button inside the tiers controller's reward panel.
@@ -585,13 +585,13 @@ namespace Accessibility2 {
         
         // The reward buttons of every tier cell the scroller currently shows.
         private System.Collections.Generic.List<UnityEngine.UI.Selectable> GetTierButtons() {
-            System.Collections.Generic.List<UnityEngine.UI.Selectable> r = new System.Collections.Generic.List<UnityEngine.UI.Selectable>();
+            System.Collections.Generic.List<UnityEngine.UI.Selectable> buttons = new System.Collections.Generic.List<UnityEngine.UI.Selectable>();
             EnhancedScroller scroller = ((this.screen != null) 
                         && (this.screen.tiers != null))
                         ? this.screen.tiers.Scroller
                         : null;
             if ((scroller == null)) {
-                return r;
+                return buttons;
             }
             EnhancedUI.SmallList<EnhancedScrollerCellView> activeCells = scroller.ActiveCellViews;
             // Only cells the scroller currently shows are read, so tiers scrolled out of view are
@@ -602,20 +602,20 @@ namespace Accessibility2 {
                     UnityEngine.UI.Button button = view.tierRewardController.RewardButton;
                     if (((button != null) 
                                 && button.isActiveAndEnabled)) {
-                        r.Add( button);
+                        buttons.Add( button);
                     }
                 }
             }
             // The ordering is by screen position, not by rank, so the list follows the visual
             // layout of the shown cells.
-            return r.OrderBy( selectable => ExpansionChallengeNavigator.GetScreenOrder( selectable.transform)).ToList();
+            return buttons.OrderBy( selectable => ExpansionChallengeNavigator.GetScreenOrder( selectable.transform)).ToList();
         }
         
         // Collects the remaining interactive buttons outside the tier list, the quest rows and the progress bar.
-        private System.Collections.Generic.List<UnityEngine.UI.Selectable> GetOtherButtons( System.Collections.Generic.HashSet<UnityEngine.UI.Selectable> r,  UnityEngine.UI.Button collectAll) {
-            System.Collections.Generic.List<UnityEngine.UI.Selectable> w = new System.Collections.Generic.List<UnityEngine.UI.Selectable>();
+        private System.Collections.Generic.List<UnityEngine.UI.Selectable> GetOtherButtons( System.Collections.Generic.HashSet<UnityEngine.UI.Selectable> groupedSelectables,  UnityEngine.UI.Button collectAll) {
+            System.Collections.Generic.List<UnityEngine.UI.Selectable> others = new System.Collections.Generic.List<UnityEngine.UI.Selectable>();
             if ((this.screen == null)) {
-                return w;
+                return others;
             }
             Transform tierArea = (((this.screen.tiers != null) 
                         && (this.screen.tiers.Scroller != null))
@@ -633,7 +633,7 @@ namespace Accessibility2 {
                 if (((((button == null) 
                             || !button.isActiveAndEnabled) 
                             || !button.IsInteractable()) 
-                            || r.Contains( button))) {
+                            || groupedSelectables.Contains( button))) {
                     continue;
                 }
                 // Anything under the tier scroller is left out, so tier cells the scroller has not
@@ -651,9 +651,9 @@ namespace Accessibility2 {
                             && progressBar.IsChildOf( button.transform)))) {
                     continue;
                 }
-                w.Add( button);
+                others.Add( button);
             }
-            return w.OrderBy( selectable => ExpansionChallengeNavigator.GetScreenOrder( selectable.transform)).ToList();
+            return others.OrderBy( selectable => ExpansionChallengeNavigator.GetScreenOrder( selectable.transform)).ToList();
         }
         
         // Announcement composed from the screen title, expansion name, time left, rank and experience.
@@ -708,9 +708,9 @@ namespace Accessibility2 {
         }
         
         // Buttons with readable text describe themselves; the others fall back to the screen summary.
-        private string DescribeOther( UnityEngine.UI.Selectable r) {
-            if (ExpansionChallengeNavigator.HasReadableText( r)) {
-                return GridNavigator.DescribeSelectable( r);
+        private string DescribeOther( UnityEngine.UI.Selectable selectable) {
+            if (ExpansionChallengeNavigator.HasReadableText( selectable)) {
+                return GridNavigator.DescribeSelectable( selectable);
             }
             // Buttons with no letter in their text, such as icon-only buttons, are read as the
             // screen summary plus a suffix.
@@ -718,10 +718,10 @@ namespace Accessibility2 {
         }
         
         // A quest row: title, description, rewards, claim state.
-        private string DescribeQuest( UnityEngine.UI.Selectable r) {
-            DailyQuestPanelParts parts = r.GetComponentInParent<DailyQuestPanelParts>();
+        private string DescribeQuest( UnityEngine.UI.Selectable selectable) {
+            DailyQuestPanelParts parts = selectable.GetComponentInParent<DailyQuestPanelParts>();
             if ((parts == null)) {
-                return GridNavigator.DescribeSelectable( r);
+                return GridNavigator.DescribeSelectable( selectable);
             }
             System.Collections.Generic.List<string> items = new System.Collections.Generic.List<string>();
             string title = ExpansionChallengeNavigator.ReadText( ExpansionChallengeNavigator.GetField<LocText>( parts, StringTable.lL()));
@@ -746,13 +746,13 @@ namespace Accessibility2 {
         }
         
         // The reward text and the reward chip's item of a quest row.
-        private string DescribeQuestRewards( DailyQuestPanelParts r) {
+        private string DescribeQuestRewards( DailyQuestPanelParts parts) {
             System.Collections.Generic.List<string> rewardTexts = new System.Collections.Generic.List<string>();
-            string rewardText = ExpansionChallengeNavigator.ReadText( ExpansionChallengeNavigator.GetField<LocText>( r, StringTable.lN()));
+            string rewardText = ExpansionChallengeNavigator.ReadText( ExpansionChallengeNavigator.GetField<LocText>( parts, StringTable.lN()));
             if (!string.IsNullOrWhiteSpace( rewardText)) {
                 rewardTexts.Add( (rewardText + StringTable.lk()));
             }
-            UnityEngine.Component chip = ExpansionChallengeNavigator.GetField<UnityEngine.Component>( r, StringTable.ln());
+            UnityEngine.Component chip = ExpansionChallengeNavigator.GetField<UnityEngine.Component>( parts, StringTable.ln());
             if ((chip != null)) {
                 object chipItemDataValue = ExpansionChallengeNavigator.GetFieldValue( chip, StringTable.lO());
                 ItemData chipItemData = ((chipItemDataValue is ItemData) 
@@ -786,34 +786,34 @@ namespace Accessibility2 {
         }
         
         // Claim state words for a quest row.
-        private string DescribeQuestState( DailyQuestPanelParts r) {
+        private string DescribeQuestState( DailyQuestPanelParts parts) {
             // These checks are ordered, so the first matching object sets the state.
-            if (ExpansionChallengeNavigator.IsActiveObject( r, StringTable.lG())) {
-                string completeText = ExpansionChallengeNavigator.ReadText( ExpansionChallengeNavigator.GetField<LocText>( r, StringTable.lP()));
+            if (ExpansionChallengeNavigator.IsActiveObject( parts, StringTable.lG())) {
+                string completeText = ExpansionChallengeNavigator.ReadText( ExpansionChallengeNavigator.GetField<LocText>( parts, StringTable.lP()));
                 if (!string.IsNullOrWhiteSpace( completeText)) {
                     return (StringTable.lp() + completeText);
                 }
                 return StringTable.lQ();
             }
-            if (ExpansionChallengeNavigator.IsActiveObject( r, StringTable.lf())) {
+            if (ExpansionChallengeNavigator.IsActiveObject( parts, StringTable.lf())) {
                 return StringTable.lq();
             }
-            if (ExpansionChallengeNavigator.IsActiveObject( r, StringTable.lR())) {
+            if (ExpansionChallengeNavigator.IsActiveObject( parts, StringTable.lR())) {
                 return StringTable.lr();
             }
             return StringTable.R();
         }
         
         // A tier button: rank, rewards, claim state; or the collect-all button.
-        private string DescribeTier( UnityEngine.UI.Selectable r) {
+        private string DescribeTier( UnityEngine.UI.Selectable selectable) {
             // The collect-all button sits in the tier group but has no tier view, so it is caught
             // before the parent lookup.
-            if ((r == this.GetCollectAllButton())) {
+            if ((selectable == this.GetCollectAllButton())) {
                 return StringTable.lS();
             }
-            ExpansionChallengeTierView tierView = r.GetComponentInParent<ExpansionChallengeTierView>();
+            ExpansionChallengeTierView tierView = selectable.GetComponentInParent<ExpansionChallengeTierView>();
             if ((tierView == null)) {
-                return GridNavigator.DescribeSelectable( r);
+                return GridNavigator.DescribeSelectable( selectable);
             }
             System.Collections.Generic.List<string> items = new System.Collections.Generic.List<string>();
             string rankText = ExpansionChallengeNavigator.ReadText( tierView.indexTxt_Unlocked);
@@ -840,7 +840,7 @@ namespace Accessibility2 {
         }
         
         // Claim state words for a tier, driven by the highest unlocked and redeemed ranks.
-        private string DescribeTierState( int r) {
+        private string DescribeTierState( int rank) {
             try {
                 ExpansionChallengeServerData serverData = ((this.screen != null) 
                             ? this.screen.serverData
@@ -851,10 +851,10 @@ namespace Accessibility2 {
                 // Redeemed is checked before unlocked, because a redeemed tier is also unlocked
                 // and must be read as claimed.
                 if ((serverData.highestRedeemedRank != null) 
-                            && (ExpansionChallengeExtensions.GetHighestClaimedRewardsTier( serverData.highestRedeemedRank) >= r)) {
+                            && (ExpansionChallengeExtensions.GetHighestClaimedRewardsTier( serverData.highestRedeemedRank) >= rank)) {
                     return StringTable.lQ();
                 }
-                if ((serverData.highestUnlockedRank >= r)) {
+                if ((serverData.highestUnlockedRank >= rank)) {
                     return StringTable.lq();
                 }
                 return StringTable.Lk();
@@ -913,20 +913,20 @@ namespace Accessibility2 {
         }
         
         // One item: card name, currency name, the item's localized name, or a per-kind word.
-        private static string DescribeItem( SharedLogicUtils.source.DataTypes.ItemData r) {
+        private static string DescribeItem( SharedLogicUtils.source.DataTypes.ItemData item) {
             // A card with a client id is named from the card database; if that fails or finds
             // nothing it falls through to the generic switch.
-            if (((r.itemType == SharedLogicUtils.source.DataTypes.ItemData.ItemType.Card) 
-                        && !string.IsNullOrEmpty( r.clientId))) {
+            if (((item.itemType == SharedLogicUtils.source.DataTypes.ItemData.ItemType.Card) 
+                        && !string.IsNullOrEmpty( item.clientId))) {
                 try {
-                    CardDataRow cardRow = ManagerSingleton<CardDatabaseManager>.instance?.TryGetCardFromDatabase( r.clientId);
+                    CardDataRow cardRow = ManagerSingleton<CardDatabaseManager>.instance?.TryGetCardFromDatabase( item.clientId);
                     if ((cardRow != null)) {
                         return CardTextHelper.GetCardDisplayName( cardRow);
                     }
                 } catch {
                 }
             }
-            switch (r.itemType) {
+            switch (item.itemType) {
             case SharedLogicUtils.source.DataTypes.ItemData.ItemType.Coins:
                 return ShopLabelText.GetCurrencyName( SharedLogicUtils.source.DataTypes.CurrencyType.Credits);
             case SharedLogicUtils.source.DataTypes.ItemData.ItemType.PckPts:
@@ -936,13 +936,13 @@ namespace Accessibility2 {
             case SharedLogicUtils.source.DataTypes.ItemData.ItemType.Scratch:
                 return ShopLabelText.GetCurrencyName( SharedLogicUtils.source.DataTypes.CurrencyType.Scratch);
             default:
-                string text = ExpansionChallengeNavigator.Localize( r.contentLocId);
+                string text = ExpansionChallengeNavigator.Localize( item.contentLocId);
                 // Localize returns null for an empty key, an empty result, or text containing the
                 // marker, so those fall back to per-kind words.
                 if ((text != null)) {
                     return text;
                 }
-                switch (r.itemType) {
+                switch (item.itemType) {
                 case SharedLogicUtils.source.DataTypes.ItemData.ItemType.BoosterPack:
                     return StringTable.lt();
                 case SharedLogicUtils.source.DataTypes.ItemData.ItemType.RandomBooster:
@@ -962,12 +962,12 @@ namespace Accessibility2 {
         }
         
         // Adds a navigable group and logs its contents.
-        private void  AddGroup( System.Collections.Generic.List<UnityEngine.UI.Selectable> items, GridNavigator.LabelResolver r = null, string w = null) {
+        private void  AddGroup( System.Collections.Generic.List<UnityEngine.UI.Selectable> items, GridNavigator.LabelResolver labelResolver = null, string groupName = null) {
             GridNavigator group = new GridNavigator( this.screens.Speech) {
                         AllowTab = false,
-                        GroupName = w
+                        GroupName = groupName
                     };
-            group.SetItems( items, r);
+            group.SetItems( items, labelResolver);
             // Back in any group runs the hub's menu dismissal.
             group.OnBack = new System.Action( ExpansionChallengeNavigator.ReturnToHub);
             this.groups.Add( group);
@@ -977,19 +977,19 @@ namespace Accessibility2 {
             // The log lists at most 20 object names and reports how many more there are, e.g. 25
             // items list 20 and report 5 more.
             string more = ((items.Count > 20) ? string.Format( StringTable.lw(), (items.Count - 20)) : string.Empty);
-            FileLogger.Log( string.Format( StringTable.lX(), this.groups.Count, (w ?? StringTable.KQ()), items.Count, summary, more));
+            FileLogger.Log( string.Format( StringTable.lX(), this.groups.Count, (groupName ?? StringTable.KQ()), items.Count, summary, more));
         }
         
         // Whether the GameObject behind a reflected field is active.
-        private static bool  IsActiveObject( object r,  string w) {
-            UnityEngine.GameObject aa = ExpansionChallengeNavigator.GetField<UnityEngine.GameObject>( r, w);
-            return ((aa != null) 
-                        && aa.activeInHierarchy);
+        private static bool  IsActiveObject( object instance,  string fieldName) {
+            UnityEngine.GameObject fieldObject = ExpansionChallengeNavigator.GetField<UnityEngine.GameObject>( instance, fieldName);
+            return ((fieldObject != null) 
+                        && fieldObject.activeInHierarchy);
         }
         
         // Whether any active text under the selectable contains a letter.
-        private static bool  HasReadableText( UnityEngine.UI.Selectable r) {
-            TMP_Text[] labels = r.GetComponentsInChildren<TMP_Text>(false);
+        private static bool  HasReadableText( UnityEngine.UI.Selectable selectable) {
+            TMP_Text[] labels = selectable.GetComponentsInChildren<TMP_Text>(false);
             for ( int n = 0; (n < labels.Length); n++) {
                 if (string.IsNullOrEmpty( labels[n].text)) {
                     continue;
@@ -1009,55 +1009,55 @@ namespace Accessibility2 {
             if ((t == null)) {
                 return StringTable.R();
             }
-            string r = t.CurrentText;
-            if (!string.IsNullOrWhiteSpace( r)) {
-                return ExpansionChallengeNavigator.StripTags( r).Trim();
+            string text = t.CurrentText;
+            if (!string.IsNullOrWhiteSpace( text)) {
+                return ExpansionChallengeNavigator.StripTags( text).Trim();
             }
             return StringTable.R();
         }
         
         // Localizes a loc key through the game's manager, cleaned.
-        private static string Localize( string r) {
-            if (string.IsNullOrEmpty( r)) {
+        private static string Localize( string key) {
+            if (string.IsNullOrEmpty( key)) {
                 return null;
             }
-            string w = LocalizationManager.Instance?.GetString( r);
+            string localized = LocalizationManager.Instance?.GetString( key);
             // Results containing the marker are treated as untranslated.
-            if ((string.IsNullOrWhiteSpace( w) 
-                        || w.Contains( StringTable.a()))) {
+            if ((string.IsNullOrWhiteSpace( localized) 
+                        || localized.Contains( StringTable.a()))) {
                 return null;
             }
-            return ExpansionChallengeNavigator.StripTags( w).Trim();
+            return ExpansionChallengeNavigator.StripTags( localized).Trim();
         }
         
         // Removes rich-text tags.
-        private static string StripTags( string r) {
-            r = CardTextHelper.ReplaceSymbols( r);
+        private static string StripTags( string text) {
+            text = CardTextHelper.ReplaceSymbols( text);
             // The symbol replacement always runs, while tag stripping is skipped when there is no
             // '<'.
-            if ((r.IndexOf( '<') < 0)) {
-                return r;
+            if ((text.IndexOf( '<') < 0)) {
+                return text;
             }
-            System.Text.StringBuilder w = new System.Text.StringBuilder( r.Length);
-            bool aa = false;
-            string ab = r;
-            for ( int ac = 0; (ac < ab.Length); ac++) {
-                char ad = ab[ac];
+            System.Text.StringBuilder builder = new System.Text.StringBuilder( text.Length);
+            bool insideTag = false;
+            string source = text;
+            for ( int index = 0; (index < source.Length); index++) {
+                char character = source[index];
                 // Everything from '<' to the next '>' is dropped; an unclosed '<' drops the rest
                 // of the string.
-                if ((ad == '<')) {
-                    aa = true;
+                if ((character == '<')) {
+                    insideTag = true;
                     continue;
                 }
-                if ((ad == '>')) {
-                    aa = false;
+                if ((character == '>')) {
+                    insideTag = false;
                     continue;
                 }
-                if (!aa) {
-                    _ = w.Append( ad);
+                if (!insideTag) {
+                    _ = builder.Append( character);
                 }
             }
-            return w.ToString();
+            return builder.ToString();
         }
         
         private void  HookFocusChanges() {
@@ -1078,7 +1078,7 @@ namespace Accessibility2 {
             }
             // Tutorial focus is followed only while this screen is the active target, so speech
             // does not move to this screen from behind another one.
-            if ((this.screens.Active != (INamedTarget)this)) {
+            if ((this.screens.Active != this)) {
                 return;
             }
             // Repeated notifications for the same element are ignored so it is not rebuilt and
@@ -1135,15 +1135,15 @@ namespace Accessibility2 {
         }
         
         // Reads a field by name through the inheritance chain.
-        private static  T GetField<T>( object instance,  string r) where T : class {
+        private static  T GetField<T>( object instance,  string fieldName) where T : class {
             if ((instance == null)) {
                 return default(T);
             }
             // The chain is walked upward so private fields declared on base classes are found; the
             // first type declaring the name wins.
-            for ( System.Type type = instance.GetType(); (type != (System.Type)null); type = type.BaseType) {
-                System.Reflection.FieldInfo field = type.GetField( r, ( System.Reflection.BindingFlags.Instance | ( System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)));
-                if ((field != (System.Reflection.FieldInfo)null)) {
+            for ( System.Type type = instance.GetType(); (type != null); type = type.BaseType) {
+                System.Reflection.FieldInfo field = type.GetField( fieldName, ( System.Reflection.BindingFlags.Instance | ( System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)));
+                if ((field != null)) {
                     // The as cast gives null when the value has another type, so a wrong field
                     // type reads like a missing field.
                     return ( field.GetValue( instance) as T);
@@ -1153,14 +1153,14 @@ namespace Accessibility2 {
         }
         
         // Reads a field value by name through the inheritance chain.
-        private static object GetFieldValue( object r, string name) {
-            if ((r == null)) {
+        private static object GetFieldValue( object instance, string name) {
+            if ((instance == null)) {
                 return null;
             }
-            for ( System.Type type = r.GetType(); (type != (System.Type)null); type = type.BaseType) {
+            for ( System.Type type = instance.GetType(); (type != null); type = type.BaseType) {
                 System.Reflection.FieldInfo field = type.GetField( name, ( System.Reflection.BindingFlags.Instance | ( System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)));
-                if ((field != (System.Reflection.FieldInfo)null)) {
-                    return field.GetValue( r);
+                if ((field != null)) {
+                    return field.GetValue( instance);
                 }
             }
             return null;
@@ -1171,8 +1171,8 @@ namespace Accessibility2 {
         }
         
         // Orders by screen position, top to bottom then left to right.
-        private static float  GetScreenOrder( UnityEngine.Transform r) {
-            UnityEngine.Vector3 position = r.position;
+        private static float  GetScreenOrder( UnityEngine.Transform transform) {
+            UnityEngine.Vector3 position = transform.position;
             // The y term is scaled by 10000 so any vertical difference outweighs horizontal
             // position, e.g. (x=500, y=100) gives -999500 and sorts before (x=0, y=99) at -990000.
             // Rows closer than about 1/10000 of a unit in y, or x spans over 10000 units, would
