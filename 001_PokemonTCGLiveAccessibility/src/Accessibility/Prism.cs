@@ -10,27 +10,27 @@ namespace Accessibility
     {
         public enum PrismResult
         {
-            Status0,
-            StatusAlt1,
-            Status2,
-            StatusAlt3,
-            Status4,
-            StatusAlt5,
-            Status6,
-            StatusAlt7,
-            Status8,
-            StatusAlt9,
-            Status10,
-            StatusAlt11,
-            Status12,
-            StatusAlt13,
-            Status14,
-            StatusAlt15,
-            Status16,
-            StatusAlt17,
-            Status18,
-            StatusAlt19,
-            Status20
+            Ok,
+            NotInitialized,
+            InvalidParam,
+            NotImplemented,
+            NoVoices,
+            VoiceNotFound,
+            SpeakFailure,
+            MemoryFailure,
+            RangeOutOfBounds,
+            Internal,
+            NotSpeaking,
+            NotPaused,
+            AlreadyPaused,
+            InvalidUtf8,
+            InvalidOperation,
+            AlreadyInitialized,
+            BackendNotAvailable,
+            Unknown,
+            InvalidAudioFormat,
+            InternalBackendLimitExceeded,
+            BackendEnteredUndefinedState
         }
 
         /// <summary>
@@ -45,21 +45,21 @@ namespace Accessibility
         [Flags]
         public enum PrismBackendFeatures : ulong
         {
-            Flag1 = 1UL,
-            Flag4 = 4UL,
-            Flag8 = 8UL,
-            Flag16 = 0x10UL,
-            Flag32 = 0x20UL,
-            Flag64 = 0x40UL,
-            Flag128 = 0x80UL,
-            Flag256 = 0x100UL,
-            Flag512 = 0x200UL,
-            Flag1024 = 0x400UL,
-            Flag2048 = 0x800UL,
-            Flag4096 = 0x1000UL,
-            Flag8192 = 0x2000UL,
-            Flag16384 = 0x4000UL,
-            Flag32768 = 0x8000UL
+            SupportedAtRuntime = 1UL,
+            Speak = 4UL,
+            SpeakToMemory = 8UL,
+            Braille = 0x10UL,
+            Output = 0x20UL,
+            IsSpeaking = 0x40UL,
+            Stop = 0x80UL,
+            Pause = 0x100UL,
+            Resume = 0x200UL,
+            SetVolume = 0x400UL,
+            GetVolume = 0x800UL,
+            SetRate = 0x1000UL,
+            GetRate = 0x2000UL,
+            SetPitch = 0x4000UL,
+            GetPitch = 0x8000UL
         }
 
         private const string LibraryName = "prism";
@@ -168,11 +168,11 @@ namespace Accessibility
                     return;
                 }
                 PrismNative.PrismResult result = PrismNative.PrismBackendInitialize(_backend);
-                // The result is accepted when it is zero or StatusAlt15; any other value logs the
+                // The result is accepted when it is Ok or AlreadyInitialized; any other value logs the
                 // error text and leaves Ready true, since both handles are already set.
-                if (result != 0 && result != PrismNative.PrismResult.StatusAlt15)
+                if (result != PrismNative.PrismResult.Ok && result != PrismNative.PrismResult.AlreadyInitialized)
                 {
-                    FileLogger.LogError(string.Format(StringTable.bf(), (object)result, (object)PrismNative.GetErrorMessage(result)));
+                    FileLogger.LogError(string.Format(StringTable.bf(), result, PrismNative.GetErrorMessage(result)));
                     return;
                 }
                 FileLogger.Log(StringTable.bG() + PrismNative.GetBackendName(_backend));
@@ -201,12 +201,12 @@ namespace Accessibility
                 string text = TextNormalizer.NormalizeSpeechText(message);
                 if (!string.IsNullOrEmpty(text))
                 {
-                    // Output is used rather than PrismBackendSpeak; a non-zero result is only
+                    // Output is used rather than PrismBackendSpeak; a result other than Ok is only
                     // logged, and the message is dropped without retrying.
                     PrismNative.PrismResult result = PrismNative.PrismBackendOutput(_backend, text, interrupt);
-                    if (result != 0)
+                    if (result != PrismNative.PrismResult.Ok)
                     {
-                        FileLogger.LogWarning(string.Format(StringTable.bI(), (object)result, (object)PrismNative.GetErrorMessage(result)));
+                        FileLogger.LogWarning(string.Format(StringTable.bI(), result, PrismNative.GetErrorMessage(result)));
                     }
                 }
             }
