@@ -15,83 +15,83 @@ namespace Accessibility
     {
         internal enum SlotKind
         {
-            SelfSlot6, SelfSlot5, SelfSlot4, SelfSlot3, SelfSlot2, SelfSlot8, SelfSlot7,
-            OppSlot6, OppSlot5, OppSlot4, OppSlot3, OppSlot2, OppSlot8, SelfSlot1
+            SelfActive, SelfBench, SelfHand, SelfLivingArea, SelfDiscard, SelfPrizes, Stadium,
+            OppActive, OppBench, OppHand, OppLivingArea, OppDiscard, OppPrizes, SelfDeck
         }
 
         /// <summary>
         /// True only for discard and prize slots on either side, plus the opponent's
-        /// SlotKind.OppSlot4. The player's own SlotKind.SelfSlot4 is excluded.
+        /// SlotKind.OppHand. The player's own SlotKind.SelfHand is excluded.
         /// </summary>
-        internal static bool IsDamageableSlot(SlotKind r) => r switch
+        internal static bool IsDamageableSlot(SlotKind slot) => slot switch
         {
-            SlotKind.SelfSlot2 or SlotKind.SelfSlot8 or SlotKind.OppSlot4 or SlotKind.OppSlot2 or SlotKind.OppSlot8 => true,
+            SlotKind.SelfDiscard or SlotKind.SelfPrizes or SlotKind.OppHand or SlotKind.OppDiscard or SlotKind.OppPrizes => true,
             _ => false
         };
 
         // ── 区域名称 ──────────────────────────────────────────────────
-        internal static string GetSlotLabel(SlotKind r) => r switch
+        internal static string GetSlotLabel(SlotKind slot) => slot switch
         {
-            SlotKind.SelfSlot6 => Localization2.StringTable.bZ(), SlotKind.SelfSlot5 => Localization2.StringTable.bz(), SlotKind.SelfSlot4 => Localization2.StringTable.CA(),
-            SlotKind.SelfSlot3 => Localization2.StringTable.Ca(), SlotKind.SelfSlot2 => Localization2.StringTable.CB(), SlotKind.SelfSlot8 => Localization2.StringTable.Cb(),
-            SlotKind.SelfSlot7 => Localization2.StringTable.CC(), SlotKind.OppSlot6 => Localization2.StringTable.Cc(), SlotKind.OppSlot5 => Localization2.StringTable.CD(),
-            SlotKind.OppSlot4 => Localization2.StringTable.Cd(), SlotKind.OppSlot3 => Localization2.StringTable.CE(), SlotKind.OppSlot2 => Localization2.StringTable.Ce(),
-            SlotKind.OppSlot8 => Localization2.StringTable.CF(), SlotKind.SelfSlot1 => Localization2.StringTable.Cf(), _ => Localization2.StringTable.CG()
+            SlotKind.SelfActive => Localization2.StringTable.bZ(), SlotKind.SelfBench => Localization2.StringTable.bz(), SlotKind.SelfHand => Localization2.StringTable.CA(),
+            SlotKind.SelfLivingArea => Localization2.StringTable.Ca(), SlotKind.SelfDiscard => Localization2.StringTable.CB(), SlotKind.SelfPrizes => Localization2.StringTable.Cb(),
+            SlotKind.Stadium => Localization2.StringTable.CC(), SlotKind.OppActive => Localization2.StringTable.Cc(), SlotKind.OppBench => Localization2.StringTable.CD(),
+            SlotKind.OppHand => Localization2.StringTable.Cd(), SlotKind.OppLivingArea => Localization2.StringTable.CE(), SlotKind.OppDiscard => Localization2.StringTable.Ce(),
+            SlotKind.OppPrizes => Localization2.StringTable.CF(), SlotKind.SelfDeck => Localization2.StringTable.Cf(), _ => Localization2.StringTable.CG()
         };
 
         // ── 区域 → (BoardPos, PlayerID) ──────────────────────────────
-        private static (PlayerPos, PlayerID) GetBoardPosition(SlotKind r) => r switch
+        private static (PlayerPos, PlayerID) GetBoardPosition(SlotKind slot) => slot switch
         {
-            SlotKind.SelfSlot6 => (PlayerPos.ActiveSpot,  PlayerID.Player),
-            SlotKind.SelfSlot5 => (PlayerPos.Bench,       PlayerID.Player),
-            SlotKind.SelfSlot4 => (PlayerPos.HandDeck,    PlayerID.Player),
-            SlotKind.SelfSlot3 => (PlayerPos.LivingArea,  PlayerID.Player),
-            SlotKind.SelfSlot2 => (PlayerPos.Discard,     PlayerID.Player),
-            SlotKind.SelfSlot8 => (PlayerPos.Prizes,      PlayerID.Player),
-            SlotKind.SelfSlot7 => (PlayerPos.Stadium,     PlayerID.Player),
-            SlotKind.OppSlot6  => (PlayerPos.ActiveSpot,  PlayerID.Opponent),
-            SlotKind.OppSlot5  => (PlayerPos.Bench,       PlayerID.Opponent),
-            SlotKind.OppSlot4  => (PlayerPos.HandDeck,    PlayerID.Opponent),
-            SlotKind.OppSlot3  => (PlayerPos.LivingArea,  PlayerID.Opponent),
-            SlotKind.OppSlot2  => (PlayerPos.Discard,     PlayerID.Opponent),
-            SlotKind.OppSlot8  => (PlayerPos.Prizes,      PlayerID.Opponent),
-            SlotKind.SelfSlot1 => (PlayerPos.DeckPosition, PlayerID.Player),
+            SlotKind.SelfActive => (PlayerPos.ActiveSpot,  PlayerID.Player),
+            SlotKind.SelfBench => (PlayerPos.Bench,       PlayerID.Player),
+            SlotKind.SelfHand => (PlayerPos.HandDeck,    PlayerID.Player),
+            SlotKind.SelfLivingArea => (PlayerPos.LivingArea,  PlayerID.Player),
+            SlotKind.SelfDiscard => (PlayerPos.Discard,     PlayerID.Player),
+            SlotKind.SelfPrizes => (PlayerPos.Prizes,      PlayerID.Player),
+            SlotKind.Stadium => (PlayerPos.Stadium,     PlayerID.Player),
+            SlotKind.OppActive  => (PlayerPos.ActiveSpot,  PlayerID.Opponent),
+            SlotKind.OppBench  => (PlayerPos.Bench,       PlayerID.Opponent),
+            SlotKind.OppHand  => (PlayerPos.HandDeck,    PlayerID.Opponent),
+            SlotKind.OppLivingArea  => (PlayerPos.LivingArea,  PlayerID.Opponent),
+            SlotKind.OppDiscard  => (PlayerPos.Discard,     PlayerID.Opponent),
+            SlotKind.OppPrizes  => (PlayerPos.Prizes,      PlayerID.Opponent),
+            SlotKind.SelfDeck => (PlayerPos.DeckPosition, PlayerID.Player),
             _    => (PlayerPos.Support,     PlayerID.Player)
         };
 
         // ── 获取某区域的卡牌列表 ─────────────────────────────────────
-        internal static List<Card3D> GetCardsInSlot(MatchManager r, SlotKind s)
+        internal static List<Card3D> GetCardsInSlot(MatchManager manager, SlotKind s)
         {
             // Unknown SlotKind values map to the Support position for the player.
             var (pos, pid) = GetBoardPosition(s);
-            var own = r.GetOwnerForBoardPos(Board.GetBoardPos(pos, pid));
+            var own = manager.GetOwnerForBoardPos(Board.GetBoardPos(pos, pid));
             // A missing owner yields an empty list, never null.
             if (own == null) return new List<Card3D>();
 
             // 手牌：使用 GetCardsAccessibleForTargeting
-            if (s == SlotKind.SelfSlot4 && own is HandController hand)
+            if (s == SlotKind.SelfHand && own is HandController hand)
                 return hand.GetCardsAccessibleForTargeting()
                            .Where(c => c != null).ToList();
 
             return own.GetOwnedCards().Where(c => c != null).ToList();
         }
 
-        internal static List<Card3D> GetActiveCards(MatchManager r)
+        internal static List<Card3D> GetActiveCards(MatchManager manager)
         {
-            if (r == null) return new List<Card3D>();
-            var own = r.GetOwnerForBoardPos(Board.GetBoardPos(PlayerPos.HandDeck, PlayerID.Player));
+            if (manager == null) return new List<Card3D>();
+            var own = manager.GetOwnerForBoardPos(Board.GetBoardPos(PlayerPos.HandDeck, PlayerID.Player));
             return own != null
                 ? own.GetOwnedCards().Where(c => c != null).ToList()
                 : new List<Card3D>();
         }
 
         // ── 获取某张牌所在 HandCardSlot 的张数 ──
-        internal static int GetSlotCardCount(MatchManager r, Card3D card)
+        internal static int GetSlotCardCount(MatchManager manager, Card3D card)
         {
             // Defaults to 1 whenever the card, manager or hand is missing, or when no slot holds
             // the card. Callers can therefore always speak at least one copy.
-            if (card == null || r == null) return 1;
-            var hand = r.GetOwnerForBoardPos(Board.GetBoardPos(PlayerPos.HandDeck, PlayerID.Player))
+            if (card == null || manager == null) return 1;
+            var hand = manager.GetOwnerForBoardPos(Board.GetBoardPos(PlayerPos.HandDeck, PlayerID.Player))
                        as HandController;
             if (hand == null) return 1;
             foreach (var slot in hand.HandSlots)
@@ -101,11 +101,11 @@ namespace Accessibility
         }
 
         // ── 区域张数 ──────────────────────────────────────────────────
-        internal static int CountMatchEntities(SlotKind r)
+        internal static int CountMatchEntities(SlotKind slot)
         {
             // Counts come from match info rather than scene objects, so hidden zones still report
             // a size. The result is 0 when no match is active.
-            var (pos, pid) = GetBoardPosition(r);
+            var (pos, pid) = GetBoardPosition(slot);
             var list = NetworkMatchController.currentMatchInfo
                            ?.GetMatchEntities(Board.GetBoardPos(pos, pid));
             return list?.Count ?? 0;

@@ -329,7 +329,7 @@ namespace Accessibility2
                 }
                 // Keeps the browsed list in step with the hand when the hand slot is the one
                 // currently selected.
-                if (active && currentSlot == SlotKind.SelfSlot4)
+                if (active && currentSlot == SlotKind.SelfHand)
                 {
                     RefreshSlotCards();
                 }
@@ -344,7 +344,7 @@ namespace Accessibility2
         {
             try
             {
-                if (active && currentSlot == SlotKind.SelfSlot4)
+                if (active && currentSlot == SlotKind.SelfHand)
                 {
                     RefreshSlotCards();
                 }
@@ -560,37 +560,37 @@ namespace Accessibility2
             // has no opponent variant.
             if (Input.GetKeyDown(KeyCode.A))
             {
-                SelectSlot(shift ? SlotKind.OppSlot6 : SlotKind.SelfSlot6);
+                SelectSlot(shift ? SlotKind.OppActive : SlotKind.SelfActive);
                 return;
             }
             if (Input.GetKeyDown(KeyCode.B))
             {
-                SelectSlot(shift ? SlotKind.OppSlot5 : SlotKind.SelfSlot5);
+                SelectSlot(shift ? SlotKind.OppBench : SlotKind.SelfBench);
                 return;
             }
             if (Input.GetKeyDown(KeyCode.C))
             {
-                SelectSlot(shift ? SlotKind.OppSlot4 : SlotKind.SelfSlot4);
+                SelectSlot(shift ? SlotKind.OppHand : SlotKind.SelfHand);
                 return;
             }
             if (Input.GetKeyDown(KeyCode.X))
             {
-                SelectSlot(shift ? SlotKind.OppSlot3 : SlotKind.SelfSlot3);
+                SelectSlot(shift ? SlotKind.OppLivingArea : SlotKind.SelfLivingArea);
                 return;
             }
             if (Input.GetKeyDown(KeyCode.D))
             {
-                SelectSlot(shift ? SlotKind.OppSlot2 : SlotKind.SelfSlot2);
+                SelectSlot(shift ? SlotKind.OppDiscard : SlotKind.SelfDiscard);
                 return;
             }
             if (Input.GetKeyDown(KeyCode.P))
             {
-                SelectSlot(shift ? SlotKind.OppSlot8 : SlotKind.SelfSlot8);
+                SelectSlot(shift ? SlotKind.OppPrizes : SlotKind.SelfPrizes);
                 return;
             }
             if (Input.GetKeyDown(KeyCode.S))
             {
-                SelectSlot(SlotKind.SelfSlot1);
+                SelectSlot(SlotKind.SelfDeck);
                 return;
             }
             if (Input.GetKeyDown(KeyCode.T))
@@ -675,7 +675,7 @@ namespace Accessibility2
                 return;
             }
             // While a reparent menu is open, the hand slot cannot be selected.
-            if (distributionMenu is ReparentCardMenu && slot == SlotKind.SelfSlot4)
+            if (distributionMenu is ReparentCardMenu && slot == SlotKind.SelfHand)
             {
                 return;
             }
@@ -687,7 +687,7 @@ namespace Accessibility2
             // During a distribution, the hand slot lists the menu's own targetable hand cards
             // instead of the player's hand. The spoken count comes from all owned cards, so it can
             // differ from the list length.
-            if (distributionMenu != null && slot == SlotKind.SelfSlot4)
+            if (distributionMenu != null && slot == SlotKind.SelfHand)
             {
                 slotCards = GetDistributionHandCards();
                 if (slotCards.Count == 0)
@@ -726,7 +726,7 @@ namespace Accessibility2
         {
             Card3D card = slotCards[index];
             string text = CardDisplayHelpers.GetCardSummary(card);
-            if (currentSlot == SlotKind.SelfSlot4 && distributionMenu == null)
+            if (currentSlot == SlotKind.SelfHand && distributionMenu == null)
             {
                 int copies = CardDisplayHelpers.GetSlotCardCount(matchManager, card);
                 if (copies > 1)
@@ -748,7 +748,7 @@ namespace Accessibility2
             {
                 return;
             }
-            slotCards = distributionMenu != null && currentSlot == SlotKind.SelfSlot4
+            slotCards = distributionMenu != null && currentSlot == SlotKind.SelfHand
                 ? GetDistributionHandCards()
                 : CardDisplayHelpers.GetCardsInSlot(matchManager, currentSlot);
             // Detail reading restarts because the card at the clamped index may be a different
@@ -874,11 +874,11 @@ namespace Accessibility2
                 text = text + StringTable.m() + DescribeFocusedCard(focused);
             }
             text = text
-                + string.Format(StringTable.gP(), CardDisplayHelpers.CountMatchEntities(SlotKind.SelfSlot8))
-                + string.Format(StringTable.gp(), CardDisplayHelpers.CountMatchEntities(SlotKind.OppSlot8));
+                + string.Format(StringTable.gP(), CardDisplayHelpers.CountMatchEntities(SlotKind.SelfPrizes))
+                + string.Format(StringTable.gp(), CardDisplayHelpers.CountMatchEntities(SlotKind.OppPrizes));
 
-            Card3D ownCard = CardDisplayHelpers.GetCardsInSlot(matchManager, SlotKind.SelfSlot6).FirstOrDefault();
-            Card3D opponentCard = CardDisplayHelpers.GetCardsInSlot(matchManager, SlotKind.OppSlot6).FirstOrDefault();
+            Card3D ownCard = CardDisplayHelpers.GetCardsInSlot(matchManager, SlotKind.SelfActive).FirstOrDefault();
+            Card3D opponentCard = CardDisplayHelpers.GetCardsInSlot(matchManager, SlotKind.OppActive).FirstOrDefault();
             if (ownCard != null)
             {
                 text = text + StringTable.gQ() + CardDisplayHelpers.GetCardHpLabel(ownCard) + StringTable.GI();
@@ -1272,7 +1272,7 @@ namespace Accessibility2
             // Hand cards may also be played during setup, when new actions are otherwise not
             // allowed.
             bool canPlay = canAct || matchManager != null && matchManager.IsSetupPhase;
-            if (currentSlot == SlotKind.SelfSlot4 && canPlay)
+            if (currentSlot == SlotKind.SelfHand && canPlay)
             {
                 BeginPlacement(card);
                 return;
@@ -1280,8 +1280,8 @@ namespace Accessibility2
 
             // The attack overlay must be open on this card before BuildOptions runs, because
             // options are read from the overlay.
-            bool battleSlot = (currentSlot == SlotKind.SelfSlot6 || currentSlot == SlotKind.SelfSlot5) && canAct;
-            bool sharedWithActions = currentSlot == SlotKind.SelfSlot1 && canAct
+            bool battleSlot = (currentSlot == SlotKind.SelfActive || currentSlot == SlotKind.SelfBench) && canAct;
+            bool sharedWithActions = currentSlot == SlotKind.SelfDeck && canAct
                 && card.cardInfo != null && card.cardInfo.activeUsableActions != null && card.cardInfo.activeUsableActions.Count > 0;
             if (battleSlot || sharedWithActions)
             {
@@ -2089,11 +2089,11 @@ namespace Accessibility2
         {
             switch (slot)
             {
-                case SlotKind.SelfSlot6:
+                case SlotKind.SelfActive:
                     return Board.GetBoardPos((PlayerPos)6, LocalPlayer);
-                case SlotKind.SelfSlot5:
+                case SlotKind.SelfBench:
                     return Board.GetBoardPos((PlayerPos)5, LocalPlayer);
-                case SlotKind.SelfSlot1:
+                case SlotKind.SelfDeck:
                     return Board.GetBoardPos((PlayerPos)1, LocalPlayer);
                 default:
                     return null;
@@ -2279,15 +2279,15 @@ namespace Accessibility2
             switch (position)
             {
                 case (PlayerPos)6:
-                    return mine ? SlotKind.SelfSlot6 : SlotKind.OppSlot6;
+                    return mine ? SlotKind.SelfActive : SlotKind.OppActive;
                 case (PlayerPos)5:
-                    return mine ? SlotKind.SelfSlot5 : SlotKind.OppSlot5;
+                    return mine ? SlotKind.SelfBench : SlotKind.OppBench;
                 case (PlayerPos)4:
-                    return mine ? SlotKind.SelfSlot4 : (SlotKind?)null;
+                    return mine ? SlotKind.SelfHand : (SlotKind?)null;
                 case (PlayerPos)3:
-                    return mine ? SlotKind.SelfSlot3 : SlotKind.OppSlot3;
+                    return mine ? SlotKind.SelfLivingArea : SlotKind.OppLivingArea;
                 case (PlayerPos)1:
-                    return SlotKind.SelfSlot1;
+                    return SlotKind.SelfDeck;
                 default:
                     return null;
             }

@@ -152,11 +152,11 @@ namespace Accessibility2 {
     private static MethodInfo damageDragMethod;
 
     private static readonly CardDisplayHelpers.SlotKind[] SearchSlots = new CardDisplayHelpers.SlotKind[] {
-      CardDisplayHelpers.SlotKind.SelfSlot6,
-      CardDisplayHelpers.SlotKind.SelfSlot5,
-      CardDisplayHelpers.SlotKind.OppSlot6,
-      CardDisplayHelpers.SlotKind.OppSlot5,
-      CardDisplayHelpers.SlotKind.SelfSlot3,
+      CardDisplayHelpers.SlotKind.SelfActive,
+      CardDisplayHelpers.SlotKind.SelfBench,
+      CardDisplayHelpers.SlotKind.OppActive,
+      CardDisplayHelpers.SlotKind.OppBench,
+      CardDisplayHelpers.SlotKind.SelfLivingArea,
     };
 
     public string Name {
