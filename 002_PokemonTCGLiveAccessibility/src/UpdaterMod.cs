@@ -195,7 +195,7 @@ internal sealed class UpdaterScreen
         _lastProgressMilestone = m;
         // The game's own localized readout is the primary source;
         // computing percent from progress floats only as the fallback.
-        string say = !_progressText == false && !string.IsNullOrWhiteSpace(_progressText!.text)
+        string say = _progressText != null && !string.IsNullOrWhiteSpace(_progressText.text)
             ? _progressText.text.Trim()
             : (m * 25) + "%";
         // The fallback only fires when there is no progress text or it is blank. Milestone 3 then

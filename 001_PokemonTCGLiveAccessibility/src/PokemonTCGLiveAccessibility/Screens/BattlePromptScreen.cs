@@ -2619,7 +2619,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             {
                 // Alpha1..Alpha9 and Keypad1..Keypad9 are consecutive key codes, so offset i-1
                 // gives digit i.
-                if (Input.GetKeyDown((KeyCode)(KeyCode.Alpha1 + (i - 1))) || Input.GetKeyDown((KeyCode)(KeyCode.Keypad1 + (i - 1))))
+                if (Input.GetKeyDown(KeyCode.Alpha1 + (i - 1)) || Input.GetKeyDown(KeyCode.Keypad1 + (i - 1)))
                 {
                     JumpTo(i - 1);
                     return;

@@ -188,7 +188,7 @@ namespace PokemonTCGLiveAccessibility.Screens
         private void AddTermsSubGroups(List<Selectable> termsSelectables, Toggle privacy, Toggle tos, Button tosConfirm) {
             // Toggles are left out here because they form their own group. The body keeps only
             // buttons other than the confirm.
-            var body = termsSelectables.Where(s => s is Button && s != (Selectable)tosConfirm)
+            var body = termsSelectables.Where(s => s is Button && s != tosConfirm)
                 .OrderBy(s => ReadingOrder(s.transform)).ToList();
             // The body group is omitted when empty, so Tab then cycles only the toggles and
             // confirm.

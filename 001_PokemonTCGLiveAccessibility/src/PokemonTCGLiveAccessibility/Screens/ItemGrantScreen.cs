@@ -584,20 +584,10 @@ namespace PokemonTCGLiveAccessibility.Screens
             {
                 return int.MinValue;
             }
-            int state;
             // state is a non-public int field. Any other type, or a missing field, gives
             // int.MinValue.
             var f = interaction.GetType().GetField("state", BindingFlags.Instance | BindingFlags.NonPublic);
-            object v = f?.GetValue(interaction);
-            if (v is int)
-            {
-                state = (int)v;
-            }
-            else
-            {
-                return int.MinValue;
-            }
-            return state;
+            return f?.GetValue(interaction) is int state ? state : int.MinValue;
         }
 
         /// <summary>
