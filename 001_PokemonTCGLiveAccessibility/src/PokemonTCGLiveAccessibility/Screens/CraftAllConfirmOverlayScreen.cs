@@ -8,7 +8,6 @@ using PokemonTCGLiveAccessibility.Util;
 using UnityEngine;
 using UnityEngine.UI;
 using _Rainier.Scripts.UI.DeckEditor.Collection;
-using Text = TPCI.Localization.LocText;
 using TMP_Text = TMPro.TMP_Text;
 
 namespace PokemonTCGLiveAccessibility.Screens

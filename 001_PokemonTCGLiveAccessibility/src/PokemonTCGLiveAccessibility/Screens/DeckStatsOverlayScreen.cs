@@ -8,7 +8,7 @@ using PokemonTCGLiveAccessibility.Util;
 using UnityEngine;
 using UnityEngine.UI;
 using _Rainier.Scripts.UI.DeckEditor.Collection;
-using Text = TPCI.Localization.LocText;
+using LocText = TPCI.Localization.LocText;
 
 namespace PokemonTCGLiveAccessibility.Screens
 {
@@ -93,9 +93,9 @@ namespace PokemonTCGLiveAccessibility.Screens
         private string Stats()
         {
             if (_overlay == null) return Name;
-            string wins = LocOf(ReadField<Text>(_overlay, "winsLabel"));
-            string losses = LocOf(ReadField<Text>(_overlay, "lossesLabel"));
-            string rate = LocOf(ReadField<Text>(_overlay, "winLossRatioLabel"));
+            string wins = LocOf(ReadField<LocText>(_overlay, "winsLabel"));
+            string losses = LocOf(ReadField<LocText>(_overlay, "lossesLabel"));
+            string rate = LocOf(ReadField<LocText>(_overlay, "winLossRatioLabel"));
             var parts = new List<string>(3);
             // Each number is spoken only when its label has text; if all are blank only the name
             // is said.
@@ -108,7 +108,7 @@ namespace PokemonTCGLiveAccessibility.Screens
         /// <summary>
         /// LocText is read through CurrentText; whitespace-only becomes null.
         /// </summary>
-        private static string LocOf(Text t) { string s = t != null ? t.CurrentText : null; return string.IsNullOrWhiteSpace(s) ? null : s; }
+        private static string LocOf(LocText t) { string s = t != null ? t.CurrentText : null; return string.IsNullOrWhiteSpace(s) ? null : s; }
 
         /// <summary>
         /// Walks base types because inherited private fields are not returned by GetField on the

@@ -8,7 +8,7 @@ using PokemonTCGLiveAccessibility.Navigation;
 using PokemonTCGLiveAccessibility.Util;
 using UnityEngine;
 using UnityEngine.UI;
-using Text = TPCI.Localization.LocText;
+using LocText = TPCI.Localization.LocText;
 using TMP_Text = TMPro.TMP_Text;
 
 namespace PokemonTCGLiveAccessibility.Screens
@@ -79,7 +79,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             var buttons = new List<Selectable>();
             // The close button is found as the parent of its label, since only the label field is
             // read here.
-            Button close = ReadField<Text>(_overlay, "leftCancelCloseLocText")?.GetComponentInParent<Button>();
+            Button close = ReadField<LocText>(_overlay, "leftCancelCloseLocText")?.GetComponentInParent<Button>();
             Button exit = ReadField<Button>(_overlay, "exitButton");
             // Skips missing, hidden, non-interactable and already-added buttons, so one button
             // behind both fields appears once.
@@ -107,7 +107,7 @@ namespace PokemonTCGLiveAccessibility.Screens
         {
             if (_overlay == null) return Name;
             var sb = new StringBuilder();
-            Append(sb, LocOf(ReadField<Text>(_overlay, "bottomSummary")));
+            Append(sb, LocOf(ReadField<LocText>(_overlay, "bottomSummary")));
 
             Component drawer = ReadField<Component>(_overlay, "deckValidityDrawer");
             if (drawer != null)
@@ -126,7 +126,7 @@ namespace PokemonTCGLiveAccessibility.Screens
             sb.Append(s.Trim());
         }
 
-        private static string LocOf(Text t) { string s = t != null ? t.CurrentText : null; return string.IsNullOrWhiteSpace(s) ? null : s; }
+        private static string LocOf(LocText t) { string s = t != null ? t.CurrentText : null; return string.IsNullOrWhiteSpace(s) ? null : s; }
 
         private static T ReadField<T>(object inst, string name) where T : class
         {
