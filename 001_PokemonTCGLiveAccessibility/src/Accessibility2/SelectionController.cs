@@ -749,7 +749,7 @@ namespace Accessibility2 {
         this.options.Add(new SelectionOption {
           Label = StringTable.Fa(),
           IsSubmit = true,
-          OnSelect = new Action(this.SubmitEntities),
+          OnSelect = this.SubmitEntities,
         });
       }
       if (string.IsNullOrWhiteSpace(this.title)) {
@@ -870,11 +870,9 @@ namespace Accessibility2 {
               }
             }
           }
-          int num = this.pendingAttempts + 1;
-          this.pendingAttempts = num;
           // With one attempt per Reset call, 120 attempts bound the wait before the request is
           // dropped and the player is told.
-          if (num >= 120) {
+          if (++this.pendingAttempts >= 120) {
             this.AbandonPendingAttachment();
           }
           return;
@@ -900,9 +898,7 @@ namespace Accessibility2 {
         this.AnnounceSelectionResult(num2, text2, true);
         return;
       }
-      int attempts = this.pendingAttempts + 1;
-      this.pendingAttempts = attempts;
-      if (attempts >= 120) {
+      if (++this.pendingAttempts >= 120) {
         this.AbandonPendingAttachment();
         return;
       }
@@ -1295,32 +1291,31 @@ namespace Accessibility2 {
       }
     }
     private static string FormatAction(CardDatabase.DataAccess.CardActionDataRow row, MatchLogic.CardAction action, bool showCost) {
-      string text = string.IsNullOrEmpty(action.overrideNameLocID) ? row.Name : (LocalizationCache.GetCachedString(action.overrideNameLocID) ?? row.Name);
-      string text2 = text;
-      if (string.IsNullOrWhiteSpace(text2)) {
-        text2 = ((MatchLogic.MatchAction)action).actionName;
+      string name = string.IsNullOrEmpty(action.overrideNameLocID) ? row.Name : (LocalizationCache.GetCachedString(action.overrideNameLocID) ?? row.Name);
+      if (string.IsNullOrWhiteSpace(name)) {
+        name = ((MatchLogic.MatchAction)action).actionName;
       }
-      string text3 = string.IsNullOrEmpty(action.overrideBodyLocID) ? (row.Text ?? StringTable.R()) : (LocalizationCache.GetCachedString(action.overrideBodyLocID) ?? StringTable.R());
-      List<string> list = new System.Collections.Generic.List<string> {
-        CardTextHelper.ReplaceSymbols(text2).Trim(),
+      string body = string.IsNullOrEmpty(action.overrideBodyLocID) ? (row.Text ?? StringTable.R()) : (LocalizationCache.GetCachedString(action.overrideBodyLocID) ?? StringTable.R());
+      List<string> parts = new System.Collections.Generic.List<string> {
+        CardTextHelper.ReplaceSymbols(name).Trim(),
       };
       if (showCost) {
-        string text4 = CardDisplayHelpers.FormatCostSymbols(row.Cost);
-        if (text4.Length > 0) {
-          list.Add(text4);
+        string cost = CardDisplayHelpers.FormatCostSymbols(row.Cost);
+        if (cost.Length > 0) {
+          parts.Add(cost);
         }
       }
       if (!string.IsNullOrEmpty(row.Damage)) {
-        list.Add(row.Damage + StringTable.M());
+        parts.Add(row.Damage + StringTable.M());
       }
-      string text5 = string.Join(StringTable.d(), list);
-      text3 = CardTextHelper.ReplaceSymbols(text3).Trim().TrimEnd(new char[] {
+      string summary = string.Join(StringTable.d(), parts);
+      body = CardTextHelper.ReplaceSymbols(body).Trim().TrimEnd(new char[] {
       '.',
       });
-      if (text3.Length <= 0) {
-        return text5;
+      if (body.Length <= 0) {
+        return summary;
       }
-      return text5 + StringTable.m() + text3;
+      return summary + StringTable.m() + body;
     }
     private void BuildPromotionOptions(ActivePromotionDragMenu menu, MatchLogic.EntitySelection selection) {
       MatchLogic.SelectionGroup selectionGroup = (selection.selectionGroups.Count > 0) ? selection.selectionGroups[0] : null;
@@ -1424,7 +1419,7 @@ namespace Accessibility2 {
       this.options.Add(new SelectionOption {
         Label = StringTable.Fa(),
         IsSubmit = true,
-        OnSelect = new Action(this.FinishDistribution),
+        OnSelect = this.FinishDistribution,
       });
       this.index = 0;
       this.title = StringTable.fq();
@@ -1469,7 +1464,7 @@ namespace Accessibility2 {
       }
       this.options.Add(new SelectionOption {
         Label = StringTable.eB(),
-        OnSelect = new Action(this.ShowDistributionSources),
+        OnSelect = this.ShowDistributionSources,
       });
       this.index = 0;
       this.title = string.Format(StringTable.fr(), this.reparentSourceName ?? StringTable.aA(), sourceCount);
@@ -1563,11 +1558,9 @@ namespace Accessibility2 {
         return;
       }
       this.distributionInitiator.SetReceiver(this.distributionReceiver);
-      int num = this.distributionFrames + 1;
-      this.distributionFrames = num;
       // The receiver is set again each frame and placement is armed only on the second frame, so
       // the targeting handler has one frame to register the drag before the drop.
-      if (num >= 2) {
+      if (++this.distributionFrames >= 2) {
         this.distributionInitiator.ArmPlacement();
         this.distributionDragActive = false;
         this.distributionReceiver = null;
@@ -1674,12 +1667,11 @@ namespace Accessibility2 {
           },
         });
       }
-      bool flag = ((SelectionConstraintEvaluator<DamageSelection>)this.damageEvaluator).AreMinimumConstraintsSatisfied();
-      if (flag) {
+      if (this.damageEvaluator.AreMinimumConstraintsSatisfied()) {
         this.options.Add(new SelectionOption {
           Label = StringTable.Fa(),
           IsSubmit = true,
-          OnSelect = new Action(this.ConfirmDamage),
+          OnSelect = this.ConfirmDamage,
         });
       }
     }
@@ -1779,20 +1771,18 @@ namespace Accessibility2 {
         });
       }
       if (flag) {
-        bool num = this.damageEvaluator.GetCardsWithDistributableDamage(this.GetDistributingEndpointId()).Any();
-        if (num) {
+        if (this.damageEvaluator.GetCardsWithDistributableDamage(this.GetDistributingEndpointId()).Any()) {
           this.options.Add(new SelectionOption {
             Label = StringTable.eB(),
-            OnSelect = new Action(this.BackToDamageSources),
+            OnSelect = this.BackToDamageSources,
           });
         }
       }
-      bool flag2 = ((SelectionConstraintEvaluator<DamageSelection>)this.damageEvaluator).AreMinimumConstraintsSatisfied();
-      if (flag2) {
+      if (this.damageEvaluator.AreMinimumConstraintsSatisfied()) {
         this.options.Add(new SelectionOption {
           Label = StringTable.Fa(),
           IsSubmit = true,
-          OnSelect = new Action(this.ConfirmDamage),
+          OnSelect = this.ConfirmDamage,
         });
       }
     }
@@ -1989,14 +1979,7 @@ namespace Accessibility2 {
     }
     private bool IsDoneRepositioning() {
       try {
-        bool result;
-        if (this.damageMenu != null) {
-          object value = doneRepositioningField?.GetValue(this.damageMenu);
-          result = (value is bool && (bool)value);
-        } else {
-          result = false;
-        }
-        return result;
+        return this.damageMenu != null && doneRepositioningField?.GetValue(this.damageMenu) is true;
       } catch {}
       return false;
     }
@@ -2074,7 +2057,7 @@ namespace Accessibility2 {
         this.screens.Speech.A(StringTable.Gd(), true);
         return;
       }
-      if (this.damageEvaluator != null && !((SelectionConstraintEvaluator<DamageSelection>)this.damageEvaluator).AreMinimumConstraintsSatisfied()) {
+      if (this.damageEvaluator != null && !this.damageEvaluator.AreMinimumConstraintsSatisfied()) {
         this.screens.Speech.A(StringTable.GM(), true);
         return;
       }
