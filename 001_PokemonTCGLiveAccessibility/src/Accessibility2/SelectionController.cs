@@ -210,42 +210,42 @@ namespace Accessibility2 {
     /// OnDamagePlaced runs so the later evaluation-ended event does not count the drop as failed.
     /// </summary>
     private static void ReactToSuccessfulPlacement_Postfix(ReparentDamageMenu __instance, Card3D placedDamage, ICardPlacementReceiver receiver) {
-      SelectionController h = instance;
-      if (h == null || __instance != h.damageMenu) {
+      SelectionController controller = instance;
+      if (controller == null || __instance != controller.damageMenu) {
         return;
       }
-      h.damagePlaced = true;
-      h.damageDragPending = false;
+      controller.damagePlaced = true;
+      controller.damageDragPending = false;
       try {
-        h.OnDamagePlaced(receiver);
+        controller.OnDamagePlaced(receiver);
       } catch (Exception e) {
         FileLogger.LogError(StringTable.ey() + e.Message);
       }
     }
 
     private static void DragDamageBlockCards_Postfix() {
-      SelectionController h = instance;
-      if (h == null || h.damageMenu == null) {
+      SelectionController controller = instance;
+      if (controller == null || controller.damageMenu == null) {
         return;
       }
-      h.RunPendingDamageAction();
+      controller.RunPendingDamageAction();
     }
 
     private static void FocusBlockDrag_Postfix(Card3D __instance, bool state) {
-      SelectionController h = instance;
+      SelectionController controller = instance;
       // Only the end of a focus (state false) on one of the menu's own damage cards starts a
       // pending move.
-      if (h == null || state || h.damageMenu == null || h.pendingDamageAction == null) {
+      if (controller == null || state || controller.damageMenu == null || controller.pendingDamageAction == null) {
         return;
       }
       try {
-        if (!h.GetDamageCards().Contains(__instance)) {
+        if (!controller.GetDamageCards().Contains(__instance)) {
           return;
         }
       } catch {
         return;
       }
-      h.RunPendingDamageAction();
+      controller.RunPendingDamageAction();
     }
 
     /// <summary>
@@ -253,22 +253,22 @@ namespace Accessibility2 {
     /// read out.
     /// </summary>
     private static void UnlimitedConfirm_Postfix(ReparentDamageMenu __instance) {
-      SelectionController h = instance;
-      if (h == null || __instance != h.damageMenu) {
+      SelectionController controller = instance;
+      if (controller == null || __instance != controller.damageMenu) {
         return;
       }
       try {
-        if (!h.IsHandlerOpen()) {
+        if (!controller.IsHandlerOpen()) {
           return;
         }
-        h.submitted = false;
-        h.BuildDamageOptions();
-        h.index = 0;
-        h.detailIndex = -1;
-        h.detailLines = null;
-        h.screens.Speech.A(StringTable.eZ(), true);
-        if (h.options.Count > 0) {
-          h.AnnounceOption(h.index, false);
+        controller.submitted = false;
+        controller.BuildDamageOptions();
+        controller.index = 0;
+        controller.detailIndex = -1;
+        controller.detailLines = null;
+        controller.screens.Speech.A(StringTable.eZ(), true);
+        if (controller.options.Count > 0) {
+          controller.AnnounceOption(controller.index, false);
         }
       } catch (Exception e) {
         FileLogger.LogError(StringTable.ez() + e.Message);
@@ -313,8 +313,8 @@ namespace Accessibility2 {
         });
       }
       if (this.options.Count == 0) {
-        string text = string.IsNullOrWhiteSpace(this.title) ? StringTable.FB() : this.title;
-        this.screens.Speech.A(text + StringTable.Fb(), false);
+        string heading = string.IsNullOrWhiteSpace(this.title) ? StringTable.FB() : this.title;
+        this.screens.Speech.A(heading + StringTable.Fb(), false);
         return;
       }
       // If a dialogue reader is active this controller resumes in its place; isResuming makes
@@ -434,21 +434,21 @@ namespace Accessibility2 {
     private void LogSelection(MatchLogic.PlayerSelection selection, ISelectionRequestHandler handler) {
       try {
         MatchLogic.VariableSelection variableSelection = selection.variableSelection;
-        string text = StringTable.FC();
-        string text2 = StringTable.R();
+        string selectionDetail = StringTable.FC();
+        string optionDetail = StringTable.R();
         MatchLogic.EntitySelection entitySelection = variableSelection as MatchLogic.EntitySelection;
         if (entitySelection != null && entitySelection.selectionGroups != null) {
           // Diagnostic only; failures are logged and never affect the menu.
-          text = StringTable.Fc() + string.Join(StringTable.d(), entitySelection.selectionGroups.Select(g => string.Format(StringTable.pF(), g?.validOptions?.Count ?? -1, g?.maxAmount, g?.minAmount))) + StringTable.FD();
-          IEnumerable<string> enumerable = entitySelection.selectionGroups
+          selectionDetail = StringTable.Fc() + string.Join(StringTable.d(), entitySelection.selectionGroups.Select(g => string.Format(StringTable.pF(), g?.validOptions?.Count ?? -1, g?.maxAmount, g?.minAmount))) + StringTable.FD();
+          IEnumerable<string> optionDescriptions = entitySelection.selectionGroups
             .Where(s => s != null)
             .SelectMany(s => s.validOptions)
             .Select(o => GetCardName(o.cardAddress.entityID) + StringTable.pf() + (string.IsNullOrEmpty(o.parentEntityID) ? StringTable.KQ() : GetCardName(o.parentEntityID)));
-          text2 = string.Format(StringTable.Fd(), entitySelection.totalMinAmount, entitySelection.totalMaxAmount, string.Join(StringTable.d(), enumerable));
+          optionDetail = string.Format(StringTable.Fd(), entitySelection.totalMinAmount, entitySelection.totalMaxAmount, string.Join(StringTable.d(), optionDescriptions));
         } else {
           ReparentSelection reparentSelection = variableSelection as ReparentSelection;
           if (reparentSelection != null) {
-            text = string.Format(StringTable.FE(), new object[] {
+            selectionDetail = string.Format(StringTable.FE(), new object[] {
             reparentSelection.reparentOptions?.Count ?? -1,
             reparentSelection.minReparentedOptions,
             reparentSelection.maxReparentedOptions,
@@ -457,7 +457,7 @@ namespace Accessibility2 {
           } else {
             DamageSelection damageSelection = variableSelection as DamageSelection;
             if (damageSelection != null) {
-              text = string.Format(StringTable.Fe(), new object[] {
+              selectionDetail = string.Format(StringTable.Fe(), new object[] {
               damageSelection.toDamageSelections?.Count ?? -1,
               damageSelection.fromDamageSelections?.Count ?? -1,
               damageSelection.minMovableDamageTotal,
@@ -470,8 +470,8 @@ namespace Accessibility2 {
             } else {
               MatchLogic.ActionSelection actionSelection = variableSelection as MatchLogic.ActionSelection;
               if (actionSelection != null) {
-                List<MatchLogic.ActionOption> list = actionSelection.options ?? new System.Collections.Generic.List<MatchLogic.ActionOption>();
-                text = string.Format(StringTable.FF(), list.Count, actionSelection.energyFillDisplayMode, string.Join(StringTable.d(), list.Select(o => o.actionSourceID + StringTable.pf() + GetCardName(o.parentEntityID) + (o.isSelectable ? StringTable.R() : StringTable.pG()))));
+                List<MatchLogic.ActionOption> actionOptions = actionSelection.options ?? new System.Collections.Generic.List<MatchLogic.ActionOption>();
+                selectionDetail = string.Format(StringTable.FF(), actionOptions.Count, actionSelection.energyFillDisplayMode, string.Join(StringTable.d(), actionOptions.Select(o => o.actionSourceID + StringTable.pf() + GetCardName(o.parentEntityID) + (o.isSelectable ? StringTable.R() : StringTable.pG()))));
               }
             }
           }
@@ -481,8 +481,8 @@ namespace Accessibility2 {
         args[0] = handler?.GetType().Name ?? StringTable.cg();
         args[1] = variableSelection?.selectionMethod;
         args[2] = variableSelection?.GetType().Name;
-        args[3] = text;
-        args[4] = text2;
+        args[3] = selectionDetail;
+        args[4] = optionDetail;
         args[5] = this.options.Count;
         args[6] = this.title;
         FileLogger.Log(string.Format(format, args));
@@ -498,9 +498,9 @@ namespace Accessibility2 {
       return entitySelection != null && entitySelection.selectionGroups != null && entitySelection.selectionGroups.All(selectionGroup => selectionGroup?.validOptions == null || selectionGroup.validOptions.Count == 0);
     }
     private string GetSubmitOnlyPrompt() {
-      string text = LocalizationCache.GetCachedString(StringTable.Fg());
-      if (!string.IsNullOrWhiteSpace(text)) {
-        return text;
+      string localizedPrompt = LocalizationCache.GetCachedString(StringTable.Fg());
+      if (!string.IsNullOrWhiteSpace(localizedPrompt)) {
+        return localizedPrompt;
       }
       return StringTable.FH();
     }
@@ -525,8 +525,8 @@ namespace Accessibility2 {
       this.prizeMax = ((onlyGroup.maxAmount >= 1) ? onlyGroup.maxAmount : 1);
       this.prizeMin = ((onlyGroup.minAmount != -1) ? onlyGroup.minAmount : this.prizeMax);
       this.maxSelections = this.prizeMax;
-      for (int num = 0; num < count; num++) {
-        int prizeIndex = num;
+      for (int optionIndex = 0; optionIndex < count; optionIndex++) {
+        int prizeIndex = optionIndex;
         Card3D card = prizeController?.GetPrivateCardAtIndex(validOptions[prizeIndex].cardAddress.index);
         this.options.Add(new SelectionOption {
           Label = StringTable.FI(),
@@ -565,12 +565,12 @@ namespace Accessibility2 {
       }
       // The count before and after the click shows whether the card was added, removed or left
       // alone.
-      int count = GetSelectedPrizeCards(menu).Count;
-      IOverrideCardClickListener ov = (card.Interactions == null) ? null : card.Interactions.OverrideClickListener;
-      int num;
-      if (ov != null) {
+      int countBefore = GetSelectedPrizeCards(menu).Count;
+      IOverrideCardClickListener overrideListener = (card.Interactions == null) ? null : card.Interactions.OverrideClickListener;
+      int countAfter;
+      if (overrideListener != null) {
         try {
-          ((ICardClickListener)ov).OnCardClicked(card, false);
+          ((ICardClickListener)overrideListener).OnCardClicked(card, false);
         } catch (Exception e) {
           FileLogger.LogError(StringTable.FK() + e.Message);
         }
@@ -584,23 +584,23 @@ namespace Accessibility2 {
           FileLogger.LogError(StringTable.FL() + e.Message);
         }
       }
-      num = GetSelectedPrizeCards(menu).Count;
-      this.selectedCount = num;
-      if (num > count) {
+      countAfter = GetSelectedPrizeCards(menu).Count;
+      this.selectedCount = countAfter;
+      if (countAfter > countBefore) {
         // When exactly N prizes are required, reaching N submits at once.
-        if (this.prizeMin == this.prizeMax && num >= this.prizeMax) {
+        if (this.prizeMin == this.prizeMax && countAfter >= this.prizeMax) {
           this.submitted = true;
           menu.SubmitSelection();
           return;
         }
-        this.screens.Speech.A(string.Format(StringTable.Fl(), num, this.prizeMax) + ((num >= this.prizeMax) ? StringTable.R() : string.Format(StringTable.FM(), this.prizeMax - num)), true);
+        this.screens.Speech.A(string.Format(StringTable.Fl(), countAfter, this.prizeMax) + ((countAfter >= this.prizeMax) ? StringTable.R() : string.Format(StringTable.FM(), this.prizeMax - countAfter)), true);
         return;
       } else {
-        if (num < count) {
-          this.screens.Speech.A(string.Format(StringTable.Fm(), num), true);
+        if (countAfter < countBefore) {
+          this.screens.Speech.A(string.Format(StringTable.Fm(), countAfter), true);
           return;
         }
-        this.screens.Speech.A((num >= this.prizeMax) ? StringTable.FN() : StringTable.Fj(), true);
+        this.screens.Speech.A((countAfter >= this.prizeMax) ? StringTable.FN() : StringTable.Fj(), true);
         return;
       }
     }
@@ -654,93 +654,93 @@ namespace Accessibility2 {
       // Plain attached menus group options by card name and parent, so copies on one parent are
       // one entry holding all their ids.
       if (this.isAttachedMenu && this.boardAttachedMenu == null) {
-        System.Collections.Generic.Dictionary<(string, string), List<string>> dictionary = new Dictionary<(string, string), List<string>>();
-        System.Collections.Generic.List<(string, string)> list = new List<(string, string)>();
+        System.Collections.Generic.Dictionary<(string, string), List<string>> idsByNameAndParent = new Dictionary<(string, string), List<string>>();
+        System.Collections.Generic.List<(string, string)> groupKeys = new List<(string, string)>();
         foreach (MatchLogic.SelectionGroup selectionGroup in selection.selectionGroups) {
           if (selectionGroup != null) {
             foreach (EntityOption entityOption in selectionGroup.validOptions) {
               string entityID = entityOption.cardAddress.entityID;
-              string text = entityOption.parentEntityID ?? StringTable.R();
+              string parentId = entityOption.parentEntityID ?? StringTable.R();
               string cardName = GetCardName(entityID);
-              var key = (cardName, text);
-              List<string> list2;
-              if (!dictionary.TryGetValue(key, out list2)) {
-                list2 = new List<string>();
-                dictionary[key] = list2;
-                list.Add(key);
+              var key = (cardName, parentId);
+              List<string> ids;
+              if (!idsByNameAndParent.TryGetValue(key, out ids)) {
+                ids = new List<string>();
+                idsByNameAndParent[key] = ids;
+                groupKeys.Add(key);
               }
-              list2.Add(entityID);
+              ids.Add(entityID);
             }
           }
         }
         // Stable ordinal sort by parent id keeps each parent's cards together and the parent label
         // spoken once.
-        foreach (var key in list.OrderBy(k => k.Item2, StringComparer.Ordinal)) {
-          string value = key.Item1;
+        foreach (var key in groupKeys.OrderBy(k => k.Item2, StringComparer.Ordinal)) {
+          string groupName = key.Item1;
           string parent = key.Item2;
           string parentName = (!string.IsNullOrEmpty(parent)) ? GetParentName(parent) : null;
-          var entities = dictionary[key];
+          var entities = idsByNameAndParent[key];
           this.options.Add(new SelectionOption {
-            Label = value,
+            Label = groupName,
             ParentLabel = parentName,
             EntityId = entities[0],
             ChildIds = entities,
             OnSelect = () => {
-              this.SelectEntityGroup(value, parent, entities);
+              this.SelectEntityGroup(groupName, parent, entities);
             },
           });
         }
       } else if (this.isAttachedMenu) {
-        var list3 = new List<(string, SelectionOption)>();
-        foreach (MatchLogic.SelectionGroup selectionGroup2 in selection.selectionGroups) {
-          if (selectionGroup2 != null) {
-            foreach (EntityOption entityOption2 in selectionGroup2.validOptions) {
-              MatchLogic.CardAddress address = entityOption2.cardAddress;
-              string text2 = entityOption2.parentEntityID;
-              string cardName2 = GetCardName(address.entityID);
-              string parentName2 = (!string.IsNullOrEmpty(text2)) ? GetParentName(text2) : null;
-              list3.Add(((text2 ?? StringTable.R()), new SelectionOption {
-                Label = cardName2,
-                ParentLabel = parentName2,
+        var attachedEntries = new List<(string, SelectionOption)>();
+        foreach (MatchLogic.SelectionGroup selectionGroup in selection.selectionGroups) {
+          if (selectionGroup != null) {
+            foreach (EntityOption entityOption in selectionGroup.validOptions) {
+              MatchLogic.CardAddress address = entityOption.cardAddress;
+              string parentId = entityOption.parentEntityID;
+              string cardName = GetCardName(address.entityID);
+              string parentName = (!string.IsNullOrEmpty(parentId)) ? GetParentName(parentId) : null;
+              attachedEntries.Add(((parentId ?? StringTable.R()), new SelectionOption {
+                Label = cardName,
+                ParentLabel = parentName,
                 EntityId = address.entityID,
                 OnSelect = () => {
-                  this.SelectAttachedEntity(address, cardName2, text2);
+                  this.SelectAttachedEntity(address, cardName, parentId);
                 },
               }));
             }
           }
         }
-        list3 = list3.OrderBy(k => k.Item1, StringComparer.Ordinal).ToList();
-        foreach (var entry in list3) {
+        attachedEntries = attachedEntries.OrderBy(k => k.Item1, StringComparer.Ordinal).ToList();
+        foreach (var entry in attachedEntries) {
           this.options.Add(entry.Item2);
         }
       } else {
-        System.Collections.Generic.Dictionary<string, List<string>> dictionary2 = new System.Collections.Generic.Dictionary<System.String, List<System.String>>();
-        System.Collections.Generic.List<string> list4 = new List<System.String>();
-        foreach (MatchLogic.SelectionGroup selectionGroup3 in selection.selectionGroups) {
-          if (selectionGroup3 != null) {
-            foreach (EntityOption entityOption3 in selectionGroup3.validOptions) {
-              string entityID2 = entityOption3.cardAddress.entityID;
-              string key2 = GetCardName(entityID2);
-              List<string> list5;
-              if (!dictionary2.TryGetValue(key2, out list5)) {
-                list5 = new List<string>();
-                dictionary2[key2] = list5;
-                list4.Add(key2);
+        System.Collections.Generic.Dictionary<string, List<string>> idsByName = new System.Collections.Generic.Dictionary<System.String, List<System.String>>();
+        System.Collections.Generic.List<string> cardNames = new List<System.String>();
+        foreach (MatchLogic.SelectionGroup selectionGroup in selection.selectionGroups) {
+          if (selectionGroup != null) {
+            foreach (EntityOption entityOption in selectionGroup.validOptions) {
+              string entityID = entityOption.cardAddress.entityID;
+              string cardName = GetCardName(entityID);
+              List<string> ids;
+              if (!idsByName.TryGetValue(cardName, out ids)) {
+                ids = new List<string>();
+                idsByName[cardName] = ids;
+                cardNames.Add(cardName);
               }
-              list5.Add(entityID2);
+              ids.Add(entityID);
             }
           }
         }
         // Grouped by name in first-seen order; choosing an entry targets any unselected copy.
-        foreach (string text3 in list4) {
-          string cardName3 = text3;
+        foreach (string cardName in cardNames) {
+          string capturedName = cardName;
           this.options.Add(new SelectionOption {
-            Label = text3,
-            EntityId = dictionary2[text3][0],
-            ChildIds = dictionary2[text3],
+            Label = cardName,
+            EntityId = idsByName[cardName][0],
+            ChildIds = idsByName[cardName],
             OnSelect = () => {
-              this.SelectEntityByName(cardName3);
+              this.SelectEntityByName(capturedName);
             },
           });
         }
@@ -757,9 +757,9 @@ namespace Accessibility2 {
       }
     }
     private static string GetParentName(string entityId) {
-      string text = GetCardName(entityId);
-      if (!string.IsNullOrEmpty(text) && !(text == StringTable.E())) {
-        return text;
+      string cardName = GetCardName(entityId);
+      if (!string.IsNullOrEmpty(cardName) && !(cardName == StringTable.E())) {
+        return cardName;
       }
       return null;
     }
@@ -771,8 +771,8 @@ namespace Accessibility2 {
       if (targetingHandler == null) {
         return;
       }
-      int num = this.CountSelected();
-      bool flag = this.IsEntitySelected(address.entityID);
+      int previousCount = this.CountSelected();
+      bool wasSelected = this.IsEntitySelected(address.entityID);
       try {
         targetingHandler.RefreshPlacementContext();
       } catch (Exception e) {
@@ -780,54 +780,54 @@ namespace Accessibility2 {
       }
       // isAttachedMenu is always true here, so the card is looked up by id through the match
       // manager.
-      Card3D card3D = this.isAttachedMenu ? this.matchManager.GetCard(address.entityID, default(MatchLogic.BoardPos), -1, true, false) : this.FindCard(address, FTUEMatchManager.Instance == null ? null : FTUEMatchManager.Instance.focusedCard);
-      if (card3D == null) {
+      Card3D card = this.isAttachedMenu ? this.matchManager.GetCard(address.entityID, default(MatchLogic.BoardPos), -1, true, false) : this.FindCard(address, FTUEMatchManager.Instance == null ? null : FTUEMatchManager.Instance.focusedCard);
+      if (card == null) {
         this.screens.Speech.A(StringTable.Fr(), true);
         FileLogger.Log(StringTable.FS() + address.entityID);
         return;
       }
-      card3D = ResolveTargetableCard(card3D);
-      bool flag2 = false;
+      card = ResolveTargetableCard(card);
+      bool targeted = false;
       try {
-        flag2 = targetingHandler.TryTargetCard(card3D, ClickReleaseAutoPlacementInitiator.ReusableInitiator, false);
+        targeted = targetingHandler.TryTargetCard(card, ClickReleaseAutoPlacementInitiator.ReusableInitiator, false);
       } catch (Exception e) {
         FileLogger.LogError(StringTable.Fs() + e.Message);
       }
       FileLogger.Log(string.Format(StringTable.FT(), new object[] {
       address.entityID,
       this.isAttachedMenu,
-      flag2,
-      flag,
-      card3D.owner?.GetType().Name ?? StringTable.cg(),
-      }) + (flag2 ? StringTable.R() : StringTable.Ft() + this.DescribeTargeting(card3D) + StringTable.FD()));
+      targeted,
+      wasSelected,
+      card.owner?.GetType().Name ?? StringTable.cg(),
+      }) + (targeted ? StringTable.R() : StringTable.Ft() + this.DescribeTargeting(card) + StringTable.FD()));
       // On a board-attached menu the child card may not be targetable until its parent is opened.
       // Park it in pendingEntityId so Reset retries it on later frames instead of reporting a
       // failure now.
-      if (!flag2 && !flag && this.boardAttachedMenu != null && !string.IsNullOrEmpty(parentEid)) {
+      if (!targeted && !wasSelected && this.boardAttachedMenu != null && !string.IsNullOrEmpty(parentEid)) {
         this.pendingEntityId = address.entityID;
         this.pendingParentId = parentEid ?? StringTable.R();
         this.pendingAttempts = 0;
         FileLogger.Log(StringTable.FU() + address.entityID + StringTable.Fu() + parentEid);
         return;
       }
-      this.AnnounceSelectionResult(num, label, flag2);
+      this.AnnounceSelectionResult(previousCount, label, targeted);
     }
     private void AnnounceSelectionResult(int previousCount, string label, bool targeted) {
-      int num = this.CountSelected();
-      this.selectedCount = num;
-      if (num > previousCount) {
+      int currentCount = this.CountSelected();
+      this.selectedCount = currentCount;
+      if (currentCount > previousCount) {
         // With a maximum of one, a new pick submits at once.
         if (this.entityMax == 1) {
           this.submitted = true;
           this.entityOverlay?.SubmitClicked();
           return;
         }
-        this.screens.Speech.A(string.Format(StringTable.FV(), label, num, this.entityMax), true);
+        this.screens.Speech.A(string.Format(StringTable.FV(), label, currentCount, this.entityMax), true);
         return;
       }
       else {
-        if (num < previousCount) {
-          this.screens.Speech.A(string.Format(StringTable.Fv(), label, num), true);
+        if (currentCount < previousCount) {
+          this.screens.Speech.A(string.Format(StringTable.Fv(), label, currentCount), true);
           return;
         }
         this.screens.Speech.A(targeted ? StringTable.FW() : StringTable.Fr(), true);
@@ -845,17 +845,17 @@ namespace Accessibility2 {
         targetingHandler?.RefreshPlacementContext();
       } catch {}
       if (this.boardAttachedMenu != null && !string.IsNullOrEmpty(this.pendingParentId)) {
-        string text = null;
+        string endpointId = null;
         try {
-          text = ((ICardDistributor)this.boardAttachedMenu.GetAttachmentDistributor())?.CurrentDistributingEndpoint?.EndpointID;
+          endpointId = ((ICardDistributor)this.boardAttachedMenu.GetAttachmentDistributor())?.CurrentDistributingEndpoint?.EndpointID;
         } catch {}
         // Targeting the child only works once its parent is the current distributing endpoint;
         // until then keep waiting.
-        if (text != this.pendingParentId) {
+        if (endpointId != this.pendingParentId) {
           // Nudge the board once every 8 attempts rather than every frame, so the game's own
           // transition can finish between nudges.
           if (this.pendingAttempts % 8 == 0) {
-            if (!string.IsNullOrEmpty(text)) {
+            if (!string.IsNullOrEmpty(endpointId)) {
               try {
                 // Another card is open for distribution, so put it back first; on a later attempt
                 // the endpoint is empty and the parent gets clicked.
@@ -864,9 +864,9 @@ namespace Accessibility2 {
                 FileLogger.LogError(StringTable.Fw() + e.Message);
               }
             } else {
-              Card3D card3D3 = this.matchManager.GetCard(this.pendingParentId, default(MatchLogic.BoardPos), -1, true, false);
-              if (card3D3 != null) {
-                this.ClickCard(card3D3);
+              Card3D parentCard = this.matchManager.GetCard(this.pendingParentId, default(MatchLogic.BoardPos), -1, true, false);
+              if (parentCard != null) {
+                this.ClickCard(parentCard);
               }
             }
           }
@@ -878,24 +878,24 @@ namespace Accessibility2 {
           return;
         }
       }
-      int num2 = this.CountSelected();
-      Card3D card3D = this.matchManager.GetCard(this.pendingEntityId, default(MatchLogic.BoardPos), -1, true, false);
-      if (card3D != null) {
-        card3D = ResolveTargetableCard(card3D);
+      int previousCount = this.CountSelected();
+      Card3D card = this.matchManager.GetCard(this.pendingEntityId, default(MatchLogic.BoardPos), -1, true, false);
+      if (card != null) {
+        card = ResolveTargetableCard(card);
       }
-      bool flag = false;
-      if (card3D != null && targetingHandler != null) {
+      bool targeted = false;
+      if (card != null && targetingHandler != null) {
         try {
-          flag = targetingHandler.TryTargetCard(card3D, ClickReleaseAutoPlacementInitiator.ReusableInitiator, false);
+          targeted = targetingHandler.TryTargetCard(card, ClickReleaseAutoPlacementInitiator.ReusableInitiator, false);
         } catch (Exception e) {
           FileLogger.LogError(StringTable.FX() + e.Message);
         }
       }
-      if (flag) {
-        string text2 = this.options.FirstOrDefault(this.IsPendingOption)?.Label ?? StringTable.E();
+      if (targeted) {
+        string label = this.options.FirstOrDefault(this.IsPendingOption)?.Label ?? StringTable.E();
         this.pendingEntityId = StringTable.R();
         this.pendingParentId = StringTable.R();
-        this.AnnounceSelectionResult(num2, text2, true);
+        this.AnnounceSelectionResult(previousCount, label, true);
         return;
       }
       if (++this.pendingAttempts >= 120) {
@@ -939,8 +939,8 @@ namespace Accessibility2 {
         if (card.positioner != null && card.positioner.isAnimating) {
           return false;
         }
-        Card3D card3D = (FTUEMatchManager.Instance == null) ? null : FTUEMatchManager.Instance.focusedCard;
-        if (card3D != null && card3D == card && !card.cardFocused) {
+        Card3D focusedCard = (FTUEMatchManager.Instance == null) ? null : FTUEMatchManager.Instance.focusedCard;
+        if (focusedCard != null && focusedCard == card && !card.cardFocused) {
           return false;
         }
       } catch {}
@@ -952,30 +952,30 @@ namespace Accessibility2 {
     private string DescribeTargeting(Card3D card) {
       try {
         CardTargetingHandler cardTargetingHandler = this.matchManager?.TargetingHandler;
-        string value = (cardTargetingHandler == null) ? StringTable.Fz() : cardTargetingHandler.CurrentContextLabel;
-        bool value2 = cardTargetingHandler != null && cardTargetingHandler.AreAnyCardsTargetable;
+        string contextLabel = (cardTargetingHandler == null) ? StringTable.Fz() : cardTargetingHandler.CurrentContextLabel;
+        bool anyTargetable = cardTargetingHandler != null && cardTargetingHandler.AreAnyCardsTargetable;
         FTUEMatchManager ftue = FTUEMatchManager.Instance;
         if (ftue == null) {
-          return string.Format(StringTable.fA(), value, value2);
+          return string.Format(StringTable.fA(), contextLabel, anyTargetable);
         }
-        string value3 = (ftue.focusedCard == null) ? StringTable.cg() : ftue.focusedCard.entityID;
-        bool flag;
+        string focusedId = (ftue.focusedCard == null) ? StringTable.cg() : ftue.focusedCard.entityID;
+        bool ftuePermits;
         try {
           if (ftuePermitMethod == null) {
             ftuePermitMethod = typeof(FTUEMatchManager).GetMethod(StringTable.fa(), BindingFlags.Instance | BindingFlags.NonPublic);
           }
-          flag = ftuePermitMethod == null || (bool)ftuePermitMethod.Invoke(ftue, new object[] {
+          ftuePermits = ftuePermitMethod == null || (bool)ftuePermitMethod.Invoke(ftue, new object[] {
             card,
           });
         } catch {
-          flag = true;
+          ftuePermits = true;
         }
         return string.Format(StringTable.fB(), new object[] {
-        value,
-        value2,
-        value3,
+        contextLabel,
+        anyTargetable,
+        focusedId,
         card.blockDrag,
-        flag,
+        ftuePermits,
         });
       } catch (Exception e) {
         return StringTable.fb() + e.Message;
@@ -989,32 +989,32 @@ namespace Accessibility2 {
       if (targetingHandler == null) {
         return;
       }
-      int num = this.CountSelected();
+      int previousCount = this.CountSelected();
       try {
         targetingHandler.RefreshPlacementContext();
       } catch (Exception e) {
         FileLogger.LogError(StringTable.FR() + e.Message);
       }
-      Card3D card3D = this.FindSelectableCard(name);
-      if (card3D != null && !IsCardReady(card3D)) {
+      Card3D card = this.FindSelectableCard(name);
+      if (card != null && !IsCardReady(card)) {
         this.Defer(() => {
           this.SelectEntityByName(name);
         });
         return;
       }
-      if (card3D == null) {
+      if (card == null) {
         this.screens.Speech.A(string.Format(StringTable.fC(), name, this.CountSelected(), this.entityMax), true);
         FileLogger.Log(string.Format(StringTable.fc(), name, this.CountSelected(), this.entityMax));
         return;
       }
-      bool flag = false;
+      bool targeted = false;
       try {
-        flag = targetingHandler.TryTargetCard(card3D, ClickReleaseAutoPlacementInitiator.ReusableInitiator, false);
+        targeted = targetingHandler.TryTargetCard(card, ClickReleaseAutoPlacementInitiator.ReusableInitiator, false);
       } catch (Exception e) {
         FileLogger.LogError(StringTable.fD() + e.Message);
       }
-      FileLogger.Log(string.Format(StringTable.fd(), name, flag, card3D.entityID) + (flag ? StringTable.R() : StringTable.Ft() + this.DescribeTargeting(card3D) + StringTable.FD()));
-      this.AnnounceSelectionResult(num, name, flag);
+      FileLogger.Log(string.Format(StringTable.fd(), name, targeted, card.entityID) + (targeted ? StringTable.R() : StringTable.Ft() + this.DescribeTargeting(card) + StringTable.FD()));
+      this.AnnounceSelectionResult(previousCount, name, targeted);
     }
     private void SelectEntityGroup(string name, string parentId, List<string> entityIds) {
       if (this.entityOverlay == null || this.matchManager == null) {
@@ -1024,32 +1024,32 @@ namespace Accessibility2 {
       if (targetingHandler == null) {
         return;
       }
-      int num = this.CountSelected();
+      int previousCount = this.CountSelected();
       try {
         targetingHandler.RefreshPlacementContext();
       } catch (Exception e) {
         FileLogger.LogError(StringTable.FR() + e.Message);
       }
-      bool flag = false;
-      string text = StringTable.R();
+      bool targeted = false;
+      string targetedId = StringTable.R();
       foreach (string entityID in entityIds) {
         if (!this.IsEntitySelected(entityID)) {
-          Card3D card3D = this.matchManager.GetCard(entityID, default(MatchLogic.BoardPos), -1, true, false);
-          if (!(card3D == null)) {
-            card3D = ResolveTargetableCard(card3D);
-            if (!IsCardReady(card3D)) {
+          Card3D card = this.matchManager.GetCard(entityID, default(MatchLogic.BoardPos), -1, true, false);
+          if (!(card == null)) {
+            card = ResolveTargetableCard(card);
+            if (!IsCardReady(card)) {
               this.Defer(() => {
                 this.SelectEntityGroup(name, parentId, entityIds);
               });
               return;
             }
             try {
-              flag = targetingHandler.TryTargetCard(card3D, ClickReleaseAutoPlacementInitiator.ReusableInitiator, false);
+              targeted = targetingHandler.TryTargetCard(card, ClickReleaseAutoPlacementInitiator.ReusableInitiator, false);
             } catch (Exception e) {
               FileLogger.LogError(StringTable.fE() + e.Message);
             }
-            if (flag) {
-              text = entityID;
+            if (targeted) {
+              targetedId = entityID;
               break;
             }
           }
@@ -1058,17 +1058,17 @@ namespace Accessibility2 {
       FileLogger.Log(string.Format(StringTable.fe(), new object[] {
       name,
       parentId,
-      flag,
-      text,
+      targeted,
+      targetedId,
       this.CountSelected(),
       this.entityMax,
       }));
       // Nothing targeted and count unchanged means no copy could be picked.
-      if (!flag && this.CountSelected() == num) {
+      if (!targeted && this.CountSelected() == previousCount) {
         this.screens.Speech.A(string.Format(StringTable.fC(), name, this.CountSelected(), this.entityMax), true);
         return;
       }
-      this.AnnounceSelectionResult(num, name, flag);
+      this.AnnounceSelectionResult(previousCount, name, targeted);
     }
     /// <summary>
     /// The tutorial-focused copy wins; else the first unselected copy in selection owners, then in
@@ -1084,19 +1084,19 @@ namespace Accessibility2 {
           if (owner == null || owner.AreHeldCardsConsideredSelected) {
             continue;
           }
-          foreach (Card3D cd in owner.GetCardsAccessibleForTargeting()) {
-            if (cd == null) {
+          foreach (Card3D candidate in owner.GetCardsAccessibleForTargeting()) {
+            if (candidate == null) {
               continue;
             }
-            if (GetCardName(cd.entityID) != name) {
+            if (GetCardName(candidate.entityID) != name) {
               continue;
             }
-            if (!this.IsEntitySelected(cd.entityID)) {
-              if (focus != null && cd == focus) {
-                return cd;
+            if (!this.IsEntitySelected(candidate.entityID)) {
+              if (focus != null && candidate == focus) {
+                return candidate;
               }
               if (fallback == null) {
-                fallback = cd;
+                fallback = candidate;
               }
             }
           }
@@ -1106,23 +1106,23 @@ namespace Accessibility2 {
           return fallback;
         }
 
-        var hp = this.entityOverlay as IHandProvider;
-        if (hp != null) {
-          var hand = hp.Hand;
+        var handProvider = this.entityOverlay as IHandProvider;
+        if (handProvider != null) {
+          var hand = handProvider.Hand;
           if (hand != null) {
-            foreach (Card3D cd in hand.GetCardsAccessibleForTargeting()) {
-              if (cd == null) {
+            foreach (Card3D candidate in hand.GetCardsAccessibleForTargeting()) {
+              if (candidate == null) {
                 continue;
               }
-              if (GetCardName(cd.entityID) != name) {
+              if (GetCardName(candidate.entityID) != name) {
                 continue;
               }
-              if (!this.IsEntitySelected(cd.entityID)) {
-                if (focus != null && cd == focus) {
-                  return cd;
+              if (!this.IsEntitySelected(candidate.entityID)) {
+                if (focus != null && candidate == focus) {
+                  return candidate;
                 }
                 if (fallback == null) {
-                  fallback = cd;
+                  fallback = candidate;
                 }
               }
             }
@@ -1150,22 +1150,22 @@ namespace Accessibility2 {
       }
       try {
         var cardsAccessibleForTargeting = selectionCardOwner.GetCardsAccessibleForTargeting();
-        foreach (Card3D card3D2 in cardsAccessibleForTargeting) {
+        foreach (Card3D ownedCard in cardsAccessibleForTargeting) {
           // Compare references so the card is kept as-is when the owner already exposes this exact
           // instance.
-          if ((object)card3D2 == card) {
+          if ((object)ownedCard == card) {
             return card;
           }
         }
         // int.MinValue marks a card with no data row, so such a card is never matched by
         // archetype.
-        int num = (card.cardDataRow == null) ? int.MinValue : card.cardDataRow.ArchetypeID;
-        if (num != int.MinValue) {
+        int archetypeId = (card.cardDataRow == null) ? int.MinValue : card.cardDataRow.ArchetypeID;
+        if (archetypeId != int.MinValue) {
           // The owner may hold a different instance of the same card; any card with the same
           // ArchetypeID is used in its place.
-          foreach (Card3D card3D3 in cardsAccessibleForTargeting) {
-            if (card3D3 != null && card3D3.cardDataRow != null && card3D3.cardDataRow.ArchetypeID == num) {
-              return card3D3;
+          foreach (Card3D candidate in cardsAccessibleForTargeting) {
+            if (candidate != null && candidate.cardDataRow != null && candidate.cardDataRow.ArchetypeID == archetypeId) {
+              return candidate;
             }
           }
         }
@@ -1181,9 +1181,9 @@ namespace Accessibility2 {
       foreach (SelectionCardOwner selectionCardOwner in UnityEngine.Object.FindObjectsByType<SelectionCardOwner>(FindObjectsSortMode.None)) {
         if (!(selectionCardOwner == null)) {
           if (!selectionCardOwner.AreHeldCardsConsideredSelected) {
-            foreach (Card3D card3D2 in ((BaseCardOwner)selectionCardOwner).GetOwnedCards()) {
-              if (card3D2 != null && card3D2.entityID == addr.entityID) {
-                return card3D2;
+            foreach (Card3D ownedCard in ((BaseCardOwner)selectionCardOwner).GetOwnedCards()) {
+              if (ownedCard != null && ownedCard.entityID == addr.entityID) {
+                return ownedCard;
               }
             }
           }
@@ -1220,15 +1220,15 @@ namespace Accessibility2 {
       if (this.boardMenu == null || this.boardGroup == null || this.matchManager == null) {
         return;
       }
-      Card3D card3D = this.matchManager.GetCard(entityId, default(MatchLogic.BoardPos), -1, true, false);
-      IOverrideCardClickListener overrideCardClickListener = (card3D == null || card3D.Interactions == null) ? null : card3D.Interactions.OverrideClickListener;
-      if (card3D == null || overrideCardClickListener == null) {
-        FileLogger.LogWarning(StringTable.fh() + entityId + StringTable.fI() + ((card3D == null) ? StringTable.cg() : StringTable.fi()) + StringTable.Cy());
+      Card3D card = this.matchManager.GetCard(entityId, default(MatchLogic.BoardPos), -1, true, false);
+      IOverrideCardClickListener overrideCardClickListener = (card == null || card.Interactions == null) ? null : card.Interactions.OverrideClickListener;
+      if (card == null || overrideCardClickListener == null) {
+        FileLogger.LogWarning(StringTable.fh() + entityId + StringTable.fI() + ((card == null) ? StringTable.cg() : StringTable.fi()) + StringTable.Cy());
         this.screens.Speech.A(StringTable.fJ(), true);
         return;
       }
       try {
-        ((ICardClickListener)overrideCardClickListener).OnCardClicked(card3D, false);
+        ((ICardClickListener)overrideCardClickListener).OnCardClicked(card, false);
       } catch (Exception e) {
         FileLogger.LogError(StringTable.fj() + e.Message);
       }
@@ -1260,8 +1260,8 @@ namespace Accessibility2 {
         return;
       }
       // Costs are read out only when energyFillDisplayMode is not 0.
-      bool flag = selection.energyFillDisplayMode != 0;
-      string text = GetCardName(request.originCardEntityID);
+      bool showCost = selection.energyFillDisplayMode != 0;
+      string originName = GetCardName(request.originCardEntityID);
       for (int optionIndex = 0; optionIndex < selection.options.Count; optionIndex++) {
         MatchLogic.ActionOption actionOption = selection.options[optionIndex];
         int dataIndex;
@@ -1269,15 +1269,15 @@ namespace Accessibility2 {
           CardDatabase.DataAccess.CardActionDataRow cardActionDataRow = cardDatabase.TryGetActionFromDatabase(dataIndex);
           MatchLogic.CardAction cardAction = currentMatch.GetAction(actionOption.actionGUID) as MatchLogic.CardAction;
           if (cardActionDataRow != null && cardAction != null) {
-            int index2 = optionIndex;
-            string text2 = GetParentName(actionOption.parentEntityID) ?? StringTable.R();
+            int capturedIndex = optionIndex;
+            string parentName = GetParentName(actionOption.parentEntityID) ?? StringTable.R();
             this.options.Add(new SelectionOption {
-              Label = FormatAction(cardActionDataRow, cardAction, flag),
-              ParentLabel = ((text2.Length > 0 && text2 != text) ? text2 : null),
+              Label = FormatAction(cardActionDataRow, cardAction, showCost),
+              ParentLabel = ((parentName.Length > 0 && parentName != originName) ? parentName : null),
               EntityId = actionOption.parentEntityID,
               OnSelect = () => {
                 this.submitted = true;
-                overlay.SelectOption(index2);
+                overlay.SelectOption(capturedIndex);
               },
             });
           }
@@ -1286,8 +1286,8 @@ namespace Accessibility2 {
       if (string.IsNullOrWhiteSpace(this.title)) {
         this.title = StringTable.fM();
       }
-      if (text != StringTable.E()) {
-        this.title = text + StringTable.m() + this.title;
+      if (originName != StringTable.E()) {
+        this.title = originName + StringTable.m() + this.title;
       }
     }
     private static string FormatAction(CardDatabase.DataAccess.CardActionDataRow row, MatchLogic.CardAction action, bool showCost) {
@@ -1344,25 +1344,25 @@ namespace Accessibility2 {
         return;
       }
       CardTargetingHandler targetingHandler = this.matchManager.TargetingHandler;
-      Card3D card3D = (FTUEMatchManager.Instance == null) ? null : FTUEMatchManager.Instance.focusedCard;
-      Card3D card3D2 = card3D ?? this.matchManager.GetCard(entityId, default(MatchLogic.BoardPos), -1, true, false);
+      Card3D focusedCard = (FTUEMatchManager.Instance == null) ? null : FTUEMatchManager.Instance.focusedCard;
+      Card3D card = focusedCard ?? this.matchManager.GetCard(entityId, default(MatchLogic.BoardPos), -1, true, false);
       try {
         targetingHandler.RefreshPlacementContext();
       } catch (Exception e) {
         FileLogger.LogError(StringTable.fN() + e.Message);
       }
       // The card is checked first so a card that cannot be targeted is never tried.
-      bool flag = card3D2 != null && targetingHandler.IsCardTargetable(card3D2);
-      bool flag2 = false;
-      if (card3D2 != null && flag) {
+      bool targetable = card != null && targetingHandler.IsCardTargetable(card);
+      bool targeted = false;
+      if (card != null && targetable) {
         try {
-          flag2 = targetingHandler.TryTargetCard(card3D2, ClickReleaseAutoPlacementInitiator.ReusableInitiator, false);
+          targeted = targetingHandler.TryTargetCard(card, ClickReleaseAutoPlacementInitiator.ReusableInitiator, false);
         } catch (Exception e) {
           FileLogger.LogError(StringTable.fn() + e.Message);
         }
       }
-      FileLogger.Log(StringTable.fO() + entityId + StringTable.fo() + ((card3D == null) ? StringTable.cg() : card3D.entityID) + StringTable.G() + string.Format(StringTable.fP(), new object[] {flag,
-      flag2,
+      FileLogger.Log(StringTable.fO() + entityId + StringTable.fo() + ((focusedCard == null) ? StringTable.cg() : focusedCard.entityID) + StringTable.G() + string.Format(StringTable.fP(), new object[] {targetable,
+      targeted,
       this.promotionMenu.IsAutoPlacementSupported,
       this.IsHandlerOpen(),
       }));
@@ -1371,7 +1371,7 @@ namespace Accessibility2 {
         return;
       }
       // After a targeting attempt the target is cleared while the menu stays open.
-      if (flag2) {
+      if (targeted) {
         try {
           targetingHandler.ClearTarget(false, false);
         } catch (Exception e) {
@@ -1390,26 +1390,26 @@ namespace Accessibility2 {
       this.options.Clear();
       this.reparentSourceName = null;
       if (this.reparentSelection != null) {
-        System.Collections.Generic.Dictionary<string, List<string>> dictionary = new Dictionary<System.String, List<System.String>>();
-        System.Collections.Generic.List<string> list = new List<System.String>();
+        System.Collections.Generic.Dictionary<string, List<string>> idsByName = new Dictionary<System.String, List<System.String>>();
+        System.Collections.Generic.List<string> cardNames = new List<System.String>();
         foreach (MatchLogic.ReparentOption reparentOption in this.reparentSelection.reparentOptions) {
           // Only options with no new parent yet are sources still to place.
           if (reparentOption != null && !string.IsNullOrEmpty(reparentOption.entityID) && string.IsNullOrEmpty(reparentOption.newParentEntityID)) {
-            string text = GetCardName(reparentOption.entityID);
-            List<string> list2;
-            if (!dictionary.TryGetValue(text, out list2)) {
-              list2 = new List<string>();
-              dictionary[text] = list2;
-              list.Add(text);
+            string cardName = GetCardName(reparentOption.entityID);
+            List<string> ids;
+            if (!idsByName.TryGetValue(cardName, out ids)) {
+              ids = new List<string>();
+              idsByName[cardName] = ids;
+              cardNames.Add(cardName);
             }
-            list2.Add(reparentOption.entityID);
+            ids.Add(reparentOption.entityID);
           }
         }
-        foreach (string text2 in list) {
-          string sourceName = text2;
+        foreach (string groupName in cardNames) {
+          string sourceName = groupName;
           this.options.Add(new SelectionOption {
-            Label = text2,
-            ChildIds = dictionary[text2],
+            Label = groupName,
+            ChildIds = idsByName[groupName],
             OnSelect = () => {
               this.SelectDistributionSource(sourceName);
             },
@@ -1474,27 +1474,27 @@ namespace Accessibility2 {
       if (this.distributionMenu == null || this.matchManager == null) {
         return;
       }
-      Card3D card3D = this.FindDistributionSourceCard(this.reparentSourceName);
-      if (card3D == null) {
+      Card3D sourceCard = this.FindDistributionSourceCard(this.reparentSourceName);
+      if (sourceCard == null) {
         this.screens.Speech.A(StringTable.fS(), true);
         this.BuildDistributionSources(true);
         return;
       }
-      Card3D card3D2 = this.matchManager.GetCard(entityId, default(MatchLogic.BoardPos), -1, true, false);
-      if (card3D2 == null) {
+      Card3D targetCard = this.matchManager.GetCard(entityId, default(MatchLogic.BoardPos), -1, true, false);
+      if (targetCard == null) {
         this.screens.Speech.A(StringTable.fs(), true);
         return;
       }
-      this.StartDistributionDrag(card3D, card3D2);
+      this.StartDistributionDrag(sourceCard, targetCard);
     }
     private Card3D FindDistributionSourceCard(string sourceName) {
       if (this.matchManager == null || this.reparentSelection == null) {
         return null;
       }
-      Card3D card3D = (FTUEMatchManager.Instance == null) ? null : FTUEMatchManager.Instance.focusedCard;
-      if (card3D != null && this.reparentSelection.reparentOptions.Any(o => o != null && o.entityID == card3D.entityID && string.IsNullOrEmpty(o.newParentEntityID))) {
-        if (sourceName == null || GetCardName(card3D.entityID) == sourceName) {
-          return card3D;
+      Card3D focusedCard = (FTUEMatchManager.Instance == null) ? null : FTUEMatchManager.Instance.focusedCard;
+      if (focusedCard != null && this.reparentSelection.reparentOptions.Any(o => o != null && o.entityID == focusedCard.entityID && string.IsNullOrEmpty(o.newParentEntityID))) {
+        if (sourceName == null || GetCardName(focusedCard.entityID) == sourceName) {
+          return focusedCard;
         }
       }
       foreach (MatchLogic.ReparentOption reparentOption in this.reparentSelection.reparentOptions) {
@@ -1510,15 +1510,15 @@ namespace Accessibility2 {
       if (this.reparentSelection == null) {
         return 0;
       }
-      int num = 0;
+      int count = 0;
       foreach (MatchLogic.ReparentOption reparentOption in this.reparentSelection.reparentOptions) {
         if (reparentOption != null && !string.IsNullOrEmpty(reparentOption.entityID) && string.IsNullOrEmpty(reparentOption.newParentEntityID)) {
           if (sourceName == null || !(GetCardName(reparentOption.entityID) != sourceName)) {
-            num++;
+            count++;
           }
         }
       }
-      return num;
+      return count;
     }
     private bool IsReceivableInFtue(Card3D card) {
       try {
@@ -1615,11 +1615,11 @@ namespace Accessibility2 {
       this.damagePlaced = false;
       this.damageDragPending = false;
       this.pendingDamageAction = null;
-      string text = this.GetDistributingEndpointId();
+      string endpointId = this.GetDistributingEndpointId();
       // A move that starts with a source already open for distribution uses that source, unless
       // the endpoint id equals the fw() marker.
-      if (selection.fromDamageSelections.Count > 0 && !string.IsNullOrEmpty(text) && text != StringTable.fw()) {
-        this.damageSourceId = text;
+      if (selection.fromDamageSelections.Count > 0 && !string.IsNullOrEmpty(endpointId) && endpointId != StringTable.fw()) {
+        this.damageSourceId = endpointId;
       }
       this.HookTargetingEvents();
       this.maxSelections = 0;
@@ -1646,19 +1646,19 @@ namespace Accessibility2 {
       if (this.damageEvaluator == null) {
         return;
       }
-      System.Collections.Generic.List<string> list = this.damageEvaluator.GetCardsWithDistributableDamage(this.GetDistributingEndpointId()).Distinct().ToList();
+      System.Collections.Generic.List<string> sourceIds = this.damageEvaluator.GetCardsWithDistributableDamage(this.GetDistributingEndpointId()).Distinct().ToList();
       var focusedId = this.GetFtueFocusedId();
       // When the tutorial focuses one of the sources, only that one is offered.
-      if (focusedId != null && list.Contains(focusedId)) {
-        list = new List<string>() { focusedId };
+      if (focusedId != null && sourceIds.Contains(focusedId)) {
+        sourceIds = new List<string>() { focusedId };
       }
       // A single source is chosen at once, without announcing, so there is no one-item menu to
       // confirm.
-      if (list.Count == 1) {
-        this.SelectDamageSource(list[0], false);
+      if (sourceIds.Count == 1) {
+        this.SelectDamageSource(sourceIds[0], false);
         return;
       }
-      foreach (string sourceID in list) {
+      foreach (string sourceID in sourceIds) {
         this.options.Add(new SelectionOption {
           Label = StringTable.fY() + GetCardName(sourceID),
           EntityId = sourceID,
@@ -1700,19 +1700,19 @@ namespace Accessibility2 {
       if (this.damageSourceId == null || this.matchManager == null || this.damageMenu == null) {
         return false;
       }
-      Card3D card3D = this.matchManager.GetCard(this.damageSourceId, default(MatchLogic.BoardPos), -1, true, false);
-      if (card3D == null) {
+      Card3D sourceCard = this.matchManager.GetCard(this.damageSourceId, default(MatchLogic.BoardPos), -1, true, false);
+      if (sourceCard == null) {
         return false;
       }
       // If the source is not the current endpoint, clicking it has to make it one; only the
       // distribute-from-card click listener can do that, and the endpoint is read again to
       // confirm.
       if (this.GetDistributingEndpointId() != this.damageSourceId) {
-        if (!(card3D.Interactions?.OverrideClickListener is DistributeDamageFromCardOnClick)) {
+        if (!(sourceCard.Interactions?.OverrideClickListener is DistributeDamageFromCardOnClick)) {
           FileLogger.LogWarning(StringTable.fZ() + this.damageSourceId + StringTable.fz());
           return false;
         }
-        this.ClickCard(card3D);
+        this.ClickCard(sourceCard);
         if (this.GetDistributingEndpointId() != this.damageSourceId) {
           FileLogger.LogWarning(StringTable.GA() + this.damageSourceId);
           return false;
@@ -1730,10 +1730,10 @@ namespace Accessibility2 {
               damageDragMethod = typeof(ReparentDamageMenu).GetMethod(StringTable.GB(), BindingFlags.Instance | BindingFlags.NonPublic);
             }
             damageDragMethod?.Invoke(this.damageMenu, new object[] {
-              card3D,
+              sourceCard,
               true,
             });
-            FileLogger.Log(StringTable.Gb() + card3D.entityID);
+            FileLogger.Log(StringTable.Gb() + sourceCard.entityID);
           } catch (Exception e) {
             FileLogger.LogError(StringTable.GC() + e.Message);
           }
@@ -1760,17 +1760,17 @@ namespace Accessibility2 {
       if (this.damageSelection == null || this.damageEvaluator == null) {
         return;
       }
-      bool flag = this.damageSourceId != null;
-      foreach (string sourceID in this.damageEvaluator.GetEntityIDsForValidDamageReceivers(this.damageSourceId).Distinct()) {
+      bool hasSource = this.damageSourceId != null;
+      foreach (string receiverId in this.damageEvaluator.GetEntityIDsForValidDamageReceivers(this.damageSourceId).Distinct()) {
         this.options.Add(new SelectionOption {
-          Label = (flag ? StringTable.GD() : StringTable.Gc()) + GetCardName(sourceID),
-          EntityId = sourceID,
+          Label = (hasSource ? StringTable.GD() : StringTable.Gc()) + GetCardName(receiverId),
+          EntityId = receiverId,
           OnSelect = () => {
-            this.MoveDamageTo(sourceID);
+            this.MoveDamageTo(receiverId);
           },
         });
       }
-      if (flag) {
+      if (hasSource) {
         if (this.damageEvaluator.GetCardsWithDistributableDamage(this.GetDistributingEndpointId()).Any()) {
           this.options.Add(new SelectionOption {
             Label = StringTable.eB(),
@@ -1802,8 +1802,8 @@ namespace Accessibility2 {
         this.screens.Speech.A(StringTable.GE(), true);
         return;
       }
-      ICardPlacementReceiver tgtCard = this.matchManager.GetCard(targetId, default(MatchLogic.BoardPos), -1, true, false);
-      if (tgtCard == null) {
+      ICardPlacementReceiver targetCard = this.matchManager.GetCard(targetId, default(MatchLogic.BoardPos), -1, true, false);
+      if (targetCard == null) {
         this.screens.Speech.A(StringTable.Ge(), true);
         return;
       }
@@ -1836,7 +1836,7 @@ namespace Accessibility2 {
       // Receiver set before targeting and armed only after TryTargetCard succeeds; a failed
       // attempt disarms again so no drop stays queued.
       this.damageInitiator.DisarmPlacement();
-      this.damageInitiator.SetReceiver(tgtCard);
+      this.damageInitiator.SetReceiver(targetCard);
       bool success = false;
       try {
         success = targetingHandler.TryTargetCard(focused, this.damageInitiator, false);
@@ -1857,33 +1857,33 @@ namespace Accessibility2 {
       this.damageInitiator.ArmPlacement();
     }
     private Card3D GetDraggableDamageCard() {
-      var list = this.GetDamageCards();
-      if (list.Count == 0) {
+      var damageCards = this.GetDamageCards();
+      if (damageCards.Count == 0) {
         return null;
       }
       // With the drag coach active only the focused damage card may be dragged; returning null
       // makes MoveDamageTo wait.
       if (FtueState.DragDamageCoachActive && FTUEMatchManager.Instance != null) {
-        Card3D c = FTUEMatchManager.Instance.focusedCard;
-        if (c == null) {
+        Card3D focusedCard = FTUEMatchManager.Instance.focusedCard;
+        if (focusedCard == null) {
           return null;
         }
-        foreach (var x in list) {
-          if ((object)x == c) {
-            return x;
+        foreach (var damageCard in damageCards) {
+          if ((object)damageCard == focusedCard) {
+            return damageCard;
           }
         }
         return null;
       }
-      return list[0];
+      return damageCards[0];
     }
     private System.Collections.Generic.List<Card3D> GetDamageCards() {
-      var dc = (this.damageMenu != null) ? this.damageMenu.GetDamageController() : null;
-      if (dc == null) {
+      var damageController = (this.damageMenu != null) ? this.damageMenu.GetDamageController() : null;
+      if (damageController == null) {
         return new List<Card3D>();
       }
       try {
-        return dc.GetDamageCards().Where(c => c != null).ToList();
+        return damageController.GetDamageCards().Where(c => c != null).ToList();
       } catch (Exception e) {
         FileLogger.LogError(StringTable.GH() + e.Message);
         return new List<Card3D>();
@@ -1898,11 +1898,11 @@ namespace Accessibility2 {
     }
     private void OnDamagePlaced(ICardPlacementReceiver receiver) {
       this.pendingDamageAction = null;
-      string text = this.damageTargetId;
+      string targetId = this.damageTargetId;
       try {
-        Card3D card3D = receiver as Card3D;
-        if ((object)card3D != null && !string.IsNullOrEmpty(card3D.entityID)) {
-          text = card3D.entityID;
+        Card3D receiverCard = receiver as Card3D;
+        if ((object)receiverCard != null && !string.IsNullOrEmpty(receiverCard.entityID)) {
+          targetId = receiverCard.entityID;
         }
       } catch {}
       if (this.damageMenu == null || !this.IsHandlerOpen()) {
@@ -1912,27 +1912,27 @@ namespace Accessibility2 {
       this.index = 0;
       this.detailIndex = -1;
       this.detailLines = null;
-      this.screens.Speech.A(this.DescribeDamageOn(text), true);
+      this.screens.Speech.A(this.DescribeDamageOn(targetId), true);
       if (this.options.Count > 0) {
         this.AnnounceOption(this.index, false);
       }
     }
     private string DescribeDamageOn(string entityId) {
-      string text = GetCardName(entityId);
+      string cardName = GetCardName(entityId);
       try {
         DamageSelection selection = this.damageSelection;
-        DamageSelectionFinal damageSelectionFinal;
+        DamageSelectionFinal foundFinal;
         if (selection == null) {
-          damageSelectionFinal = null;
+          foundFinal = null;
         } else {
-          damageSelectionFinal = selection.finalDamageSelections.FirstOrDefault(o => o.entityID == entityId);
+          foundFinal = selection.finalDamageSelections.FirstOrDefault(o => o.entityID == entityId);
         }
-        DamageSelectionFinal damageSelectionFinal2 = damageSelectionFinal;
+        DamageSelectionFinal finalSelection = foundFinal;
         // newDamageCounters is multiplied by 10 for the spoken amount, so 3 counters are read as
         // 30.
-        return (damageSelectionFinal2 == null) ? string.Concat(StringTable.Gh(), text, StringTable.GI()) : string.Format(StringTable.Gi(), text, damageSelectionFinal2.newDamageCounters * 10);
+        return (finalSelection == null) ? string.Concat(StringTable.Gh(), cardName, StringTable.GI()) : string.Format(StringTable.Gi(), cardName, finalSelection.newDamageCounters * 10);
       } catch {
-        return StringTable.Gh() + text;
+        return StringTable.Gh() + cardName;
       }
     }
     private void OnPlacementEvaluationEnded() {
@@ -2039,11 +2039,11 @@ namespace Accessibility2 {
         return null;
       }
       var ftue = FTUEMatchManager.Instance;
-      var c = (ftue != null) ? ftue.focusedCard : null;
-      if (!(c != null)) {
+      var focusedCard = (ftue != null) ? ftue.focusedCard : null;
+      if (!(focusedCard != null)) {
         return null;
       }
-      return c.entityID;
+      return focusedCard.entityID;
     }
     private void ConfirmDamage() {
       if (this.damageMenu == null) {
@@ -2074,10 +2074,10 @@ namespace Accessibility2 {
       }
     }
     private static string GetCardName(string entityId) {
-      var mm = MatchManager.GetInstanceFromScene();
-      string n = null;
-      if (mm != null && mm.TryGetCardNameFromEntityID(entityId, ref n, true)) {
-        return n;
+      var manager = MatchManager.GetInstanceFromScene();
+      string cardName = null;
+      if (manager != null && manager.TryGetCardNameFromEntityID(entityId, ref cardName, true)) {
+        return cardName;
       }
       return StringTable.E();
     }
@@ -2086,13 +2086,13 @@ namespace Accessibility2 {
       if (optionTexts == null) {
         return;
       }
-      for (int sel = 0; sel < optionTexts.Count; sel++) {
-        var opt = optionTexts[sel];
-        if (string.IsNullOrEmpty(opt) || opt == StringTable.Gn()) {
+      for (int optionIndex = 0; optionIndex < optionTexts.Count; optionIndex++) {
+        var optionKey = optionTexts[optionIndex];
+        if (string.IsNullOrEmpty(optionKey) || optionKey == StringTable.Gn()) {
           continue;
         }
-        int capturedIndex = sel;
-        string displayText = LocalizationCache.GetCachedString(opt) ?? opt;
+        int capturedIndex = optionIndex;
+        string displayText = LocalizationCache.GetCachedString(optionKey) ?? optionKey;
         this.options.Add(new SelectionOption {
           Label = displayText,
           OnSelect = () => {
@@ -2138,26 +2138,26 @@ namespace Accessibility2 {
         return;
       }
       SelectionOption option = this.options[position];
-      string text = this.DescribeOption(position);
+      string description = this.DescribeOption(position);
       // A parent label is spoken only when it changes, so a run of options under one parent names
       // it once.
       if (!string.IsNullOrEmpty(option.ParentLabel) && option.ParentLabel != this.lastParentLabel) {
-        this.screens.Speech.A(option.ParentLabel + StringTable.m() + text, interrupt);
+        this.screens.Speech.A(option.ParentLabel + StringTable.m() + description, interrupt);
       } else {
-        this.screens.Speech.A(text, interrupt);
+        this.screens.Speech.A(description, interrupt);
       }
       this.lastParentLabel = option.ParentLabel;
     }
     private string DescribeOption(int position) {
       SelectionOption option = this.options[position];
       if (option.ChildIds != null) {
-        int num = option.ChildIds.Count(this.IsEntitySelected);
-        int num2 = option.ChildIds.Count - num;
-        string text = string.Format(StringTable.Go(), option.Label, num2);
-        if (num > 0) {
-          text += string.Format(StringTable.GP(), num);
+        int selectedCopies = option.ChildIds.Count(this.IsEntitySelected);
+        int remainingCopies = option.ChildIds.Count - selectedCopies;
+        string summary = string.Format(StringTable.Go(), option.Label, remainingCopies);
+        if (selectedCopies > 0) {
+          summary += string.Format(StringTable.GP(), selectedCopies);
         }
-        return string.Format(StringTable.Gp(), text, position + 1, this.options.Count);
+        return string.Format(StringTable.Gp(), summary, position + 1, this.options.Count);
       }
       else {
         string marker = this.IsOptionSelected(option) ? StringTable.BM() : StringTable.R();
@@ -2264,9 +2264,9 @@ namespace Accessibility2 {
       }
       // Digits 1 to 9 on either keyboard row jump to the first nine options; KeyCode values for
       // each row are consecutive.
-      for (int num = 1; num <= 9; num++) {
-        if (UnityEngine.Input.GetKeyDown(UnityEngine.KeyCode.Alpha1 + (num - 1)) || UnityEngine.Input.GetKeyDown(UnityEngine.KeyCode.Keypad1 + (num - 1))) {
-          this.JumpTo(num - 1);
+      for (int digit = 1; digit <= 9; digit++) {
+        if (UnityEngine.Input.GetKeyDown(UnityEngine.KeyCode.Alpha1 + (digit - 1)) || UnityEngine.Input.GetKeyDown(UnityEngine.KeyCode.Keypad1 + (digit - 1))) {
+          this.JumpTo(digit - 1);
           return;
         }
       }
@@ -2283,11 +2283,11 @@ namespace Accessibility2 {
       if (this.options.Count == 0) {
         return;
       }
-      int num = UnityEngine.Mathf.Clamp(this.index + step, 0, this.options.Count - 1);
-      if (num == this.index) {
+      int newIndex = UnityEngine.Mathf.Clamp(this.index + step, 0, this.options.Count - 1);
+      if (newIndex == this.index) {
         return;
       }
-      this.index = num;
+      this.index = newIndex;
       this.detailIndex = -1;
       this.detailLines = null;
       this.AnnounceOption(this.index, true);
@@ -2302,9 +2302,9 @@ namespace Accessibility2 {
       this.AnnounceOption(this.index, true);
     }
     private void JumpToSubmit() {
-      int num = this.options.FindIndex(o => o.IsSubmit);
-      if (num >= 0) {
-        this.JumpTo(num);
+      int submitIndex = this.options.FindIndex(o => o.IsSubmit);
+      if (submitIndex >= 0) {
+        this.JumpTo(submitIndex);
       }
     }
     private void ReadDetail(int step) {
@@ -2341,8 +2341,8 @@ namespace Accessibility2 {
         return;
       }
       // Detail lines load lazily for the current option and are dropped whenever the index moves.
-      Card3D card3D = this.FindCardById(this.options[this.index].EntityId);
-      this.detailLines = ((card3D != null) ? CardDisplayHelpers.GetCardDetailLines(card3D) : new System.Collections.Generic.List<string>());
+      Card3D card = this.FindCardById(this.options[this.index].EntityId);
+      this.detailLines = ((card != null) ? CardDisplayHelpers.GetCardDetailLines(card) : new System.Collections.Generic.List<string>());
       this.detailIndex = -1;
     }
     private Card3D FindCardById(string entityId) {
@@ -2352,23 +2352,23 @@ namespace Accessibility2 {
       try {
         foreach (SelectionCardOwner selectionCardOwner in UnityEngine.Object.FindObjectsByType<SelectionCardOwner>(FindObjectsSortMode.None)) {
           if (!(selectionCardOwner == null)) {
-            foreach (Card3D card3D2 in ((BaseCardOwner)selectionCardOwner).GetOwnedCards()) {
-              if (card3D2 != null && card3D2.entityID == entityId) {
-                return card3D2;
+            foreach (Card3D ownedCard in ((BaseCardOwner)selectionCardOwner).GetOwnedCards()) {
+              if (ownedCard != null && ownedCard.entityID == entityId) {
+                return ownedCard;
               }
             }
           }
         }
         if (this.matchManager != null) {
-          foreach (Card3D card3D3 in CardDisplayHelpers.GetActiveCards(this.matchManager)) {
-            if (card3D3 != null && card3D3.entityID == entityId) {
-              return card3D3;
+          foreach (Card3D activeCard in CardDisplayHelpers.GetActiveCards(this.matchManager)) {
+            if (activeCard != null && activeCard.entityID == entityId) {
+              return activeCard;
             }
           }
           foreach (CardDisplayHelpers.SlotKind slot in SearchSlots) {
-            foreach (Card3D card3D4 in CardDisplayHelpers.GetCardsInSlot(this.matchManager, slot)) {
-              if (card3D4 != null && card3D4.entityID == entityId) {
-                return card3D4;
+            foreach (Card3D slotCard in CardDisplayHelpers.GetCardsInSlot(this.matchManager, slot)) {
+              if (slotCard != null && slotCard.entityID == entityId) {
+                return slotCard;
               }
             }
           }
