@@ -128,7 +128,7 @@ internal static class FtueState
             harmony.Patch(force,
                 postfix: new HarmonyMethod(AccessTools.Method(typeof(FtueState), nameof(ForceRestart_Postfix))));
 
-        FileLogger.Log("[PTCGAccess] Patch: FTUE menu navigator (TC-SCR-007).");
+        FileLogger.Log("[PTCGAccess] Patch: FTUE menu navigator.");
     }
 
     private static void ForceRestart_Postfix()
