@@ -396,7 +396,7 @@ namespace Accessibility
 			try
 			{
 				var parts = addCardPurchasePartsField?.GetValue(overlay) as AddCardPurchaseParts;
-				if (parts != null && parts != null)
+				if (parts != null)
 				{
 					return parts.GetComponentInParent<UnityEngine.UI.Button>(true);
 				}
@@ -416,7 +416,7 @@ namespace Accessibility
 			try
 			{
 				var parts = addCardPurchasePartsField?.GetValue(overlay) as AddCardPurchaseParts;
-				if (parts != null && parts != null && parts.gameObject.activeInHierarchy)
+				if (parts != null && parts.gameObject.activeInHierarchy)
 				{
 					return true;
 				}
@@ -431,10 +431,10 @@ namespace Accessibility
 
 		private string GetPurchaseAnnouncement()
 		{
-			string text = GetPurchaseText();
-			string announcement = string.IsNullOrEmpty(text)
+			string purchaseText = GetPurchaseText();
+			string announcement = string.IsNullOrEmpty(purchaseText)
 				? StringTable.Du()
-				: StringTable.DU() + text;
+				: StringTable.DU() + purchaseText;
 
 			Button purchaseButton = GetPurchaseButton();
 			// A present but non-interactable button still announces the purchase text, with a note
@@ -474,8 +474,8 @@ namespace Accessibility
 				LocText actionText = addCardActionTextField?.GetValue(overlay) as LocText;
 				// If either text is missing the other still reads, and the result is trimmed; an
 				// all-blank result becomes null so the caller uses its fallback wording.
-				string text = (titleText?.CurrentText + StringTable.G() + actionText?.CurrentText).Trim();
-				return string.IsNullOrWhiteSpace(text) ? null : text;
+				string purchaseText = (titleText?.CurrentText + StringTable.G() + actionText?.CurrentText).Trim();
+				return string.IsNullOrWhiteSpace(purchaseText) ? null : purchaseText;
 			}
 			catch { }
 
@@ -498,11 +498,11 @@ namespace Accessibility
 				}
 
 				var parts = new List<string>();
-				foreach (TMP_Text text in group.GetComponentsInChildren<TMP_Text>(false))
+				foreach (TMP_Text tmpText in group.GetComponentsInChildren<TMP_Text>(false))
 				{
-					if (!string.IsNullOrWhiteSpace(text.text))
+					if (!string.IsNullOrWhiteSpace(tmpText.text))
 					{
-						parts.Add(text.text.Trim());
+						parts.Add(tmpText.text.Trim());
 					}
 				}
 
@@ -607,9 +607,9 @@ namespace Accessibility
 			}
 			else
 			{
-				string description = GetDescriptionText(); if (description != null)
+				string descriptionText = GetDescriptionText(); if (descriptionText != null)
 				{
-					builder.Append(StringTable.d()).Append(description);
+					builder.Append(StringTable.d()).Append(descriptionText);
 				}
 			}
 
@@ -950,8 +950,7 @@ namespace Accessibility
 		{
 			try
 			{
-				ArchetypeDBCards archetype = archetypeGetter?.Invoke(overlay, null) as ArchetypeDBCards;
-				return archetype != null ? archetype : (ArchetypeDBCards)null;
+				return archetypeGetter?.Invoke(overlay, null) as ArchetypeDBCards;
 			}
 			catch (Exception)
 			{
@@ -969,7 +968,7 @@ namespace Accessibility
 			ArchetypeDBCards archetype = GetOverlayArchetype();
 			try
 			{
-				return archetype != (ArchetypeDBCards)null ? archetype.TotalDeckQuantityForSpecificCard(storedCard.CardID) : 0;
+				return archetype != null ? archetype.TotalDeckQuantityForSpecificCard(storedCard.CardID) : 0;
 			}
 			catch (Exception)
 			{
@@ -987,7 +986,7 @@ namespace Accessibility
 			ArchetypeDBCards archetype = GetOverlayArchetype();
 			try
 			{
-				return archetype != (ArchetypeDBCards)null ? archetype.TotalOwnedQuantityForSpecificCard(storedCard.CardID) : 0;
+				return archetype != null ? archetype.TotalOwnedQuantityForSpecificCard(storedCard.CardID) : 0;
 			}
 			catch (Exception)
 			{

@@ -50,13 +50,13 @@ namespace Accessibility2
         public static void Install(Harmony harmony, ScreenManager manager)
         {
             new BuildAndBattleOverlayNavigator(manager);
-            MethodInfo methodInfo = AccessTools.Method(typeof(OverlayScreenGroup), StringTable.hZ(), null, null);
-            if (methodInfo == null)
+            MethodInfo activate = AccessTools.Method(typeof(OverlayScreenGroup), StringTable.hZ(), null, null);
+            if (activate == null)
             {
                 FileLogger.LogError(StringTable.hz());
                 return;
             }
-            harmony.Patch(methodInfo, null, new HarmonyMethod(AccessTools.Method(typeof(BuildAndBattleOverlayNavigator), StringTable.IA(), null, null)), null, null);
+            harmony.Patch(activate, null, new HarmonyMethod(AccessTools.Method(typeof(BuildAndBattleOverlayNavigator), StringTable.IA(), null, null)), null, null);
             FileLogger.Log(StringTable.Ia());
         }
 
@@ -144,15 +144,15 @@ namespace Accessibility2
                 return;
             }
 
-            string text = this.ComputeSignature();
-            if (text != this.lastSignature)
+            string signature = this.ComputeSignature();
+            if (signature != this.lastSignature)
             {
                 // After a button-set change, the overlay is read again only when it goes from no
                 // buttons to some, so routine changes do not interrupt.
-                bool flag = this.navigator.Count == 0;
-                this.lastSignature = text;
+                bool wasEmpty = this.navigator.Count == 0;
+                this.lastSignature = signature;
                 this.RefreshItems();
-                if (flag && this.navigator.Count > 0)
+                if (wasEmpty && this.navigator.Count > 0)
                 {
                     this.AnnounceOverlay();
                 }
@@ -180,10 +180,10 @@ namespace Accessibility2
                 return;
             }
             // Sorted top-to-bottom, then left-to-right.
-            List<Selectable> list = (from t in this.GetActiveButtons().Cast<Selectable>()
-                                     orderby BuildAndBattleOverlayNavigator.SortKey(t.transform)
-                                     select t).ToList<Selectable>();
-            this.navigator.SetItems(list, null);
+            List<Selectable> buttons = (from t in this.GetActiveButtons().Cast<Selectable>()
+                                        orderby BuildAndBattleOverlayNavigator.SortKey(t.transform)
+                                        select t).ToList<Selectable>();
+            this.navigator.SetItems(buttons, null);
             this.navigator.AllowVertical = true;
             this.navigator.AllowHorizontal = true;
         }
@@ -194,14 +194,14 @@ namespace Accessibility2
             {
                 return;
             }
-            string text = this.ReadOverlayText();
-            this.manager.Speech.Speak(string.IsNullOrWhiteSpace(text) ? this.Name : text, true);
+            string overlayText = this.ReadOverlayText();
+            this.manager.Speech.Speak(string.IsNullOrWhiteSpace(overlayText) ? this.Name : overlayText, true);
             if (this.navigator.Count > 0)
             {
                 // Queued without interrupt so the first item is read after the overlay text.
                 this.navigator.MoveHorizontal(true, false);
             }
-            FileLogger.Log(string.Format(StringTable.IC(), this.overlay.GetType().Name, text, this.navigator.Count));
+            FileLogger.Log(string.Format(StringTable.IC(), this.overlay.GetType().Name, overlayText, this.navigator.Count));
         }
 
         private List<Button> GetActiveButtons()
@@ -215,17 +215,17 @@ namespace Accessibility2
 
         private string ComputeSignature()
         {
-            List<Button> list = this.GetActiveButtons();
+            List<Button> buttons = this.GetActiveButtons();
             // The count and ordered names of the active buttons; any button appearing,
             // disappearing or being renamed changes it.
-            return list.Count.ToString() + StringTable.hp() + string.Join(StringTable.hQ(), from h in list
+            return buttons.Count.ToString() + StringTable.hp() + string.Join(StringTable.hQ(), from h in buttons
                                                    select h.gameObject.name);
         }
 
         private static bool IsBackButtonName(string name)
         {
-            string text = name.ToLowerInvariant();
-            return text.Contains(StringTable.Ic()) || text.Contains(StringTable.ID()) || text.Contains(StringTable.Id()) || text.Contains(StringTable.IE()) || text.Contains(StringTable.Ie());
+            string lowerName = name.ToLowerInvariant();
+            return lowerName.Contains(StringTable.Ic()) || lowerName.Contains(StringTable.ID()) || lowerName.Contains(StringTable.Id()) || lowerName.Contains(StringTable.IE()) || lowerName.Contains(StringTable.Ie());
         }
 
         private static float SortKey(UnityEngine.Transform transform)

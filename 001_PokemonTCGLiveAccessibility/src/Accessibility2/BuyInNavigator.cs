@@ -238,14 +238,14 @@ namespace Accessibility2
 
         private void Move(int delta)
         {
-            int num = this.index + delta;
+            int newIndex = this.index + delta;
             // Moves past either end are ignored silently; nothing wraps.
-            if (num < 0 || num >= this.count)
+            if (newIndex < 0 || newIndex >= this.count)
             {
                 return;
             }
-            this.index = num;
-            BuyInNavigator.lastIndex = num;
+            this.index = newIndex;
+            BuyInNavigator.lastIndex = newIndex;
             this.AnnounceCurrent(true);
         }
 
@@ -268,10 +268,10 @@ namespace Accessibility2
                 return;
             }
 
-            string text = (this.instructionsLabel.text?.Trim()) ?? StringTable.R();
+            string currentText = (this.instructionsLabel.text?.Trim()) ?? StringTable.R();
             // Blank text is ignored so a momentary clear during an update is not read;
             // lastInstructionsText is updated by AnnounceInstructions, which stops repeats.
-            if (string.IsNullOrEmpty(text) || text == this.lastInstructionsText)
+            if (string.IsNullOrEmpty(currentText) || currentText == this.lastInstructionsText)
             {
                 return;
             }
@@ -288,10 +288,10 @@ namespace Accessibility2
 
         private void AnnounceWithDetails(bool interrupt)
         {
-            string text = this.GetDetailsText();
-            if (!string.IsNullOrWhiteSpace(text))
+            string details = this.GetDetailsText();
+            if (!string.IsNullOrWhiteSpace(details))
             {
-                this.speech.Speak(text, interrupt);
+                this.speech.Speak(details, interrupt);
                 // Queued with interrupt false so it plays after the details text rather than
                 // cutting it off.
                 this.AnnounceCurrent(false);
@@ -312,31 +312,31 @@ namespace Accessibility2
 
         private void AnnounceInstructions(bool interrupt, bool includeHeader)
         {
-            string text = (this.instructionsLabel != null) ? this.instructionsLabel.text?.Trim() : null;
+            string labelText = (this.instructionsLabel != null) ? this.instructionsLabel.text?.Trim() : null;
             // Recorded here as well so that a manual re-read also resets the change detector.
-            this.lastInstructionsText = text ?? StringTable.R();
-            string text2 = this.DescribeSelectedToggle();
-            List<string> list = new List<string>();
+            this.lastInstructionsText = labelText ?? StringTable.R();
+            string togglePosition = this.DescribeSelectedToggle();
+            List<string> parts = new List<string>();
             if (includeHeader)
             {
-                list.Add(StringTable.hx());
+                parts.Add(StringTable.hx());
             }
-            if (!string.IsNullOrWhiteSpace(text2))
+            if (!string.IsNullOrWhiteSpace(togglePosition))
             {
-                list.Add(text2);
+                parts.Add(togglePosition);
             }
-            if (!string.IsNullOrWhiteSpace(text))
+            if (!string.IsNullOrWhiteSpace(labelText))
             {
-                list.Add(text);
+                parts.Add(labelText);
             }
             // Order is header, toggle position, then label text; if all are empty the header alone
             // is spoken.
-            this.speech.Speak((list.Count > 0) ? string.Join(StringTable.d(), list) : StringTable.hx(), interrupt);
+            this.speech.Speak((parts.Count > 0) ? string.Join(StringTable.d(), parts) : StringTable.hx(), interrupt);
         }
 
         private void AnnounceAction(bool interrupt)
         {
-            string text = null;
+            string actionText = null;
             if (this.actionRoot != null)
             {
                 // Reads every visible text under the action control, such as label and price, and
@@ -344,13 +344,13 @@ namespace Accessibility2
                 IEnumerable<string> values = from t in this.actionRoot.GetComponentsInChildren<TMP_Text>(false)
                                               where !string.IsNullOrWhiteSpace(t.text)
                                               select t.text.Trim();
-                text = string.Join(StringTable.d(), values);
+                actionText = string.Join(StringTable.d(), values);
             }
-            if (string.IsNullOrWhiteSpace(text))
+            if (string.IsNullOrWhiteSpace(actionText))
             {
-                text = ((this.actionButton != null) ? GridNavigator.GetLabel(this.actionButton) : StringTable.DG());
+                actionText = ((this.actionButton != null) ? GridNavigator.GetLabel(this.actionButton) : StringTable.DG());
             }
-            this.speech.Speak(text, interrupt);
+            this.speech.Speak(actionText, interrupt);
         }
 
         private string DescribeSelectedToggle()
@@ -361,30 +361,30 @@ namespace Accessibility2
             }
             // When no toggle is on, position 1 is reported. Example: with 3 toggles and the second
             // on, the numbers are 2 and 3.
-            int num = Array.FindIndex(this.toggles, (Toggle t) => t != null && t.isOn);
-            if (num < 0)
+            int selectedIndex = Array.FindIndex(this.toggles, (Toggle t) => t != null && t.isOn);
+            if (selectedIndex < 0)
             {
-                num = 0;
+                selectedIndex = 0;
             }
-            return string.Format(StringTable.hY(), num + 1, this.toggles.Length);
+            return string.Format(StringTable.hY(), selectedIndex + 1, this.toggles.Length);
         }
 
         private string GetDetailsText()
         {
             // Hidden header or body parts are skipped so stale text under inactive objects is not
             // read.
-            string value = (this.detailsHeader != null && this.detailsHeader.gameObject.activeInHierarchy) ? this.detailsHeader.text?.Trim() : null;
-            string value2 = (this.detailsBody != null && this.detailsBody.gameObject.activeInHierarchy) ? this.detailsBody.text?.Trim() : null;
-            IEnumerable<string> source = new string[]
+            string header = (this.detailsHeader != null && this.detailsHeader.gameObject.activeInHierarchy) ? this.detailsHeader.text?.Trim() : null;
+            string body = (this.detailsBody != null && this.detailsBody.gameObject.activeInHierarchy) ? this.detailsBody.text?.Trim() : null;
+            IEnumerable<string> parts = new string[]
             {
-                value,
-                value2
+                header,
+                body
             }.Where((string t) => !string.IsNullOrWhiteSpace(t));
-            if (!source.Any<string>())
+            if (!parts.Any<string>())
             {
                 return null;
             }
-            return string.Join(StringTable.G(), source);
+            return string.Join(StringTable.G(), parts);
         }
 
         /// <summary>

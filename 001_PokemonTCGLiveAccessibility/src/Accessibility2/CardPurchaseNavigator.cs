@@ -289,29 +289,29 @@ namespace Accessibility2
                 return;
             }
 
-            StringBuilder text = new StringBuilder(Name).Append(StringTable.m()).Append(DescribeCount());
+            StringBuilder announcement = new StringBuilder(Name).Append(StringTable.m()).Append(DescribeCount());
             int owned = GetOwnedCount();
             // Owned is -1 when the field cannot be read, and that part is then left out.
             if (owned >= 0)
             {
-                text.Append(StringTable.d()).Append(owned).Append(StringTable.Dw());
+                announcement.Append(StringTable.d()).Append(owned).Append(StringTable.Dw());
             }
 
-            manager.Speech.A(text.ToString(), interrupt);
+            manager.Speech.A(announcement.ToString(), interrupt);
         }
 
         private string DescribeCount()
         {
             int count = GetSelectedCount();
             int cost = GetCost();
-            string text = count == 1 ? StringTable.iJ() : string.Format(StringTable.ii(), count);
+            string description = count == 1 ? StringTable.iJ() : string.Format(StringTable.ii(), count);
             // Cost is -1 when unreadable, and a zero cost is also left unspoken.
             if (cost > 0)
             {
-                text += string.Format(StringTable.ij(), cost, GetCurrencyName());
+                description += string.Format(StringTable.ij(), cost, GetCurrencyName());
             }
 
-            return text;
+            return description;
         }
 
         private int GetSelectedCount()
@@ -337,9 +337,9 @@ namespace Accessibility2
                 if (popup != null && field != null)
                 {
                     object value = field.GetValue(popup);
-                    if (value is int)
+                    if (value is int n)
                     {
-                        return (int)value;
+                        return n;
                     }
                 }
 

@@ -133,21 +133,21 @@ namespace Accessibility2
         private void ExecuteAnnouncements(bool includeType, bool selectedIsPreAnnounced)
         {
             List<CollectionCarouselObjectsData> items = this.GetItems();
-            int num = this.GetSelectedIndex();
-            if (num < 0 || num >= items.Count)
+            int selectedIndex = this.GetSelectedIndex();
+            if (selectedIndex < 0 || selectedIndex >= items.Count)
             {
                 // In both calls the includeType argument becomes the speech interrupt flag.
                 this.speech.Speak(StringTable.Ik(), includeType);
                 return;
             }
-            string text = this.DescribeSet(items[num], num, items.Count);
+            string description = this.DescribeSet(items[selectedIndex], selectedIndex, items.Count);
             if (selectedIsPreAnnounced)
             {
                 this.speech.Speak(StringTable.Ik(), includeType);
-                this.speech.Speak(text, false);
+                this.speech.Speak(description, false);
                 return;
             }
-            this.speech.Speak(text, includeType);
+            this.speech.Speak(description, includeType);
         }
 
         private string DescribeSet(CollectionCarouselObjectsData item, int number, int total)

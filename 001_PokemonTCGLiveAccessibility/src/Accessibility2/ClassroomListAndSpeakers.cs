@@ -219,7 +219,7 @@ namespace Accessibility2
             bool backAvailable = false;
             // Reading interactable can throw on a destroyed button. A failure counts as no back
             // button.
-            try { backAvailable = button != null && ((Selectable)button).interactable; }
+            try { backAvailable = button != null && button.interactable; }
             catch { }
 
             // When the screen's back button can be pressed, the game's own navigation steps back.
@@ -290,8 +290,7 @@ namespace Accessibility2
             }
             else { description = Localize(classroomData.DescriptionLocId); }
 
-            string text = description;
-            if (!string.IsNullOrWhiteSpace(text)) { this.details.Add(text); }
+            if (!string.IsNullOrWhiteSpace(description)) { this.details.Add(description); }
         }
 
         private static string GetTitle()
@@ -305,9 +304,7 @@ namespace Accessibility2
             ClassroomData classroomData = item as ClassroomData;
             if (classroomData != null)
             {
-                var valueTuple = CountLessons(classroomData);
-                int completed = valueTuple.Item1;
-                int total = valueTuple.Item2;
+                var (completed, total) = CountLessons(classroomData);
                 // The format receives the name, the difficulty, the completed count and the total
                 // count, in that order.
                 return string.Format(StringTable.Od(), Localize(classroomData.NameLocId), classroomData.Difficulty, completed, total);
@@ -343,9 +340,9 @@ namespace Accessibility2
             if (string.IsNullOrEmpty(id)) { return StringTable.R(); }
             try
             {
-                LocalizationManager instance = LocalizationManager.Instance;
-                string text = (instance == null) ? null : instance.GetString(id);
-                if (!string.IsNullOrWhiteSpace(text) && !text.Contains(StringTable.a())) { return text; }
+                LocalizationManager manager = LocalizationManager.Instance;
+                string localized = (manager == null) ? null : manager.GetString(id);
+                if (!string.IsNullOrWhiteSpace(localized) && !localized.Contains(StringTable.a())) { return localized; }
             }
             catch { }
             return id;
@@ -363,12 +360,10 @@ namespace Accessibility2
                 LessonData lessonData = item as LessonData;
                 if (lessonData != null)
                 {
-                    int total = tally.Total;
-                    tally.Total = total + 1;
+                    tally.Total++;
                     if (lessonData.LessonStatus == SharedLogicUtils.source.LearningLab.LessonStatus.Completed)
                     {
-                        int completed = tally.Completed;
-                        tally.Completed = completed + 1;
+                        tally.Completed++;
                     }
                     continue;
                 }
@@ -571,7 +566,7 @@ namespace Accessibility2
         {
             // Once the tracked overlay is gone or hidden, the speaker removes itself from the
             // stack and drops the reference. The next activation then pushes it again.
-            if (this.overlay == null || !((Component)this.overlay).gameObject.activeInHierarchy)
+            if (this.overlay == null || !this.overlay.gameObject.activeInHierarchy)
             {
                 this.active = false;
                 this.screens.Remove(this);
@@ -589,39 +584,39 @@ namespace Accessibility2
             {
                 Button button = this.GetCancelButton();
                 // Cancelling happens only while the cancel button is visible.
-                if (UnityEngine.Object.ReferenceEquals(button, null) || !((Component)button).gameObject.activeInHierarchy) { return; }
+                if (UnityEngine.Object.ReferenceEquals(button, null) || !button.gameObject.activeInHierarchy) { return; }
                 this.overlay.CancelMatchmaking();
             }
         }
 
         private void Refresh(bool announce)
         {
-            if (this.overlay == null || !((Component)this.overlay).gameObject.activeInHierarchy) { return; }
-            System.Collections.Generic.List<Selectable> list = new System.Collections.Generic.List<Selectable>();
+            if (this.overlay == null || !this.overlay.gameObject.activeInHierarchy) { return; }
+            System.Collections.Generic.List<Selectable> items = new System.Collections.Generic.List<Selectable>();
             Button button = this.GetCancelButton();
             // The cancel button is offered only when it is active and enabled, so the navigator
             // may get an empty list.
-            if (!UnityEngine.Object.ReferenceEquals(button, null) && ((Behaviour)button).isActiveAndEnabled) { list.Add(button); }
-            this.navigator.SetItems(list, null);
+            if (!UnityEngine.Object.ReferenceEquals(button, null) && button.isActiveAndEnabled) { items.Add(button); }
+            this.navigator.SetItems(items, null);
             if (!announce) { return; }
-            string text = this.GetMessage();
-            this.screens.Speech.Speak(string.IsNullOrWhiteSpace(text) ? StringTable.OO() : text, true);
+            string message = this.GetMessage();
+            this.screens.Speech.Speak(string.IsNullOrWhiteSpace(message) ? StringTable.OO() : message, true);
             // The button is announced without interrupting, so it follows the message.
-            if (list.Count > 0) { this.navigator.MoveHorizontal(true, false); }
-            FileLogger.Log(string.Format(StringTable.Oo(), text, list.Count));
+            if (items.Count > 0) { this.navigator.MoveHorizontal(true, false); }
+            FileLogger.Log(string.Format(StringTable.Oo(), message, items.Count));
         }
 
         private string GetMessage()
         {
             if (this.overlay == null) { return StringTable.R(); }
-            System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>(2);
-            string text = ReadLocText(GetFieldValue<LocText>(this.overlay, StringTable.OP()));
-            if (!string.IsNullOrWhiteSpace(text)) { list.Add(text); }
-            string text2 = ReadLocText(GetFieldValue<LocText>(this.overlay, StringTable.Op()));
-            if (!string.IsNullOrWhiteSpace(text2)) { list.Add(text2); }
+            System.Collections.Generic.List<string> parts = new System.Collections.Generic.List<string>(2);
+            string header = ReadLocText(GetFieldValue<LocText>(this.overlay, StringTable.OP()));
+            if (!string.IsNullOrWhiteSpace(header)) { parts.Add(header); }
+            string status = ReadLocText(GetFieldValue<LocText>(this.overlay, StringTable.Op()));
+            if (!string.IsNullOrWhiteSpace(status)) { parts.Add(status); }
             // Joins up to two non-blank overlay texts. With neither present, the result is an
             // empty string.
-            return string.Join(StringTable.m(), list);
+            return string.Join(StringTable.m(), parts);
         }
 
         private Button GetCancelButton()

@@ -132,22 +132,22 @@ namespace Accessibility2
             }
             // Only active, enabled buttons are listed, ordered top to bottom and then left to
             // right.
-            List<UnityEngine.UI.Selectable> list = this.overlay.GetComponentsInChildren<UnityEngine.UI.Button>(false).Where(button => button.isActiveAndEnabled).OrderBy(button => GetSortKey(button.transform)).Cast<UnityEngine.UI.Selectable>().ToList();
-            this.navigator.SetItems(list, null);
+            List<UnityEngine.UI.Selectable> buttons = this.overlay.GetComponentsInChildren<UnityEngine.UI.Button>(false).Where(button => button.isActiveAndEnabled).OrderBy(button => GetSortKey(button.transform)).Cast<UnityEngine.UI.Selectable>().ToList();
+            this.navigator.SetItems(buttons, null);
             // Set after SetItems each time, so the row of buttons can always be walked sideways.
             this.navigator.AllowHorizontal = true;
             if (!announce)
             {
                 return;
             }
-            string text = this.BuildTitle();
+            string title = this.BuildTitle();
             // The title interrupts; the first button is queued after it.
-            this.screenManager.Speech.Speak(string.IsNullOrWhiteSpace(text) ? this.Name : text, true);
-            if (list.Count > 0)
+            this.screenManager.Speech.Speak(string.IsNullOrWhiteSpace(title) ? this.Name : title, true);
+            if (buttons.Count > 0)
             {
                 this.navigator.MoveHorizontal(true, false);
             }
-            FileLogger.Log(string.Format(StringTable.Is(), text, list.Count));
+            FileLogger.Log(string.Format(StringTable.Is(), title, buttons.Count));
         }
 
         private string BuildTitle()
@@ -156,32 +156,32 @@ namespace Accessibility2
             {
                 return this.Name;
             }
-            List<string> list = new List<string>(2);
-            string text = GetText(GetFieldValue<LocText>(this.overlay, StringTable.IT()));
-            if (!string.IsNullOrWhiteSpace(text))
+            List<string> parts = new List<string>(2);
+            string title = GetText(GetFieldValue<LocText>(this.overlay, StringTable.IT()));
+            if (!string.IsNullOrWhiteSpace(title))
             {
-                list.Add(text);
+                parts.Add(title);
             }
-            string text2 = GetText(GetFieldValue<LocText>(this.overlay, StringTable.It()));
-            if (!string.IsNullOrWhiteSpace(text2))
+            string body = GetText(GetFieldValue<LocText>(this.overlay, StringTable.It()));
+            if (!string.IsNullOrWhiteSpace(body))
             {
-                list.Add(text2);
+                parts.Add(body);
             }
-            if (list.Count == 0)
+            if (parts.Count == 0)
             {
                 return this.Name;
             }
             // Title and body are joined; a missing one is left out, and if both are missing Name
             // is used.
-            return string.Join(StringTable.m(), list);
+            return string.Join(StringTable.m(), parts);
         }
 
         private static string GetText(LocText text)
         {
-            string text2 = (text != null) ? text.CurrentText : null;
-            if (!string.IsNullOrWhiteSpace(text2))
+            string currentText = (text != null) ? text.CurrentText : null;
+            if (!string.IsNullOrWhiteSpace(currentText))
             {
-                return text2;
+                return currentText;
             }
             return null;
         }

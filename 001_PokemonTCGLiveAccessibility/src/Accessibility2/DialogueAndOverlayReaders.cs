@@ -81,18 +81,18 @@ internal sealed class DialogueReader : INamedTarget
     public static void ApplyPatches(Harmony harmony, ScreenManager manager)
     {
         new DialogueReader(manager);
-        MethodInfo methodInfo = AccessTools.Method(typeof(DialogueManager), StringTable.Ji(), null, null);
-        if (methodInfo == null)
+        MethodInfo setSpeakerMethod = AccessTools.Method(typeof(DialogueManager), StringTable.Ji(), null, null);
+        if (setSpeakerMethod == null)
         {
             FileLogger.LogError(StringTable.JJ());
             return;
         }
 
-        harmony.Patch(methodInfo, null, new HarmonyMethod(AccessTools.Method(typeof(DialogueReader), StringTable.Jj(), null, null)), null, null);
-        MethodInfo methodInfo2 = AccessTools.Method(typeof(DialogueManager), StringTable.JK(), null, null);
-        if (methodInfo2 != null)
+        harmony.Patch(setSpeakerMethod, null, new HarmonyMethod(AccessTools.Method(typeof(DialogueReader), StringTable.Jj(), null, null)), null, null);
+        MethodInfo hideDialogueMethod = AccessTools.Method(typeof(DialogueManager), StringTable.JK(), null, null);
+        if (hideDialogueMethod != null)
         {
-            harmony.Patch(methodInfo2, null, new HarmonyMethod(AccessTools.Method(typeof(DialogueReader), StringTable.Jk(), null, null)), null, null);
+            harmony.Patch(hideDialogueMethod, null, new HarmonyMethod(AccessTools.Method(typeof(DialogueReader), StringTable.Jk(), null, null)), null, null);
         }
 
         FileLogger.Log(StringTable.JL());
@@ -258,9 +258,9 @@ internal sealed class DialogueReader : INamedTarget
 
         // Any value that is not a bool, including a missing field, counts as an active choice.
         object value = typeof(DialogueManager).GetField("choicesObj", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(manager);
-        if (value is bool)
+        if (value is bool choiceActive)
         {
-            return (bool)value;
+            return choiceActive;
         }
 
         return true;
@@ -268,21 +268,21 @@ internal sealed class DialogueReader : INamedTarget
 
     private void Speak()
     {
-        string text = DialogueReader.GetDialogueText();
-        if (string.IsNullOrWhiteSpace(text))
+        string line = DialogueReader.GetDialogueText();
+        if (string.IsNullOrWhiteSpace(line))
         {
             return;
         }
 
         // Skips repeats. Both speaker changes and focus events call Speak, so the same line can
         // arrive more than once.
-        if (text == this.lastSpokenText)
+        if (line == this.lastSpokenText)
         {
             return;
         }
 
-        this.lastSpokenText = text;
-        this.manager.Speech.A(text, true);
+        this.lastSpokenText = line;
+        this.manager.Speech.A(line, true);
     }
 
     private static string GetDialogueText()
@@ -331,14 +331,14 @@ internal sealed class ErrorOverlayReader : INamedTarget
     public static void ApplyPatches(Harmony harmony, ScreenManager manager)
     {
         new ErrorOverlayReader(manager);
-        MethodInfo methodInfo = AccessTools.Method(typeof(OverlayScreenGroup), "Activate", Type.EmptyTypes, null);
-        if (methodInfo == null)
+        MethodInfo activateMethod = AccessTools.Method(typeof(OverlayScreenGroup), "Activate", Type.EmptyTypes, null);
+        if (activateMethod == null)
         {
             FileLogger.LogError(StringTable.Jo());
             return;
         }
 
-        harmony.Patch(methodInfo, null, new HarmonyMethod(AccessTools.Method(typeof(ErrorOverlayReader), StringTable.IA(), null, null)), null, null);
+        harmony.Patch(activateMethod, null, new HarmonyMethod(AccessTools.Method(typeof(ErrorOverlayReader), StringTable.IA(), null, null)), null, null);
         FileLogger.Log(StringTable.JP());
     }
 
@@ -445,27 +445,27 @@ internal sealed class ErrorOverlayReader : INamedTarget
         }
 
         // Only active buttons are read, in top-to-bottom, left-to-right order.
-        List<Selectable> list = (from button in this.overlay.GetComponentsInChildren<Button>(false)
+        List<Selectable> buttons = (from button in this.overlay.GetComponentsInChildren<Button>(false)
             where button.isActiveAndEnabled
             orderby ErrorOverlayReader.GetScreenOrder(button.transform)
             select button).Cast<Selectable>().ToList();
-        this.navigator.SetItems(list, null);
+        this.navigator.SetItems(buttons, null);
         this.navigator.AllowHorizontal = true;
         if (!refreshAnnouncement)
         {
             return;
         }
 
-        string text = this.GetMessage();
+        string message = this.GetMessage();
         // Falls back to Name when neither text field gives text, so something is always spoken.
-        this.manager.Speech.A(string.IsNullOrWhiteSpace(text) ? Name : text, true);
-        if (list.Count > 0)
+        this.manager.Speech.A(string.IsNullOrWhiteSpace(message) ? Name : message, true);
+        if (buttons.Count > 0)
         {
             // Moves onto the first button so it is announced right after the message.
             this.navigator.MoveHorizontal(true, false);
         }
 
-        FileLogger.Log($"{text} ({list.Count})");
+        FileLogger.Log($"{message} ({buttons.Count})");
     }
 
     private string GetMessage()
@@ -475,24 +475,24 @@ internal sealed class ErrorOverlayReader : INamedTarget
             return "";
         }
 
-        List<string> list = new List<string>(2);
+        List<string> parts = new List<string>(2);
         // Each part prefers the LocText field and uses the TMP_Text field when the first is
         // missing or blank.
-        string text = ErrorOverlayReader.GetText(ErrorOverlayReader.GetField<LocText>(this.overlay, StringTable.JR())) ?? ErrorOverlayReader.GetText(ErrorOverlayReader.GetField<TMP_Text>(this.overlay, StringTable.Jr()));
-        if (!string.IsNullOrWhiteSpace(text))
+        string error = ErrorOverlayReader.GetText(ErrorOverlayReader.GetField<LocText>(this.overlay, StringTable.JR())) ?? ErrorOverlayReader.GetText(ErrorOverlayReader.GetField<TMP_Text>(this.overlay, StringTable.Jr()));
+        if (!string.IsNullOrWhiteSpace(error))
         {
-            list.Add(text);
+            parts.Add(error);
         }
 
-        string text2 = ErrorOverlayReader.GetText(ErrorOverlayReader.GetField<LocText>(this.overlay, StringTable.JS())) ?? ErrorOverlayReader.GetText(ErrorOverlayReader.GetField<TMP_Text>(this.overlay, StringTable.Js()));
-        if (!string.IsNullOrWhiteSpace(text2))
+        string userAction = ErrorOverlayReader.GetText(ErrorOverlayReader.GetField<LocText>(this.overlay, StringTable.JS())) ?? ErrorOverlayReader.GetText(ErrorOverlayReader.GetField<TMP_Text>(this.overlay, StringTable.Js()));
+        if (!string.IsNullOrWhiteSpace(userAction))
         {
-            list.Add(text2);
+            parts.Add(userAction);
         }
 
         // Blank parts are dropped, so an overlay with no text gives an empty string, not a lone
         // separator.
-        return string.Join(". ", list);
+        return string.Join(". ", parts);
     }
 
     private static string GetText(LocText locText)
@@ -581,14 +581,14 @@ internal sealed class FriendOptionsReader : INamedTarget
     public static void ApplyPatches(Harmony harmony, ScreenManager manager)
     {
         new FriendOptionsReader(manager);
-        MethodInfo methodInfo = AccessTools.Method(typeof(OverlayScreenGroup), "Activate", Type.EmptyTypes, null);
-        if (methodInfo == null)
+        MethodInfo activateMethod = AccessTools.Method(typeof(OverlayScreenGroup), "Activate", Type.EmptyTypes, null);
+        if (activateMethod == null)
         {
             FileLogger.LogError(StringTable.JT());
             return;
         }
 
-        harmony.Patch(methodInfo, null, new HarmonyMethod(AccessTools.Method(typeof(FriendOptionsReader), StringTable.IA(), null, null)), null, null);
+        harmony.Patch(activateMethod, null, new HarmonyMethod(AccessTools.Method(typeof(FriendOptionsReader), StringTable.IA(), null, null)), null, null);
         FileLogger.Log(StringTable.Jt());
     }
 
@@ -689,22 +689,22 @@ internal sealed class FriendOptionsReader : INamedTarget
 
         // List order is the two named close buttons, then the Close entry; GetLabel speaks the
         // Close entry as "Close".
-        List<Selectable> list = new List<Selectable>();
-        Button button = FriendOptionsReader.GetField<Button>(this.overlay, "closeButton");
-        Button button2 = FriendOptionsReader.GetField<Button>(this.overlay, "paneCloseButton");
+        List<Selectable> items = new List<Selectable>();
+        Button closeButton = FriendOptionsReader.GetField<Button>(this.overlay, "closeButton");
+        Button paneCloseButton = FriendOptionsReader.GetField<Button>(this.overlay, "paneCloseButton");
         // Buttons already listed go into this set so the scan below does not add them twice, and
         // LogButtons can mark them as shown.
         HashSet<Button> shown = new HashSet<Button>();
-        if (button != null && button.isActiveAndEnabled)
+        if (closeButton != null && closeButton.isActiveAndEnabled)
         {
-            list.Add(button);
-            shown.Add(button);
+            items.Add(closeButton);
+            shown.Add(closeButton);
         }
 
-        if (button2 != null && button2.isActiveAndEnabled)
+        if (paneCloseButton != null && paneCloseButton.isActiveAndEnabled)
         {
-            list.Add(button2);
-            shown.Add(button2);
+            items.Add(paneCloseButton);
+            shown.Add(paneCloseButton);
         }
 
         // Buttons nested inside other buttons and full-screen buttons are skipped.
@@ -722,10 +722,10 @@ internal sealed class FriendOptionsReader : INamedTarget
             select candidate).FirstOrDefault() ?? buttons.FirstOrDefault();
         if (this.closeTarget != null)
         {
-            list.Add(this.closeTarget);
+            items.Add(this.closeTarget);
         }
 
-        this.navigator.SetItems(list, new GridNavigator.LabelResolver(this.GetLabel));
+        this.navigator.SetItems(items, new GridNavigator.LabelResolver(this.GetLabel));
         this.navigator.AllowVertical = true;
         this.navigator.AllowHorizontal = true;
         if (!refreshAnnouncement)
@@ -733,9 +733,9 @@ internal sealed class FriendOptionsReader : INamedTarget
             return;
         }
 
-        string text = this.GetHeader();
-        this.manager.Speech.A(string.IsNullOrWhiteSpace(text) ? Name : text, true);
-        if (list.Count > 0)
+        string header = this.GetHeader();
+        this.manager.Speech.A(string.IsNullOrWhiteSpace(header) ? Name : header, true);
+        if (items.Count > 0)
         {
             this.navigator.MoveHorizontal(true, false);
         }
@@ -757,10 +757,10 @@ internal sealed class FriendOptionsReader : INamedTarget
     {
         TMP_Text header = FriendOptionsReader.GetField<TMP_Text>(this.overlay, "headerText");
         // A blank header falls back to Name, so GetHeader never returns empty.
-        string text = (header != null) ? header.text : null;
-        if (!string.IsNullOrWhiteSpace(text))
+        string headerText = (header != null) ? header.text : null;
+        if (!string.IsNullOrWhiteSpace(headerText))
         {
-            return text.Trim();
+            return headerText.Trim();
         }
 
         return Name;
@@ -791,21 +791,21 @@ internal sealed class FriendOptionsReader : INamedTarget
             return false;
         }
 
-        Canvas componentInParent = button.GetComponentInParent<Canvas>();
+        Canvas canvas = button.GetComponentInParent<Canvas>();
         // Screen-space overlay canvases need a null camera for WorldToScreenPoint; the other
         // render modes project through the canvas's world camera.
-        Camera camera = (componentInParent != null && componentInParent.renderMode != RenderMode.ScreenSpaceOverlay) ? componentInParent.worldCamera : null;
-        Vector3[] array = new Vector3[4];
-        rectTransform.GetWorldCorners(array);
+        Camera camera = (canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay) ? canvas.worldCamera : null;
+        Vector3[] corners = new Vector3[4];
+        rectTransform.GetWorldCorners(corners);
         // Corners 0 and 2 are bottom-left and top-right, so their difference spans the whole rect.
-        Vector2 vector = RectTransformUtility.WorldToScreenPoint(camera, array[0]);
-        Vector2 vector2 = RectTransformUtility.WorldToScreenPoint(camera, array[2]);
-        float num = Mathf.Abs(vector2.x - vector.x);
-        float num2 = Mathf.Abs(vector2.y - vector.y);
+        Vector2 bottomLeft = RectTransformUtility.WorldToScreenPoint(camera, corners[0]);
+        Vector2 topRight = RectTransformUtility.WorldToScreenPoint(camera, corners[2]);
+        float width = Mathf.Abs(topRight.x - bottomLeft.x);
+        float height = Mathf.Abs(topRight.y - bottomLeft.y);
         // A button counts as full-screen when its on-screen area exceeds 60% of the screen.
         // Example: on 1920x1080 the limit is 0.6 * 2073600 = 1244160 square pixels, so a 1600x900
         // button (1440000) is left out.
-        return num * num2 > 0.6f * (float)Screen.width * (float)Screen.height;
+        return width * height > 0.6f * Screen.width * Screen.height;
     }
 
     private void LogButtons(HashSet<Button> shown)

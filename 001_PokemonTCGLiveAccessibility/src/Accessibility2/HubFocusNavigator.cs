@@ -54,17 +54,17 @@ namespace Accessibility2
             // The constructor stores itself in the static instance that the Harmony postfixes use.
             // A missing Activate method stops the install; the Deactivate patch is optional.
             new HubFocusNavigator(m);
-            MethodInfo? methodInfo = AccessTools.Method(typeof(HUBPlayScreenController), StringTable.dh());
-            if (methodInfo == null)
+            MethodInfo? activateMethod = AccessTools.Method(typeof(HUBPlayScreenController), StringTable.dh());
+            if (activateMethod == null)
             {
                 FileLogger.LogError(StringTable.lx());
                 return;
             }
-            harmony.Patch(methodInfo, null, new HarmonyMethod(AccessTools.Method(typeof(HubFocusNavigator), StringTable.IA())));
-            MethodInfo? methodInfo2 = AccessTools.Method(typeof(HUBPlayScreenController), StringTable.Jy());
-            if (methodInfo2 != null)
+            harmony.Patch(activateMethod, null, new HarmonyMethod(AccessTools.Method(typeof(HubFocusNavigator), StringTable.IA())));
+            MethodInfo? deactivateMethod = AccessTools.Method(typeof(HUBPlayScreenController), StringTable.Jy());
+            if (deactivateMethod != null)
             {
-                harmony.Patch(methodInfo2, null, new HarmonyMethod(AccessTools.Method(typeof(HubFocusNavigator), StringTable.Dq())));
+                harmony.Patch(deactivateMethod, null, new HarmonyMethod(AccessTools.Method(typeof(HubFocusNavigator), StringTable.Dq())));
             }
 
             FileLogger.Log(StringTable.lY());
@@ -218,8 +218,8 @@ namespace Accessibility2
             }
 
             // This is only range-checked from below. A currentMenu past the end would throw here.
-            int value = ((menus.Count > 0 && currentMenu >= 0) ? menus[currentMenu].Index : (-1));
-            return string.Format(StringTable.lZ(), currentMenu, value, GetMenuSignature());
+            int itemIndex = ((menus.Count > 0 && currentMenu >= 0) ? menus[currentMenu].Index : (-1));
+            return string.Format(StringTable.lZ(), currentMenu, itemIndex, GetMenuSignature());
         }
 
         public void Reset()
@@ -244,10 +244,10 @@ namespace Accessibility2
                 // buttons changed, so the menus are rebuilt and this frame's input is skipped.
                 // While the tutorial runs this check is skipped, so the single tutorial menu is
                 // not overwritten.
-                string text = GetContainerSignature();
-                if (text != lastContainerSignature)
+                string containerSignature = GetContainerSignature();
+                if (containerSignature != lastContainerSignature)
                 {
-                    lastContainerSignature = text;
+                    lastContainerSignature = containerSignature;
                     RebuildMenus();
                     return;
                 }
@@ -264,11 +264,11 @@ namespace Accessibility2
                 announcedInitially = false;
                 if (menus.Count > 1)
                 {
-                    bool flag = (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift));
+                    bool shiftHeld = (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift));
                     // The shift direction is added to the count before the modulo, so that going
                     // back from menu 0 wraps to the last menu rather than producing a negative
                     // index. With 3 menus, Shift+Tab from 0 gives (0-1+3)%3 = 2.
-                    currentMenu = (currentMenu + ((!flag) ? 1 : (-1)) + menus.Count) % menus.Count;
+                    currentMenu = (currentMenu + ((!shiftHeld) ? 1 : (-1)) + menus.Count) % menus.Count;
                     menus[currentMenu].MoveHorizontal(true, true);
                 }
                 return;
@@ -304,19 +304,19 @@ namespace Accessibility2
             if (Input.GetKeyDown(KeyCode.DownArrow) && currentMenu < menus.Count - 1 && menu.IsAtBottomRow)
             {
                 announcedInitially = false;
-                int currentColumn2 = menu.CurrentColumn;
+                int currentColumn = menu.CurrentColumn;
                 currentMenu++;
-                menus[currentMenu].MoveToRow(currentColumn2, true, true);
+                menus[currentMenu].MoveToRow(currentColumn, true, true);
                 return;
             }
 
-            bool key = Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter);
-            if (currentMenu == modeListIndex & key)
+            bool enterPressed = Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter);
+            if (currentMenu == modeListIndex & enterPressed)
             {
-                GridNavigator? menu2 = menu as GridNavigator;
-                if (menu2 != null)
+                GridNavigator? standardMenu = menu as GridNavigator;
+                if (standardMenu != null)
                 {
-                    Toggle? toggle = menu2.Current as Toggle;
+                    Toggle? toggle = standardMenu.Current as Toggle;
                     // Enter on a tab that is already on moves focus to the content menu, but only
                     // when that menu fits the selected mode and the mode animation has stopped. In
                     // every other case the tab is submitted and the jump waits for
@@ -328,7 +328,7 @@ namespace Accessibility2
                         menus[currentMenu].MoveToRow(-1, true, true);
                         return;
                     }
-                    menu2.SubmitCurrent(false);
+                    standardMenu.SubmitCurrent(false);
                     announcedInitially = true;
                     return;
                 }
@@ -385,15 +385,15 @@ namespace Accessibility2
                 : null);
             HashSet<Selectable> containerModeListItems = new HashSet<Selectable>();
             List<Selectable> candidates = new List<Selectable>();
-            HUBTopController_L hUBTopController_L = UnityEngine.Object.FindAnyObjectByType<HUBTopController_L>();
-            if (hUBTopController_L != null)
+            HUBTopController_L topController = UnityEngine.Object.FindAnyObjectByType<HUBTopController_L>();
+            if (topController != null)
             {
-                List<PersistentNavButtonGroup>? list = GetComponentInParentField<List<PersistentNavButtonGroup>>(hUBTopController_L, StringTable.aS());
-                if (list != null)
+                List<PersistentNavButtonGroup>? navGroups = GetComponentInParentField<List<PersistentNavButtonGroup>>(topController, StringTable.aS());
+                if (navGroups != null)
                 {
-                    foreach (PersistentNavButtonGroup item in list)
+                    foreach (PersistentNavButtonGroup navGroup in navGroups)
                     {
-                        Button? button = ((item != null) ? GetComponentInParentField<Button>(item, StringTable.Kg()) : null);
+                        Button? button = ((navGroup != null) ? GetComponentInParentField<Button>(navGroup, StringTable.Kg()) : null);
                         if (button != null && button!.isActiveAndEnabled && button.IsInteractable())
                         {
                             candidates.Add(button);
@@ -401,38 +401,38 @@ namespace Accessibility2
                     }
                 }
 
-                Transform? transform = GetComponentInParentField<Transform>(hUBTopController_L, StringTable.KH());
-                Button? button2 = ((transform != null) ? transform!.GetComponent<Button>() : null);
-                if (button2 != null && button2!.isActiveAndEnabled && button2.IsInteractable())
+                Transform? settingsTransform = GetComponentInParentField<Transform>(topController, StringTable.KH());
+                Button? settingsButton = ((settingsTransform != null) ? settingsTransform!.GetComponent<Button>() : null);
+                if (settingsButton != null && settingsButton!.isActiveAndEnabled && settingsButton.IsInteractable())
                 {
-                    candidates.Add(button2);
+                    candidates.Add(settingsButton);
                 }
             }
 
             if (candidates.Count > 0)
             {
-                List<Selectable> items = candidates.OrderBy(delegate (Selectable s) { return GetScreenOrder(s.transform); }).ToList();
-                foreach (Selectable item2 in items)
+                List<Selectable> topItems = candidates.OrderBy(delegate (Selectable s) { return GetScreenOrder(s.transform); }).ToList();
+                foreach (Selectable topItem in topItems)
                 {
-                    containerModeListItems.Add(item2);
+                    containerModeListItems.Add(topItem);
                 }
 
-                AddMenu(items, SelectableLabelResolver.GetNavGroupLabel, radioToggleMode: false);
+                AddMenu(topItems, SelectableLabelResolver.GetNavGroupLabel, radioToggleMode: false);
             }
 
             if (gameModeController != null)
             {
-                List<Selectable> items2 = (from t in gameModeController!.GetComponentsInChildren<PageDragTab>(false).Select((PageDragTab t) => t.toggle).Where((Toggle t) => t != null && t.isActiveAndEnabled).Cast<Selectable>()
-                                           orderby GetScreenOrder(t.transform)
-                                           select t).ToList();
-                foreach (Selectable item3 in items2)
+                List<Selectable> modeTabItems = (from t in gameModeController!.GetComponentsInChildren<PageDragTab>(false).Select((PageDragTab t) => t.toggle).Where((Toggle t) => t != null && t.isActiveAndEnabled).Cast<Selectable>()
+                                                 orderby GetScreenOrder(t.transform)
+                                                 select t).ToList();
+                foreach (Selectable modeTabItem in modeTabItems)
                 {
-                    containerModeListItems.Add(item3);
+                    containerModeListItems.Add(modeTabItem);
                 }
 
-                if (items2.Count > 0)
+                if (modeTabItems.Count > 0)
                 {
-                    AddMenu(items2, GetModeTabLabel, radioToggleMode: true, StringTable.MA());
+                    AddMenu(modeTabItems, GetModeTabLabel, radioToggleMode: true, StringTable.MA());
                     // The mode-tab menu index is recorded so that Up/Down, Enter and the default
                     // focus can treat it specially. It stays -1 when no tab is active.
                     modeListIndex = menus.Count - 1;
@@ -442,10 +442,10 @@ namespace Accessibility2
             Transform? excludedRoot = null;
             if (gameModeController != null)
             {
-                GameObject? gameObject = GetComponentInParentField<GameObject>(gameModeController!, StringTable.Ma());
-                if (gameObject != null && gameObject!.activeInHierarchy)
+                GameObject? excludedObject = GetComponentInParentField<GameObject>(gameModeController!, StringTable.Ma());
+                if (excludedObject != null && excludedObject!.activeInHierarchy)
                 {
-                    excludedRoot = gameObject.transform;
+                    excludedRoot = excludedObject.transform;
                 }
             }
 
@@ -461,13 +461,13 @@ namespace Accessibility2
             {
                 if (HUBGameModeController.gameplayType == BuyInGameplayType)
                 {
-                    BuyInNavigator c = new BuyInNavigator(menuManager.Speech, new Action(OnBuyInChanged));
+                    BuyInNavigator buyInMenu = new BuyInNavigator(menuManager.Speech, new Action(OnBuyInChanged));
                     // An empty buy-in navigator falls back to the ordinary popup scan, so the
                     // content slot is not left empty.
-                    if (c != null && c.Count > 0)
+                    if (buyInMenu != null && buyInMenu.Count > 0)
                     {
-                        fuseDepositMenu = c;
-                        menus.Add(c);
+                        fuseDepositMenu = buyInMenu;
+                        menus.Add(buyInMenu);
                         fuseDepositMenuIndex = menus.Count - 1;
                     }
                     else
@@ -486,15 +486,15 @@ namespace Accessibility2
             // twice.
             if (excludedRoot != null)
             {
-                List<Selectable> items3 = (from s in excludedRoot!.GetComponentsInChildren<Selectable>(false)
-                                           where s is Button || s is Toggle
-                                           where s.isActiveAndEnabled
-                                           where !containerModeListItems.Contains(s)
-                                           orderby GetScreenOrder(s.transform)
-                                           select s).ToList();
-                if (items3.Count > 0)
+                List<Selectable> excludedItems = (from s in excludedRoot!.GetComponentsInChildren<Selectable>(false)
+                                                  where s is Button || s is Toggle
+                                                  where s.isActiveAndEnabled
+                                                  where !containerModeListItems.Contains(s)
+                                                  orderby GetScreenOrder(s.transform)
+                                                  select s).ToList();
+                if (excludedItems.Count > 0)
                 {
-                    AddMenu(items3, null, radioToggleMode: false);
+                    AddMenu(excludedItems, null, radioToggleMode: false);
                 }
             }
 
@@ -616,22 +616,21 @@ namespace Accessibility2
 
         private string GetContainerSignature()
         {
-            string text = StringTable.K();
+            string activeTabName = StringTable.K();
             if (modeTabs != null)
             {
-                PageDragTab[] array = modeTabs;
-                foreach (PageDragTab pageDragTab in array)
+                foreach (PageDragTab tab in modeTabs)
                 {
-                    if (pageDragTab != null && pageDragTab.toggle != null && pageDragTab.toggle.isOn)
+                    if (tab != null && tab.toggle != null && tab.toggle.isOn)
                     {
-                        text = pageDragTab.gameObject.name;
+                        activeTabName = tab.gameObject.name;
                         break;
                     }
                 }
             }
             // The signature joins the active tab's object name, the classroom-list visibility and
             // the button signature. Any change in one of them makes Reset rebuild the menus.
-            return text + StringTable.MC() + (ClassroomListNavigator.IsShowing ? StringTable.Mc() : StringTable.KQ()) + StringTable.MC() + GetButtonSignature();
+            return activeTabName + StringTable.MC() + (ClassroomListNavigator.IsShowing ? StringTable.Mc() : StringTable.KQ()) + StringTable.MC() + GetButtonSignature();
         }
 
         private string GetButtonSignature()
@@ -650,8 +649,7 @@ namespace Accessibility2
                 {
                     return;
                 }
-                Selectable[] componentsInChildren = component!.GetComponentsInChildren<Selectable>(false);
-                foreach (Selectable selectable in componentsInChildren)
+                foreach (Selectable selectable in component!.GetComponentsInChildren<Selectable>(false))
                 {
                     if (selectable is Button || selectable is Toggle)
                     {
@@ -694,7 +692,7 @@ namespace Accessibility2
 
         private void RebuildMenus()
         {
-            int num = currentMenu;
+            int previousMenu = currentMenu;
             BuildMenus();
             if (menus.Count == 0)
             {
@@ -703,7 +701,7 @@ namespace Accessibility2
             }
             // The previous menu index is kept across a rebuild but clamped: with 2 new menus, an
             // old index of 4 becomes 1. A -1 falls back to the default menu.
-            currentMenu = Mathf.Clamp((num < 0) ? GetDefaultMenuIndex() : num, 0, menus.Count - 1);
+            currentMenu = Mathf.Clamp((previousMenu < 0) ? GetDefaultMenuIndex() : previousMenu, 0, menus.Count - 1);
             if (currentMenu == modeListIndex)
             {
                 FocusModeList(false, true);
@@ -732,20 +730,20 @@ namespace Accessibility2
 
         private bool IsModeAnimationIdle()
         {
-            HUBGameModeController? componentInParentField = ((screenController != null) ? GetComponentInParentField<HUBGameModeController>(screenController!, StringTable.lz()) : null);
-            if (componentInParentField == null)
+            HUBGameModeController? gameModeController = ((screenController != null) ? GetComponentInParentField<HUBGameModeController>(screenController!, StringTable.lz()) : null);
+            if (gameModeController == null)
             {
                 return true;
             }
-            Animator? componentInParentField2 = GetComponentInParentField<Animator>(componentInParentField!, StringTable.MD());
-            if (componentInParentField2 == null || !componentInParentField2!.isActiveAndEnabled)
+            Animator? modeAnimator = GetComponentInParentField<Animator>(gameModeController!, StringTable.MD());
+            if (modeAnimator == null || !modeAnimator!.isActiveAndEnabled)
             {
                 return true;
             }
             // The mode animator is idle when layer 0 is not in the named state and is not in a
             // transition. A missing or disabled animator counts as idle, so navigation is never
             // held up.
-            return !componentInParentField2.GetCurrentAnimatorStateInfo(0).IsName(StringTable.Md()) && !componentInParentField2.IsInTransition(0);
+            return !modeAnimator.GetCurrentAnimatorStateInfo(0).IsName(StringTable.Md()) && !modeAnimator.IsInTransition(0);
         }
 
         private void FocusModeList(bool speakGroupName, bool cancel = true)
@@ -826,10 +824,10 @@ namespace Accessibility2
             menus.Add(menu);
             // Only the first 20 item names are logged. The rest are logged as a count: 25 items
             // give 20 names plus a note of 5 more.
-            string arg = string.Join(StringTable.d(), from s in items.Take(20)
-                                                      select (s != null) ? s.gameObject.name : StringTable.Mz());
-            string arg2 = ((items.Count > 20) ? string.Format(StringTable.lw(), items.Count - 20) : string.Empty);
-            FileLogger.Log(string.Format(StringTable.ME(), menus.Count, items.Count, arg, arg2));
+            string itemNames = string.Join(StringTable.d(), from s in items.Take(20)
+                                                            select (s != null) ? s.gameObject.name : StringTable.Mz());
+            string moreNote = ((items.Count > 20) ? string.Format(StringTable.lw(), items.Count - 20) : string.Empty);
+            FileLogger.Log(string.Format(StringTable.ME(), menus.Count, items.Count, itemNames, moreNote));
         }
 
         private static bool IsExcludedByName(Selectable target)
@@ -843,49 +841,49 @@ namespace Accessibility2
             {
                 return StringTable.Mf();
             }
-            string text = GridNavigator.GetLabel(target);
-            MenuCarouselElementUi componentInParent = target.GetComponentInParent<MenuCarouselElementUi>();
+            string label = GridNavigator.GetLabel(target);
+            MenuCarouselElementUi carouselElement = target.GetComponentInParent<MenuCarouselElementUi>();
             // Marks the carousel entry whose game mode matches the one currently selected.
-            if (componentInParent != null && componentInParent.GameMode == HUBGameModeController.gameMode)
+            if (carouselElement != null && carouselElement.GameMode == HUBGameModeController.gameMode)
             {
-                text += StringTable.BM();
+                label += StringTable.BM();
             }
-            return text;
+            return label;
         }
 
         private static string GetModeTabLabel(Selectable target)
         {
-            string? text = null;
-            PageDragTab component = target.GetComponent<PageDragTab>();
-            if (component != null)
+            string? label = null;
+            PageDragTab tab = target.GetComponent<PageDragTab>();
+            if (tab != null)
             {
-                string locTextID = component.GetLocTextID();
+                string locTextID = tab.GetLocTextID();
                 if (!string.IsNullOrEmpty(locTextID))
                 {
-                    string? @string = TPCI.Localization.LocalizationManager.Instance?.GetString(locTextID);
+                    string? localized = TPCI.Localization.LocalizationManager.Instance?.GetString(locTextID);
                     // A localized string containing the marker string is rejected, and the label
                     // falls back to the tab's text or its object name.
-                    if (!string.IsNullOrWhiteSpace(@string) && !@string!.Contains(StringTable.a()))
+                    if (!string.IsNullOrWhiteSpace(localized) && !localized!.Contains(StringTable.a()))
                     {
-                        text = @string;
+                        label = localized;
                     }
                 }
             }
-            if (string.IsNullOrEmpty(text))
+            if (string.IsNullOrEmpty(label))
             {
-                TMP_Text componentInChildren = target.GetComponentInChildren<TMP_Text>(false);
-                text = ((!(componentInChildren != null) || string.IsNullOrEmpty(componentInChildren.text)) ? target.gameObject.name : componentInChildren.text);
+                TMP_Text tabText = target.GetComponentInChildren<TMP_Text>(false);
+                label = ((!(tabText != null) || string.IsNullOrEmpty(tabText.text)) ? target.gameObject.name : tabText.text);
             }
             Toggle? toggle = target as Toggle;
-            bool flag = (((object?)toggle != null) && toggle!.isOn);
-            string text2 = (flag ? StringTable.Km() : StringTable.ki());
+            bool isOn = (((object?)toggle != null) && toggle!.isOn);
+            string state = (isOn ? StringTable.Km() : StringTable.ki());
             // A tab that is both off and not interactable gets an extra suffix. A tab that is on
             // never gets it, even when it cannot be clicked.
-            if (!(target.interactable | flag))
+            if (!(target.interactable | isOn))
             {
-                return text + StringTable.d() + text2 + StringTable.DV();
+                return label + StringTable.d() + state + StringTable.DV();
             }
-            return text + StringTable.d() + text2;
+            return label + StringTable.d() + state;
         }
 
         private void SubscribeFocusChanged()
@@ -929,15 +927,15 @@ namespace Accessibility2
         /// a base class. The first field found with that name wins. A value of another type yields
         /// null rather than throwing.
         /// </summary>
-        private static T? GetComponentInParentField<T>(object obj, string fieldName) where T : class
+        private static T? GetComponentInParentField<T>(object target, string fieldName) where T : class
         {
-            Type type = obj.GetType();
+            Type type = target.GetType();
             while (type != null)
             {
                 FieldInfo field = type.GetField(fieldName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 if (field != null)
                 {
-                    return field.GetValue(obj) as T;
+                    return field.GetValue(target) as T;
                 }
                 type = type.BaseType;
             }

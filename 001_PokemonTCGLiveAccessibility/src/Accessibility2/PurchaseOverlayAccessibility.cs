@@ -153,8 +153,8 @@ namespace Accessibility2
                 return StringTable.Ii();
             }
 
-            ICardDataRow icardDataRow = this.GetPreviewedCard();
-            return string.Format(StringTable.IJ(), this.focus, icardDataRow != null ? icardDataRow.CardID : null, this.GetOwnedQuantity(icardDataRow));
+            ICardDataRow previewedCard = this.GetPreviewedCard();
+            return string.Format(StringTable.IJ(), this.focus, previewedCard != null ? previewedCard.CardID : null, this.GetOwnedQuantity(previewedCard));
         }
 
         public void Reset()
@@ -238,39 +238,39 @@ namespace Accessibility2
         /// </summary>
         private List<PurchaseFocus> GetSections()
         {
-            List<PurchaseFocus> list = new List<PurchaseFocus>
+            List<PurchaseFocus> sections = new List<PurchaseFocus>
             {
                 PurchaseFocus.Card
             };
             if (this.IsPurchaseButtonAvailable())
             {
-                list.Add(PurchaseFocus.PurchaseButton);
+                sections.Add(PurchaseFocus.PurchaseButton);
             }
             this.EnsureDetailLines();
             if (this.detailLines.Count > 0)
             {
-                list.Add(PurchaseFocus.Details);
+                sections.Add(PurchaseFocus.Details);
             }
-            return list;
+            return sections;
         }
 
         private void MoveSection(int direction)
         {
-            List<PurchaseFocus> list = this.GetSections();
-            int num = list.IndexOf(this.focus);
+            List<PurchaseFocus> sections = this.GetSections();
+            int currentIndex = sections.IndexOf(this.focus);
             // The focused section may have dropped out of the list, for example when the button
             // hid; counting from the first entry keeps movement possible.
-            if (num < 0)
+            if (currentIndex < 0)
             {
-                num = 0;
+                currentIndex = 0;
             }
-            int num2 = num + direction;
+            int targetIndex = currentIndex + direction;
             // Movement stops at both ends rather than wrapping.
-            if (num2 < 0 || num2 >= list.Count)
+            if (targetIndex < 0 || targetIndex >= sections.Count)
             {
                 return;
             }
-            this.focus = list[num2];
+            this.focus = sections[targetIndex];
             this.AnnounceSection();
         }
 
@@ -334,36 +334,36 @@ namespace Accessibility2
 
         private void Announce(bool interrupt)
         {
-            ICardDataRow icardDataRow = this.GetPreviewedCard();
-            if (icardDataRow == null)
+            ICardDataRow previewedCard = this.GetPreviewedCard();
+            if (previewedCard == null)
             {
                 this.screenManager.Speech.Speak(this.Name, interrupt);
                 return;
             }
-            CardDataRow cardDataRow = CardDatabaseManager.instance?.TryGetCardFromDatabase(icardDataRow.CardID);
-            string str = (cardDataRow != null) ? CardTextHelper.GetCardDisplayName(cardDataRow) : icardDataRow.CardID;
+            CardDataRow databaseCard = CardDatabaseManager.instance?.TryGetCardFromDatabase(previewedCard.CardID);
+            string cardName = (databaseCard != null) ? CardTextHelper.GetCardDisplayName(databaseCard) : previewedCard.CardID;
             // Rarity comes from the previewed row first and from the database row only when that
             // yields null.
-            string text = CardTextHelper.GetRarityWithVariant(icardDataRow) ?? CardTextHelper.GetRarityWithVariant(cardDataRow);
-            int num = this.GetOwnedQuantity(icardDataRow);
-            var stringBuilder = new System.Text.StringBuilder(str);
-            if (!string.IsNullOrEmpty(text))
+            string rarity = CardTextHelper.GetRarityWithVariant(previewedCard) ?? CardTextHelper.GetRarityWithVariant(databaseCard);
+            int owned = this.GetOwnedQuantity(previewedCard);
+            var announcement = new System.Text.StringBuilder(cardName);
+            if (!string.IsNullOrEmpty(rarity))
             {
-                stringBuilder.Append(StringTable.d()).Append(text);
+                announcement.Append(StringTable.d()).Append(rarity);
             }
-            string text2 = CardTextHelper.GetSetLabel(icardDataRow);
-            if (!string.IsNullOrEmpty(text2))
+            string setLabel = CardTextHelper.GetSetLabel(previewedCard);
+            if (!string.IsNullOrEmpty(setLabel))
             {
-                stringBuilder.Append(StringTable.d()).Append(text2);
+                announcement.Append(StringTable.d()).Append(setLabel);
             }
             // A count of zero or less is spoken with its own string instead of the formatted
             // count.
-            stringBuilder.Append((num > 0) ? string.Format(StringTable.Ij(), num) : StringTable.DX());
+            announcement.Append((owned > 0) ? string.Format(StringTable.Ij(), owned) : StringTable.DX());
             if (this.IsPurchaseButtonAvailable())
             {
-                stringBuilder.Append(StringTable.DY());
+                announcement.Append(StringTable.DY());
             }
-            this.screenManager.Speech.Speak(stringBuilder.ToString(), interrupt);
+            this.screenManager.Speech.Speak(announcement.ToString(), interrupt);
         }
 
         private Component GetPurchaseLabel()
@@ -384,21 +384,21 @@ namespace Accessibility2
 
         private UnityEngine.UI.Button GetPurchaseButton()
         {
-            Component component = this.GetPurchaseLabel();
+            Component label = this.GetPurchaseLabel();
             // Comparing with Unity's overloaded != also treats a destroyed component as missing.
-            if (!(component != null))
+            if (!(label != null))
             {
                 return null;
             }
-            return component.GetComponentInParent<UnityEngine.UI.Button>(true);
+            return label.GetComponentInParent<UnityEngine.UI.Button>(true);
         }
 
         private bool IsPurchaseButtonAvailable()
         {
             // Either an active label or an enabled button in its parents counts as available, so
             // one lookup still works when the other fails.
-            Component component = this.GetPurchaseLabel();
-            if (component != null && component.gameObject.activeInHierarchy)
+            Component label = this.GetPurchaseLabel();
+            if (label != null && label.gameObject.activeInHierarchy)
             {
                 return true;
             }
@@ -408,15 +408,15 @@ namespace Accessibility2
 
         private string BuildPurchaseButtonText()
         {
-            string text = StringTable.Du();
+            string buttonText = StringTable.Du();
             UnityEngine.UI.Button button = this.GetPurchaseButton();
             // The button is still offered when not interactable; only a suffix is added to the
             // spoken text.
             if (button != null && !button.IsInteractable())
             {
-                text += StringTable.DV();
+                buttonText += StringTable.DV();
             }
-            return text;
+            return buttonText;
         }
 
         private void Purchase()
@@ -438,25 +438,25 @@ namespace Accessibility2
 
         private void EnsureDetailLines()
         {
-            ICardDataRow icardDataRow = this.GetPreviewedCard();
-            if (icardDataRow == null)
+            ICardDataRow previewedCard = this.GetPreviewedCard();
+            if (previewedCard == null)
             {
                 this.detailLines.Clear();
                 this.detailCardId = null;
                 return;
             }
             // Lines are cached per card ID and rebuilt only when the previewed card changes.
-            if (this.detailCardId == icardDataRow.CardID)
+            if (this.detailCardId == previewedCard.CardID)
             {
                 return;
             }
             this.detailLines.Clear();
             try
             {
-                CardDataRow cardDataRow = CardDatabaseManager.instance?.TryGetCardFromDatabase(icardDataRow.CardID);
-                if (cardDataRow != null)
+                CardDataRow databaseCard = CardDatabaseManager.instance?.TryGetCardFromDatabase(previewedCard.CardID);
+                if (databaseCard != null)
                 {
-                    this.detailLines.AddRange(CardTextHelper.GetDetailLines(cardDataRow));
+                    this.detailLines.AddRange(CardTextHelper.GetDetailLines(databaseCard));
                 }
             }
             catch
@@ -464,7 +464,7 @@ namespace Accessibility2
             }
             // The ID is stored even when the lookup failed, so an empty list is not retried on
             // each keypress.
-            this.detailCardId = icardDataRow.CardID;
+            this.detailCardId = previewedCard.CardID;
         }
 
         private void MoveDetail(int direction)
@@ -474,12 +474,12 @@ namespace Accessibility2
             {
                 return;
             }
-            int num = this.detailIndex + direction;
-            if (num < 0 || num >= this.detailLines.Count)
+            int newIndex = this.detailIndex + direction;
+            if (newIndex < 0 || newIndex >= this.detailLines.Count)
             {
                 return;
             }
-            this.detailIndex = num;
+            this.detailIndex = newIndex;
             this.screenManager.Speech.Speak(this.detailLines[this.detailIndex], true);
         }
 

@@ -273,17 +273,16 @@ namespace Accessibility2
         {
             GameObject activeObject = GetFieldValue<GameObject>(target, activeFieldName);
             if (activeObject == null || !activeObject.activeInHierarchy) return;
-            string text = ReadText(GetFieldValue<Component>(target, textFieldName))?.Trim();
-            if (string.IsNullOrWhiteSpace(text)) return;
+            string valueText = ReadText(GetFieldValue<Component>(target, textFieldName))?.Trim();
+            if (string.IsNullOrWhiteSpace(valueText)) return;
             // A value without letters, such as a bare amount, gets its fallback label appended so
             // the number is spoken with context.
-            infos.Add(HasLetters(text) ? text : text + StringTable.G() + fallbackLabel);
+            infos.Add(HasLetters(valueText) ? valueText : valueText + StringTable.G() + fallbackLabel);
         }
 
         private static bool HasLetters(string value)
         {
-            string s = value;
-            for (int i = 0; i < s.Length; i++) if (char.IsLetter(s[i])) return true;
+            for (int i = 0; i < value.Length; i++) if (char.IsLetter(value[i])) return true;
             return false;
         }
 
@@ -291,9 +290,9 @@ namespace Accessibility2
         {
             Button button = activeOverlay?.collectAllButton;
             TMPro.TMP_Text label = button != null ? button.GetComponentInChildren<TMPro.TMP_Text>(false) : null;
-            string text = label != null && !string.IsNullOrWhiteSpace(label.text) ? label.text : StringTable.nb();
+            string labelText = label != null && !string.IsNullOrWhiteSpace(label.text) ? label.text : StringTable.nb();
             // A button that is shown but not interactable is still read, with an extra suffix.
-            return button != null && !button.IsInteractable() ? text + StringTable.DV() : text;
+            return button != null && !button.IsInteractable() ? labelText + StringTable.DV() : labelText;
         }
 
         private void ActivateCollectAll()
@@ -552,16 +551,15 @@ namespace Accessibility2
 
         private static string GetRewardValueText(Component header, string valueFieldName)
         {
-            Component value = GetFieldValue<Component>(header, valueFieldName);
-            return ReadText(value);
+            return ReadText(GetFieldValue<Component>(header, valueFieldName));
         }
 
         private static string ReadText(Component component)
         {
             if (component == null) return null;
-            TMPro.TMP_Text text = component.GetComponent<TMPro.TMP_Text>() ?? component.GetComponentInChildren<TMPro.TMP_Text>(false);
-            if (text == null || string.IsNullOrWhiteSpace(text.text)) return null;
-            return text.text;
+            TMPro.TMP_Text tmpText = component.GetComponent<TMPro.TMP_Text>() ?? component.GetComponentInChildren<TMPro.TMP_Text>(false);
+            if (tmpText == null || string.IsNullOrWhiteSpace(tmpText.text)) return null;
+            return tmpText.text;
         }
 
         /// <summary>

@@ -198,11 +198,11 @@ namespace Accessibility2
                 object dataObj = GetField(slot, "data");
                 // A missing or non-ItemData field becomes default(ItemData). The NONE check then
                 // skips it when that default is NONE.
-                ItemData data = dataObj is ItemData ? (ItemData)dataObj : default(ItemData);
+                ItemData data = dataObj is ItemData slotData ? slotData : default;
                 if (data.itemType == ItemData.ItemType.NONE)
                     continue;
                 object amountObj = GetField(slot, "amount");
-                int amount = amountObj is int ? (int)amountObj : 0;
+                int amount = amountObj is int slotAmount ? slotAmount : 0;
                 // A missing or non-positive slot amount falls back to the item's own amount, then
                 // to 1. For example, slot 0 with data 3 gives 3, and both 0 gives 1.
                 if (amount <= 0)

@@ -229,16 +229,16 @@ internal sealed class GridNavigator : IGridNavigator
 	// stepping direction (positive = down the list, negative = up).
 	private bool HasLiveItemBeyondRow(int direction)
 	{
-		int num = this.Columns;
-		if (num <= 0)
+		int columnCount = this.Columns;
+		if (columnCount <= 0)
 		{
 			return false;
 		}
-		int num2 = this.cursor / num;
+		int currentRow = this.cursor / columnCount;
 		for (int i = 0; i < this.items.Count; i++)
 		{
-			int num3 = i / num;
-			if (((direction > 0) ? (num3 > num2) : (num3 < num2)) && this.IsNavigable(this.items[i]))
+			int row = i / columnCount;
+			if (((direction > 0) ? (row > currentRow) : (row < currentRow)) && this.IsNavigable(this.items[i]))
 			{
 				return true;
 			}
@@ -282,7 +282,6 @@ internal sealed class GridNavigator : IGridNavigator
 	// leaving the selection untouched. When nothing is selected yet this selects the first live widget.
 	public bool MoveBy(int dx, int dy, bool announce = true)
 	{
-		int num;
 		// With no valid selection the direction is ignored and the first live widget is taken; the
 		// result is true only if one exists.
 		if (this.cursor < 0 || this.cursor >= this.items.Count)
@@ -290,12 +289,12 @@ internal sealed class GridNavigator : IGridNavigator
 			this.MoveHorizontal(announce, true);
 			return this.cursor >= 0;
 		}
-		num = GridNavigator.FindNearestInDirection(this.items, this.cursor, (float)dx, (float)dy);
-		if (num < 0)
+		int target = GridNavigator.FindNearestInDirection(this.items, this.cursor, dx, dy);
+		if (target < 0)
 		{
 			return false;
 		}
-		this.Select(num, announce, true, false);
+		this.Select(target, announce, true, false);
 		return true;
 	}
 
@@ -308,25 +307,25 @@ internal sealed class GridNavigator : IGridNavigator
 		{
 			return result;
 		}
-		Vector2 vector = GetCenter(list[from]);
-		float num = float.MaxValue;
+		Vector2 origin = GetCenter(list[from]);
+		float bestScore = float.MaxValue;
 		for (int k = 0; k < list.Count; k++)
 		{
 			if (k != from && !(list[k] == null) && list[k].isActiveAndEnabled)
 			{
-				float num2 = GetCenter(list[k]).x - vector.x;
-				float num3 = GetCenter(list[k]).y - vector.y;
+				float offsetX = GetCenter(list[k]).x - origin.x;
+				float offsetY = GetCenter(list[k]).y - origin.y;
 				// Dot product with the direction. It assumes unit steps such as (1,0) or (0,-1);
 				// larger dx/dy scale both terms and the 2-unit threshold along with them.
-				float num4 = num2 * dx + num3 * dy;
-				if (!(num4 <= 2f))
+				float along = offsetX * dx + offsetY * dy;
+				if (!(along <= 2f))
 				{
 					// Cross-product magnitude, i.e. the distance off the movement axis.
-					float num5 = Mathf.Abs(num2 * dy - num3 * dx);
-					float num6 = num4 + num5 * 2.5f;
-					if (num6 < num)
+					float across = Mathf.Abs(offsetX * dy - offsetY * dx);
+					float score = along + across * 2.5f;
+					if (score < bestScore)
 					{
-						num = num6;
+						bestScore = score;
 						result = k;
 					}
 				}
@@ -339,16 +338,15 @@ internal sealed class GridNavigator : IGridNavigator
 	public static Vector2 GetCenter(Selectable selectable)
 	{
 		RectTransform rectTransform = selectable.transform as RectTransform;
-		Vector3 position;
 		if (rectTransform != null)
 		{
-			Vector3[] array = new Vector3[4];
-			rectTransform.GetWorldCorners(array);
+			Vector3[] corners = new Vector3[4];
+			rectTransform.GetWorldCorners(corners);
 			// World corners run bottom-left, top-left, top-right, bottom-right, so the midpoint of
 			// corners 0 and 2 is the rect's centre. It works for rotated rects too.
-			return (array[0] + array[2]) * 0.5f;
+			return (corners[0] + corners[2]) * 0.5f;
 		}
-		position = selectable.transform.position;
+		Vector3 position = selectable.transform.position;
 		return new Vector2(position.x, position.y);
 	}
 
@@ -373,11 +371,9 @@ internal sealed class GridNavigator : IGridNavigator
 		// axis flags are kept and the column count is reset to 1.
 		if (this.items.Count > 1)
 		{
-			ValueTuple<bool, bool> valueTuple = GridNavigator.DetectLayoutAxes(this.items);
-			bool item = valueTuple.Item1;
-			bool item2 = valueTuple.Item2;
-			this.AllowVertical = item;
-			this.AllowHorizontal = item2;
+			var (vertical, horizontal) = GridNavigator.DetectLayoutAxes(this.items);
+			this.AllowVertical = vertical;
+			this.AllowHorizontal = horizontal;
 			this.columns = GridNavigator.CountColumns(this.items);
 			return;
 		}
@@ -405,30 +401,30 @@ internal sealed class GridNavigator : IGridNavigator
 		{
 			return 1;
 		}
-		float num = list[0].transform.position.y;
-		float num2 = 1f;
+		float firstRowY = list[0].transform.position.y;
+		float tolerance = 1f;
 		RectTransform rectTransform = list[0].transform as RectTransform;
 		if (rectTransform != null)
 		{
-			Vector3[] array = new Vector3[4];
-			rectTransform.GetWorldCorners(array);
-			num2 = Mathf.Max(1f, Mathf.Abs(array[1].y - array[0].y) * 0.5f);
+			Vector3[] corners = new Vector3[4];
+			rectTransform.GetWorldCorners(corners);
+			tolerance = Mathf.Max(1f, Mathf.Abs(corners[1].y - corners[0].y) * 0.5f);
 		}
-		int num3 = 0;
+		int count = 0;
 		for (int i = 0; i < list.Count; i++)
 		{
 			if (!(list[i] == null))
 			{
 				// Breaking on the first off-row widget means the list must be in row-major order
 				// for the count to hold.
-				if (!(Mathf.Abs(list[i].transform.position.y - num) <= num2))
+				if (!(Mathf.Abs(list[i].transform.position.y - firstRowY) <= tolerance))
 				{
 					break;
 				}
-				num3++;
+				count++;
 			}
 		}
-		return Mathf.Max(1, num3);
+		return Mathf.Max(1, count);
 	}
 
 	// Decides the movement axes (vertical, horizontal) from the spread of the widgets: a clearly wider
@@ -441,40 +437,40 @@ internal sealed class GridNavigator : IGridNavigator
 			// out as negative infinity and neither ratio test would pass, giving both axes.
 			return new ValueTuple<bool, bool>(true, false);
 		}
-		float num = float.MaxValue;
-		float num2 = float.MinValue;
-		float num3 = float.MaxValue;
-		float num4 = float.MinValue;
+		float minX = float.MaxValue;
+		float maxX = float.MinValue;
+		float minY = float.MaxValue;
+		float maxY = float.MinValue;
 		foreach (Selectable selectable in items)
 		{
 			if (!(selectable == null))
 			{
 				Vector3 position = selectable.transform.position;
-				if (position.x < num)
+				if (position.x < minX)
 				{
-					num = position.x;
+					minX = position.x;
 				}
-				if (position.x > num2)
+				if (position.x > maxX)
 				{
-					num2 = position.x;
+					maxX = position.x;
 				}
-				if (position.y < num3)
+				if (position.y < minY)
 				{
-					num3 = position.y;
+					minY = position.y;
 				}
-				if (position.y > num4)
+				if (position.y > maxY)
 				{
-					num4 = position.y;
+					maxY = position.y;
 				}
 			}
 		}
-		float num5 = num2 - num;
-		float num6 = num4 - num3;
-		if (num5 > num6 * 1.5f)
+		float width = maxX - minX;
+		float height = maxY - minY;
+		if (width > height * 1.5f)
 		{
 			return new ValueTuple<bool, bool>(false, true);
 		}
-		if (num6 > num5 * 1.5f)
+		if (height > width * 1.5f)
 		{
 			return new ValueTuple<bool, bool>(true, false);
 		}
@@ -512,14 +508,14 @@ internal sealed class GridNavigator : IGridNavigator
 		}
 		// Clamped so a first row shorter than Columns (fewer items than columns) never indexes
 		// past the list.
-		int num = Mathf.Min(this.Columns - 1, this.items.Count - 1);
-		int num2 = ((column < 0) ? 0 : Mathf.Min(column, num));
-		if (GridNavigator.IsLive(this.items[num2]))
+		int lastInRow = Mathf.Min(this.Columns - 1, this.items.Count - 1);
+		int target = ((column < 0) ? 0 : Mathf.Min(column, lastInRow));
+		if (GridNavigator.IsLive(this.items[target]))
 		{
-			this.Select(num2, announce, interrupt, true);
+			this.Select(target, announce, interrupt, true);
 			return;
 		}
-		for (int j = 0; j <= num; j++)
+		for (int j = 0; j <= lastInRow; j++)
 		{
 			if (GridNavigator.IsLive(this.items[j]))
 			{
@@ -561,15 +557,15 @@ internal sealed class GridNavigator : IGridNavigator
 		{
 			return;
 		}
-		int num = (this.items.Count - 1) / this.Columns * this.Columns;
-		int num2 = Mathf.Min(num + this.Columns - 1, this.items.Count - 1);
-		int num3 = ((column < 0) ? num : Mathf.Min(num + column, num2));
-		if (GridNavigator.IsLive(this.items[num3]))
+		int lastRowStart = (this.items.Count - 1) / this.Columns * this.Columns;
+		int lastRowEnd = Mathf.Min(lastRowStart + this.Columns - 1, this.items.Count - 1);
+		int target = ((column < 0) ? lastRowStart : Mathf.Min(lastRowStart + column, lastRowEnd));
+		if (GridNavigator.IsLive(this.items[target]))
 		{
-			this.Select(num3, announce, interrupt, true);
+			this.Select(target, announce, interrupt, true);
 			return;
 		}
-		for (int j = num; j <= num2; j++)
+		for (int j = lastRowStart; j <= lastRowEnd; j++)
 		{
 			if (GridNavigator.IsLive(this.items[j]))
 			{
@@ -863,10 +859,10 @@ internal sealed class GridNavigator : IGridNavigator
 	// Activates a text field on selection so typing goes into it.
 	private static void ActivateTextField(Selectable selectable)
 	{
-		TMP_InputField tMP_InputField = selectable as TMP_InputField;
-		if (tMP_InputField != null)
+		TMP_InputField tmpInputField = selectable as TMP_InputField;
+		if (tmpInputField != null)
 		{
-			tMP_InputField.ActivateInputField();
+			tmpInputField.ActivateInputField();
 			return;
 		}
 		InputField inputField = selectable as InputField;
@@ -884,13 +880,13 @@ internal sealed class GridNavigator : IGridNavigator
 		{
 			return;
 		}
-		TMP_InputField tMP_InputField = selectable as TMP_InputField;
-		if (tMP_InputField != null)
+		TMP_InputField tmpInputField = selectable as TMP_InputField;
+		if (tmpInputField != null)
 		{
-			if (!tMP_InputField.isFocused)
+			if (!tmpInputField.isFocused)
 			{
-				tMP_InputField.Select();
-				tMP_InputField.ActivateInputField();
+				tmpInputField.Select();
+				tmpInputField.ActivateInputField();
 				return;
 			}
 		}
@@ -908,12 +904,12 @@ internal sealed class GridNavigator : IGridNavigator
 	// Watches a text field so its edits are spoken and its caret can be tracked.
 	private void WatchTextField(Selectable selectable)
 	{
-		TMP_InputField tMP_InputField = selectable as TMP_InputField;
-		if (tMP_InputField != null)
+		TMP_InputField tmpInputField = selectable as TMP_InputField;
+		if (tmpInputField != null)
 		{
-			this.tmpField = tMP_InputField;
-			this.lastText = (tMP_InputField.text ?? string.Empty);
-			tMP_InputField.onValueChanged.AddListener(new UnityAction<string>(this.OnTextChanged));
+			this.tmpField = tmpInputField;
+			this.lastText = (tmpInputField.text ?? string.Empty);
+			tmpInputField.onValueChanged.AddListener(new UnityAction<string>(this.OnTextChanged));
 		}
 		else
 		{
@@ -987,9 +983,7 @@ internal sealed class GridNavigator : IGridNavigator
 	// resets the baseline, so an edit is not announced twice.
 	private void AnnounceCaret()
 	{
-		ValueTuple<string, int> state = this.ReadTextField();
-		string text = state.Item1;
-		int caret = state.Item2;
+		var (text, caret) = this.ReadTextField();
 		if (caret < 0)
 		{
 			return;
@@ -1055,17 +1049,17 @@ internal sealed class GridNavigator : IGridNavigator
 
 	private static bool IsTypingInTextField()
 	{
-		EventSystem current = EventSystem.current;
-		if (current == null)
+		EventSystem eventSystem = EventSystem.current;
+		if (eventSystem == null)
 		{
 			return false;
 		}
-		GameObject currentSelectedGameObject = current.currentSelectedGameObject;
-		if (currentSelectedGameObject == null)
+		GameObject selected = eventSystem.currentSelectedGameObject;
+		if (selected == null)
 		{
 			return false;
 		}
-		return ((currentSelectedGameObject.GetComponent<InputField>() != null) || (currentSelectedGameObject.GetComponent<TMP_InputField>() != null));
+		return ((selected.GetComponent<InputField>() != null) || (selected.GetComponent<TMP_InputField>() != null));
 	}
 
 	private bool IsCovered(Selectable selectable)
@@ -1076,12 +1070,12 @@ internal sealed class GridNavigator : IGridNavigator
 	// Whether a click at the centre of the widget's own rect would reach it.
 	public static bool IsHitByPointer(Selectable selectable)
 	{
-		EventSystem current = EventSystem.current;
-		if (current == null)
+		EventSystem eventSystem = EventSystem.current;
+		if (eventSystem == null)
 		{
 			return true;
 		}
-		return GridNavigator.IsHitByRaycast(selectable, new PointerEventData(current), new List<RaycastResult>(8));
+		return GridNavigator.IsHitByRaycast(selectable, new PointerEventData(eventSystem), new List<RaycastResult>(8));
 	}
 
 	// Raycasts at the widget's centre and checks whether the topmost hit is the widget or one of its children.
@@ -1091,8 +1085,8 @@ internal sealed class GridNavigator : IGridNavigator
 		{
 			return false;
 		}
-		EventSystem current = EventSystem.current;
-		if (current == null)
+		EventSystem eventSystem = EventSystem.current;
+		if (eventSystem == null)
 		{
 			return true;
 		}
@@ -1101,21 +1095,20 @@ internal sealed class GridNavigator : IGridNavigator
 		{
 			return true;
 		}
-		Vector3[] array = new Vector3[4];
-		rectTransform.GetWorldCorners(array);
-		Vector3 vector = (array[0] + array[2]) * 0.5f;
+		Vector3[] corners = new Vector3[4];
+		rectTransform.GetWorldCorners(corners);
+		Vector3 center = (corners[0] + corners[2]) * 0.5f;
 		Camera eventCamera = null;
-		Canvas componentInParent = selectable.GetComponentInParent<Canvas>();
+		Canvas canvas = selectable.GetComponentInParent<Canvas>();
 		// Screen-space overlay canvases need a null camera for WorldToScreenPoint; other render
 		// modes use the canvas's world camera.
-		if (componentInParent != null && componentInParent.renderMode != RenderMode.ScreenSpaceOverlay)
+		if (canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay)
 		{
-			eventCamera = componentInParent.worldCamera;
+			eventCamera = canvas.worldCamera;
 		}
-		Vector2 vector2 = RectTransformUtility.WorldToScreenPoint(eventCamera, vector);
-		pointer.position = vector2;
+		pointer.position = RectTransformUtility.WorldToScreenPoint(eventCamera, center);
 		results.Clear();
-		current.RaycastAll(pointer, results);
+		eventSystem.RaycastAll(pointer, results);
 		if (results.Count == 0)
 		{
 			return true;
@@ -1139,28 +1132,28 @@ internal sealed class GridNavigator : IGridNavigator
 		{
 			return;
 		}
-		string text = this.labelResolver(selectable);
+		string label = this.labelResolver(selectable);
 		if (GridNavigator.IsTextField(selectable))
 		{
-			this.speech.Speak(text, interrupt);
+			this.speech.Speak(label, interrupt);
 			return;
 		}
 		// Position is counted among non-text widgets only. Items [field, button, button] with the
 		// cursor on index 2 read as 2 of 2. Text fields are spoken without a position.
-		int num = 0;
-		int num2 = 0;
+		int total = 0;
+		int position = 0;
 		for (int i = 0; i < this.items.Count; i++)
 		{
 			if (!GridNavigator.IsTextField(this.items[i]))
 			{
-				num++;
+				total++;
 				if (i <= this.cursor)
 				{
-					num2 = num;
+					position = total;
 				}
 			}
 		}
-		this.speech.Speak(SpeechFormatter.FormatWithDescription(text, null, num2, num), interrupt);
+		this.speech.Speak(SpeechFormatter.FormatWithDescription(label, null, position, total), interrupt);
 	}
 
 	private static bool IsTextField(Selectable selectable)
@@ -1176,23 +1169,23 @@ internal sealed class GridNavigator : IGridNavigator
 		{
 			return GridNavigator.DescribeTextField(selectable);
 		}
-		string text = GridNavigator.GetLabel(selectable);
+		string description = GridNavigator.GetLabel(selectable);
 		Toggle toggle = selectable as Toggle;
 		if (toggle != null)
 		{
 			// A toggle that is on never gets the unavailable word, even when it is not
 			// interactable. A toggle that is off does.
-			text = text + StringTable.d() + (toggle.isOn ? StringTable.Px() : StringTable.PX());
+			description = description + StringTable.d() + (toggle.isOn ? StringTable.Px() : StringTable.PX());
 			if (!toggle.isOn && !selectable.interactable)
 			{
-				text += StringTable.DV();
+				description += StringTable.DV();
 			}
 		}
 		else if (!selectable.interactable)
 		{
-			text += StringTable.DV();
+			description += StringTable.DV();
 		}
-		return text;
+		return description;
 	}
 
 	// Reads a text field as its caption followed by its current value.
@@ -1200,16 +1193,16 @@ internal sealed class GridNavigator : IGridNavigator
 	// An empty field is made explicit, and a non-interactable field says so.
 	private static string DescribeTextField(Selectable selectable)
 	{
-		string text = null;
-		string text2 = null;
-		TMP_InputField tMP_InputField = selectable as TMP_InputField;
-		if (tMP_InputField != null)
+		string caption = null;
+		string value = null;
+		TMP_InputField tmpInputField = selectable as TMP_InputField;
+		if (tmpInputField != null)
 		{
-			text2 = tMP_InputField.text;
-			TMP_Text tMP_Text = tMP_InputField.placeholder as TMP_Text;
-			if (tMP_Text != null)
+			value = tmpInputField.text;
+			TMP_Text tmpPlaceholder = tmpInputField.placeholder as TMP_Text;
+			if (tmpPlaceholder != null)
 			{
-				text = tMP_Text.text;
+				caption = tmpPlaceholder.text;
 			}
 		}
 		else
@@ -1217,71 +1210,71 @@ internal sealed class GridNavigator : IGridNavigator
 			InputField inputField = selectable as InputField;
 			if (inputField != null)
 			{
-				text2 = inputField.text;
-				Text text3 = inputField.placeholder as Text;
-				if (text3 != null)
+				value = inputField.text;
+				Text placeholder = inputField.placeholder as Text;
+				if (placeholder != null)
 				{
-					text = text3.text;
+					caption = placeholder.text;
 				}
 			}
 		}
 		// A blank placeholder falls back to the humanized object name, and a blank value to the
 		// empty-field word. The value is trimmed before it is spoken.
-		string text4 = (!string.IsNullOrWhiteSpace(text)) ? text.Trim() : GridNavigator.Humanize(selectable.gameObject.name);
-		string text5 = string.IsNullOrWhiteSpace(text2) ? StringTable.iW() : text2.Trim();
-		string text6 = text4 + StringTable.d() + text5 + StringTable.iw();
+		string spokenCaption = (!string.IsNullOrWhiteSpace(caption)) ? caption.Trim() : GridNavigator.Humanize(selectable.gameObject.name);
+		string spokenValue = string.IsNullOrWhiteSpace(value) ? StringTable.iW() : value.Trim();
+		string description = spokenCaption + StringTable.d() + spokenValue + StringTable.iw();
 		if (!selectable.interactable)
 		{
-			text6 += StringTable.DV();
+			description += StringTable.DV();
 		}
-		return text6;
+		return description;
 	}
 
 	// Resolves a widget's spoken label: known descriptions and name lookups first, then child text
 	// containing letters, then the button label, then any usable child text, falling back to its own name.
 	public static string GetLabel(Selectable selectable)
 	{
-		string text = SelectableLabelResolver.GetSelectableDescription(selectable);
-		if (text != null)
+		string description = SelectableLabelResolver.GetSelectableDescription(selectable);
+		if (description != null)
 		{
-			return text;
+			return description;
 		}
-		string text2 = SelectableLabelResolver.LookupLabel(selectable.gameObject.name);
-		if (text2 != null)
+		string lookedUpLabel = SelectableLabelResolver.LookupLabel(selectable.gameObject.name);
+		if (lookedUpLabel != null)
 		{
-			return text2;
+			return lookedUpLabel;
 		}
-		foreach (TMP_Text tMP_Text in selectable.GetComponentsInChildren<TMP_Text>(false))
+		foreach (TMP_Text tmpText in selectable.GetComponentsInChildren<TMP_Text>(false))
 		{
-			if (GridNavigator.HasLetters(tMP_Text.text))
+			if (GridNavigator.HasLetters(tmpText.text))
 			{
-				return tMP_Text.text;
+				return tmpText.text;
 			}
 		}
-		foreach (Text text3 in selectable.GetComponentsInChildren<Text>(false))
+		foreach (Text legacyText in selectable.GetComponentsInChildren<Text>(false))
 		{
-			if (GridNavigator.HasLetters(text3.text))
+			if (GridNavigator.HasLetters(legacyText.text))
 			{
-				return text3.text;
+				return legacyText.text;
 			}
 		}
-		string text4 = SelectableLabelResolver.GetButtonLabel(selectable);
-		if (text4 != null)
+		string buttonLabel = SelectableLabelResolver.GetButtonLabel(selectable);
+		if (buttonLabel != null)
 		{
-			return text4;
+			return buttonLabel;
 		}
-		foreach (TMP_Text tMP_Text2 in selectable.GetComponentsInChildren<TMP_Text>(false))
+		foreach (TMP_Text tmpText in selectable.GetComponentsInChildren<TMP_Text>(false))
 		{
-			if (GridNavigator.IsUsableText(tMP_Text2.text))
+			if (GridNavigator.IsUsableText(tmpText.text))
 			{
-				return tMP_Text2.text.Trim();
+				return tmpText.text.Trim();
 			}
 		}
-		foreach (Text text5 in selectable.GetComponentsInChildren<Text>(false))
+		foreach (Text legacyText in selectable.GetComponentsInChildren<Text>(false))
 		{
-			if (GridNavigator.IsUsableText(text5.text))
+			if (GridNavigator.IsUsableText(legacyText.text))
 			{
-				return text5.text.Trim();
+				return legacyText.text.Trim();
 			}
 		}
 		return GridNavigator.Humanize(selectable.gameObject.name);
@@ -1301,10 +1294,9 @@ internal sealed class GridNavigator : IGridNavigator
 		{
 			return false;
 		}
-		string text2 = text;
-		for (int i = 0; i < text2.Length; i++)
+		for (int i = 0; i < text.Length; i++)
 		{
-			if (char.IsLetter(text2[i]))
+			if (char.IsLetter(text[i]))
 			{
 				return true;
 			}
@@ -1321,13 +1313,13 @@ internal sealed class GridNavigator : IGridNavigator
 			return name;
 		}
 		name = GridNavigator.StripSuffix(name);
-		foreach (string text in GridNavigator.prefixes)
+		foreach (string prefix in GridNavigator.prefixes)
 		{
 			// Only the first matching prefix is removed, and never one that is the whole name, so
 			// a name is never stripped to nothing.
-			if (name.Length > text.Length && name.StartsWith(text, StringComparison.OrdinalIgnoreCase))
+			if (name.Length > prefix.Length && name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
 			{
-				name = name.Substring(text.Length).TrimStart(new char[] { '_', ' ' });
+				name = name.Substring(prefix.Length).TrimStart(new char[] { '_', ' ' });
 				break;
 			}
 		}
@@ -1355,13 +1347,13 @@ internal sealed class GridNavigator : IGridNavigator
 		{
 			return name;
 		}
-		foreach (string text in GridNavigator.suffixes)
+		foreach (string suffix in GridNavigator.suffixes)
 		{
 			// The length check keeps a name equal to a suffix from becoming empty. Leftover
 			// underscores or spaces at the join are trimmed.
-			if (name.Length > text.Length && name.EndsWith(text, StringComparison.OrdinalIgnoreCase))
+			if (name.Length > suffix.Length && name.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
 			{
-				return name.Substring(0, name.Length - text.Length).TrimEnd(new char[] { '_', ' ' });
+				return name.Substring(0, name.Length - suffix.Length).TrimEnd(new char[] { '_', ' ' });
 			}
 		}
 		return name;

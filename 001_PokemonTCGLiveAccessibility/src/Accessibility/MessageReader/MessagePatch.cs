@@ -99,33 +99,31 @@ namespace Accessibility.MessageReader
             {
                 return;
             }
-            (string Title, string Body, string Extra) tuple = ReadTexts(currentMessage);
-            string item = tuple.Title;
-            string item2 = tuple.Body;
+            var (title, body, _) = ReadTexts(currentMessage);
             // The paused title is set before composing speech, so ComposeSpeech compares the title
             // with the value just stored.
-            screenManager.SetPausedTitle(this, item);
+            screenManager.SetPausedTitle(this, title);
             // Confirm goes before back, so the first item is the confirm button whenever both are
             // visible.
-            List<Selectable> list = new List<Selectable>();
+            List<Selectable> buttons = new List<Selectable>();
             Button confirmButton = GetFieldValue<Button>(currentMessage, Localization2.StringTable.PU());
             Button backButton = GetFieldValue<Button>(currentMessage, Localization2.StringTable.ou());
             // Buttons hidden in the hierarchy are left out so navigation never lands on a control
             // the player cannot press.
             if (confirmButton != null && confirmButton.gameObject.activeInHierarchy)
             {
-                list.Add(confirmButton);
+                buttons.Add(confirmButton);
             }
             if (backButton != null && backButton.gameObject.activeInHierarchy)
             {
-                list.Add(backButton);
+                buttons.Add(backButton);
             }
             // The list may be empty when neither button is active.
-            navigator.SetItems(list, null);
+            navigator.SetItems(buttons, null);
             // Back is mapped only while the back button is visible; otherwise it is cleared so an
             // earlier dialog's handler is not reused.
             navigator.OnBack = backButton != null && backButton.gameObject.activeInHierarchy ? new Action(() => backButton.onClick?.Invoke()) : null;
-            string speakText = ComposeSpeech(item, item2, screenManager.PausedTitle);
+            string speakText = ComposeSpeech(title, body, screenManager.PausedTitle);
             if (!string.IsNullOrWhiteSpace(speakText))
             {
                 screenManager.Speech.A(speakText, true);
@@ -170,10 +168,8 @@ namespace Accessibility.MessageReader
             {
                 return;
             }
-            (string Title, string Body, string Extra) tuple = ReadTexts(currentMessage);
-            string item = tuple.Title;
-            string item2 = tuple.Body;
-            string speakText = ComposeSpeech(item, item2, screenManager.PausedTitle);
+            var (title, body, _) = ReadTexts(currentMessage);
+            string speakText = ComposeSpeech(title, body, screenManager.PausedTitle);
             if (!string.IsNullOrWhiteSpace(speakText))
             {
                 screenManager.Speech.A(speakText, true);
@@ -187,10 +183,8 @@ namespace Accessibility.MessageReader
             {
                 return Localization2.StringTable.Pu();
             }
-            (string Title, string Body, string Extra) tuple = ReadTexts(currentMessage);
-            string item = tuple.Title;
-            string item2 = tuple.Body;
-            return string.Format(Localization2.StringTable.PV(), item, item2, navigator.Index);
+            var (title, body, _) = ReadTexts(currentMessage);
+            return string.Format(Localization2.StringTable.PV(), title, body, navigator.Index);
         }
 
         public void Enter()
@@ -226,39 +220,38 @@ namespace Accessibility.MessageReader
         {
             // Only public instance fields are looked up; a non-public or renamed field yields null
             // rather than throwing.
-            Component val = typeof(SimpleMessage).GetField(fieldName, BindingFlags.Instance | BindingFlags.Public)?.GetValue(message) as Component;
-            if (val == null)
+            Component fieldComponent = typeof(SimpleMessage).GetField(fieldName, BindingFlags.Instance | BindingFlags.Public)?.GetValue(message) as Component;
+            if (fieldComponent == null)
             {
                 return null;
             }
-            TMP_Text component = val.GetComponent<TMP_Text>();
-            if (component != null && !string.IsNullOrWhiteSpace(component.text))
+            TMP_Text tmpText = fieldComponent.GetComponent<TMP_Text>();
+            if (tmpText != null && !string.IsNullOrWhiteSpace(tmpText.text))
             {
-                return component.text;
+                return tmpText.text;
             }
-            TPCI.Localization.LocText val2 = val as TPCI.Localization.LocText;
-            if ((object)val2 != null)
+            if (fieldComponent is TPCI.Localization.LocText locText)
             {
-                if (!string.IsNullOrWhiteSpace(val2.CurrentText))
+                if (!string.IsNullOrWhiteSpace(locText.CurrentText))
                 {
-                    return val2.CurrentText;
+                    return locText.CurrentText;
                 }
-                if (!string.IsNullOrEmpty(val2.resourceId))
+                if (!string.IsNullOrEmpty(locText.resourceId))
                 {
-                    string text = LocalizationCache.GetCachedString(val2.resourceId);
-                    if (!string.IsNullOrWhiteSpace(text))
+                    string cachedText = LocalizationCache.GetCachedString(locText.resourceId);
+                    if (!string.IsNullOrWhiteSpace(cachedText))
                     {
-                        return text;
+                        return cachedText;
                     }
                 }
             }
             // Reached only when every source was blank; returns the blank TMP text rather than
             // null so callers can tell the field exists.
-            if (component == null)
+            if (tmpText == null)
             {
                 return null;
             }
-            return component.text;
+            return tmpText.text;
         }
 
         /// <summary>
@@ -266,8 +259,7 @@ namespace Accessibility.MessageReader
         /// </summary>
         private static T GetFieldValue<T>(SimpleMessage message, string fieldName) where T : class
         {
-            object obj = typeof(SimpleMessage).GetField(fieldName, BindingFlags.Instance | BindingFlags.Public)?.GetValue(message);
-            return obj as T;
+            return typeof(SimpleMessage).GetField(fieldName, BindingFlags.Instance | BindingFlags.Public)?.GetValue(message) as T;
         }
     }
 }
