@@ -6,7 +6,6 @@ using HarmonyLib;
 using PokemonTCGLiveAccessibility.Util;
 using UnityEngine;
 using TPCI.Localization;
-using Text = TPCI.Localization.LocText;
 using TMP_Text = TMPro.TMP_Text;
 
 namespace PokemonTCGLiveAccessibility.Screens

@@ -8,7 +8,7 @@ using PokemonTCGLiveAccessibility.Util;
 using UnityEngine;
 using UnityEngine.UI;
 using _Rainier.Scripts.UI.DeckEditor.Collection;
-using LocText = TPCI.Localization.LocText;
+using TPCI.Localization;
 
 namespace PokemonTCGLiveAccessibility.Screens
 {

@@ -8,7 +8,7 @@ using PokemonTCGLiveAccessibility.Navigation;
 using PokemonTCGLiveAccessibility.Util;
 using UnityEngine;
 using UnityEngine.UI;
-using LocText = TPCI.Localization.LocText;
+using TPCI.Localization;
 using TMP_Text = TMPro.TMP_Text;
 
 namespace PokemonTCGLiveAccessibility.Screens
