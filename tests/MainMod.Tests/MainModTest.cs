@@ -79,7 +79,7 @@ public abstract class MainModTest : IDisposable
 
     protected static void Frame(params KeyCode[] keys) => ModHarness.Frame(keys);
 
-    /// <summary>Runs the tutorial and has it spotlight one control; ending the spotlight's tutorial runs it to the end.</summary>
+    /// <summary>Starts the tutorial with one control spotlighted; EndTutorial stops it and clears the spotlight, as the game does.</summary>
     protected MenuButtonController Spotlight(Selectable target)
     {
         var ftue = Root("Ftue").AddComponent<FTUEManager>();
