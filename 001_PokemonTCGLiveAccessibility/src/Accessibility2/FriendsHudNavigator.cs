@@ -308,20 +308,20 @@ internal sealed class FriendsHudNavigator : INamedTarget
             }
 
             string name = string.IsNullOrWhiteSpace(friend.screenName) ? Loc.FriendGeneric : friend.screenName;
-            // An incoming invitation adds two entries for the same friend. Decline calls
-            // RejectMethod and Remove calls UnfriendMethod. Neither entry calls AcceptMethod.
+            // An incoming invitation adds two entries for the same friend. Accept calls
+            // AcceptMethod and Decline calls RejectMethod.
             if (friend.requestType == FriendRequestType.INVITATION)
             {
                 entries.Add(new Entry
                 {
-                    Kind = EntryKind.Decline,
+                    Kind = EntryKind.Accept,
                     Label = Loc.FriendRequestFrom + name,
                     FriendId = friend.id,
                     Info = friend,
                 });
                 entries.Add(new Entry
                 {
-                    Kind = EntryKind.Remove,
+                    Kind = EntryKind.Decline,
                     Label = Loc.FriendRejectFrom + name,
                     FriendId = friend.id,
                     Info = friend,
@@ -329,8 +329,8 @@ internal sealed class FriendsHudNavigator : INamedTarget
                 continue;
             }
 
-            // A pending match request replaces the normal status entry, and Enter opens the friend
-            // instead of running an action.
+            // A pending match request replaces the normal status entry with its own label; Enter
+            // opens the friend on both.
             if (friend.challengeRequest is not null)
             {
                 entries.Add(new Entry
@@ -345,7 +345,7 @@ internal sealed class FriendsHudNavigator : INamedTarget
 
             entries.Add(new Entry
             {
-                Kind = EntryKind.Accept,
+                Kind = EntryKind.Friend,
                 Label = FriendEntryLabel(friend, name),
                 FriendId = friend.id,
                 Info = friend,
@@ -555,6 +555,7 @@ internal sealed class FriendsHudNavigator : INamedTarget
             case EntryKind.Remove:
                 PressFriendAction(UnfriendMethod, entry.FriendId);
                 break;
+            case EntryKind.Friend:
             case EntryKind.Challenge:
                 OpenFriend(entry);
                 break;
@@ -649,6 +650,7 @@ internal sealed class FriendsHudNavigator : INamedTarget
         Accept,
         Decline,
         Remove,
+        Friend,
         Challenge,
         Message
     }
